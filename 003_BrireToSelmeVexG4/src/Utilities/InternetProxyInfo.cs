@@ -1,0 +1,20 @@
+namespace BrireTo.SelmeVex.G4.Utilities {
+    /// <summary>
+    /// Explicit values; 2 is not used.
+    /// </summary>
+    public enum InternetOpenType {
+        PreConfig = 0,
+        Direct = 1,
+        Proxy = 3,
+        PreConfigWithNoAutoProxy = 4
+    }
+
+    /// <summary>
+    /// Value type, so assignment copies the fields.
+    /// </summary>
+    public struct InternetProxyInfo {
+        public InternetOpenType AccessType;
+        public string ProxyAddress;
+        public string ProxyBypass;
+    }
+}

@@ -1,0 +1,18 @@
+using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SelmeVex.G4.Utilities;
+using BrireTo.SelmeVex.G4.ViewModels;
+using BrireTo.SelmeVex.LDCommon.Models;
+
+namespace BrireTo.SelmeVex.G4.Views {
+	/// <summary>
+	/// Interaction logic for ImportView.xaml
+	/// </summary>
+	public partial class ImportView {
+		/// <summary>
+		/// This view has an empty layout and no logic of its own.
+		/// </summary>
+		public ImportView() {
+			InitializeComponent();
+		}
+	}
+}

@@ -1,0 +1,11 @@
+namespace BrireTo.Modules.VelbeLix
+{
+    /// <summary>
+    /// Values are stored, so keep them fixed.
+    /// </summary>
+    public enum ImageType
+    {
+        Signature = 0,
+        Logo = 1
+    }
+}
