@@ -1,0 +1,10 @@
+namespace BrireTo.SelmeVex.LDCommon.Graphics
+{
+    /// <summary>
+    /// Home of the shared colour-map helpers. G4's XlsxFileView imports it with "using static";
+    /// the first commit calls none of its members, so it holds none yet.
+    /// </summary>
+    public static class ColorMap
+    {
+    }
+}
