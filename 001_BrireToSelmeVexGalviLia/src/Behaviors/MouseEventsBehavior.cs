@@ -12,19 +12,18 @@ using System.Timers;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using BrireTo.SelmeVex.GalviLia.Utilities;
-using BrireTo.SelmeVex.VelmeRa.Saving;
 using System.Runtime.CompilerServices;
-using BrireTo.SelmeVex.VelmeRa.Utilities;
+using ConsoleHelper = BrireTo.SelmeVex.LDCommon.Utilities.ConsoleHelper;
 using System.Windows.Media.Animation;
 using BrireTo.SelmeVex.GalviLia.Views;
-using BrireTo.SelmeVex.VelmeRa.Legacy;
+using BrireTo.SelmeVex.LDCommon.Legacy;
 
 namespace BrireTo.SelmeVex.GalviLia.Behaviors {
     /// <summary>
-    /// Attached to an GalviLiaView: plain drag draws a cyan zoom band, shift-drag draws or picks an
+    /// Attached to an LDChartView: plain drag draws a cyan zoom band, shift-drag draws or picks an
     /// edit band, wheel zooms and pans, right-click records the annotation point.
     /// </summary>
-    public class MouseEventsBehavior : Behavior<GalviLiaView> {
+    public class MouseEventsBehavior : Behavior<LDChartView> {
         private bool createStripLineInProgress;
         private ChartStripLine zoomBand;
         private double rightMouseDownPosX, rightMouseDownPosY;
@@ -84,7 +83,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
                 AssociatedObject.MouseRightButtonDown += Chart_MouseRightButtonDown;
                 
 
-                GalviLiaView view = sender as GalviLiaView;
+                LDChartView view = sender as LDChartView;
                 // The full range is taken from the first and last points of the first navigator
                 // series, so that series must be in time order.
                 if (view.viewModel.NavigatorPlot.Count > 0 && view.viewModel.NavigatorPlot[0].Count > 0) {
@@ -108,7 +107,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
         }
 
 
-        private void EditAnExistingBand(GalviLiaView view, int selectedStripline) {
+        private void EditAnExistingBand(LDChartView view, int selectedStripline) {
             createStripLineInProgress = false;
 
             EditShadedBandDialog dlg = new EditShadedBandDialog(AssociatedObject.viewModel.chartDataSeries, view.viewModel);
@@ -240,9 +239,9 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
                 // ticks are dropped, so a fast scroll makes one zoom or pan step rather than many.
                 MouseWheelTimer = new System.Threading.Timer(OnTimerElapsed, null, 1200, -1);
                 MouseWheelWaitingForTimer = true;
-                GalviLiaView view = sender as GalviLiaView;
+                LDChartView view = sender as LDChartView;
                 if (view == null) {
-                    view = FindParent<GalviLiaView>(sender as SfDateTimeRangeNavigator);
+                    view = FindParent<LDChartView>(sender as SfDateTimeRangeNavigator);
                 }
                 // Only the wheel's direction is used, never its magnitude; a large delta still
                 // counts as one step.
@@ -264,7 +263,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
             //if the splitter is being dragged, ignore this event
             if (SplitterDragging.InProgress) return;
 
-            GalviLiaView view = sender as GalviLiaView;
+            LDChartView view = sender as LDChartView;
 
             double curXPos = view.TrackBallBehavior.valX;
 
@@ -356,11 +355,11 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
         }
 
         private void Chart_MouseRightButtonDown(object sender, MouseEventArgs e) {
-            if (!(sender is GalviLiaView view)) return;
+            if (!(sender is LDChartView view)) return;
 
             rightMouseDownPosX = e.GetPosition(view.chart).X;
             rightMouseDownPosY = e.GetPosition(view.chart).Y;
-            GalviLiaTrackBallBehavior behavior = view.TrackBallBehavior;
+            LDChartTrackBallBehavior behavior = view.TrackBallBehavior;
             double curXPos = behavior.valX;
             double curYPos = behavior.valY;
             Rect seriesClipRect = view.chart.SeriesClipRect;
@@ -384,9 +383,9 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
 
             Brush stripLineBrushColor = null;
 
-            GalviLiaView view = sender as GalviLiaView;
+            LDChartView view = sender as LDChartView;
             if (view == null) {
-                view = FindParent<GalviLiaView>(sender as SfDateTimeRangeNavigator);
+                view = FindParent<LDChartView>(sender as SfDateTimeRangeNavigator);
             }
             double curXPos = view.TrackBallBehavior.valX;
 
@@ -528,11 +527,11 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
         private void Chart_MouseLeftButtonUp(object sender, MouseEventArgs e) {
             WinAPI.ReleaseMouse();
             ConsoleHelper.WriteLine("Mouse Left Button Up event");
-            GalviLiaView view = sender as GalviLiaView;
+            LDChartView view = sender as LDChartView;
             if (view == null) {
-                view = FindParent<GalviLiaView>(sender as SfDateTimeRangeNavigator);
+                view = FindParent<LDChartView>(sender as SfDateTimeRangeNavigator);
             }
-            GalviLiaTrackBallBehavior behavior = view.TrackBallBehavior;
+            LDChartTrackBallBehavior behavior = view.TrackBallBehavior;
             double curXPos = e.GetPosition(view.chart).X;
             double curXVal = behavior.valX;
             // A press and release less than 2 px apart counts as a click, and the band in progress

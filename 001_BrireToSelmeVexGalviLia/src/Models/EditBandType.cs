@@ -8,6 +8,7 @@ namespace BrireTo.SelmeVex.GalviLia.Models {
     /// </summary>
     public enum EditBandType {
         Exclusion = 0,
-        Adjustment = 1
+        Adjustment = 1,
+        eExcludeData = Exclusion
     }
 }

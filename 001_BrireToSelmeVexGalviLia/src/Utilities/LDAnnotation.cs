@@ -1,4 +1,3 @@
-using BrireTo.SelmeVex.LDCommon.Dialogs;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using Syncfusion.UI.Xaml.Charts;

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows;
 using BrireTo.SelmeVex.LDCommon.Utilities;
-using BrireTo.SelmeVex.LDCommon.Dialogs;
 #endregion;
 #nullable enable
 

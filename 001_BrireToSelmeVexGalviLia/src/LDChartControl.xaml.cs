@@ -2,7 +2,6 @@ namespace BrireTo.SelmeVex.GalviLia
 {
     #region USING
 
-    using BrireTo.SelmeVex.GalviLia.Converters;
     using BrireTo.SelmeVex.GalviLia.Models;
     using BrireTo.SelmeVex.GalviLia.ViewModels;
     using BrireTo.SelmeVex.GalviLia.Views;
