@@ -34,16 +34,15 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
         public MelvaNiaView()
         {
             InitializeComponent();
-            Interaction.GetBehaviors(ChartParent).Add(new MouseEventsBehavior());
+            Interaction.GetBehaviors(ChartParent.Parent).Add(new MouseEventsBehavior());
         }
 
         /// <summary>
         /// The whole view binds to the shared view model. The legend shows a zero placeholder until
         /// the mouse moves.
         /// </summary>
-        public MelvaNiaView(MelvaNiaViewModel _viewModel)
+        public MelvaNiaView(MelvaNiaViewModel _viewModel) : this()
         {
-            InitializeComponent();
             viewModel = _viewModel;
             this.DataContext = viewModel;
             if (viewModel.HvmRecord != null)
@@ -116,7 +115,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
         //Swaps the item's template for the delete template
         private void MenuItem_OnClick(object sender, RoutedEventArgs e)
         {
-            ((((sender as MenuItem).TemplatedParent) as ContentPresenter).ContentTemplate = LDSpectrogram.Resources["DeleteTemplate"] as DataTemplate);
+            (((sender as MenuItem).TemplatedParent) as ContentPresenter).ContentTemplate = LDSpectrogram.Resources["DeleteTemplate"] as DataTemplate;
         }
 
         #endregion
