@@ -324,6 +324,21 @@ namespace BrireTo.SelmeVex.GalviLia.Dialogs
 
         private void EndingDateTime_DateTimeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            // Mirror of the start handler: ignored while the end equals the last sample's time.
+            if ( dataSeries != null && dataSeries[dataSeries.Count - 1].TimeStamp != this.EndTime )
+            {
+                double newEnd = EndTime.ToOADate();
+                SetNewStartMax(EndTime);
+
+                // Keeps the band's start fixed and moves its end to the new time.
+                if (viewModel.selectedStripline != viewModel.NOT_A_STRIPLINE && viewModel.EditBandsList.Count > 0)
+                {
+                    viewModel.EditBandsList[viewModel.selectedStripline].StripLine.Width =
+                        newEnd - viewModel.EditBandsList[viewModel.selectedStripline].StripLine.Start;
+                }
+
+                MessagePump.SleepWithPump(50);
+            }
         }
 
         #endregion

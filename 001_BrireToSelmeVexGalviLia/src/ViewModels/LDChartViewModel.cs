@@ -116,8 +116,19 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
 
         }
 
+        /// <summary>
+        /// Rebuilds the navigator series for a new chart width: metric 0 thinned to newSize points.
+        /// The collection the navigator is bound to is refilled in place.
+        /// </summary>
         public void ReloadNavigatorPlot(int newSize)
         {
+            if (NavigatorPlot == null || NavigatorPlot.Count == 0 || datalist.Count == 0 || newSize < 3)
+                return;
+
+            IList<TimeHistDataPoint> points = DataReducer.ZipAndDownsampleData(datalist, newSize, 0, 0, datalist.Count, HvmRecord.OverloadThreshold);
+            NavigatorPlot[0].Clear();
+            foreach (TimeHistDataPoint point in points)
+                NavigatorPlot[0].Add(point);
         }
 
         /// <summary>

@@ -8,10 +8,12 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 
 namespace Syncfusion.UI.Xaml.Charts
 {
+    [ContentProperty("Series")]
     public class SfChart : Control
     {
         public static readonly DependencyProperty PrimaryAxisProperty =
