@@ -1,0 +1,20 @@
+using System;
+
+namespace BrireTo.SelmeVex.LDWebSockets
+{
+    /// <summary>
+    /// An error seen on the connection: a failed handshake, a broken socket or a bad frame.
+    /// </summary>
+    public class ErrorEventArgs : EventArgs
+    {
+        public ErrorEventArgs(string message, Exception exception = null)
+        {
+            Message = message;
+            Exception = exception;
+        }
+
+        public string Message { get; private set; }
+
+        public Exception Exception { get; private set; }
+    }
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Text;
+
+namespace BrireTo.SelmeVex.LDWebSockets
+{
+    /// <summary>
+    /// One whole message received from the server. Data is the text of a text message (UTF-8),
+    /// and for a binary message the bytes read as UTF-8.
+    /// </summary>
+    public class MessageEventArgs : EventArgs
+    {
+        private string _data;
+
+        public MessageEventArgs(Opcode opcode, byte[] rawData)
+        {
+            Opcode = opcode;
+            RawData = rawData ?? new byte[0];
+        }
+
+        public Opcode Opcode { get; private set; }
+
+        public byte[] RawData { get; private set; }
+
+        public bool IsText
+        {
+            get { return Opcode == Opcode.Text; }
+        }
+
+        public bool IsBinary
+        {
+            get { return Opcode == Opcode.Binary; }
+        }
+
+        public string Data
+        {
+            get
+            {
+                if (_data == null)
+                {
+                    _data = Encoding.UTF8.GetString(RawData);
+                }
+                return _data;
+            }
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System;
+
+namespace BrireTo.SelmeVex.LDWebSockets.Net
+{
+    /// <summary>
+    /// A cookie the WebSocket sends with its opening handshake, as "Name=Value".
+    /// </summary>
+    public class Cookie
+    {
+        public Cookie()
+        {
+        }
+
+        public Cookie(string name, string value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; set; }
+
+        public string Value { get; set; }
+
+        public override string ToString()
+        {
+            return String.Format("{0}={1}", Name, Value ?? String.Empty);
+        }
+    }
+}
