@@ -189,7 +189,7 @@ namespace LDAudioStreaming
         /// The factor DynamicGain applies now: the one that takes the loudest sample held so far to
         /// full scale, between 1 and MaxGain.
         /// </summary>
-        public float Gain
+        private float Gain
         {
             get
             {

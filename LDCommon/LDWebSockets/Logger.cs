@@ -5,7 +5,8 @@ namespace BrireTo.SelmeVex.LDWebSockets
 {
     /// <summary>
     /// Writes web-socket messages at or above a given level to the trace listeners, each line
-    /// stamped with the time and its level. With LogLevel.Critical only critical messages pass.
+    /// stamped with the time and its level. LogLevel.Critical is above every message written, so it
+    /// keeps the log quiet.
     /// </summary>
     public class Logger : IWebSocketLogger
     {
@@ -17,11 +18,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
         }
 
         public LogLevel Level { get; set; }
-
-        /// <summary>
-        /// Receives every line written, after the trace listeners. Null writes to trace only.
-        /// </summary>
-        public Action<string> Output { get; set; }
 
         public void Debug(string message)
         {
@@ -38,11 +34,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
             Write(LogLevel.Error, message);
         }
 
-        public void Critical(string message)
-        {
-            Write(LogLevel.Critical, message);
-        }
-
         private void Write(LogLevel level, string message)
         {
             if (level < Level)
@@ -55,7 +46,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
             lock (_sync)
             {
                 System.Diagnostics.Trace.WriteLine(line, "WebSocket");
-                Output?.Invoke(line);
             }
         }
     }

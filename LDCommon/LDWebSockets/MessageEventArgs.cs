@@ -26,11 +26,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
             get { return Opcode == Opcode.Text; }
         }
 
-        public bool IsBinary
-        {
-            get { return Opcode == Opcode.Binary; }
-        }
-
         public string Data
         {
             get

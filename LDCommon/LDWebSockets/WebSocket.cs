@@ -81,16 +81,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
 
         #region Properties
 
-        public Uri Url
-        {
-            get { return _uri; }
-        }
-
-        public WebSocketState ReadyState
-        {
-            get { return _state; }
-        }
-
         public bool IsConnected
         {
             get { return _state == WebSocketState.Open; }
