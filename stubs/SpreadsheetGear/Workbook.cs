@@ -1,0 +1,126 @@
+// Stand-in for SpreadsheetGear 2017 (SpreadsheetGear2017.Windows.WPF): a workbook and its worksheet
+// collection, held in a ClosedXML workbook, which also reads and writes the .xlsx file.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using ClosedXML.Excel;
+
+namespace SpreadsheetGear
+{
+    internal sealed class Workbook : IWorkbook
+    {
+        private readonly List<Worksheet> sheets = new List<Worksheet>();
+        private Worksheet activeSheet;
+
+        internal Workbook(XLWorkbook xl, string fullName, CultureInfo culture)
+        {
+            Xl = xl;
+            FullName = fullName;
+            Culture = culture;
+            foreach (IXLWorksheet xlSheet in xl.Worksheets.OrderBy(s => s.Position))
+            {
+                sheets.Add(new Worksheet(this, xlSheet));
+            }
+            Worksheets = new WorksheetCollection(this);
+        }
+
+        internal XLWorkbook Xl { get; }
+
+        internal CultureInfo Culture { get; }
+
+        /// <summary>What a view locks (GetLock) while it works on this workbook.</summary>
+        internal object SyncRoot { get; } = new object();
+
+        internal List<Worksheet> Sheets
+        {
+            get { return sheets; }
+        }
+
+        public IWorksheets Worksheets { get; }
+
+        public IWorksheet ActiveWorksheet
+        {
+            get { return activeSheet ?? sheets.FirstOrDefault(); }
+        }
+
+        public string FullName { get; private set; }
+
+        public bool IsModified { get; set; }
+
+        internal void SetActive(Worksheet sheet)
+        {
+            activeSheet = sheet;
+        }
+
+        internal void Changed()
+        {
+            IsModified = true;
+        }
+
+        public void SaveAs(string fileName, FileFormat fileFormat)
+        {
+            Xl.SaveAs(fileName);
+            FullName = fileName;
+            IsModified = false;
+        }
+
+        public void Save()
+        {
+            if (string.IsNullOrEmpty(FullName))
+            {
+                throw new InvalidOperationException("The workbook has no file name yet; use SaveAs.");
+            }
+            SaveAs(FullName, FileFormat.OpenXMLWorkbook);
+        }
+
+        private sealed class WorksheetCollection : IWorksheets
+        {
+            private readonly Workbook book;
+
+            internal WorksheetCollection(Workbook book)
+            {
+                this.book = book;
+            }
+
+            public int Count
+            {
+                get { return book.sheets.Count; }
+            }
+
+            public IWorksheet this[int index]
+            {
+                get { return book.sheets[index]; }
+            }
+
+            public IWorksheet this[string name]
+            {
+                get { return book.sheets.FirstOrDefault(s => string.Equals(s.Name, name, StringComparison.OrdinalIgnoreCase)); }
+            }
+
+            public IWorksheet Add()
+            {
+                int n = book.sheets.Count + 1;
+                while (this["Sheet" + n] != null)
+                {
+                    n++;
+                }
+                var sheet = new Worksheet(book, book.Xl.Worksheets.Add("Sheet" + n));
+                book.sheets.Add(sheet);
+                book.Changed();
+                return sheet;
+            }
+
+            public IEnumerator<IWorksheet> GetEnumerator()
+            {
+                return book.sheets.Cast<IWorksheet>().GetEnumerator();
+            }
+
+            IEnumerator IEnumerable.GetEnumerator()
+            {
+                return GetEnumerator();
+            }
+        }
+    }
+}
