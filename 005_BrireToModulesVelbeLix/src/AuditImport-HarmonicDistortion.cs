@@ -1,6 +1,4 @@
 using BrireTo.SelmeVex.LDCommon.Core;
-using BrireTo.SelmeVex.LDCommon.Exceptions;
-using BrireTo.SelmeVex.LDCommon.IO;
 using BrireTo.Modules.VelbeLix.Common;
 using BrireTo.Modules.VelbeLix.DataAccess;
 using System;

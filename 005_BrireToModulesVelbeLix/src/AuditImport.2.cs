@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data.SQLite;
 using System.Windows;
 using BrireTo.Modules.VelbeLix.DataAccess;
-using BrireTo.SelmeVex.LDCommon.Database;
 
 namespace BrireTo.Modules.VelbeLix
 {
@@ -439,7 +438,7 @@ namespace BrireTo.Modules.VelbeLix
             TestSetupData setup = data.Setup;
 
             EquipmentUsedInTest e = null;
-            ReceiverSet rs = null;
+            DataAccess.ReceiverSet rs = null;
 
             // One timestamp is shared by every row created in this call, so all of them carry the
             // same CreatedOn value.

@@ -211,7 +211,7 @@ namespace BrireTo.Modules.VelbeLix {
                 if (res != null) {
                     res.TestSuiteResult = tsr;
                     res.TestSuiteResultId = tsr.Id;
-                    res.TransducerType = (int)Transducer.Binaural;
+                    res.TransducerType = (int)Common.AppConstants.DomainList.TransducerType.Binaural;
                     res.SideTested = (int)TestSide.Binaural;
                     res.CreatedOn = ts;
                     res.LastModified = ts;
@@ -438,7 +438,7 @@ namespace BrireTo.Modules.VelbeLix {
                 if (res != null) {
                     res.TestSuiteResult = tsr;
                     res.TestSuiteResultId = tsr.Id;
-                    res.TransducerType = (int)Transducer.Binaural;
+                    res.TransducerType = (int)Common.AppConstants.DomainList.TransducerType.Binaural;
                     res.SideTested = (int)TestSide.Binaural;
                     res.CreatedOn = ts;
                     res.LastModified = ts;

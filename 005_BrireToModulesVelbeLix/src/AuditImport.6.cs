@@ -1,6 +1,4 @@
 using BrireTo.Modules.VelbeLix.DataAccess;
-using BrireTo.Modules.VelbeLix.Results;
-using BrireTo.SelmeVex.LDCommon.Framework;
 using BrireTo.SelmeVex.LDCommon.Core;
 using System;
 using System.Data.OleDb;

@@ -15,6 +15,8 @@ namespace BrireTo.Modules.VelbeLix
         Superceeded = 0x03,
         User = 0x04,
         Removed = 0x05,
-        Legacy = 0x08
+        Legacy = 0x08,
+        Installed = 0x10,
+        Custom3 = 0x80
     }
 }

@@ -49,8 +49,8 @@ namespace BrireTo.Modules.ImportAuditDB.ViewModels
         }
 
         /// <summary>
-        /// The cancellation source exists only after this runs, so cancelling before the view has
-        /// loaded has nothing to cancel.
+        /// The cancellation source exists only after this runs; cancelling before that only closes
+        /// the view.
         /// </summary>
         private async Task OnLoadedAsync()
         {
@@ -87,7 +87,7 @@ namespace BrireTo.Modules.ImportAuditDB.ViewModels
         private void OnCancel()
         {
             // signal a cancellation request
-            _cts.Cancel();
+            _cts?.Cancel();
 
             // close the progress view
             CloseAction?.Invoke();
@@ -102,6 +102,8 @@ namespace BrireTo.Modules.ImportAuditDB.ViewModels
             // start work in the background
             Task.Run(() => OnLoadedAsync()).ContinueWith(t =>
             {
+                App.ImportSucceeded = t.Status == TaskStatus.RanToCompletion;
+
                 // close the view
                 Application.Current.Dispatcher.Invoke(() => CloseAction?.Invoke());
             });

@@ -20,6 +20,8 @@ namespace BrireTo.Modules.ImportAuditDB.Views
             {
                 Close();
             };
+            // The import starts once the window is shown.
+            Loaded += (s, e) => vm.LoadedCommand.Execute(null);
         }
     }
 }

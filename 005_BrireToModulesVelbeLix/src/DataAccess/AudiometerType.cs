@@ -1,0 +1,10 @@
+namespace BrireTo.Modules.VelbeLix.DataAccess
+{
+    /// <summary>
+    /// EquipmentUsedInTests.EquipmentSubType of a Audiometer.
+    /// </summary>
+    public enum AudiometerType
+    {
+        General = 0
+    }
+}

@@ -1,0 +1,29 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace BrireTo.Modules.VelbeLix.DataAccess
+{
+    /// <summary>
+    /// An acoustic calibrator.
+    /// </summary>
+    [Table("Calibrators")]
+    public class Calibrator
+    {
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.None)]
+        public long Id { get; set; }
+        public long ManufacturerId { get; set; }
+        [ForeignKey("ManufacturerId")]
+        public virtual Manufacturer Manufacturer { get; set; }
+        public long ModelId { get; set; }
+        [ForeignKey("ModelId")]
+        public virtual Model Model { get; set; }
+        public string Description { get; set; }
+        public string SerialNumber { get; set; }
+        public long CalDueDate { get; set; }
+        public float CalFrequency { get; set; }
+        public float CalLevel { get; set; }
+        public int RecordStatus { get; set; }
+        public long CreatedOn { get; set; }
+        public long LastModified { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace BrireTo.Modules.VelbeLix.DataAccess
+{
+    /// <summary>
+    /// EquipmentUsedInTests.EquipmentSubType of a Calibrator.
+    /// </summary>
+    public enum CalibratorType
+    {
+        General = 0
+    }
+}

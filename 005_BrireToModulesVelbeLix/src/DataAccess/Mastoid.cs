@@ -1,0 +1,34 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace BrireTo.Modules.VelbeLix.DataAccess
+{
+    /// <summary>
+    /// An artificial mastoid with its calibration microphone and default coupler.
+    /// </summary>
+    [Table("Mastoids")]
+    public class Mastoid
+    {
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.None)]
+        public long Id { get; set; }
+        public long ManufacturerId { get; set; }
+        [ForeignKey("ManufacturerId")]
+        public virtual Manufacturer Manufacturer { get; set; }
+        public long ModelId { get; set; }
+        [ForeignKey("ModelId")]
+        public virtual Model Model { get; set; }
+        public string Description { get; set; }
+        public string SerialNumber { get; set; }
+        public long CalDueDate { get; set; }
+        public float Sensitivity { get; set; }
+        public long? MicrophoneId { get; set; }
+        [ForeignKey("MicrophoneId")]
+        public virtual Microphone Microphone { get; set; }
+        public long? CouplerId { get; set; }
+        [ForeignKey("CouplerId")]
+        public virtual Coupler Coupler { get; set; }
+        public int RecordStatus { get; set; }
+        public long CreatedOn { get; set; }
+        public long LastModified { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace BrireTo.Modules.VelbeLix.DataAccess
+{
+    /// <summary>
+    /// EquipmentUsedInTests.EquipmentSubType of a Meter.
+    /// </summary>
+    public enum MeterType
+    {
+        General = 0
+    }
+}

@@ -1,0 +1,30 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace BrireTo.Modules.VelbeLix.DataAccess
+{
+    /// <summary>
+    /// Speech channel levels.
+    /// </summary>
+    [Table("SpeechResults")]
+    public class SpeechResult
+    {
+        [Key, DatabaseGenerated(DatabaseGeneratedOption.None)]
+        public long Id { get; set; }
+        public long TestSuiteResultId { get; set; }
+        [ForeignKey("TestSuiteResultId")]
+        public virtual TestSuiteResult TestSuiteResult { get; set; }
+        public int TransducerType { get; set; }
+        public int? SideTested { get; set; }
+        public long? TransducerId { get; set; }
+        public long? ReceiverSetId { get; set; }
+        public int IncidenceAngle { get; set; }
+        public byte[] MeasuredSPL { get; set; }
+        public byte[] HearingLevel { get; set; }
+        public int SelectedHL { get; set; }
+        public bool IsForehead { get; set; }
+        public int RecordStatus { get; set; }
+        public long CreatedOn { get; set; }
+        public long LastModified { get; set; }
+    }
+}

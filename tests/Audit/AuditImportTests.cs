@@ -1,0 +1,168 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using BrireTo.Modules.VelbeLix;
+using BrireTo.Modules.VelbeLix.DataAccess;
+using BrireTo.SelmeVex.LDCommon.Core;
+using Xunit;
+
+namespace BrireTo.Tests.Audit
+{
+    /// <summary>
+    /// Legacy AUDit records through AuditImport.ImportRecords into a fresh AudCal database.
+    /// </summary>
+    public class AuditImportTests : IDisposable
+    {
+        private readonly string _dbFile = Path.Combine(Path.GetTempPath(), "audcal-" + Guid.NewGuid().ToString("N") + ".ldaud");
+
+        public AuditImportTests()
+        {
+            WpfTypeLoad.Enable();
+        }
+
+        public void Dispose()
+        {
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            if (File.Exists(_dbFile))
+            {
+                File.Delete(_dbFile);
+            }
+        }
+
+        /// <summary>
+        /// An all-zero record as the AUDit database would hold it, unmarshalled like the reader does.
+        /// </summary>
+        private static T Empty<T>() => LDConvert.ByteArrayToStruct<T>(new byte[Marshal.SizeOf(typeof(T))]);
+
+        private static CalData AudiometerTest(string meterSerial)
+        {
+            CalData cal = Empty<CalData>();
+            cal.Setup.Audiometer.Manufacturer = "Acme";
+            cal.Setup.Audiometer.Model = "AD-1";
+            cal.Setup.Audiometer.SerialNumber = "A100";
+            cal.Setup.Audiometer.LastCalDate = "2019/05/04";
+            cal.Setup.Slm.Manufacturer = "PCB";
+            cal.Setup.Slm.Model = "831C";
+            cal.Setup.Slm.SerialNumber = meterSerial;
+            cal.Setup.Slm.CalDueDate = "2020-06-15";
+
+            // Hearing level on the supra-aural earphones: left measured and passed, right all zero.
+            cal.TestResults[(int)LegacyTestType.HearingLevel * 5 + (int)LegacyTransducerType.SupraAural] = (int)LegacyTestResult.Pass;
+            HearingLevelData left = cal.HLfreq[(int)LegacyTransducerType.SupraAural];
+            left.MeasuredSpl[(int)FreqIndex.F1000] = 70f;
+            cal.Setup.Phone[0].Reference[(int)FreqIndex.F1000] = 7.5f;
+            return cal;
+        }
+
+        private AudCalContext Import(params CalData[] tests)
+        {
+            using (AudCalContext db = AudCalContext.OpenOrCreate(_dbFile))
+            using (var import = new AuditImport())
+            {
+                import.ImportRecords(db, "Clinic", tests, new AmbientLevelData[0], null, CancellationToken.None);
+            }
+            return new AudCalContext(_dbFile);
+        }
+
+        private static float[] Floats(byte[] data)
+        {
+            float[] values = new float[data.Length / sizeof(float)];
+            Buffer.BlockCopy(data, 0, values, 0, data.Length);
+            return values;
+        }
+
+        [AudCalFact]
+        public void ImportWritesEquipmentOnceAndConvertsResults()
+        {
+            using (AudCalContext db = Import(AudiometerTest("1234"), AudiometerTest("1234")))
+            {
+                Assert.Equal(2, db.TestSuiteResults.Count());
+                Assert.Single(db.Audiometers);
+                Meter meter = Assert.Single(db.Meters);
+                Assert.Equal("1234", meter.SerialNumber);
+                // "PCB" is folded into the BrireTo manufacturer, which the import adds once.
+                Assert.Equal("BrireTo", db.Manufacturers.Single(m => m.Id == meter.ManufacturerId).Name);
+                Assert.Single(db.Manufacturers, m => m.Name == "BrireTo");
+                Assert.Equal(2, db.EquipmentUsedInTests.Count(e => e.EquipmentId == meter.Id));
+
+                // Only the left side passes validation; the hearing level is SPL - RETSPL, with
+                // the first two legacy frequencies dropped.
+                HearingLevelResult hl = db.HearingLevelResults.First();
+                Assert.Equal(2, db.HearingLevelResults.Count());
+                Assert.Equal((int)TestSide.Left, hl.SideTested);
+                float[] levels = Floats(hl.HearingLevel);
+                Assert.Equal(37, levels.Length);
+                Assert.Equal(62.5f, levels[(int)FreqIndex.F1000 - 2]);
+
+                // The pass is recorded for both sides of the test suite: left and right bytes.
+                TestSuiteResult tsr = db.TestSuiteResults.First();
+                int[] results = new int[tsr.TestResults.Length / sizeof(int)];
+                Buffer.BlockCopy(tsr.TestResults, 0, results, 0, tsr.TestResults.Length);
+                int cell = (int)TestType.HearingLevel * 5 + (int)TransducerType.SupraAural;
+                Assert.Equal((int)TestStatus.Pass | (int)TestStatus.Pass << 8, results[cell]);
+            }
+        }
+
+        [AudCalFact]
+        public void InvalidDatesFallBack()
+        {
+            CalData odd = AudiometerTest("1");
+            odd.Setup.Slm.CalDueDate = "1969-13-40";
+            CalData impossible = AudiometerTest("2");
+            impossible.Setup.Slm.CalDueDate = "2015/02/30";
+            long before = (long)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
+
+            using (AudCalContext db = Import(odd, impossible))
+            {
+                // Out-of-range parts become 1970, month 1, day 1 (local time).
+                long epochLocal = (new DateTime(1970, 1, 1).ToUniversalTime() - SlmConstants.Epoch).Ticks / TimeSpan.TicksPerSecond;
+                Assert.Equal(epochLocal, db.Meters.Single(m => m.SerialNumber == "1").CalDueDate);
+                // A day the month lacks gives the time of the import.
+                Assert.InRange(db.Meters.Single(m => m.SerialNumber == "2").CalDueDate, before - 1, before + 600);
+            }
+        }
+
+        [AudCalFact]
+        public void EmptyEquipmentAndFailedResultsAddNoRows()
+        {
+            CalData cal = AudiometerTest("1");
+            cal.Setup.Slm = Empty<SlmInfo>();
+            // Selected and passed, but every value is zero.
+            cal.TestResults[(int)LegacyTestType.HearingLevel * 5 + (int)LegacyTransducerType.SupraAural] = (int)LegacyTestResult.Pass;
+            cal.HLfreq[0] = Empty<HearingLevelData>();
+
+            using (AudCalContext db = Import(cal))
+            {
+                Assert.Empty(db.Meters);
+                Assert.DoesNotContain(db.EquipmentUsedInTests, e => e.EquipmentType == (int)EquipmentType.Meter);
+                Assert.Empty(db.HearingLevelResults);
+                // The audiometer, its manufacturer and the test suite are still written.
+                Assert.Single(db.TestSuiteResults);
+                Assert.Single(db.Audiometers);
+            }
+        }
+
+        [AudCalFact]
+        public void CancelledImportWritesNothing()
+        {
+            using (var cts = new CancellationTokenSource())
+            {
+                cts.Cancel();
+                using (AudCalContext db = AudCalContext.OpenOrCreate(_dbFile))
+                using (var import = new AuditImport())
+                {
+                    Assert.ThrowsAny<OperationCanceledException>(() =>
+                        import.ImportRecords(db, "Clinic", new[] { AudiometerTest("1") }, new AmbientLevelData[0], null, cts.Token));
+                }
+            }
+            using (var db = new AudCalContext(_dbFile))
+            {
+                Assert.Empty(db.Manufacturers);
+                Assert.Empty(db.TestSuiteResults);
+            }
+        }
+    }
+}
