@@ -12,6 +12,7 @@ namespace BrireTo.SelmeVex.LDCommon.Core
         LDERR_DownloadCancelled,
         LDERR_FileSystemCannotPrepareFileForDownload,
         LDERR_FileSystemDownloadFailure,
+        LDERR_FileInUseByServer,
         LDERR_HttpLdKeyNotFound,
         LDERR_HttpLdNoErrorCode,
         LDERR_HttpLdUnknownErrorCode,
