@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Specialized;
-using System.ComponentModel;
 using Newtonsoft.Json.Linq;
 
 namespace BrireTo.SelmeVex.LDCommon.Legacy
@@ -17,8 +16,8 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
 
         public BatchJsonObject()
         {
+            // A property added, removed or given a new value is one collection change.
             CollectionChanged += OnContentChanged;
-            PropertyChanged += OnContentChanged;
         }
 
         /// <summary>Raised for each change made outside a batch, and by BroadcastChanged.</summary>
@@ -45,20 +44,10 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
                 SupressableChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        private void OnContentChanged(object sender, EventArgs e)
+        private void OnContentChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             if (suppressCount == 0)
                 BroadcastChanged();
-        }
-
-        private void OnContentChanged(object sender, NotifyCollectionChangedEventArgs e)
-        {
-            OnContentChanged(sender, (EventArgs)e);
-        }
-
-        private void OnContentChanged(object sender, PropertyChangedEventArgs e)
-        {
-            OnContentChanged(sender, (EventArgs)e);
         }
 
         public void Dispose()
@@ -66,7 +55,6 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
             if (!disposed)
             {
                 CollectionChanged -= OnContentChanged;
-                PropertyChanged -= OnContentChanged;
                 SupressableChanged = null;
                 disposed = true;
             }
