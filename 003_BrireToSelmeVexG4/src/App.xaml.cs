@@ -586,7 +586,7 @@ namespace BrireTo.SelmeVex.G4
             {
                 Application.Current.Resources.MergedDictionaries.Clear();
 
-                ResourceDictionary themeResources = Application.LoadComponent(new Uri(color == ColorTheme.Light ? "/Skins/Dark/DarkResources.xaml" : "/Skins/Light/LightResources.xaml", UriKind.Relative)) as ResourceDictionary;
+                ResourceDictionary themeResources = Application.LoadComponent(new Uri(color == ColorTheme.Light ? "/Skins/Light/LightResources.xaml" : "/Skins/Dark/DarkResources.xaml", UriKind.Relative)) as ResourceDictionary;
 
                 Application.Current.Resources.MergedDictionaries.Add(themeResources);
 

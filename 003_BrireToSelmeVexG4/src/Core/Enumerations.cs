@@ -10,6 +10,7 @@ namespace BrireTo.SelmeVex.G4.Core {
         SlmMeasProps,
         PcSysProps,
         SlmSysProps,
+        System = PcSysProps,
     }
 
     public enum SBCUploadType

@@ -4,6 +4,7 @@ namespace BrireTo.SelmeVex.G4.Core {
     /// </summary>
     public enum GraphTypes {
         FFT,
-        Tonality
+        Tonality,
+        Frequency = FFT
     }
 }

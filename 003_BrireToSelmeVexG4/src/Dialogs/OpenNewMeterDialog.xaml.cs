@@ -698,7 +698,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                             // We already have a licensed HVM100 connected and Device Manager can upgrade it.
                             if (MeterType.HVM100 == this.meterType && this.viewModel.UpgradeMeter)
                             {
-                                var t1 = CommandLineApp.LaunchHvmProgrammer(() => cancelDlg.Close());
+                                CommandLineApp.LaunchHvmProgrammer(() => cancelDlg.Close());
                                 return;
                             }
                                                         
@@ -737,10 +737,10 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                                         // the status is still Unknown. If it stays Unknown, the
                                         // meter is flagged to close and is disposed in the finally
                                         // block.
-                                        if (newMeter.meterModel.IsHVM() && MainWindowViewModel.HvmLicenseValid == AuthenticationStatus.Unknown)
+                                        if (newMeter.meterModel.IsHVM() && MainWindowViewModel.HvmLicenseValid == LicenseType.None)
                                         {
                                             MainWindowViewModel.HvmLicenseValid = App.LicenseMgr.CheckHvmLicense();
-                                            if (MainWindowViewModel.HvmLicenseValid == AuthenticationStatus.Unknown)
+                                            if (MainWindowViewModel.HvmLicenseValid == LicenseType.None)
                                             {
                                                 newMeter.IsClosing = true;
                                             }
@@ -1787,7 +1787,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                     // We already have a licensed HVM100 connected and Device Manager can upgrade it.
                     if (MeterType.HVM100 == this.meterType && this.viewModel.UpgradeMeter)
                     {
-                        var t1 = CommandLineApp.LaunchHvmProgrammer(() => cancelDlg.Close());
+                        CommandLineApp.LaunchHvmProgrammer(() => cancelDlg.Close());
                         return;
                     }
 
@@ -1808,10 +1808,10 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                                     newMeter.IpAddress = ipAddress;
                                     newMeter.Password = this.ConnectionProps.Password;
 
-                                    if (newMeter.meterModel.IsHVM() && MainWindowViewModel.HvmLicenseValid == AuthenticationStatus.Unknown)
+                                    if (newMeter.meterModel.IsHVM() && MainWindowViewModel.HvmLicenseValid == LicenseType.None)
                                     {
                                         MainWindowViewModel.HvmLicenseValid = App.LicenseMgr.CheckHvmLicense();
-                                        if (MainWindowViewModel.HvmLicenseValid == AuthenticationStatus.Unknown)
+                                        if (MainWindowViewModel.HvmLicenseValid == LicenseType.None)
                                         {
                                             newMeter.IsClosing = true;
                                         }

@@ -24,7 +24,7 @@ namespace BrireTo.SelmeVex.G4.Models
         /// The ID order must match the order in which the constructor adds Specs, because
         /// SaveTarget indexes Specs by (int)id. None has no spec.
         /// </summary>
-        public enum ID { CertExpired, CalFailed, SaveResults, CalibrateTab, StopRequired, None };
+        public enum ID { CertExpired, CalFailed, SaveResults, CalibrateTab, StopRequired, None, LDLogo };
 
         // Here we hardcode the crop locations for our targets. They can be calculated
         // dynamically, but it's easier to just hardcode them.

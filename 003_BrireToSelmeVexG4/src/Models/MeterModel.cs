@@ -25,7 +25,7 @@ namespace BrireTo.SelmeVex.G4.Models
     {
         public const int MAX_BLOCK_SIZE = 102400;
         public const int TIMEOUT_CNT = 20;
-        public enum DownloadState { Starting, Restarting, Downloading, Done, Fail, Cancelled, Waiting }
+        public enum DownloadState { Starting, Restarting, Downloading, Done, Fail, Cancelled, Waiting, DownloadCancelled = Cancelled, DownloadTimedOut }
         public delegate bool DownloadStatusUpdate(DownloadState state, int bytesDownloaded, LDError error);
         public enum ConnectionTypes
         {

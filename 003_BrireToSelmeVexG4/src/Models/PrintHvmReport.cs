@@ -53,7 +53,7 @@ namespace BrireTo.SelmeVex.G4.Models
 
         List<bool> seriesShowList = new List<bool>();
 
-        public PrintHvmReport(XlsxFileViewModel xlsxFileViewModel, IWorkbook workbook, LDChart.Views.LDChartView ldChartView)
+        public PrintHvmReport(XlsxFileViewModel xlsxFileViewModel, IWorkbook workbook, BrireTo.SelmeVex.GalviLia.Views.LDChartView ldChartView)
         {
             autoScale = RegistryAccess.Get("Options", "AutoSpectrogramScaling", true);
             maxScale = RegistryAccess.Get("Options", "SpectrogramMaxScale", 100.0);

@@ -104,7 +104,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
 
         // The two helpers return true on failure, so their results are inverted here. Both must
         // report success before the file list is requested.
-        result = !MeterViewModel.StartBuildingFileList(model, out buildfiletabledata) && !MeterViewModel.CheckIfFileListReady(model, ref ready);
+        result = !MeterViewModel.StartBuildingFileList(model, out buildfiletabledata) && !MeterViewModel.CheckIfFileListReady(model, ref ready, false);
 
         // get the file table
         if (result) {

@@ -778,7 +778,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 		
 		public bool MeterDataViewActive { get; set; }
 
-		private bool _enableDataMgrButtons;
 		public bool EnableDataMgrButtons
 		{
 			get { return _enableDataMgrButtons; }
@@ -789,7 +788,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _isQueryingFileList;
 		public bool IsQueryingFileList
 		{
 			get { return _isQueryingFileList; }
@@ -800,7 +798,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _isCalibrateTabVisible;
 		public bool IsCalibrateTabVisible
 		{
 			get { return _isCalibrateTabVisible; }
@@ -811,7 +808,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _isAudioStreamingVisible;
 		public bool IsAudioStreamingVisible
 		{
 			get { return _isAudioStreamingVisible; }
@@ -822,7 +818,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _isAudioStreamingActive;
 		public bool IsAudioStreamingActive
 		{
 			get { return _isAudioStreamingActive; }
@@ -833,7 +828,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private string _singleFileProgressBarLabel;
 		public string SingleFileProgressBarLabel
 		{
 			get { return _singleFileProgressBarLabel; }
@@ -844,7 +838,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private string _allFilesProgressBarLabel;
 		public string AllFilesProgressBarLabel
 		{
 			get { return _allFilesProgressBarLabel; }
@@ -856,7 +849,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 		}
 
 		// Updates the progress bar only when the new value is zero or larger than the current one.
-		private double _progressAllFiles;
 		public double ProgressAllFiles
 		{
 			get { return _progressAllFiles; }
@@ -870,7 +862,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _isCalibratingWithScreengrabber;
 		public bool IsCalibratingWithScreengrabber
 		{
 			get { return _isCalibratingWithScreengrabber; }
@@ -881,7 +872,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _calibrateShowYesButton;
 		public bool CalibrateShowYesButton
 		{
 			get { return _calibrateShowYesButton; }
@@ -892,7 +882,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _calibrateShowNoButton;
 		public bool CalibrateShowNoButton
 		{
 			get { return _calibrateShowNoButton; }
@@ -902,7 +891,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				OnPropertyChanged("CalibrateShowNoButton");
 			}
 		}
-		private bool _calibrateShowCancelButton;
 		public bool CalibrateShowCancelButton
 		{
 			get { return _calibrateShowCancelButton; }
@@ -913,7 +901,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _calibrateShowOkayButton;
 		public bool CalibrateShowOkayButton
 		{
 			get { return _calibrateShowOkayButton; }
@@ -924,7 +911,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private string _calibrateDlgText;
 		public string CalibrateDlgText
 		{
 			get { return _calibrateDlgText; }
@@ -935,7 +921,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _screengrabberZoomButtonEnabled;
 		public bool ScreengrabberZoomButtonEnabled
 		{
 			get { return _screengrabberZoomButtonEnabled; }
@@ -946,7 +931,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _is831;
 		public bool Is831
 		{
 			get
@@ -963,7 +947,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-        private bool _is831A;
         public bool Is831A
         {
             get
@@ -980,7 +963,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
-        private bool _is831C;
 		public bool Is831C
 		{
 			get
@@ -997,7 +979,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			}
 		}
 
-		private bool _isHVM200;
 		public bool IsHVM200
 		{
 			get

@@ -778,11 +778,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // The upload runs only when a file was chosen. Cancelling the dialog
                             // skips it.
                             if (dialogResult == true && dialogResult != null)
-                                await Task.Run<int>(() => { return this.UploadNoWizard(SBCUploadType.IntEtFW, connect, ofd.FileName, true); });
+                                await Task.Run<int>(() => { return UploadNoWizard(SBCUploadType.IntEtFW, connect, ofd.FileName, true); });
                         }
                         else
                         {
-                            this.UploadFirmwareWizardG4(connect, true);
+                            UploadFirmwareWizardG4(connect, true);
                         }
                     }
                     catch (Exception e)

@@ -14,7 +14,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.IO.Packaging;
 using System.IO.Ports;
-using LDChart.Helpers;
+using BrireTo.SelmeVex.GalviLia.Utilities;
 
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Helpers;
@@ -23,7 +23,7 @@ using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.Dialogs;
 using LDCommon = BrireTo.SelmeVex.LDCommon;
 using VRCustomDataTypes.Common;
-using LDChart.Models;
+using BrireTo.SelmeVex.GalviLia.Models;
 
 using static BrireTo.SelmeVex.G4.Core.MeterUniqueId;
 using Syncfusion.Windows.Controls;
