@@ -18,6 +18,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         private string _header = string.Empty;
         private string _toolTipText = string.Empty;
         private Color? _tabColor;
+        private bool _activeTab;
         private bool _baseDisposed;
         #endregion
 
@@ -113,7 +114,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// <summary>
         /// True while this tab is the selected one of the main window.
         /// </summary>
-        public bool ActiveTab { get; set; }
+        public bool ActiveTab
+        {
+            get { return _activeTab; }
+            set { Set(ref _activeTab, value, "ActiveTab"); }
+        }
 
         /// <summary>
         /// Called by the main window when this tab becomes the selected one.

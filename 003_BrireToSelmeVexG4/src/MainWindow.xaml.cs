@@ -1,0 +1,532 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using BrireTo.SelmeVex.G4.Core;
+using BrireTo.SelmeVex.G4.Dialogs;
+using BrireTo.SelmeVex.G4.Helpers;
+using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SelmeVex.G4.Utilities;
+using BrireTo.SelmeVex.G4.ViewModels;
+using BrireTo.SelmeVex.LDCommon.Legacy;
+using BrireTo.SelmeVex.LDCommon.Utilities;
+using Microsoft.Win32;
+using Resources = BrireTo.SelmeVex.LDCommon.Properties.Resources;
+
+namespace BrireTo.SelmeVex.G4
+{
+    /// <summary>
+    /// The main window: a menu, a strip of tabs (meters, Setup Manager, calibration histories,
+    /// AudCal, files, imports) and the views of those tabs. It owns the shared state other parts
+    /// reach through its static members.
+    /// </summary>
+    public partial class MainWindow : Window
+    {
+        #region Static members used by the other parts
+        public static MainWindowViewModel mainWindowViewModel { get; private set; }
+        public static Window staticMainWindow { get; private set; }
+        public static SlmStatusCollection MasterStatusObjectList { get; private set; } = new SlmStatusCollection();
+        public static ObservableCollection<string> MeterListing { get; private set; } = new ObservableCollection<string>();
+        public static ConfigManagerViewModel SetupManager { get; private set; }
+        public static CalHistoryViewModel CalHistoryManager { get; private set; }
+        public static AudCalViewModel AudCalManager { get; private set; }
+        public static bool summaryDialogShown { get; set; }
+        public static bool MainWindowSizeChanged { get; set; }
+
+        /// <summary>
+        /// Folders last used by File - Open, one per kind of file; Options clears them.
+        /// </summary>
+        public static string lastLdbinFilePath { get; set; } = string.Empty;
+        public static string lastHvmFilePath { get; set; } = string.Empty;
+        public static string lastXlsxFilePath { get; set; } = string.Empty;
+        public static string lastSlmdlFilePath { get; set; } = string.Empty;
+        #endregion
+
+        private TranslatorModel translatorModel;
+        private XlsxFileModel xlsxFileModel;
+        private bool upgradeInProgress = false;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            staticMainWindow = this;
+            mainWindowViewModel = new MainWindowViewModel();
+            DataContext = mainWindowViewModel;
+
+            translatorModel = new TranslatorModel(mainWindowViewModel);
+            xlsxFileModel = new XlsxFileModel(mainWindowViewModel);
+
+            RestoreSizeAndPosition();
+
+            MeterViewModel.TranslateAndLoadFile += MeterViewModel_TranslateAndLoadFile;
+
+            App.Messenger.Register<string>(App.CLOSE_ACTIVE_TAB_QUIETLY, (string header) => CloseTab(FindTab(header), false));
+            App.Messenger.Register<string>(App.CLOSE_ACTIVE_TAB_WITH_DLG, (string header) => CloseTab(FindTab(header), true));
+            App.Messenger.Register<string>(App.ALL_FILES_LOADED, (string header) => CloseTab(FindTab(header), false));
+            App.Messenger.Register<string>(App.SPREADSHEET_LOADED, (string p) => Dispatcher.BeginInvoke(new Action(() => Cursor = null)));
+            App.Messenger.Register<string>(App.TRANSLATION_COMPLETED, (string p) => Dispatcher.BeginInvoke(new Action(() => Cursor = null)));
+            App.Messenger.Register<string>(App.BEGIN_831A_FIRMWARE_UPGRADE, (string state) => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                // No other connection or upgrade starts, and G4 does not close, while the meter is
+                // being upgraded.
+                upgradeInProgress = state == "start";
+                MenuConnect.IsEnabled = !upgradeInProgress;
+                MenuUpgrade.IsEnabled = !upgradeInProgress;
+            })));
+
+            // The Setup Manager is always the first tab; its HLD serves the web pages and the
+            // AudCal database of the other tabs.
+            SetupManager = new ConfigManagerViewModel();
+            mainWindowViewModel.MeterCollection.Add(SetupManager);
+        }
+
+        #region Tabs
+        /// <summary>
+        /// Opens a meter tab and makes it the active one.
+        /// </summary>
+        public static void AddToMeterCollection(MeterViewModel meter, TabType tabType)
+        {
+            meter.TabType = tabType;
+            mainWindowViewModel.MeterCollection.Add(meter);
+            mainWindowViewModel.SelectedIndex = mainWindowViewModel.MeterCollection.IndexOf(meter);
+            App.Messenger.NotifyColleagues(App.CONNECTION_STATUS_HAS_CHANGED, new Tuple<bool, string>(false, meter.Header));
+        }
+
+        /// <summary>
+        /// "Active" (or an empty header) means the selected tab.
+        /// </summary>
+        private BaseViewModel FindTab(string header)
+        {
+            var tabs = mainWindowViewModel.MeterCollection;
+            if (string.IsNullOrEmpty(header) || header == "Active")
+            {
+                int index = mainWindowViewModel.SelectedIndex;
+                return index >= 0 && index < tabs.Count ? tabs[index] : null;
+            }
+            return tabs.FirstOrDefault(t => t.Header == header);
+        }
+
+        private void CloseTab(BaseViewModel tab, bool askFirst)
+        {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(new Action(() => CloseTab(tab, askFirst)));
+                return;
+            }
+            // The Setup Manager lives as long as the window.
+            if (tab == null || tab == SetupManager || !mainWindowViewModel.MeterCollection.Contains(tab))
+                return;
+
+            if (askFirst && MsgBox.Show(Resources.GIDS_ARE_YOU_SURE, tab.Header, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+
+            mainWindowViewModel.MeterCollection.Remove(tab);
+            if (tab is MeterViewModel meter)
+            {
+                meter.IsClosing = true;
+                MeterListing.Remove(meter.Header);
+                SetupManager.MetersConnected = MeterListing.Count > 0;
+                App.Messenger.NotifyColleagues(App.CONNECTION_STATUS_HAS_CHANGED, new Tuple<bool, string>(true, meter.Header));
+            }
+            if (tab == AudCalManager)
+                AudCalManager = null;
+            if (tab == CalHistoryManager)
+                CalHistoryManager = null;
+            tab.Dispose();
+
+            if (mainWindowViewModel.SelectedIndex >= mainWindowViewModel.MeterCollection.Count)
+                mainWindowViewModel.SelectedIndex = mainWindowViewModel.MeterCollection.Count - 1;
+        }
+
+        private void CloseTab_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is BaseViewModel tab)
+                CloseTab(tab, tab is MeterViewModel);
+        }
+
+        private void MainTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (e.OriginalSource != MainTabs)
+                return;
+
+            BaseViewModel selected = MainTabs.SelectedItem as BaseViewModel;
+            foreach (BaseViewModel tab in mainWindowViewModel.MeterCollection)
+            {
+                bool active = tab == selected;
+                if (tab.ActiveTab != active)
+                {
+                    tab.ActiveTab = active;
+                    if (active)
+                    {
+                        tab.IsNewTab = false;
+                        tab.ActiveTabChanged();
+                    }
+                }
+            }
+            if (selected is MeterViewModel)
+                App.Messenger.NotifyColleagues(App.SWITCHING_TO_METER_TAB, selected.Header);
+        }
+
+        private void ShowTab(BaseViewModel tab)
+        {
+            if (!mainWindowViewModel.MeterCollection.Contains(tab))
+                mainWindowViewModel.MeterCollection.Add(tab);
+            mainWindowViewModel.SelectedIndex = mainWindowViewModel.MeterCollection.IndexOf(tab);
+        }
+
+        private void OpenAudCalTab()
+        {
+            if (AudCalManager == null)
+                AudCalManager = new AudCalViewModel();
+            ShowTab(AudCalManager);
+        }
+        #endregion
+
+        #region Busy indicator
+        public static void ShowProcGears(string message)
+        {
+            MainWindow window = staticMainWindow as MainWindow;
+            window?.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                window.ProcGearsText.Text = message;
+                window.ProcGears.Visibility = Visibility.Visible;
+            }));
+        }
+
+        public static void HideProcGears()
+        {
+            MainWindow window = staticMainWindow as MainWindow;
+            window?.Dispatcher.BeginInvoke(new Action(() => window.ProcGears.Visibility = Visibility.Collapsed));
+        }
+        #endregion
+
+        #region Files
+        /// <summary>
+        /// Maps a data file to the translator's file type by its extension; null when G4 cannot
+        /// read it.
+        /// </summary>
+        private static ExportFileType? FileTypeOf(string fileName)
+        {
+            switch (Path.GetExtension(fileName).ToLower())
+            {
+                case ".ldbin": return ExportFileType.Bin;
+                case ".slmdl": return ExportFileType.Slmdl;
+                case ".hvm2": return ExportFileType.Hvm200Csv;
+                case ".hvm1": return ExportFileType.Hvm100Csv;
+                case ".xlsx": return ExportFileType.Xlsx;
+                default: return null;
+            }
+        }
+
+        /// <summary>
+        /// Translates a data file off the UI thread, then shows and/or exports its spreadsheets.
+        /// Returns the spreadsheets written.
+        /// </summary>
+        private Task<IList<string>> TranslateAndLoadFile(string fileName, bool display, bool export, bool automerge, string destFolder = "", bool cmdLineMode = false)
+        {
+            return Task.Run(() =>
+            {
+                IList<string> xlsxFiles = new List<string>();
+                ExportFileType? fileType = FileTypeOf(fileName);
+                if (fileType == null)
+                    return xlsxFiles;
+
+                if (fileType == ExportFileType.Xlsx)
+                {
+                    if (display)
+                        Dispatcher.Invoke(new Action(() => xlsxFileModel.CreateViewModel(fileName)));
+                    return xlsxFiles;
+                }
+
+                if (translatorModel.TranslateFile(fileName, fileType.Value, out IList<object> records, out bool cancel, ref display, ref export, automerge)
+                    && !cancel && records != null)
+                {
+                    translatorModel.CreateTempXlsxFile(fileName, fileType.Value, records, out xlsxFiles, display, export, destFolder, cmdLineMode);
+                }
+                return xlsxFiles;
+            });
+        }
+
+        private void MeterViewModel_TranslateAndLoadFile(object sender, DisplayFileEventArgs e)
+        {
+            if (e.DisplayXlsxFile || e.ExportToXlsx)
+            {
+                Dispatcher.Invoke(new Action(() => Cursor = System.Windows.Input.Cursors.Wait));
+                TranslateAndLoadFile(e.FileToTranslate, e.DisplayXlsxFile, e.ExportToXlsx, e.AutomergeHvm100Recs)
+                    .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => Cursor = null)));
+            }
+        }
+
+        private void MenuOpenFile_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog ofd = new OpenFileDialog()
+            {
+                Filter = "Data Files|*.ldbin;*.slmdl;*.hvm1;*.hvm2;*.xlsx|LDbin Files (*.ldbin)|*.ldbin|SLMDL Files (*.slmdl)|*.slmdl|HVM Files (*.hvm1;*.hvm2)|*.hvm1;*.hvm2|Spreadsheets (*.xlsx)|*.xlsx",
+                InitialDirectory = !string.IsNullOrEmpty(lastLdbinFilePath) ? lastLdbinFilePath : App.DefLdbinFilePath
+            };
+            if (ofd.ShowDialog(this) != true)
+                return;
+
+            string folder = Path.GetDirectoryName(ofd.FileName);
+            switch (FileTypeOf(ofd.FileName))
+            {
+                case ExportFileType.Bin: lastLdbinFilePath = folder; break;
+                case ExportFileType.Slmdl: lastSlmdlFilePath = folder; break;
+                case ExportFileType.Xlsx: lastXlsxFilePath = folder; break;
+                case ExportFileType.Hvm100Csv:
+                case ExportFileType.Hvm200Csv: lastHvmFilePath = folder; break;
+            }
+
+            Cursor = System.Windows.Input.Cursors.Wait;
+            TranslateAndLoadFile(ofd.FileName, true, MainWindowViewModel.ExportFilesToXlsx, MainWindowViewModel.AutomergeHVM100Records)
+                .ContinueWith(t => Dispatcher.BeginInvoke(new Action(() => Cursor = null)));
+        }
+
+        /// <summary>
+        /// Converts an instrument data folder into an ldbin file through a private HLD, in a tab
+        /// of its own, and opens the result.
+        /// </summary>
+        private void MenuImportFolder_Click(object sender, RoutedEventArgs e)
+        {
+            var dlg = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog() { IsFolderPicker = true };
+            if (dlg.ShowDialog() != Microsoft.WindowsAPICodePack.Dialogs.CommonFileDialogResult.Ok)
+                return;
+
+            string folder = dlg.FileName;
+            int port = App.GetNextAvailablePort();
+            ImportViewModel import = new ImportViewModel(Path.GetFileName(folder));
+            ShowTab(import);
+            import.ImportFile(folder, port, (success, fileName) =>
+            {
+                CloseTab(import, false);
+                if (success && !string.IsNullOrEmpty(fileName))
+                    TranslateAndLoadFile(fileName, true, MainWindowViewModel.ExportFilesToXlsx, MainWindowViewModel.AutomergeHVM100Records);
+                return success;
+            });
+        }
+
+        private void MenuAudioPlayer_Click(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog ofd = new OpenFileDialog() { Filter = "Wave Audio File|*.wav", InitialDirectory = App.AudioOutputFileFolder };
+            if (ofd.ShowDialog(this) == true)
+            {
+                AudioPlayerDialog player = new AudioPlayerDialog() { Buffer = File.ReadAllBytes(ofd.FileName) };
+                player.Show();
+            }
+        }
+
+        private void MenuExit_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+        #endregion
+
+        #region Meter, tools and help menus
+        private void MenuConnect_Click(object sender, RoutedEventArgs e)
+        {
+            new OpenNewMeterDialog() { Owner = this }.ShowDialog();
+        }
+
+        private void MenuUpgrade_Click(object sender, RoutedEventArgs e)
+        {
+            new OpenNewMeterDialog(true) { Owner = this }.ShowDialog();
+        }
+
+        private void MenuCalHistory_Click(object sender, RoutedEventArgs e)
+        {
+            if (CalHistoryManager == null)
+                CalHistoryManager = new CalHistoryViewModel();
+            ShowTab(CalHistoryManager);
+        }
+
+        private void MenuAudCal_Click(object sender, RoutedEventArgs e)
+        {
+            OpenAudCalTab();
+        }
+
+        private void MenuSyncAudCal_Click(object sender, RoutedEventArgs e)
+        {
+            mainWindowViewModel.SyncDatabases();
+        }
+
+        private void MenuCalDue_Click(object sender, RoutedEventArgs e)
+        {
+            mainWindowViewModel.GenerateAndDisplayCalDueReport();
+        }
+
+        public static void ImportAuditDatabase()
+        {
+            new ImportAuditDbDlg() { Owner = staticMainWindow }.ShowDialog();
+        }
+
+        private void MenuImportAudit_Click(object sender, RoutedEventArgs e)
+        {
+            ImportAuditDatabase();
+        }
+
+        private void MenuImportHostNames_Click(object sender, RoutedEventArgs e)
+        {
+            new ImportHostNames() { Owner = this }.ShowDialog();
+        }
+
+        private void MenuClearConnections_Click(object sender, RoutedEventArgs e)
+        {
+            MeterCatalog.Clear();
+            MeterCatalog.SaveCatalog();
+        }
+
+        private void MenuOptions_Click(object sender, RoutedEventArgs e)
+        {
+            new G4OptionsDialog() { Owner = this }.ShowDialog();
+        }
+
+        private void MenuInstallLicense_Click(object sender, RoutedEventArgs e)
+        {
+            LicenseManager.InstallLicense();
+            if (App.LicenseMgr != null)
+                MainWindowViewModel.HvmLicenseValid = App.LicenseMgr.CheckHvmLicense(true);
+        }
+
+        private void MenuAbout_Click(object sender, RoutedEventArgs e)
+        {
+            new AboutDlg() { Owner = this }.ShowDialog();
+        }
+        #endregion
+
+        #region Window
+        private void RestoreSizeAndPosition()
+        {
+            Width = RegistryAccess.Get<int>("Position", "Width", 1022);
+            Height = RegistryAccess.Get<int>("Position", "Height", 650);
+            int left = RegistryAccess.Get<int>("Position", "Left", int.MinValue);
+            int top = RegistryAccess.Get<int>("Position", "Top", int.MinValue);
+            // A stored position is used only while it is still on the desktop.
+            if (left != int.MinValue && top != int.MinValue
+                && left >= SystemParameters.VirtualScreenLeft && left < SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth - 50
+                && top >= SystemParameters.VirtualScreenTop && top < SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight - 50)
+            {
+                WindowStartupLocation = WindowStartupLocation.Manual;
+                Left = left;
+                Top = top;
+            }
+            else
+            {
+                WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            }
+        }
+
+        private void Window_SizeChanged(object sender, SizeChangedEventArgs e)
+        {
+            MainWindowSizeChanged = true;
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e)
+        {
+            if (App.ExportSoundRecords || App.ExportXlsxRecords || App.ExportXmlRecords || App.ExportUsbRecords)
+            {
+                RunCommandLineExport();
+                return;
+            }
+
+            if (mainWindowViewModel.EnableAudCal)
+            {
+                if (RegistryAccess.Get<bool>("Options", "AutoOpenAudCalTab", false))
+                    OpenAudCalTab();
+
+                // The notice is shown once the window and the Setup Manager have started.
+                if (RegistryAccess.Get<bool>("Options", "NotifyOfCalDue", false))
+                    Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => mainWindowViewModel.GenerateAndDisplayCalDueReport()));
+            }
+        }
+
+        private void Window_Closing(object sender, CancelEventArgs e)
+        {
+            if (upgradeInProgress)
+            {
+                MsgBox.Show(Resources.GIDS_upgradeInProgress, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                e.Cancel = true;
+                return;
+            }
+
+            // After "reset window size" in Options the stored default stays.
+            if (!App.bResetSize && WindowState == WindowState.Normal)
+            {
+                RegistryAccess.Set<int>("Position", "Width", (int)Width);
+                RegistryAccess.Set<int>("Position", "Height", (int)Height);
+                RegistryAccess.Set<int>("Position", "Left", (int)Left);
+                RegistryAccess.Set<int>("Position", "Top", (int)Top);
+            }
+
+            MeterViewModel.TranslateAndLoadFile -= MeterViewModel_TranslateAndLoadFile;
+            foreach (BaseViewModel tab in mainWindowViewModel.MeterCollection.ToList())
+            {
+                if (tab is MeterViewModel meter)
+                    meter.IsClosing = true;
+                tab.Dispose();
+            }
+            mainWindowViewModel.MeterCollection.Clear();
+            MeterCatalog.CleanUpCatalog(true);
+            MeterCatalog.SaveCatalog(true);
+        }
+        #endregion
+
+        #region Command-line exports
+        /// <summary>
+        /// Runs the export App.OnStartup queued, writes the export log, and ends G4. Each parameter
+        /// list holds (export tag, value), (input tag, file or folder), (destination tag, folder).
+        /// </summary>
+        private async void RunCommandLineExport()
+        {
+            List<Tuple<string, string>> parms;
+            bool audio = false;
+            if (App.ExportSoundRecords) { parms = App.ExportSRsParms; audio = true; }
+            else if (App.ExportXlsxRecords) parms = App.ExportXlsxParms;
+            else if (App.ExportXmlRecords) parms = App.ExportXmlParms;
+            else parms = App.ExportUsbParms;
+
+            string format = App.ExportXlsxRecords ? "xlsx" : parms[0].Item2.ToLower();
+            string input = parms[1].Item2;
+            string destFolder = !string.IsNullOrEmpty(parms[2].Item2) ? parms[2].Item2 : (audio ? App.AudioOutputFileFolder : App.DefXlsFilePath);
+            if (!destFolder.EndsWith("\\"))
+                destFolder += "\\";
+
+            Action<string> log = audio ? (Action<string>)(s => LogFile.WriteAudioExportLog(s)) : (s => LogFile.WriteFileExportLog(s));
+            log($"Export {string.Join(" ", parms.Select(p => p.Item1 + " " + p.Item2))}");
+
+            if (format != "xlsx")
+            {
+                // Only spreadsheets are written by G4's translator; the other formats have no
+                // exporter in this program.
+                log($"Export format '{format}' is not available; nothing was exported.");
+            }
+            else
+            {
+                IEnumerable<string> files = Directory.Exists(input)
+                    ? Directory.GetFiles(input).Where(f => FileTypeOf(f) != null && FileTypeOf(f) != ExportFileType.Xlsx)
+                    : new[] { input };
+                Directory.CreateDirectory(destFolder);
+                foreach (string file in files)
+                {
+                    try
+                    {
+                        IList<string> written = await TranslateAndLoadFile(file, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true);
+                        log(written.Count > 0 ? $"{file} -> {string.Join(", ", written)}" : $"{file}: nothing exported");
+                    }
+                    catch (Exception ex)
+                    {
+                        log($"{file}: {ex.Message}");
+                    }
+                }
+            }
+            Application.Current.Shutdown();
+        }
+        #endregion
+    }
+}
