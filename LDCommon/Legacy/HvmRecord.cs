@@ -52,6 +52,15 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
 
         public bool ThirdOba { get; set; }
 
+        /// <summary>
+        /// Band mode of the measurement, as the band data the samples carry show it: third-octave
+        /// when they hold third-octave bands, full-octave when they hold only octave bands.
+        /// </summary>
+        public OperatingMode Mode
+        {
+            get { return ThirdOba ? OperatingMode.ThirdOct : FullOba ? OperatingMode.FullOct : OperatingMode.Broadband; }
+        }
+
         public List<H1IntervalData> HVMSampleData { get; set; } = new List<H1IntervalData>();
 
         /// <summary>
