@@ -137,6 +137,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
                     view.viewModel.RemoveEditBand(editBand);
                     view.DeleteBand(selectedStripline);
                     view.UpdateChart();
+                    view.viewModel.ApplyEditBandsToHVMRecord();
                     view.viewModel.HvmRecord.IsModified = true;
                     return;
                 }
@@ -201,6 +202,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
                     if (tmpEditBand != null)
                         view.viewModel.ApplyEditBand(tmpEditBand);
                     view.UpdateChart();
+                    view.viewModel.ApplyEditBandsToHVMRecord();
                     view.viewModel.HvmRecord.IsModified = true;
                 }
             }
