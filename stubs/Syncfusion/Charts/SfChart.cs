@@ -189,21 +189,31 @@ namespace Syncfusion.UI.Xaml.Charts
             encoder.Save(stream);
         }
 
+        /// <summary>
+        /// Besides its template the chart hosts the adorning canvas and its two axes, so that the
+        /// axes load and inherit the chart's DataContext for their bindings.
+        /// </summary>
+        private Visual[] HostedVisuals
+        {
+            get { return new Visual[] { AdorningCanvas, PrimaryAxis, SecondaryAxis }.Where(v => v != null).ToArray(); }
+        }
+
         protected override int VisualChildrenCount
         {
-            get { return base.VisualChildrenCount + 1; }
+            get { return base.VisualChildrenCount + HostedVisuals.Length; }
         }
 
         protected override Visual GetVisualChild(int index)
         {
             int templateChildren = base.VisualChildrenCount;
-            return index < templateChildren ? base.GetVisualChild(index) : AdorningCanvas;
+            return index < templateChildren ? base.GetVisualChild(index) : HostedVisuals[index - templateChildren];
         }
 
         protected override Size MeasureOverride(Size constraint)
         {
             Size size = base.MeasureOverride(constraint);
-            AdorningCanvas.Measure(constraint);
+            foreach (UIElement element in HostedVisuals.OfType<UIElement>())
+                element.Measure(constraint);
             return size;
         }
 
@@ -211,7 +221,10 @@ namespace Syncfusion.UI.Xaml.Charts
         {
             Size size = base.ArrangeOverride(arrangeBounds);
             AdorningCanvas.Arrange(new Rect(arrangeBounds));
-            OnSeriesDataChanged();
+            PrimaryAxis?.Arrange(new Rect(0, 0, 0, 0));
+            SecondaryAxis?.Arrange(new Rect(0, 0, 0, 0));
+            PrimaryAxis?.UpdateActualRange();
+            SecondaryAxis?.UpdateActualRange();
             return size;
         }
 
@@ -239,9 +252,13 @@ namespace Syncfusion.UI.Xaml.Charts
         {
             var chart = (SfChart)d;
             if (e.OldValue is ChartAxis oldAxis)
+            {
                 oldAxis.Area = null;
+                chart.RemoveVisualChild(oldAxis);
+            }
             if (e.NewValue is ChartAxis newAxis)
             {
+                chart.AddVisualChild(newAxis);
                 newAxis.Area = chart;
                 newAxis.IsVertical = e.Property == SecondaryAxisProperty;
                 newAxis.UpdateActualRange();
