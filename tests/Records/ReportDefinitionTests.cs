@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using BrireTo.SelmeVex.LDCommon.Core.ReportGen;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDTranslateManager;
@@ -53,6 +54,11 @@ namespace BrireTo.Tests.Records
             Assert.Equal(10 * Math.Log10((1e6 + 1e6 + 1e7) / 3), cn.Ldn, 3);
             Assert.Equal(10 * Math.Log10((1e6 + 1e6 * Math.Pow(10, 0.5) + 1e7) / 3), cn.Lden, 3);
             Assert.Equal(3600.0, rec.GetTimeHistorySamplePeriod());
+
+            // G4's own helper sums the same samples as energies, per period.
+            var sums = BrireTo.SelmeVex.G4.Helpers.CommunityNoise.GetCommunityNoise(rec, 0);
+            Assert.Equal(new[] { 1e6, 1e6, 1e6 }, new[] { sums.Item1, sums.Item2, sums.Item3 }.Select(v => Math.Round(v)));
+            Assert.Equal(3600.0, sums.Item6.Item2);
 
             var ex = new ExceedancesDefinition(rec);
             Assert.Equal(2, ex.Count);
