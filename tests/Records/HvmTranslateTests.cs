@@ -124,6 +124,22 @@ namespace BrireTo.Tests.Records
             Assert.Equal("HVM100", apart.Item1[0].Model);
             Assert.Equal("m/s²", apart.Item1[0].SelectedUnitsString);
 
+            // HVM100 sheets keep the general information one row lower than HVM200 sheets.
+            string xlsx = manager.HvmExportToXlsx(merged.Item1[0], XlxsOutputStyle.plain);
+            try
+            {
+                using (var wb = new XLWorkbook(xlsx))
+                {
+                    Assert.Equal("User", wb.Worksheet("Summary").Cell("A7").GetString());
+                    Assert.Equal("Note", wb.Worksheet("Summary").Cell("A10").GetString());
+                    Assert.Equal(6, wb.Worksheet("Time History").LastRowUsed().RowNumber());
+                }
+            }
+            finally
+            {
+                File.Delete(xlsx);
+            }
+
             File.WriteAllBytes(path, file.Take(file.Length - 10).ToArray());
             Assert.Throws<InvalidDataException>(() => manager.TranslateHvm100BinaryData(path, false));
         }
