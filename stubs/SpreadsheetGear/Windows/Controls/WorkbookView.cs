@@ -1,6 +1,6 @@
 // Stand-in for SpreadsheetGear 2017 (SpreadsheetGear2017.Windows.WPF): the WorkbookView control. A
 // plain stand-in: it holds the workbook, its active sheet and the selection, and locks the workbook,
-// but draws no grid, so no editing events are raised; print preview shows nothing.
+// but draws no grid and takes no input, so none of its events is raised; print preview shows nothing.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -41,7 +41,6 @@ namespace SpreadsheetGear.Windows.Controls
             {
                 activeWorkbook = value;
                 rangeSelection = null;
-                ActiveTabChanged?.Invoke(this, new ActiveTabChangedEventArgs(ActiveWorksheet));
             }
         }
 
@@ -56,7 +55,6 @@ namespace SpreadsheetGear.Windows.Controls
                 }
                 value.Select();
                 rangeSelection = null;
-                ActiveTabChanged?.Invoke(this, new ActiveTabChangedEventArgs(value));
             }
         }
 
