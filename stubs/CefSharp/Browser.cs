@@ -2,7 +2,6 @@
 // browser control, key events and the request handler. A plain stand-in: no page is loaded, so scripts,
 // key events and closing are accepted and do nothing.
 using System;
-using System.Threading.Tasks;
 
 namespace CefSharp
 {
@@ -14,29 +13,11 @@ namespace CefSharp
 
         event EventHandler<FrameLoadEndEventArgs> FrameLoadEnd;
 
-        string Address { get; set; }
-
         bool IsBrowserInitialized { get; }
-
-        bool IsLoading { get; }
-
-        bool CanExecuteJavascriptInMainFrame { get; }
-
-        IRequestHandler RequestHandler { get; set; }
 
         IBrowser GetBrowser();
 
         void Reload(bool ignoreCache = false);
-
-        void LoadHtml(string html, string url);
-
-        void ExecuteScriptAsync(string script);
-
-        Task<JavascriptResponse> EvaluateScriptAsync(string script, TimeSpan? timeout = null);
-
-        void RegisterJsObject(string name, object objectToBind, BindingOptions options = null);
-
-        void ShowDevTools();
     }
 
     public interface IBrowser
@@ -44,8 +25,6 @@ namespace CefSharp
         bool IsLoading { get; }
 
         bool HasDocument { get; }
-
-        IFrame MainFrame { get; }
 
         IFrame FocusedFrame { get; }
 
@@ -91,18 +70,12 @@ namespace CefSharp
 
     public class ConsoleMessageEventArgs : EventArgs
     {
-        public ConsoleMessageEventArgs(string message, string source, int line)
+        public ConsoleMessageEventArgs(string message)
         {
             Message = message;
-            Source = source;
-            Line = line;
         }
 
         public string Message { get; }
-
-        public string Source { get; }
-
-        public int Line { get; }
     }
 
     public class LoadingStateChangedEventArgs : EventArgs
@@ -120,21 +93,15 @@ namespace CefSharp
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IBrowser browser, IFrame frame, string url, int httpStatusCode)
+        public FrameLoadEndEventArgs(IBrowser browser, IFrame frame)
         {
             Browser = browser;
             Frame = frame;
-            Url = url;
-            HttpStatusCode = httpStatusCode;
         }
 
         public IBrowser Browser { get; }
 
         public IFrame Frame { get; }
-
-        public string Url { get; }
-
-        public int HttpStatusCode { get; }
     }
 
     /// <summary>The browser of a control that has no Chromium behind it.</summary>
@@ -148,11 +115,6 @@ namespace CefSharp
         public bool HasDocument
         {
             get { return false; }
-        }
-
-        public IFrame MainFrame
-        {
-            get { return this; }
         }
 
         public IFrame FocusedFrame

@@ -7,7 +7,6 @@ namespace CefSharp
 {
     public enum LogSeverity
     {
-        Default,
         Disable
     }
 
@@ -32,12 +31,12 @@ namespace CefSharp
     {
         private static readonly CookieManager GlobalCookieManager = new CookieManager();
 
-        public static bool IsInitialized { get; private set; }
+        internal static bool IsInitialized { get; private set; }
 
         /// <summary>The settings given to Initialize.</summary>
-        public static CefSettings Settings { get; private set; }
+        internal static CefSettings Settings { get; private set; }
 
-        public static bool HighDpiSupportEnabled { get; private set; }
+        internal static bool HighDpiSupportEnabled { get; private set; }
 
         public static void EnableHighDPISupport()
         {

@@ -1,6 +1,5 @@
 // Stand-in for CefSharp (CefSharp.Wpf): the JavaScript binding types. With no page behind them, a
 // script callback or evaluation answers that it did not run.
-using System;
 using System.Threading.Tasks;
 
 namespace CefSharp
@@ -27,10 +26,8 @@ namespace CefSharp
     }
 
     /// <summary>A script function handed to .NET.</summary>
-    public interface IJavascriptCallback : IDisposable
+    public interface IJavascriptCallback
     {
-        bool CanExecute { get; }
-
         Task<JavascriptResponse> ExecuteAsync(params object[] parms);
     }
 }

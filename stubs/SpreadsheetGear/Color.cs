@@ -23,11 +23,6 @@ namespace SpreadsheetGear
             return new Color((byte)red, (byte)green, (byte)blue);
         }
 
-        public int ToArgb()
-        {
-            return unchecked((int)0xFF000000) | (R << 16) | (G << 8) | B;
-        }
-
         public override string ToString()
         {
             return $"Color [R={R}, G={G}, B={B}]";

@@ -13,12 +13,6 @@ namespace SpreadsheetGear
             this.range = range;
         }
 
-        public string Name
-        {
-            get { return range.FirstStyle.Font.FontName; }
-            set { range.ApplyStyle(s => s.Font.FontName = value); }
-        }
-
         public double Size
         {
             get { return range.FirstStyle.Font.FontSize; }
@@ -29,12 +23,6 @@ namespace SpreadsheetGear
         {
             get { return range.FirstStyle.Font.Bold; }
             set { range.ApplyStyle(s => s.Font.Bold = value); }
-        }
-
-        public bool Italic
-        {
-            get { return range.FirstStyle.Font.Italic; }
-            set { range.ApplyStyle(s => s.Font.Italic = value); }
         }
 
         public Color Color
@@ -81,18 +69,6 @@ namespace SpreadsheetGear
         {
             get { return new CellFont(range); }
         }
-
-        public string NumberFormat
-        {
-            get { return range.NumberFormat; }
-            set { range.NumberFormat = value; }
-        }
-
-        public HAlign HorizontalAlignment
-        {
-            get { return range.HorizontalAlignment; }
-            set { range.HorizontalAlignment = value; }
-        }
     }
 
     internal static class ColorConvert
@@ -117,13 +93,9 @@ namespace SpreadsheetGear
     /// <summary>A font held as plain values (chart titles).</summary>
     internal sealed class PlainFont : IFont
     {
-        public string Name { get; set; } = "Calibri";
-
         public double Size { get; set; } = 10;
 
         public bool Bold { get; set; }
-
-        public bool Italic { get; set; }
 
         public Color Color { get; set; }
     }

@@ -1,7 +1,6 @@
 // Stand-in for SpreadsheetGear 2017 (SpreadsheetGear2017.Windows.WPF): the workbook, worksheet, range,
 // font, interior, style, page setup and window-info interfaces. Rows and columns are numbered from 0,
 // worksheets from 0.
-using System.Collections.Generic;
 using SpreadsheetGear.Shapes;
 
 namespace SpreadsheetGear
@@ -11,24 +10,14 @@ namespace SpreadsheetGear
         /// <summary>The worksheets in tab order.</summary>
         IWorksheets Worksheets { get; }
 
-        /// <summary>The sheet a view shows; the first sheet until another is made active.</summary>
-        IWorksheet ActiveWorksheet { get; }
-
-        /// <summary>The file the workbook was opened from or last saved to; null for a new one.</summary>
-        string FullName { get; }
-
         /// <summary>True after any change made since it was opened or saved.</summary>
         bool IsModified { get; set; }
 
         void SaveAs(string fileName, FileFormat fileFormat);
-
-        void Save();
     }
 
-    public interface IWorksheets : IEnumerable<IWorksheet>
+    public interface IWorksheets
     {
-        int Count { get; }
-
         /// <summary>The sheet at a 0-based position.</summary>
         IWorksheet this[int index] { get; }
 
@@ -42,10 +31,6 @@ namespace SpreadsheetGear
     public interface IWorksheet
     {
         string Name { get; set; }
-
-        int Index { get; }
-
-        IWorkbook Workbook { get; }
 
         /// <summary>Every cell of the sheet.</summary>
         IRange Cells { get; }
@@ -61,9 +46,6 @@ namespace SpreadsheetGear
         IShapes Shapes { get; }
 
         IWorksheetWindowInfo WindowInfo { get; }
-
-        /// <summary>Makes this the workbook's active sheet.</summary>
-        void Select();
     }
 
     public interface IRange
@@ -82,22 +64,13 @@ namespace SpreadsheetGear
         /// <summary>The same cells seen as columns (Hidden then hides the columns).</summary>
         IRange Columns { get; }
 
-        /// <summary>The same cells seen as rows (Hidden then hides the rows).</summary>
-        IRange Rows { get; }
-
         IRange EntireRow { get; }
-
-        IRange EntireColumn { get; }
-
-        IWorksheet Worksheet { get; }
 
         int Row { get; }
 
         int Column { get; }
 
         int RowCount { get; }
-
-        int ColumnCount { get; }
 
         /// <summary>Absolute address, as "$B$7" or "$A$1:$H$40".</summary>
         string Address { get; }
@@ -119,20 +92,11 @@ namespace SpreadsheetGear
 
         IStyle Style { get; }
 
-        /// <summary>Width of the first column, in characters.</summary>
-        double ColumnWidth { get; set; }
-
-        /// <summary>Height of the first row, in points.</summary>
-        double RowHeight { get; set; }
-
         /// <summary>Hides or shows the rows (or, for Columns and whole columns, the columns).</summary>
         bool Hidden { get; set; }
 
         /// <summary>A manual page break above the first row.</summary>
         PageBreak PageBreak { get; set; }
-
-        /// <summary>Widens the columns to fit their contents.</summary>
-        void AutoFit();
 
         /// <summary>Copies what pasteType names to the block starting at destination's first cell.</summary>
         void Copy(IRange destination, PasteType pasteType, PasteOperation pasteOperation, bool skipBlanks, bool transpose);
@@ -143,13 +107,9 @@ namespace SpreadsheetGear
 
     public interface IFont
     {
-        string Name { get; set; }
-
         double Size { get; set; }
 
         bool Bold { get; set; }
-
-        bool Italic { get; set; }
 
         Color Color { get; set; }
     }
@@ -162,10 +122,6 @@ namespace SpreadsheetGear
     public interface IStyle
     {
         IFont Font { get; }
-
-        string NumberFormat { get; set; }
-
-        HAlign HorizontalAlignment { get; set; }
     }
 
     public interface IPageSetup

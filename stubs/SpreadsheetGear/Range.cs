@@ -84,24 +84,9 @@ namespace SpreadsheetGear
             get { return new Range(Sheet, Row1, Col1, Row2, Col2, true); }
         }
 
-        public IRange Rows
-        {
-            get { return new Range(Sheet, Row1, Col1, Row2, Col2); }
-        }
-
         public IRange EntireRow
         {
             get { return new Range(Sheet, Row1, 0, Row2, SpreadsheetGear.Worksheet.MaxColumn); }
-        }
-
-        public IRange EntireColumn
-        {
-            get { return new Range(Sheet, 0, Col1, SpreadsheetGear.Worksheet.MaxRow, Col2, true); }
-        }
-
-        public IWorksheet Worksheet
-        {
-            get { return Sheet; }
         }
 
         public int Row
@@ -119,7 +104,7 @@ namespace SpreadsheetGear
             get { return Row2 - Row1 + 1; }
         }
 
-        public int ColumnCount
+        internal int ColumnCount
         {
             get { return Col2 - Col1 + 1; }
         }
@@ -352,32 +337,6 @@ namespace SpreadsheetGear
             get { return new CellStyle(this); }
         }
 
-        public double ColumnWidth
-        {
-            get { return Sheet.Xl.Column(Col1 + 1).Width; }
-            set
-            {
-                for (int c = Col1; c <= Col2; c++)
-                {
-                    Sheet.Xl.Column(c + 1).Width = value;
-                }
-                Sheet.Book.Changed();
-            }
-        }
-
-        public double RowHeight
-        {
-            get { return Sheet.Xl.Row(Row1 + 1).Height; }
-            set
-            {
-                for (int r = Row1; r <= Row2; r++)
-                {
-                    Sheet.Xl.Row(r + 1).Height = value;
-                }
-                Sheet.Book.Changed();
-            }
-        }
-
         public bool Hidden
         {
             get
@@ -439,12 +398,6 @@ namespace SpreadsheetGear
                 }
                 Sheet.Book.Changed();
             }
-        }
-
-        public void AutoFit()
-        {
-            Sheet.Xl.Columns(Col1 + 1, Math.Min(Col2 + 1, Math.Max(Col1 + 1, LastUsedColumn()))).AdjustToContents();
-            Sheet.Book.Changed();
         }
 
         private int LastUsedColumn()

@@ -1,7 +1,6 @@
 // Stand-in for SpreadsheetGear 2017 (SpreadsheetGear2017.Windows.WPF): a workbook and its worksheet
 // collection, held in a ClosedXML workbook, which also reads and writes the .xlsx file.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -40,12 +39,14 @@ namespace SpreadsheetGear
 
         public IWorksheets Worksheets { get; }
 
-        public IWorksheet ActiveWorksheet
+        /// <summary>The sheet a view shows; the first sheet until another is made active.</summary>
+        internal Worksheet ActiveWorksheet
         {
             get { return activeSheet ?? sheets.FirstOrDefault(); }
         }
 
-        public string FullName { get; private set; }
+        /// <summary>The file the workbook was opened from or last saved to; null for a new one.</summary>
+        internal string FullName { get; private set; }
 
         public bool IsModified { get; set; }
 
@@ -66,15 +67,6 @@ namespace SpreadsheetGear
             IsModified = false;
         }
 
-        public void Save()
-        {
-            if (string.IsNullOrEmpty(FullName))
-            {
-                throw new InvalidOperationException("The workbook has no file name yet; use SaveAs.");
-            }
-            SaveAs(FullName, FileFormat.OpenXMLWorkbook);
-        }
-
         private sealed class WorksheetCollection : IWorksheets
         {
             private readonly Workbook book;
@@ -82,11 +74,6 @@ namespace SpreadsheetGear
             internal WorksheetCollection(Workbook book)
             {
                 this.book = book;
-            }
-
-            public int Count
-            {
-                get { return book.sheets.Count; }
             }
 
             public IWorksheet this[int index]
@@ -110,16 +97,6 @@ namespace SpreadsheetGear
                 book.sheets.Add(sheet);
                 book.Changed();
                 return sheet;
-            }
-
-            public IEnumerator<IWorksheet> GetEnumerator()
-            {
-                return book.sheets.Cast<IWorksheet>().GetEnumerator();
-            }
-
-            IEnumerator IEnumerable.GetEnumerator()
-            {
-                return GetEnumerator();
             }
         }
     }

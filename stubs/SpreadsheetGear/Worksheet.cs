@@ -33,16 +33,6 @@ namespace SpreadsheetGear
             }
         }
 
-        public int Index
-        {
-            get { return Book.Sheets.IndexOf(this); }
-        }
-
-        public IWorkbook Workbook
-        {
-            get { return Book; }
-        }
-
         public IRange Cells
         {
             get { return new Range(this, 0, 0, MaxRow, MaxColumn); }
@@ -74,7 +64,8 @@ namespace SpreadsheetGear
 
         public IWorksheetWindowInfo WindowInfo { get; }
 
-        public void Select()
+        /// <summary>Makes this the workbook's active sheet.</summary>
+        internal void Select()
         {
             Book.SetActive(this);
         }

@@ -72,7 +72,7 @@ namespace CefSharp.Wpf
         }
 
         /// <summary>The html last given to LoadHtml.</summary>
-        public string Html { get; private set; }
+        internal string Html { get; private set; }
 
         public IBrowser GetBrowser()
         {

@@ -47,15 +47,11 @@ namespace SpreadsheetGear.Charts
 
     public interface ISeriesCollection
     {
-        int Count { get; }
-
         ISeries this[int index] { get; }
     }
 
     public interface ISeries
     {
-        string Name { get; }
-
         bool HasDataLabels { get; set; }
     }
 
@@ -108,11 +104,6 @@ namespace SpreadsheetGear.Charts
             get { return this; }
         }
 
-        int ISeriesCollection.Count
-        {
-            get { return series.Count; }
-        }
-
         ISeries ISeriesCollection.this[int index]
         {
             get { return series[index]; }
@@ -135,7 +126,8 @@ namespace SpreadsheetGear.Charts
         {
             Source = source;
             series.Clear();
-            for (int c = 1; c < source.ColumnCount; c++)
+            int columns = ((Range)source).ColumnCount;
+            for (int c = 1; c < columns; c++)
             {
                 string name = source[0, c].Text;
                 series.Add(new Series(string.IsNullOrEmpty(name) ? "Series" + c : name));
@@ -156,7 +148,7 @@ namespace SpreadsheetGear.Charts
                 Name = name;
             }
 
-            public string Name { get; }
+            internal string Name { get; }
 
             public bool HasDataLabels { get; set; }
         }

@@ -19,21 +19,8 @@ namespace SpreadsheetGear.Shapes
 
     public interface IShape
     {
-        string Name { get; }
-
-        double Left { get; }
-
-        double Top { get; }
-
-        double Width { get; }
-
-        double Height { get; }
-
         /// <summary>The chart of a chart shape; null for a picture.</summary>
         IChart Chart { get; }
-
-        /// <summary>The image file of a picture; null for a chart.</summary>
-        string FileName { get; }
 
         void Delete();
     }
@@ -97,19 +84,19 @@ namespace SpreadsheetGear.Shapes
             FileName = fileName;
         }
 
-        public string Name { get; }
+        internal string Name { get; }
 
-        public double Left { get; }
+        internal double Left { get; }
 
-        public double Top { get; }
+        internal double Top { get; }
 
-        public double Width { get; }
+        internal double Width { get; }
 
-        public double Height { get; }
+        internal double Height { get; }
 
         public IChart Chart { get; }
 
-        public string FileName { get; }
+        internal string FileName { get; }
 
         public void Delete()
         {

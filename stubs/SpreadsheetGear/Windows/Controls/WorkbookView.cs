@@ -46,14 +46,15 @@ namespace SpreadsheetGear.Windows.Controls
 
         public IWorksheet ActiveWorksheet
         {
-            get { return activeWorkbook?.ActiveWorksheet; }
+            get { return (activeWorkbook as Workbook)?.ActiveWorksheet; }
             set
             {
-                if (value == null || !ReferenceEquals(value.Workbook, activeWorkbook))
+                var sheet = value as Worksheet;
+                if (sheet == null || !ReferenceEquals(sheet.Book, activeWorkbook))
                 {
                     throw new ArgumentException("The worksheet is not in the view's workbook.", nameof(value));
                 }
-                value.Select();
+                sheet.Select();
                 rangeSelection = null;
             }
         }
@@ -63,7 +64,7 @@ namespace SpreadsheetGear.Windows.Controls
         {
             get
             {
-                if (rangeSelection == null || !ReferenceEquals(rangeSelection.Worksheet, ActiveWorksheet))
+                if (rangeSelection == null || !ReferenceEquals(((Range)rangeSelection).Sheet, ActiveWorksheet))
                 {
                     rangeSelection = ActiveWorksheet?.Cells["A1"];
                 }
