@@ -417,7 +417,8 @@ namespace SpreadsheetGear
             switch (pasteType)
             {
                 case PasteType.ColumnWidths:
-                    for (int c = Col1; c <= Col2 && c <= LastUsedColumn() - 1; c++)
+                    int lastColumn = Math.Min(Col2, LastUsedColumn() - 1);
+                    for (int c = Col1; c <= lastColumn; c++)
                     {
                         to.Column(target.Col1 + (c - Col1) + 1).Width = Sheet.Xl.Column(c + 1).Width;
                     }
@@ -429,6 +430,15 @@ namespace SpreadsheetGear
                     }
                     break;
                 default:
+                    if (!skipBlanks)
+                    {
+                        // Blank source cells blank their targets too.
+                        int rows = transpose ? ColumnCount : RowCount;
+                        int columns = transpose ? RowCount : ColumnCount;
+                        to.Range(target.Row1 + 1, target.Col1 + 1,
+                            Math.Min(target.Row1 + rows, SpreadsheetGear.Worksheet.MaxRow + 1),
+                            Math.Min(target.Col1 + columns, SpreadsheetGear.Worksheet.MaxColumn + 1)).Clear(XLClearOptions.Contents);
+                    }
                     foreach (IXLCell cell in UsedCells(false).ToList())
                     {
                         IXLCell into = TargetCell(to, target, cell, transpose);
