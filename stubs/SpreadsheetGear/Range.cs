@@ -84,24 +84,9 @@ namespace SpreadsheetGear
             get { return new Range(Sheet, Row1, Col1, Row2, Col2, true); }
         }
 
-        public IRange Rows
-        {
-            get { return new Range(Sheet, Row1, Col1, Row2, Col2); }
-        }
-
         public IRange EntireRow
         {
             get { return new Range(Sheet, Row1, 0, Row2, SpreadsheetGear.Worksheet.MaxColumn); }
-        }
-
-        public IRange EntireColumn
-        {
-            get { return new Range(Sheet, 0, Col1, SpreadsheetGear.Worksheet.MaxRow, Col2, true); }
-        }
-
-        public IWorksheet Worksheet
-        {
-            get { return Sheet; }
         }
 
         public int Row
@@ -119,7 +104,7 @@ namespace SpreadsheetGear
             get { return Row2 - Row1 + 1; }
         }
 
-        public int ColumnCount
+        internal int ColumnCount
         {
             get { return Col2 - Col1 + 1; }
         }
@@ -352,32 +337,6 @@ namespace SpreadsheetGear
             get { return new CellStyle(this); }
         }
 
-        public double ColumnWidth
-        {
-            get { return Sheet.Xl.Column(Col1 + 1).Width; }
-            set
-            {
-                for (int c = Col1; c <= Col2; c++)
-                {
-                    Sheet.Xl.Column(c + 1).Width = value;
-                }
-                Sheet.Book.Changed();
-            }
-        }
-
-        public double RowHeight
-        {
-            get { return Sheet.Xl.Row(Row1 + 1).Height; }
-            set
-            {
-                for (int r = Row1; r <= Row2; r++)
-                {
-                    Sheet.Xl.Row(r + 1).Height = value;
-                }
-                Sheet.Book.Changed();
-            }
-        }
-
         public bool Hidden
         {
             get
@@ -441,12 +400,6 @@ namespace SpreadsheetGear
             }
         }
 
-        public void AutoFit()
-        {
-            Sheet.Xl.Columns(Col1 + 1, Math.Min(Col2 + 1, Math.Max(Col1 + 1, LastUsedColumn()))).AdjustToContents();
-            Sheet.Book.Changed();
-        }
-
         private int LastUsedColumn()
         {
             IXLColumn last = Sheet.Xl.LastColumnUsed(true);
@@ -464,7 +417,8 @@ namespace SpreadsheetGear
             switch (pasteType)
             {
                 case PasteType.ColumnWidths:
-                    for (int c = Col1; c <= Col2 && c <= LastUsedColumn() - 1; c++)
+                    int lastColumn = Math.Min(Col2, LastUsedColumn() - 1);
+                    for (int c = Col1; c <= lastColumn; c++)
                     {
                         to.Column(target.Col1 + (c - Col1) + 1).Width = Sheet.Xl.Column(c + 1).Width;
                     }
@@ -476,6 +430,15 @@ namespace SpreadsheetGear
                     }
                     break;
                 default:
+                    if (!skipBlanks)
+                    {
+                        // Blank source cells blank their targets too.
+                        int rows = transpose ? ColumnCount : RowCount;
+                        int columns = transpose ? RowCount : ColumnCount;
+                        to.Range(target.Row1 + 1, target.Col1 + 1,
+                            Math.Min(target.Row1 + rows, SpreadsheetGear.Worksheet.MaxRow + 1),
+                            Math.Min(target.Col1 + columns, SpreadsheetGear.Worksheet.MaxColumn + 1)).Clear(XLClearOptions.Contents);
+                    }
                     foreach (IXLCell cell in UsedCells(false).ToList())
                     {
                         IXLCell into = TargetCell(to, target, cell, transpose);
