@@ -3,15 +3,6 @@
 // the licensed features stay off.
 using System;
 
-namespace Infralution.Licensing
-{
-    // G4 imports this namespace (MeterViewModel.9.cs) but uses none of its types; the marker only lets
-    // the import resolve.
-    internal static class NamespaceMarker
-    {
-    }
-}
-
 namespace Infralution.Licensing.WPF
 {
     /// <summary>An installed licence. No instance is ever made here: no licence can be found or installed.</summary>

@@ -1,9 +1,7 @@
-using Infralution.Licensing;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using NodaTime;
 using NodaTime.TimeZones;
 using Syncfusion.Windows.Tools.Controls;
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web;
@@ -19,7 +17,6 @@ using BrireTo.SelmeVex.LDCommon.Utilities;
 using BrireTo.SelmeVex.LDCommon.Websocket;
 using BrireTo.SelmeVex.LDOgg;
 using NAudio.Wave;
-using SpreadsheetGear.Data;
 using System;
 using System.Diagnostics;
 using System.Globalization;
