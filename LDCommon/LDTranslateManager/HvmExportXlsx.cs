@@ -105,13 +105,6 @@ namespace BrireTo.SelmeVex.LDTranslateManager
             {
                 AddRow(cells, ref row, item.Item1, item.Item2);
             }
-            for (int r = 0; r < row; r++)
-            {
-                if (cells[r, 1].Value is DateTime)
-                {
-                    cells[r, 1].NumberFormat = SlmExportXlsx.DateTimeFormat;
-                }
-            }
 
             row++;
             AddRow(cells, ref row, "Setup", string.Empty);
@@ -158,6 +151,10 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         {
             cells[row, 0].Value = label;
             cells[row, 1].Value = value ?? string.Empty;
+            if (value is DateTime)
+            {
+                cells[row, 1].NumberFormat = SlmExportXlsx.DateTimeFormat;
+            }
             row++;
         }
 
