@@ -77,21 +77,24 @@ namespace BrireTo.Tests.Audit
         [AudCalFact]
         public void ImportWritesEquipmentOnceAndConvertsResults()
         {
+            // The second run finds in the database what the first one saved.
+            Import(AudiometerTest("1234")).Dispose();
             using (AudCalContext db = Import(AudiometerTest("1234"), AudiometerTest("1234")))
             {
-                Assert.Equal(2, db.TestSuiteResults.Count());
+                Assert.Equal(3, db.TestSuiteResults.Count());
+                Assert.Single(db.Locations);
                 Assert.Single(db.Audiometers);
                 Meter meter = Assert.Single(db.Meters);
                 Assert.Equal("1234", meter.SerialNumber);
                 // "PCB" is folded into the BrireTo manufacturer, which the import adds once.
                 Assert.Equal("BrireTo", db.Manufacturers.Single(m => m.Id == meter.ManufacturerId).Name);
                 Assert.Single(db.Manufacturers, m => m.Name == "BrireTo");
-                Assert.Equal(2, db.EquipmentUsedInTests.Count(e => e.EquipmentId == meter.Id));
+                Assert.Equal(3, db.EquipmentUsedInTests.Count(e => e.EquipmentId == meter.Id));
 
                 // Only the left side passes validation; the hearing level is SPL - RETSPL, with
                 // the first two legacy frequencies dropped.
                 HearingLevelResult hl = db.HearingLevelResults.First();
-                Assert.Equal(2, db.HearingLevelResults.Count());
+                Assert.Equal(3, db.HearingLevelResults.Count());
                 Assert.Equal((int)TestSide.Left, hl.SideTested);
                 float[] levels = Floats(hl.HearingLevel);
                 Assert.Equal(37, levels.Length);
