@@ -2,7 +2,7 @@ using System;
 using System.Data.Entity;
 using System.Data.SQLite;
 using System.IO;
-using Microsoft.Win32;
+using BrireTo.SelmeVex.LDCommon.Utilities;
 
 namespace BrireTo.Modules.VelbeLix.DataAccess
 {
@@ -58,16 +58,7 @@ namespace BrireTo.Modules.VelbeLix.DataAccess
         /// The AudCal database G4 works with (and points its helper at): registry Options\AudCalDataPath.
         /// Empty when none is set.
         /// </summary>
-        public static string DefaultDatabaseFile
-        {
-            get
-            {
-                using (RegistryKey options = Registry.CurrentUser.OpenSubKey(@"Software\PCB Lornetro\G4\Options"))
-                {
-                    return options?.GetValue("AudCalDataPath") as string ?? string.Empty;
-                }
-            }
-        }
+        public static string DefaultDatabaseFile => RegistryAccess.Get<string>("Options", "AudCalDataPath", string.Empty);
 
         /// <summary>
         /// Opens the AudCal database file, creating the file and any missing table first.
