@@ -161,9 +161,10 @@ namespace BrireTo.Modules.VelbeLix
             (FreqIndex.F5000, 51.0f), (FreqIndex.F6000, 51.0f), (FreqIndex.F6300, 50.0f), (FreqIndex.F8000, 50.0f));
 
         /// <summary>
-        /// Sound field RETSPL (dB), binaural listening, frontal incidence, by FreqIndex.
+        /// Sound field RETSPL (dB), binaural listening, frontal incidence.
         /// </summary>
-        private static readonly float[] BinauralRef = ByFrequency(
+        private static readonly (FreqIndex freq, float value)[] BinauralValues =
+        {
             (FreqIndex.F31_5, 59.5f), (FreqIndex.F63, 37.5f), (FreqIndex.F120, 22.0f), (FreqIndex.F160, 18.0f),
             (FreqIndex.F200, 14.5f), (FreqIndex.F250, 11.0f), (FreqIndex.F315, 8.5f), (FreqIndex.F400, 6.0f),
             (FreqIndex.F500, 4.0f), (FreqIndex.F630, 2.5f), (FreqIndex.F750, 2.0f), (FreqIndex.F800, 1.5f),
@@ -171,12 +172,15 @@ namespace BrireTo.Modules.VelbeLix
             (FreqIndex.F2000, -1.5f), (FreqIndex.F2500, -4.0f), (FreqIndex.F3000, -6.0f), (FreqIndex.F3150, -6.5f),
             (FreqIndex.F4000, -6.5f), (FreqIndex.F5000, -3.0f), (FreqIndex.F6000, 2.5f), (FreqIndex.F6300, 4.0f),
             (FreqIndex.F8000, 11.5f), (FreqIndex.F9000, 13.5f), (FreqIndex.F10000, 13.5f), (FreqIndex.F11200, 12.0f),
-            (FreqIndex.F12500, 11.0f), (FreqIndex.F14000, 16.0f), (FreqIndex.F16000, 43.0f));
+            (FreqIndex.F12500, 11.0f), (FreqIndex.F14000, 16.0f), (FreqIndex.F16000, 43.0f)
+        };
+
+        private static readonly float[] BinauralRef = ByFrequency(BinauralValues);
 
         /// <summary>
         /// Monaural listening needs 2 dB more than binaural at frontal (0°) incidence.
         /// </summary>
-        private static readonly float[] Mono0Ref = BinauralRef.Select(x => x == 0f ? 0f : x + 2.0f).ToArray();
+        private static readonly float[] Mono0Ref = ByFrequency(BinauralValues.Select(v => (v.freq, v.value + 2.0f)).ToArray());
 
         /// <summary>
         /// Sound field RETSPL (dB), monaural listening, 45° incidence, by FreqIndex.
