@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BrireTo.SelmeVex.LDCommon.Core;
 
 namespace BrireTo.SelmeVex.LDCommon.Legacy
 {
@@ -9,11 +10,11 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct CalCheckHistory_t
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = CalHistory2_t.Hists)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SlmConstants.CalHists)]
         public CalData2_t[] data;
 
         /// <summary>Calibrator level (dB) of each entry in <see cref="data"/>.</summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = CalHistory2_t.Hists)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SlmConstants.CalHists)]
         public float[] standardLevel;
     }
 }

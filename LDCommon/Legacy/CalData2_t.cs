@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BrireTo.SelmeVex.LDCommon.Core;
 
 namespace BrireTo.SelmeVex.LDCommon.Legacy
 {
@@ -25,7 +26,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
         public int bins;
 
         /// <summary>Band levels (dB) measured during the calibration.</summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = CalHistory2_t.MaxBins)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SlmConstants.ThirdOctaveBins)]
         public float[] spectralData;
     }
 
@@ -33,7 +34,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct CalTypeHistory2_t
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = CalHistory2_t.Hists)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SlmConstants.CalHists)]
         public CalData2_t[] data;
     }
 }

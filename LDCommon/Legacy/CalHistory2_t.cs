@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using BrireTo.SelmeVex.LDCommon.Core;
 
 namespace BrireTo.SelmeVex.LDCommon.Legacy
 {
@@ -9,13 +10,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct CalHistory2_t
     {
-        // The same counts as SlmConstants.CalTypes, CalHists and ThirdOctaveBins; attribute
-        // arguments must be constants of this assembly.
-        internal const int Types = 2;
-        internal const int Hists = 10;
-        internal const int MaxBins = 36;
-
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = Types)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = SlmConstants.CalTypes)]
         public CalTypeHistory2_t[] type;
     }
 }

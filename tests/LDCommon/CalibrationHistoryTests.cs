@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
+using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using Xunit;
 
@@ -96,6 +97,36 @@ namespace BrireTo.Tests.LDCommon
             Assert.DoesNotContain(logged, c => c == later);
             Assert.DoesNotContain(logged, c => c == otherMeter);
             Assert.Equal(12, again.SpectralData.Length);
+        }
+
+        [Fact]
+        public void MeterHistoryBlockFillsEveryTypeAndSlotTheHistoryLoopReads()
+        {
+            // Per entry: date, preamp, scale, offset, bins (4 bytes each), then the band levels.
+            const int entrySize = 5 * 4 + SlmConstants.ThirdOctaveBins * 4;
+            var block = new byte[SlmConstants.CalTypes * SlmConstants.CalHists * entrySize];
+            int at = (1 * SlmConstants.CalHists + 3) * entrySize;
+            BitConverter.GetBytes(1600000000).CopyTo(block, at);
+            BitConverter.GetBytes((int)PreampType.PT_BODY_1P5IN_CSR).CopyTo(block, at + 4);
+            BitConverter.GetBytes(1.5f).CopyTo(block, at + 8);
+            BitConverter.GetBytes(-26.4f).CopyTo(block, at + 12);
+            BitConverter.GetBytes(SlmConstants.FullOctaveBins).CopyTo(block, at + 16);
+            for (int i = 0; i < SlmConstants.FullOctaveBins; i++)
+                BitConverter.GetBytes(80f + i).CopyTo(block, at + 20 + 4 * i);
+
+            CalHistory2_t history = LDConvert.ByteArrayToStruct<CalHistory2_t>(block);
+
+            Assert.Equal(SlmConstants.CalTypes, history.type.Length);
+            Assert.All(history.type, t => Assert.Equal(SlmConstants.CalHists, t.data.Length));
+            var used = history.type.SelectMany(t => t.data).Where(d => d.calibrationDate > 0).ToList();
+            CalData2_t entry = Assert.Single(used);
+            Assert.Equal(1600000000, history.type[1].data[3].calibrationDate);
+
+            var cal = new Calibration(CalibrationType.LegacyCalibration, "Body", "831C", "10001", entry, 0f);
+            Assert.Equal(PreampType.PT_BODY_1P5IN_CSR, cal.PreampType);
+            Assert.Equal(-26.4f, cal.CalibrationOffset);
+            Assert.Equal(SlmConstants.FullOctaveBins, cal.Bins);
+            Assert.Equal(91f, cal.SpectralData[11]);
         }
     }
 }
