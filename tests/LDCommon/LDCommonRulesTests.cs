@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Properties;
+using BrireTo.SelmeVex.LDCommon.Utilities;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -111,6 +112,14 @@ namespace BrireTo.Tests.LDCommon
             Assert.Contains("middle", two);
             Assert.DoesNotContain("inner", two);
             Assert.Contains("inner", ex.ToFullExceptionString(int.MaxValue));
+        }
+
+        [Fact]
+        public void ProgramKeyNamedByApplicationRegistryIsTheSettingsKey()
+        {
+            // ConnectionTableView writes LastTcpColSort under ApplicationRegistry.Path("G4"); App
+            // reads it back from RegistryAccess's own key ("").
+            Assert.Equal(RegistryAccess.KeyBasePath, ApplicationRegistry.Path("G4"));
         }
     }
 }
