@@ -1,4 +1,3 @@
-using System;
 using System.Text;
 
 namespace BrireTo.SelmeVex.LDCommon.Legacy
@@ -6,18 +5,16 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
     public static class D4cUtilities
     {
         /// <summary>
-        /// Text for the state of a file transfer, for the status line: an enum state's name with its
-        /// words apart ("ReceivingData" -> "Receiving data", "ZM_SENDING" -> "Zm sending"), any
-        /// other state as its own text.
+        /// Text for the state of a file transfer as the meter helper names it, for the status
+        /// line: its words apart ("ReceivingData" -> "Receiving data", "ZM_SENDING" ->
+        /// "Zm sending").
         /// </summary>
-        public static string TransferStateToString(object state)
+        public static string TransferStateToString(string state)
         {
-            if (state == null)
+            string name = state;
+            if (string.IsNullOrEmpty(name))
                 return string.Empty;
-            if (!(state is Enum))
-                return state.ToString();
 
-            string name = state.ToString();
             var text = new StringBuilder(name.Length + 8);
             for (int i = 0; i < name.Length; i++)
             {
