@@ -185,6 +185,11 @@ namespace BrireTo.SelmeVex.G4
         /// </summary>
         public static bool UseHLDUpgrade { get; set; } = false;
 
+        /// <summary>
+        /// The meters connected now, one per meter tab of the main window.
+        /// </summary>
+        public static List<ViewModels.MeterViewModel> MeterVMList => G4.MainWindow.mainWindowViewModel?.MeterCollection.OfType<ViewModels.MeterViewModel>().ToList() ?? new List<ViewModels.MeterViewModel>();
+
         public App()
         {
             // Registered first so that failures in the steps below are logged. Application.Current

@@ -464,7 +464,8 @@ namespace BrireTo.SelmeVex.G4.Models
                 {
                     var x = result["Progress"];
                     bytesDownloaded = (int)(x["downloaded"] ?? 0);
-                    finished = (bool)(x["finished"] ?? false);  //Well, this may not matter, since the overall fileSize will need to be updated to read the new fileSize after append completed.
+                    finished = (bool)(x["finished"] ?? false);
+                    ZModemState = (string)x["state"];  //Well, this may not matter, since the overall fileSize will need to be updated to read the new fileSize after append completed.
                 }
             }
             catch (LDException e)
@@ -477,6 +478,34 @@ namespace BrireTo.SelmeVex.G4.Models
             }
 
             return error;
+        }
+
+        /// <summary>
+        /// The transfer state HLD gave with the last ZModem progress poll, if any.
+        /// </summary>
+        public string ZModemState { get; private set; }
+
+        /// <summary>
+        /// Downloads one file of the meter into the stream and waits for the end. A download that
+        /// fails after its retries is reported to the callback as DownloadTimedOut. Returns true
+        /// when the whole file arrived.
+        /// </summary>
+        public bool GetDownloadFile(BrireTo.SelmeVex.G4.Core.DataFileInfo file, Stream outStream, DownloadStatusUpdate updateProgressBar)
+        {
+            DownloadState last = DownloadState.Starting;
+            Task download = StreamDownload(file.Index, file.FileSize, outStream, (state, bytesDownloaded, error) =>
+            {
+                last = state == DownloadState.Fail ? DownloadState.DownloadTimedOut : state;
+                return updateProgressBar(last, bytesDownloaded, error);
+            });
+            download.Start();
+            download.Wait();
+            return last == DownloadState.Done;
+        }
+
+        public bool IsMTEOneMeter()
+        {
+            return MeterType == MeterType.MTE_HVM;
         }
 
         public LDError CancelZModem()

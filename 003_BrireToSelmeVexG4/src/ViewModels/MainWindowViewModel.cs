@@ -74,6 +74,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
     /// </summary>
     public static bool SpecifyDownloadSubfolder { get; set; }
 
+    /// <summary>
+    /// Should a summary of the files be shown after a download
+    /// </summary>
+    public static bool ShowFileSummaryAfterDownload { get; set; }
+
     public bool EnableAudCal {
       get {
         return _enableAudCal;
@@ -136,6 +141,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
       AutomergeHVM100Records = RegistryAccess.Get<bool>( "Options", "AutomergeHVM100Records", true );
 
       SpecifyDownloadSubfolder = RegistryAccess.Get<bool>( "Options", "SpecifyDownloadSubfolder", false );
+      ShowFileSummaryAfterDownload = RegistryAccess.Get<bool>( "Options", "ShowFileSummaryAfterDownload", false );
 
       // EnableAudCal is read here but is not written back in the finalizer.
       EnableAudCal = RegistryAccess.Get<bool>( "Options", "EnableAudCal", false );
@@ -154,6 +160,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
       RegistryAccess.Set( "Options", "ShowGeneralInfoDialog", ShowGeneralInfoDialog );
       RegistryAccess.Set( "Options", "AutomergeHVM100Records", AutomergeHVM100Records );
       RegistryAccess.Set( "Options", "SpecifyDownloadSubfolder", SpecifyDownloadSubfolder );
+      RegistryAccess.Set( "Options", "ShowFileSummaryAfterDownload", ShowFileSummaryAfterDownload );
     }
 
     /// <summary>

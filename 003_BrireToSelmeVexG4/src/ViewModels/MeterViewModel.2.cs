@@ -444,7 +444,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 			if (postMsg && !String.IsNullOrEmpty(message))
 			{
-				MsgBox.Show(message, LDCommon.Properties.Resources.GIDS_INFO, allowDontShow: MsgBox.DontShowList.ShowAlways);
+				MsgBox.Show(message, LDCommon.Properties.Resources.GIDS_INFO, dontShow: MsgBox.DontShowList.ShowAlways);
 			}
 
 			return message;

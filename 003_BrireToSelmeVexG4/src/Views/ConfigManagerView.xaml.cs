@@ -621,8 +621,8 @@ namespace BrireTo.SelmeVex.G4.Views
             newName = null;
             int numMsgLines = 1;
             string unsaved = "";
-            string destName = destination.Manager == PropertyState.SourceManager.PC ? "PC" : "Meter";
-            string sourName = source.Manager == PropertyState.SourceManager.PC ? "PC" : "Meter";
+            string destName = destination.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
+            string sourName = source.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
 
             if (source.CurrentState == PropertyState.State.Changed)
             {
