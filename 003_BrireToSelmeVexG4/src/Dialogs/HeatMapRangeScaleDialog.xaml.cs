@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using BrireTo.SelmeVex.G4.BasicClasses;
 
 namespace BrireTo.SelmeVex.G4.Dialogs
 {

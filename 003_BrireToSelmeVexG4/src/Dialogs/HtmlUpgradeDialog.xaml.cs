@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using BrireTo.SelmeVex.G4.Utilities;
 using System.Threading.Tasks;
-using BrireTo.SelmeVex.G4.ViewModels.Models;
 
 namespace BrireTo.SelmeVex.G4.Dialogs
 {

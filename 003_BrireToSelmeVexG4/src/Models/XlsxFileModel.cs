@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.Dialogs;
-using BrireTo.SelmeVex.G4.Interfaces;
 using BrireTo.SelmeVex.LDCommon.Properties;
 
 namespace BrireTo.SelmeVex.G4.Models

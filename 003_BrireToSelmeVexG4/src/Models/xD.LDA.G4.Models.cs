@@ -1,4 +1,5 @@
 using BrireTo.SelmeVex.LDCommon.Legacy;
+using Newtonsoft.Json.Linq;
 
 namespace BrireTo.SelmeVex.G4.Models
 {
@@ -19,5 +20,7 @@ namespace BrireTo.SelmeVex.G4.Models
             get;
             set;
         }
+
+        public abstract bool GetJSON(string command, byte[] body, string key, out JObject jsonObject);
     }
 }

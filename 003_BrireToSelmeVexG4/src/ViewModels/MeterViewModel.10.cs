@@ -1,7 +1,6 @@
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
-using BrireTo.SelmeVex.G4.Utilities.Configuration;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using Newtonsoft.Json;

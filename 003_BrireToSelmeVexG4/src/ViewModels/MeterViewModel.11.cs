@@ -22,6 +22,7 @@ using Catalog = BrireTo.SelmeVex.G4.Core.MeterCatalog;
 using LDResources = BrireTo.SelmeVex.LDCommon.Properties.Resources;
 
 using static BrireTo.SelmeVex.G4.Models.MeterModel;
+using ConnectionTypes = BrireTo.SelmeVex.G4.Core.ConnectionTypes;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;

@@ -10,9 +10,7 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.G4.Models;
-using BrireTo.SelmeVex.G4.UserControls;
 using BrireTo.SelmeVex.G4.ViewModels;
-using BrireTo.SelmeVex.G4.ViewModels.XyramMeter;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -26,12 +24,8 @@ using BrireTo.SelmeVex.G4.Utilities;
 using System.Windows.Media.Imaging;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using BrireTo.SelmeVex.LDCommon.Core;
-using WhiteNoise = BrireTo.SelmeVex.G4.Core.WhiteNoise;
-using PinkNoise = BrireTo.SelmeVex.G4.Core.PinkNoise;
-using WAVPlayer = BrireTo.SelmeVex.G4.Core.WAVPlayer;
 using System.Diagnostics;
 using BrireTo.SelmeVex.LDCommon.Legacy;
-using BrireTo.SelmeVex.G4.Helpers.Extensions;
 using System.Windows.Input;
 
 using CefSharp;
@@ -39,12 +33,10 @@ using CefSharp.Wpf;
 
 using Newtonsoft.Json;
 using Syncfusion.Windows.Shared;
-using EventPair = BrireTo.SelmeVex.G4.Models.BuffWOptomizerModel.EventPair;
 using Path = System.IO.Path;
 using System.ComponentModel.Design;
 using BrireTo.SelmeVex.LDWebSockets;
 using System.Security.Cryptography;
-using BrireTo.SelmeVex.G4.Views.XyramMeter;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {

@@ -14,7 +14,6 @@ using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using BrireTo.SelmeVex.G4.EventAggregator;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {

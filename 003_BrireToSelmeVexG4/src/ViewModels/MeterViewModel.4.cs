@@ -1,5 +1,4 @@
 using CefSharp;
-using BrireTo.SelmeVex.G4.Commands;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Models;

@@ -28,9 +28,6 @@ using BrireTo.SelmeVex.GalviLia.Models;
 using static BrireTo.SelmeVex.G4.Core.MeterUniqueId;
 using Syncfusion.Windows.Controls;
 using System.Windows.Automation;
-using BrireTo.SelmeVex.G4.FileUploadUtility;
-using BrireTo.SelmeVex.G4.Database;
-using BrireTo.SelmeVex.G4.DB;
 using BrireTo.Common.Translation;
 
 

@@ -16,7 +16,6 @@ using CefSharp.Wpf;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.G4.Models;
-using BrireTo.SelmeVex.G4.UserControls;
 using BrireTo.SelmeVex.G4.Views;
 using BrireTo.SelmeVex.LDCommon.Exceptions;
 using BrireTo.SelmeVex.LDCommon.Legacy;

@@ -1,4 +1,3 @@
-using BrireTo.SelmeVex.G4.Controllers;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;

@@ -2,7 +2,6 @@ using CefSharp;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
-using BrireTo.SelmeVex.G4.Views.Charts;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using Microsoft.WindowsAPICodePack.Dialogs;

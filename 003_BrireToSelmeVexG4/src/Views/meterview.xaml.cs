@@ -16,7 +16,6 @@ using System.Windows.Markup;
 using Newtonsoft.Json.Linq;
 using CefSharp.Wpf;
 
-using BrireTo.SelmeVex.G4.Base;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.G4.Dialogs;
