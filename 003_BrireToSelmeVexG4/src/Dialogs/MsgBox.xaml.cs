@@ -231,7 +231,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
             animation.Completed += (s, _) => Close();
 
-            this.BeginAnimation(DoubleAnimation.OpacityProperty, animation);
+            this.BeginAnimation(Window.OpacityProperty, animation);
 
             // Scale is animated to 0.9, which is its default, so the box settles back to its
             // resting scale while it fades.

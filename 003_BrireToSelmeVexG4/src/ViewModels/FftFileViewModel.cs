@@ -25,7 +25,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// <summary>
     /// Provides a view of an FFT file as a spreadsheet and as frequency and tonality charts.
     /// </summary>
-    public class FftFileViewModel : BaseViewModel
+    public partial class FftFileViewModel : BaseViewModel
     {
         public WorkbookView DataSpreadSheet;
         public List<Double> Frequencies;

@@ -449,14 +449,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     MeterStatusList = new ObservableCollection<SlmStatusItem>();
 
                     // empty entry placeholder
-                    fileListingEntry = new DataFileInfo(count: 0,
-                                                        meterId: null,
-                                                        name: "",
-                                                        size: 0,
-                                                        checksum: 0,
+                    fileListingEntry = new DataFileInfo(index: 0,
+                                                        icon: null,
+                                                        fileName: "",
+                                                        filesize: 0,
+                                                        datetime: 0,
                                                         mode: InstrumentMode.Stopped,
-                                                        date: "s",
-                                                        path: PathType.Internal);
+                                                        ext: "s",
+                                                        location: PathType.Internal);
 
                     SerialNumber = meterModel.SerialNumber;
                     ProgressAllFiles = 0;

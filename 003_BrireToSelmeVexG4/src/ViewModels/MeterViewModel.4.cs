@@ -652,8 +652,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         // The progress callback is empty. Wait blocks this thread
                                         // until the stream transfer finishes, and if the transfer
                                         // faulted it rethrows as an AggregateException.
-                                        meterModel.StreamDownload(file.Index, file.FileSize, downLoadFile, (complete, total) =>
+                                        meterModel.StreamDownload(file.Index, file.FileSize, downLoadFile, (state, bytesDownloaded, error) =>
                                         {
+                                            return true;
                                         }).Wait();
 
                                         // After the last file of an HVM100 download, the ASCII

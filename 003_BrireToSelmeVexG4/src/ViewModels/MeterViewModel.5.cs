@@ -440,7 +440,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     if (TimeSyncRequested) //we are cleaning up getting a file list
                     {
                         TimeSyncRequested = false;
-                        SetMeterTime();
+                        SetMeterTime(null);
                     }
                 }
             );

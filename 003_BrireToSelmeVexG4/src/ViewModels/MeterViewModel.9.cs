@@ -477,7 +477,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         var instant = zdt2.ToInstant();
                         var instant2 = zdt.ToInstant();
 
-                        Duration sub = instant - instant2;
+                        NodaTime.Duration sub = instant - instant2;
                         // Absolute gap in whole seconds, so the sign of the offset is lost.
                         delta = Math.Abs(sub.BclCompatibleTicks / TimeSpan.TicksPerSecond);
                     });
