@@ -526,7 +526,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         #region DownloadSelectedMeasFilesAsync
 
         /// <summary>
-        /// Writes the marked files into saveToFileName, overwriting it. Layout: a 4-byte file
+        /// Writes the marked files into PathName, overwriting it. Layout: a 4-byte file
         /// count, an 8-byte total size, one 4-byte index slot per file, then the file data in
         /// selection order. Returns false on timeout, cancellation or an I/O error.
         /// </summary>
@@ -537,11 +537,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             try
             {
                 // This query is deferred. Count, Sum and foreach each re-run the filter over
-                // measDataFileList, so the marks must not change during the download.
-                var markedForDownload = measDataFileList.Where(dataset => dataset.MarkedForDownload);
+                // MeasDataFileList, so the marks must not change during the download.
+                var markedForDownload = MeasDataFileList.Where(dataset => dataset.MarkedForDownload);
 
                 using (Stream downLoadFile = new FileStream(
-                            saveToFileName,
+                            PathName,
                             FileMode.Create,
                             FileAccess.ReadWrite))
                 {
