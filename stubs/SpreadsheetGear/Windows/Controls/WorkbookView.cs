@@ -1,6 +1,6 @@
 // Stand-in for SpreadsheetGear 2017 (SpreadsheetGear2017.Windows.WPF): the WorkbookView control. A
 // plain stand-in: it holds the workbook, its active sheet and the selection, and locks the workbook,
-// but draws no grid, so no editing events are raised; print preview shows nothing.
+// but draws no grid and takes no input, so none of its events is raised; print preview shows nothing.
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -41,22 +41,21 @@ namespace SpreadsheetGear.Windows.Controls
             {
                 activeWorkbook = value;
                 rangeSelection = null;
-                ActiveTabChanged?.Invoke(this, new ActiveTabChangedEventArgs(ActiveWorksheet));
             }
         }
 
         public IWorksheet ActiveWorksheet
         {
-            get { return activeWorkbook?.ActiveWorksheet; }
+            get { return (activeWorkbook as Workbook)?.ActiveWorksheet; }
             set
             {
-                if (value == null || !ReferenceEquals(value.Workbook, activeWorkbook))
+                var sheet = value as Worksheet;
+                if (sheet == null || !ReferenceEquals(sheet.Book, activeWorkbook))
                 {
                     throw new ArgumentException("The worksheet is not in the view's workbook.", nameof(value));
                 }
-                value.Select();
+                sheet.Select();
                 rangeSelection = null;
-                ActiveTabChanged?.Invoke(this, new ActiveTabChangedEventArgs(value));
             }
         }
 
@@ -65,7 +64,7 @@ namespace SpreadsheetGear.Windows.Controls
         {
             get
             {
-                if (rangeSelection == null || !ReferenceEquals(rangeSelection.Worksheet, ActiveWorksheet))
+                if (rangeSelection == null || !ReferenceEquals(((Range)rangeSelection).Sheet, ActiveWorksheet))
                 {
                     rangeSelection = ActiveWorksheet?.Cells["A1"];
                 }
