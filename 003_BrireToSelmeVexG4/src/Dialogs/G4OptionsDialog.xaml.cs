@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using Application = System.Windows.Application;
 using System.Windows.Controls;
 using BrireTo.SelmeVex.G4.ViewModels;
-using BrireTo.SelmeVex.LDCommon.Services;
 using Syncfusion.Windows.Tools.Controls;
 using System.Text.RegularExpressions;
 using System.Windows.Input;

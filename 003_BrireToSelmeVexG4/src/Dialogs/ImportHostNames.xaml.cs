@@ -1,4 +1,3 @@
-using BrireTo.SelmeVex.LDCommon.Components;
 using Microsoft.Win32;
 using System;
 using System.IO;

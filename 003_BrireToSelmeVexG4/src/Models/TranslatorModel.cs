@@ -9,7 +9,6 @@ namespace BrireTo.SelmeVex.G4.Models
     using BrireTo.SelmeVex.LDCommon.Core;
     using BrireTo.SelmeVex.LDCommon.Legacy;
     using BrireTo.SelmeVex.LDCommon.Properties;
-    using BrireTo.SelmeVex.LDCommon.Services;
     using BrireTo.SelmeVex.MelvaNia;
     using BrireTo.SelmeVex.LDTranslateManager;
     using BrireTo.SelmeVex.LDCommon.Utilities;

@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Utilities;
-using BrireTo.SelmeVex.LDCommon.Algorithms;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Mvvm;
 using BrireTo.SelmeVex.LDCommon.Utilities;

@@ -5,7 +5,6 @@ using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
-using BrireTo.SelmeVex.LDCommon.ViewModels;
 using BrireTo.SelmeVex.LDWebSockets;
 using Newtonsoft.Json.Linq;
 using Syncfusion.Windows.Shared;

@@ -5,7 +5,6 @@ using System.Dynamic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using FileCopier;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;

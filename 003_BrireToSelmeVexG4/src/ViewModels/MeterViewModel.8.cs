@@ -22,13 +22,11 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.Dialogs;
 using LDCommon = BrireTo.SelmeVex.LDCommon;
-using VRCustomDataTypes.Common;
 using BrireTo.SelmeVex.GalviLia.Models;
 
 using static BrireTo.SelmeVex.G4.Core.MeterUniqueId;
 using Syncfusion.Windows.Controls;
 using System.Windows.Automation;
-using BrireTo.Common.Translation;
 
 
 

@@ -14,7 +14,6 @@ namespace BrireTo.SelmeVex.G4.Views
 
     using CefSharp;
     using CefSharp.Wpf;
-    using BrireTo.SelmeVex.LDCommon.Dialogs;
     using BrireTo.SelmeVex.LDCommon.Legacy;
     using BrireTo.SelmeVex.LDCommon.Properties;
     using BrireTo.SelmeVex.LDCommon.Utilities;

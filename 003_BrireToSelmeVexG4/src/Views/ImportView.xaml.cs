@@ -1,7 +1,6 @@
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
-using BrireTo.SelmeVex.LDCommon.Models;
 
 namespace BrireTo.SelmeVex.G4.Views {
 	/// <summary>

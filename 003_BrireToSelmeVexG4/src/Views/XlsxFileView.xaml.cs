@@ -35,8 +35,6 @@ using DataFormats = System.Windows.DataFormats;
 using Extensions = BrireTo.SelmeVex.LDCommon.Helpers.Extensions;
 using IDataObject = System.Windows.IDataObject;
 using BrireTo.SelmeVex.LDCommon.MetaData;
-using BrireTo.SelmeVex.LDCommon.Reports;
-using BrireTo.SelmeVex.LDCommon.Common;
 using Window = System.Windows.Window;
 using static BrireTo.SelmeVex.G4.Utilities.Utility;
 using static BrireTo.SelmeVex.LDCommon.Graphics.ColorMap;
