@@ -17,7 +17,7 @@ using BrireTo.SelmeVex.G4.ViewModels;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using Microsoft.Win32;
-using Resources = BrireTo.SelmeVex.LDCommon.Properties.Resources;
+using LDResources = BrireTo.SelmeVex.LDCommon.Properties.Resources;
 
 namespace BrireTo.SelmeVex.G4
 {
@@ -124,7 +124,7 @@ namespace BrireTo.SelmeVex.G4
             if (tab == null || tab == SetupManager || !mainWindowViewModel.MeterCollection.Contains(tab))
                 return;
 
-            if (askFirst && MsgBox.Show(Resources.GIDS_ARE_YOU_SURE, tab.Header, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            if (askFirst && MsgBox.Show(LDResources.GIDS_ARE_YOU_SURE, tab.Header, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                 return;
 
             mainWindowViewModel.MeterCollection.Remove(tab);
@@ -295,11 +295,13 @@ namespace BrireTo.SelmeVex.G4
         /// </summary>
         private void MenuImportFolder_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new Microsoft.WindowsAPICodePack.Dialogs.CommonOpenFileDialog() { IsFolderPicker = true };
-            if (dlg.ShowDialog() != Microsoft.WindowsAPICodePack.Dialogs.CommonFileDialogResult.Ok)
-                return;
-
-            string folder = dlg.FileName;
+            string folder;
+            using (var dlg = new System.Windows.Forms.FolderBrowserDialog() { SelectedPath = App.DefFilesPath })
+            {
+                if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+                    return;
+                folder = dlg.SelectedPath;
+            }
             int port = App.GetNextAvailablePort();
             ImportViewModel import = new ImportViewModel(Path.GetFileName(folder));
             ShowTab(import);
@@ -389,7 +391,7 @@ namespace BrireTo.SelmeVex.G4
 
         private void MenuInstallLicense_Click(object sender, RoutedEventArgs e)
         {
-            LicenseManager.InstallLicense();
+            Utilities.LicenseManager.InstallLicense();
             if (App.LicenseMgr != null)
                 MainWindowViewModel.HvmLicenseValid = App.LicenseMgr.CheckHvmLicense(true);
         }
@@ -450,7 +452,7 @@ namespace BrireTo.SelmeVex.G4
         {
             if (upgradeInProgress)
             {
-                MsgBox.Show(Resources.GIDS_upgradeInProgress, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                MsgBox.Show(LDResources.GIDS_upgradeInProgress, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 e.Cancel = true;
                 return;
             }

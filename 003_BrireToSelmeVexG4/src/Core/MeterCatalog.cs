@@ -232,7 +232,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     foundSomething = false;
                 }
             }
-            if (model != MeterType.UNKNOWN)
+            if (model != MeterType.Unknown)
             {
                 // All 831 variants are treated as one model, and all LxT variants as one, by
                 // substring match on the enum name.

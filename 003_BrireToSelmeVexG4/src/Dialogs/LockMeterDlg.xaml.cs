@@ -60,7 +60,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         private void Upload_Button_Click(object sender, RoutedEventArgs e)
         {
             // Index 0 and no selection (-1) both fall through to NOT_LOCKED.
-            LockMode mode = LockMode.NOT_LOCKED;
+            LockMode mode = LockMode.Unlocked;
             switch (cBxLockMode.SelectedIndex)
             {
                 case 1:

@@ -145,7 +145,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
             // callback stops the stream on the first error.
             value = (double)downloaded / (double)fileSize;
             OnPropertyChanged("Value");
-            result = (error == LDError.NoError);
+            result = (error == LDError.LDERR_NoError);
             return result;
           }).Wait();
         }

@@ -93,7 +93,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // The version check uses string comparison, so it only holds while
                             // both versions keep the same digit layout. For example, "2.29" and
                             // "2.1" pass, and "2.301" does not.
-                            if (result == LDError.NoError && intVer.CompareTo("2.29") <= 0)
+                            if (result == LDError.LDERR_NoError && intVer.CompareTo("2.29") <= 0)
                             {
                                 UpgradeRequired = true;
                                 // Switches to upgrade mode and marks the view as closing.
@@ -474,7 +474,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // A calibration-history read failure after a good connect closes the
                             // whole connection instead of leaving a half-loaded view.
                             refreshCalError = UpdateCalHistoryLog(meterModel);
-                            if (refreshCalError != LDError.NoError)
+                            if (refreshCalError != LDError.LDERR_NoError)
                             {
                                 App.Messenger.NotifyColleagues("Close the Cancel Connection Dialog", "");
                                 MsgBox.Show(

@@ -1,8 +1,11 @@
+using System;
+using System.Net;
 using System.Text;
 
 using Newtonsoft.Json.Linq;
 
 using BrireTo.SelmeVex.G4.Models;
+using BrireTo.SelmeVex.G4.Utilities;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
@@ -42,6 +45,29 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 catch
                 {
                 }
+            }
+        }
+
+        /// <summary>
+        /// Deletes one file the meter serves under its REST path (e.g. "/Data/x.ldbin"); a failure
+        /// is logged.
+        /// </summary>
+        public void DeleteFiles(string filePath)
+        {
+            try
+            {
+                var request = (HttpWebRequest)WebRequest.Create(BaseUrl + filePath);
+                request.Method = "DELETE";
+                request.Timeout = 5000;
+                if (!string.IsNullOrEmpty(meterModel.SessionCookie))
+                    request.Headers.Add("Cookie", meterModel.SessionCookie);
+                using (request.GetResponse())
+                {
+                }
+            }
+            catch (Exception ex)
+            {
+                LogFile.WriteLog($"Deleting {filePath} from meter {SerialNumber} failed: {ex.Message}");
             }
         }
 

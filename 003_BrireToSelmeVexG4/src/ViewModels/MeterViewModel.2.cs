@@ -79,7 +79,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			previousFileCount = 0;
 			previousPreamp = "";
 
-            lockMode = LockMode.Open;
+            lockMode = LockMode.Unlocked;
 			lostConnectionCounter = 0;
 
             IsAudCalMode = false;
@@ -642,7 +642,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 		// Read the IP string and convert value to LDC string 
 		private LDError getINTVersion(out string version)
 		{
-			LDError result = LDError.SUCCESS;
+			LDError result = LDError.LDERR_NoError;
 			var endpoint = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
 			version = "0";
 
@@ -651,7 +651,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				try { page.Connect(endpoint); }
 				catch { result = LDError.NET_ServerOffLine; }
 
-				if (result == LDError.SUCCESS)
+				if (result == LDError.LDERR_NoError)
 				{
 					// The command is the 32-bit value 0x13 (19) sent least significant byte first.
 					// That is the order BinaryReader uses for the reply integers.
@@ -668,7 +668,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				}
 
 				// Reply format is int error (0 = success), int length, bytes for ascii msg
-				if (result == LDError.SUCCESS)
+				if (result == LDError.LDERR_NoError)
 				{
 					try
 					{
@@ -679,7 +679,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 								try
 								{
 									int error = br.ReadInt32();
-									if (error == (int)LDError.SUCCESS)
+									if (error == (int)LDError.LDERR_NoError)
 									{
 										int count = br.ReadInt32();
 										if (count > 0)

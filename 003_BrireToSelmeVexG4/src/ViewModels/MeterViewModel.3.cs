@@ -401,7 +401,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         private LDError UpdateCalHistoryLog(MeterModel meter)
         {
-            LDError error = LDError.NoError;
+            LDError error = LDError.LDERR_NoError;
             IList<Calibration> calibrations = new List<Calibration>();
             PreampType maxPreampType;
             CalHistory2_t ch;
@@ -423,7 +423,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             error = rtn.Item1;
             ch = rtn.Item2;
 
-            if (error == LDError.NoError)
+            if (error == LDError.LDERR_NoError)
             {
                 // A null type array means no calibration history. Empty slots are those whose
                 // calibrationDate is 0 or less, and they are skipped.
@@ -443,7 +443,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 string preampName = SlmLegacy.GetPreampName(meter.MeterType, (PreampType)calData.preampType);
                                 // Audio calibrations carry no standard level, so 0 is passed.
                                 float standardLvl = 0f;
-                                Calibration cal = new Calibration(CalibrationType.AudioCal, preampName, meter.Model, meter.SerialNumber, calData, standardLvl);
+                                Calibration cal = new Calibration(CalibrationType.LegacyCalibration, preampName, meter.Model, meter.SerialNumber, calData, standardLvl);
                                 calibrations.Add(cal);
                             }
                         }
@@ -457,7 +457,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     error = rtn2.Item1;
                     CalCheckHistory_t ch2 = rtn2.Item2;
 
-                    if (error == LDError.NoError && ch2.data != null)
+                    if (error == LDError.LDERR_NoError && ch2.data != null)
                     {
                         for (int his = 0; his < SlmConstants.CalHists; his++)
                         {
@@ -469,7 +469,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                                 string preampName = SlmLegacy.GetPreampName(meter.MeterType, (PreampType)calData2.preampType);
                                 float standardLvl = ch2.standardLevel[his];
-                                Calibration cal = new Calibration(CalibrationType.CalCheck, preampName, meter.Model, meter.SerialNumber, calData2, standardLvl);
+                                Calibration cal = new Calibration(CalibrationType.LegacyCalCheck, preampName, meter.Model, meter.SerialNumber, calData2, standardLvl);
                                 calibrations.Add(cal);
                             }
                         }

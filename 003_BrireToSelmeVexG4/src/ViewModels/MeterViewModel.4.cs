@@ -327,7 +327,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var success = true;
             bool downloadSuccess = false;
             string fullPathFile = string.Empty;
-            LDError zModemResult = LDError.SLM_ERROR_NONE;
+            LDError zModemResult = LDError.LDERR_NoError;
             MainWindow.summaryDialogShown = false;
             PathName = "";
             DownloadCancelled = false;

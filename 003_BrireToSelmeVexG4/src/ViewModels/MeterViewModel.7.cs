@@ -265,7 +265,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             default:
                                 // An unrecognised mode keeps the previous text if there is one,
                                 // and hides the calibrate tab.
-                                if(string.IsNullOrEmpty(statusItem.Value))
+                                if(string.IsNullOrEmpty(statusItem.Value as string))
                                 { 
                                     statusItem.Value = "UNKNOWN";
                                 }
@@ -302,7 +302,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     // processed before continuing.
                     if(statusItem.Value != previousMeterMode && !meterModel.IsHVM())
                     {
-                        previousMeterMode = statusItem.Value;
+                        previousMeterMode = (string)statusItem.Value;
 
                         isDirty = true;
 
@@ -575,13 +575,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         idx = statusItem.Value.IndexOf("USB");
                         if(idx > 0)
                         {
-                            if(idx < statusItem.Value.Length)
+                            if(idx < ((string)statusItem.Value).Length)
                                 statusItem.Value = statusItem.Value.Remove(0, idx);
                         }
                         idx = statusItem.Value.LastIndexOf(";");
                         if(idx > 0)
                         {
-                            if(idx < statusItem.Value.Length)
+                            if(idx < ((string)statusItem.Value).Length)
                                 statusItem.Value = statusItem.Value.Remove(idx);
                         }
                         statusItem.Value = statusItem.Value.Replace(";", ", ");
@@ -830,15 +830,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                             break;
                                         case 1:
                                             statusItem.Value = Resources.GIDS_LOCKED_MANUAL;
-                                            lockMode = LockMode.Manual;
+                                            lockMode = LockMode.LOCKED_MANUAL;
                                             break;
                                         case 2:
                                             statusItem.Value = Resources.GIDS_LOCKED_AUTO;
-                                            lockMode = LockMode.Auto;
+                                            lockMode = LockMode.LOCKED_AUTO;
                                             break;
                                         case 3:
                                             statusItem.Value = Resources.GIDS_LOCKED_FULLY;
-                                            lockMode = LockMode.FullyLocked;
+                                            lockMode = LockMode.LOCKED_FULLY;
                                             break;
                                     }
                                 }

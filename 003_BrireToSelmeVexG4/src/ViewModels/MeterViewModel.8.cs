@@ -25,7 +25,6 @@ using LDCommon = BrireTo.SelmeVex.LDCommon;
 using BrireTo.SelmeVex.GalviLia.Models;
 
 using static BrireTo.SelmeVex.G4.Core.MeterUniqueId;
-using Syncfusion.Windows.Controls;
 using System.Windows.Automation;
 
 

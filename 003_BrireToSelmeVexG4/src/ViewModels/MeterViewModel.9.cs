@@ -163,11 +163,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // screens; the settings are kept so they can be written back at the end.
                 GetLockSettingsFromMeter(delegate (LockModel settings)
                 {
-                    if (settings.LockingMode != LockMode.Off)
+                    if (settings.LockingMode != LockMode.Unlocked)
                     {
                         meterLocked = true;
                         lockSettings = settings;
-                        SendLockSettingsToMeter(LockMode.Off, settings.UnlockCode, settings.CalWhenLocked);
+                        SendLockSettingsToMeter(LockMode.Unlocked, settings.UnlockCode, settings.CalWhenLocked);
                     }
                 });
 

@@ -25,7 +25,6 @@ using Newtonsoft.Json.Linq;
 using NodaTime;
 using NodaTime.TimeZones;
 using SpreadsheetGear;
-using Syncfusion.Tools.Shared.Helper;
 
 
 namespace BrireTo.SelmeVex.G4.ViewModels {

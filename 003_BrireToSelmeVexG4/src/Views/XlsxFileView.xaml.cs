@@ -11,7 +11,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SpreadsheetGear;
 using SpreadsheetGear.Windows.Controls;
-using Syncfusion.Windows.Charts;
 using Syncfusion.Windows.Shared;
 using Syncfusion.Windows.Tools.Controls;
 using System;

@@ -936,7 +936,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     {
                         // Mode changes are blocked while audio is streaming, while a download
                         // panel is showing, or while the meter is locked in any way.
-                        if (viewModel.IsAudioStreamingActive || this.DownloadStatusPanel.Visibility == Visibility.Visible || viewModel.lockMode != LockMode.UNLOCKED)
+                        if (viewModel.IsAudioStreamingActive || this.DownloadStatusPanel.Visibility == Visibility.Visible || viewModel.lockMode != LockMode.Unlocked)
                         {
                             viewModel.SlmModeButtonTooltip = BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_CANT_CHANGE_MODE_WHEN_LOCKED;
                             viewModel.FftModeButtonTooltip = BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_CANT_CHANGE_MODE_WHEN_LOCKED;
@@ -1823,7 +1823,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     this.viewModel.LangUrl = "/" + BrireTo.SelmeVex.G4.Core.Lang.Language;
                     switch (viewModel.meterModel.MeterType)
                     {
-                        case MeterType.ModelHVM200:
+                        case MeterType.HVM200:
                             {
                                 subPath = "/Awesome.html?g4=true&meter";
                                 // Navigation is needed only when the browser is not already on the
@@ -1835,8 +1835,8 @@ namespace BrireTo.SelmeVex.G4.Views
                                 this.ScreengrabberScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
                             }
                             break;
-                        case MeterType.ModelHVM100:
-                        case MeterType.ModelHVM300:
+                        case MeterType.HVM100:
+                        case MeterType.HVM300:
                             {
                                 subPath = "/HVM/StreamingData.html?g4=true&meter" + zoomInit + "&" + Enum.GetName(typeof(MeterType), viewModel.meterModel.MeterType);
                                 reload = !myScreengrabberWebView.Address.Contains("StreamingData.html");
@@ -1849,7 +1849,7 @@ namespace BrireTo.SelmeVex.G4.Views
                                 this.ScreengrabberScroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
                             }
                             break;
-                        case MeterType.Model831C:
+                        case MeterType.M831C:
                             {
                                 subPath = "/ScreenGrabber.html?g4=true" + zoomInit;
                                 reload = !myScreengrabberWebView.Address.Contains("ScreenGrabber.html");
@@ -1857,9 +1857,9 @@ namespace BrireTo.SelmeVex.G4.Views
                                 viewModel.LangUrl = string.Empty;
                             }
                             break;
-                        case MeterType.ModelLxT:
-                        case MeterType.Model831:
-                        case MeterType.ModelLxTII:
+                        case MeterType.LxT:
+                        case MeterType.M831:
+                        case MeterType.LxTII:
                         default:
                             {
                                 subPath = "/ScreenGrabber.html?g4=true" + zoomInit;
