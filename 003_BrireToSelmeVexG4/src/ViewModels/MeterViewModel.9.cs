@@ -1,9 +1,7 @@
-using Infralution.Licensing;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using NodaTime;
 using NodaTime.TimeZones;
 using Syncfusion.Windows.Tools.Controls;
-using Microsoft.WindowsAPICodePack.Shell;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web;
@@ -16,7 +14,6 @@ using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using BrireTo.SelmeVex.LDOgg;
 using NAudio.Wave;
-using SpreadsheetGear.Data;
 using System;
 using System.Diagnostics;
 using System.Globalization;
