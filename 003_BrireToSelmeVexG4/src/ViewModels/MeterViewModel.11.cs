@@ -5,7 +5,6 @@ using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
-using BrireTo.SelmeVex.LDCommon.ViewModels;
 using BrireTo.SelmeVex.LDWebSockets;
 using Newtonsoft.Json.Linq;
 using Syncfusion.Windows.Shared;
@@ -22,6 +21,7 @@ using Catalog = BrireTo.SelmeVex.G4.Core.MeterCatalog;
 using LDResources = BrireTo.SelmeVex.LDCommon.Properties.Resources;
 
 using static BrireTo.SelmeVex.G4.Models.MeterModel;
+using ConnectionTypes = BrireTo.SelmeVex.G4.Core.ConnectionTypes;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using MessageBoxResult = System.Windows.MessageBoxResult;
@@ -93,7 +93,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // The version check uses string comparison, so it only holds while
                             // both versions keep the same digit layout. For example, "2.29" and
                             // "2.1" pass, and "2.301" does not.
-                            if (result == LDError.NoError && intVer.CompareTo("2.29") <= 0)
+                            if (result == LDError.LDERR_NoError && intVer.CompareTo("2.29") <= 0)
                             {
                                 UpgradeRequired = true;
                                 // Switches to upgrade mode and marks the view as closing.
@@ -448,14 +448,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     MeterStatusList = new ObservableCollection<SlmStatusItem>();
 
                     // empty entry placeholder
-                    fileListingEntry = new DataFileInfo(count: 0,
-                                                        meterId: null,
-                                                        name: "",
-                                                        size: 0,
-                                                        checksum: 0,
+                    fileListingEntry = new DataFileInfo(index: 0,
+                                                        icon: null,
+                                                        fileName: "",
+                                                        filesize: 0,
+                                                        datetime: 0,
                                                         mode: InstrumentMode.Stopped,
-                                                        date: "s",
-                                                        path: PathType.Internal);
+                                                        ext: "s",
+                                                        location: PathType.Internal);
 
                     SerialNumber = meterModel.SerialNumber;
                     ProgressAllFiles = 0;
@@ -474,7 +474,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             // A calibration-history read failure after a good connect closes the
                             // whole connection instead of leaving a half-loaded view.
                             refreshCalError = UpdateCalHistoryLog(meterModel);
-                            if (refreshCalError != LDError.NoError)
+                            if (refreshCalError != LDError.LDERR_NoError)
                             {
                                 App.Messenger.NotifyColleagues("Close the Cancel Connection Dialog", "");
                                 MsgBox.Show(
@@ -525,7 +525,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         #region DownloadSelectedMeasFilesAsync
 
         /// <summary>
-        /// Writes the marked files into saveToFileName, overwriting it. Layout: a 4-byte file
+        /// Writes the marked files into PathName, overwriting it. Layout: a 4-byte file
         /// count, an 8-byte total size, one 4-byte index slot per file, then the file data in
         /// selection order. Returns false on timeout, cancellation or an I/O error.
         /// </summary>
@@ -536,11 +536,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             try
             {
                 // This query is deferred. Count, Sum and foreach each re-run the filter over
-                // measDataFileList, so the marks must not change during the download.
-                var markedForDownload = measDataFileList.Where(dataset => dataset.MarkedForDownload);
+                // MeasDataFileList, so the marks must not change during the download.
+                var markedForDownload = MeasDataFileList.Where(dataset => dataset.MarkedForDownload);
 
                 using (Stream downLoadFile = new FileStream(
-                            saveToFileName,
+                            PathName,
                             FileMode.Create,
                             FileAccess.ReadWrite))
                 {

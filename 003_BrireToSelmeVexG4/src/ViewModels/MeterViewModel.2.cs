@@ -5,14 +5,11 @@ using System.Dynamic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using FileCopier;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.G4.Models;
-using BrireTo.SelmeVex.G4.UserControls;
 using BrireTo.SelmeVex.G4.ViewModels;
-using BrireTo.SelmeVex.G4.ViewModels.XyramMeter;
 using Newtonsoft.Json.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -26,12 +23,8 @@ using BrireTo.SelmeVex.G4.Utilities;
 using System.Windows.Media.Imaging;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using BrireTo.SelmeVex.LDCommon.Core;
-using WhiteNoise = BrireTo.SelmeVex.G4.Core.WhiteNoise;
-using PinkNoise = BrireTo.SelmeVex.G4.Core.PinkNoise;
-using WAVPlayer = BrireTo.SelmeVex.G4.Core.WAVPlayer;
 using System.Diagnostics;
 using BrireTo.SelmeVex.LDCommon.Legacy;
-using BrireTo.SelmeVex.G4.Helpers.Extensions;
 using System.Windows.Input;
 
 using CefSharp;
@@ -39,12 +32,10 @@ using CefSharp.Wpf;
 
 using Newtonsoft.Json;
 using Syncfusion.Windows.Shared;
-using EventPair = BrireTo.SelmeVex.G4.Models.BuffWOptomizerModel.EventPair;
 using Path = System.IO.Path;
 using System.ComponentModel.Design;
 using BrireTo.SelmeVex.LDWebSockets;
 using System.Security.Cryptography;
-using BrireTo.SelmeVex.G4.Views.XyramMeter;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
 {
@@ -88,7 +79,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			previousFileCount = 0;
 			previousPreamp = "";
 
-            lockMode = LockMode.Open;
+            lockMode = LockMode.Unlocked;
 			lostConnectionCounter = 0;
 
             IsAudCalMode = false;
@@ -444,7 +435,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 			if (postMsg && !String.IsNullOrEmpty(message))
 			{
-				MsgBox.Show(message, LDCommon.Properties.Resources.GIDS_INFO, allowDontShow: MsgBox.DontShowList.ShowAlways);
+				MsgBox.Show(message, LDCommon.Properties.Resources.GIDS_INFO, dontShow: MsgBox.DontShowList.ShowAlways);
 			}
 
 			return message;
@@ -651,7 +642,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 		// Read the IP string and convert value to LDC string 
 		private LDError getINTVersion(out string version)
 		{
-			LDError result = LDError.SUCCESS;
+			LDError result = LDError.LDERR_NoError;
 			var endpoint = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
 			version = "0";
 
@@ -660,7 +651,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				try { page.Connect(endpoint); }
 				catch { result = LDError.NET_ServerOffLine; }
 
-				if (result == LDError.SUCCESS)
+				if (result == LDError.LDERR_NoError)
 				{
 					// The command is the 32-bit value 0x13 (19) sent least significant byte first.
 					// That is the order BinaryReader uses for the reply integers.
@@ -677,7 +668,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				}
 
 				// Reply format is int error (0 = success), int length, bytes for ascii msg
-				if (result == LDError.SUCCESS)
+				if (result == LDError.LDERR_NoError)
 				{
 					try
 					{
@@ -688,7 +679,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 								try
 								{
 									int error = br.ReadInt32();
-									if (error == (int)LDError.SUCCESS)
+									if (error == (int)LDError.LDERR_NoError)
 									{
 										int count = br.ReadInt32();
 										if (count > 0)

@@ -1,5 +1,4 @@
 using CefSharp;
-using BrireTo.SelmeVex.G4.Commands;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Models;
@@ -328,7 +327,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var success = true;
             bool downloadSuccess = false;
             string fullPathFile = string.Empty;
-            LDError zModemResult = LDError.SLM_ERROR_NONE;
+            LDError zModemResult = LDError.LDERR_NoError;
             MainWindow.summaryDialogShown = false;
             PathName = "";
             DownloadCancelled = false;
@@ -653,8 +652,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         // The progress callback is empty. Wait blocks this thread
                                         // until the stream transfer finishes, and if the transfer
                                         // faulted it rethrows as an AggregateException.
-                                        meterModel.StreamDownload(file.Index, file.FileSize, downLoadFile, (complete, total) =>
+                                        meterModel.StreamDownload(file.Index, file.FileSize, downLoadFile, (state, bytesDownloaded, error) =>
                                         {
+                                            return true;
                                         }).Wait();
 
                                         // After the last file of an HVM100 download, the ASCII

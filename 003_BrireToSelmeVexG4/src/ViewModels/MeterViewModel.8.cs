@@ -22,16 +22,10 @@ using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.Dialogs;
 using LDCommon = BrireTo.SelmeVex.LDCommon;
-using VRCustomDataTypes.Common;
 using BrireTo.SelmeVex.GalviLia.Models;
 
 using static BrireTo.SelmeVex.G4.Core.MeterUniqueId;
-using Syncfusion.Windows.Controls;
 using System.Windows.Automation;
-using BrireTo.SelmeVex.G4.FileUploadUtility;
-using BrireTo.SelmeVex.G4.Database;
-using BrireTo.SelmeVex.G4.DB;
-using BrireTo.Common.Translation;
 
 
 

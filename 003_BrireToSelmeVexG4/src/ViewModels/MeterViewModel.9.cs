@@ -7,14 +7,11 @@ using Newtonsoft.Json.Linq;
 using System.Web;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
-using BrireTo.SelmeVex.G4.HeatMap;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.Views;
-using BrireTo.SelmeVex.LDCommon.Enums;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
-using BrireTo.SelmeVex.LDCommon.Websocket;
 using BrireTo.SelmeVex.LDOgg;
 using NAudio.Wave;
 using System;
@@ -32,9 +29,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Exception = System.Exception;
-using BrireTo.SelmeVex.G4.Services;
-using BrireTo.SelmeVex.G4.Messengers;
-using BrireTo.SelmeVex.G4.Common;
 using System.Windows.Media.Animation;
 using SpreadsheetGear;
 using Rectangle = System.Drawing.Rectangle;
@@ -166,11 +160,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // screens; the settings are kept so they can be written back at the end.
                 GetLockSettingsFromMeter(delegate (LockModel settings)
                 {
-                    if (settings.LockingMode != LockMode.Off)
+                    if (settings.LockingMode != LockMode.Unlocked)
                     {
                         meterLocked = true;
                         lockSettings = settings;
-                        SendLockSettingsToMeter(LockMode.Off, settings.UnlockCode, settings.CalWhenLocked);
+                        SendLockSettingsToMeter(LockMode.Unlocked, settings.UnlockCode, settings.CalWhenLocked);
                     }
                 });
 
@@ -478,7 +472,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         var instant = zdt2.ToInstant();
                         var instant2 = zdt.ToInstant();
 
-                        Duration sub = instant - instant2;
+                        NodaTime.Duration sub = instant - instant2;
                         // Absolute gap in whole seconds, so the sign of the offset is lost.
                         delta = Math.Abs(sub.BclCompatibleTicks / TimeSpan.TicksPerSecond);
                     });

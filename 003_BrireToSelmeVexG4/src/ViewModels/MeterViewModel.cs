@@ -16,19 +16,15 @@ using CefSharp.Wpf;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.G4.Models;
-using BrireTo.SelmeVex.G4.UserControls;
 using BrireTo.SelmeVex.G4.Views;
-using BrireTo.SelmeVex.LDCommon.Exceptions;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Mvvm;
 using BrireTo.SelmeVex.LDWebSockets;
-using BrireTo.WavReader;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NodaTime;
 using NodaTime.TimeZones;
 using SpreadsheetGear;
-using Syncfusion.Tools.Shared.Helper;
 
 
 namespace BrireTo.SelmeVex.G4.ViewModels {

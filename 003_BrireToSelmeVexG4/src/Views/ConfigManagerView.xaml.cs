@@ -14,7 +14,6 @@ namespace BrireTo.SelmeVex.G4.Views
 
     using CefSharp;
     using CefSharp.Wpf;
-    using BrireTo.SelmeVex.LDCommon.Dialogs;
     using BrireTo.SelmeVex.LDCommon.Legacy;
     using BrireTo.SelmeVex.LDCommon.Properties;
     using BrireTo.SelmeVex.LDCommon.Utilities;
@@ -621,8 +620,8 @@ namespace BrireTo.SelmeVex.G4.Views
             newName = null;
             int numMsgLines = 1;
             string unsaved = "";
-            string destName = destination.Manager == PropertyState.SourceManager.PC ? "PC" : "Meter";
-            string sourName = source.Manager == PropertyState.SourceManager.PC ? "PC" : "Meter";
+            string destName = destination.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
+            string sourName = source.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
 
             if (source.CurrentState == PropertyState.State.Changed)
             {
