@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
 using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Helpers;
@@ -442,10 +441,29 @@ namespace BrireTo.SelmeVex.G4
                 if (RegistryAccess.Get<bool>("Options", "AutoOpenAudCalTab", false))
                     OpenAudCalTab();
 
-                // The notice is shown once the window and the Setup Manager have started.
                 if (RegistryAccess.Get<bool>("Options", "NotifyOfCalDue", false))
-                    Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => mainWindowViewModel.GenerateAndDisplayCalDueReport()));
+                    ShowCalDueNotice();
             }
+        }
+
+        /// <summary>
+        /// Asks the Setup Manager's database for the audiometers whose calibration falls due within
+        /// the notification window and, when there are any, shows them.
+        /// </summary>
+        private void ShowCalDueNotice()
+        {
+            MeterModel setupManagerDB = new MeterModel()
+            {
+                IpAddress = "localhost",
+                DownloadPort = App.SetupManagerPort,
+                HttpLdRootUri = string.Format("http://localhost:{0}", App.SetupManagerPort),
+                ConnectionType = MeterModel.ConnectionTypes.Direct
+            };
+            Task.Run(() => DataBaseSync.GenerateCalDueReport(setupManagerDB)).ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion && t.Result.Customers.Count > 0)
+                    new AudCalDueNotificationDlg() { DataContext = t.Result, Owner = this }.ShowDialog();
+            }, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)

@@ -236,6 +236,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 lastOptionsFileName = FilePathName;
             else if (FwUpgChkBoxSelected)
                 lastFirmwareFileName = FilePathName;
+            else
+                lastIntEtFileName = FilePathName;
             RegistryAccess.Set<string>(RegKey, "LastFirmwareFile", lastFirmwareFileName ?? string.Empty);
             RegistryAccess.Set<string>(RegKey, "LastOptionsFile", lastOptionsFileName ?? string.Empty);
             RegistryAccess.Set<string>(RegKey, "LastIntEtFile", lastIntEtFileName ?? string.Empty);
