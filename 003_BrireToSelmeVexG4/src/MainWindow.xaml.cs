@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,6 +14,7 @@ using BrireTo.SelmeVex.G4.Helpers;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.G4.ViewModels;
+using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using Microsoft.Win32;
@@ -501,6 +503,8 @@ namespace BrireTo.SelmeVex.G4
         /// <summary>
         /// Runs the export App.OnStartup queued, writes the export log, and ends G4. Each parameter
         /// list holds (export tag, value), (input tag, file or folder), (destination tag, folder).
+        /// Spreadsheets come from the translator in its command-line mode; sound records are the
+        /// recordings inside .ldbin files.
         /// </summary>
         private async void RunCommandLineExport()
         {
@@ -511,7 +515,7 @@ namespace BrireTo.SelmeVex.G4
             else if (App.ExportXmlRecords) parms = App.ExportXmlParms;
             else parms = App.ExportUsbParms;
 
-            string format = App.ExportXlsxRecords ? "xlsx" : parms[0].Item2.ToLower();
+            string format = audio ? "audio" : App.ExportXlsxRecords ? "xlsx" : parms[0].Item2.ToLower();
             string input = parms[1].Item2;
             string destFolder = !string.IsNullOrEmpty(parms[2].Item2) ? parms[2].Item2 : (audio ? App.AudioOutputFileFolder : App.DefXlsFilePath);
             if (!destFolder.EndsWith("\\"))
@@ -520,23 +524,25 @@ namespace BrireTo.SelmeVex.G4
             Action<string> log = audio ? (Action<string>)(s => LogFile.WriteAudioExportLog(s)) : (s => LogFile.WriteFileExportLog(s));
             log($"Export {string.Join(" ", parms.Select(p => p.Item1 + " " + p.Item2))}");
 
-            if (format != "xlsx")
+            if (format != "xlsx" && format != "audio")
             {
-                // Only spreadsheets are written by G4's translator; the other formats have no
+                // Only spreadsheets and sound records are written by G4; the other formats have no
                 // exporter in this program.
                 log($"Export format '{format}' is not available; nothing was exported.");
             }
             else
             {
                 IEnumerable<string> files = Directory.Exists(input)
-                    ? Directory.GetFiles(input).Where(f => FileTypeOf(f) != null && FileTypeOf(f) != ExportFileType.Xlsx)
+                    ? Directory.GetFiles(input).Where(f => audio ? FileTypeOf(f) == ExportFileType.Bin : FileTypeOf(f) != null && FileTypeOf(f) != ExportFileType.Xlsx)
                     : new[] { input };
                 Directory.CreateDirectory(destFolder);
                 foreach (string file in files)
                 {
                     try
                     {
-                        IList<string> written = await TranslateAndLoadFile(file, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true);
+                        IList<string> written = audio
+                            ? await Task.Run(() => ExportSoundRecords(file, destFolder))
+                            : await TranslateAndLoadFile(file, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true);
                         log(written.Count > 0 ? $"{file} -> {string.Join(", ", written)}" : $"{file}: nothing exported");
                     }
                     catch (Exception ex)
@@ -546,6 +552,48 @@ namespace BrireTo.SelmeVex.G4
                 }
             }
             Application.Current.Shutdown();
+        }
+
+        /// <summary>
+        /// Writes every sound record of an .ldbin file into the folder, named by
+        /// App.AudioFileNamePattern: $F the data file's name, $S the meter's serial number, $T the
+        /// recording's name, $Y $M $D $h $m $s its start, and ".##" the extension of its format
+        /// (.wav or .ogg).
+        /// </summary>
+        private IList<string> ExportSoundRecords(string fileName, string destFolder)
+        {
+            var written = new List<string>();
+            bool display = false, export = false;
+            if (FileTypeOf(fileName) != ExportFileType.Bin
+                || !translatorModel.TranslateFile(fileName, ExportFileType.Bin, out IList<object> records, out bool cancel, ref display, ref export)
+                || cancel || records == null)
+                return written;
+
+            foreach (SlmRecord record in records.OfType<SlmRecord>())
+            {
+                if (record.SessionLog == null)
+                    continue;
+                foreach (SoundRecord sound in record.SessionLog.AudioData)
+                {
+                    if (sound.Data == null || sound.Data.Length < 4)
+                        continue;
+                    DateTime start = SlmConstants.Epoch.AddSeconds(sound.TimeStamp);
+                    string ext = Encoding.ASCII.GetString(sound.Data, 0, 4) == "OggS" ? ".ogg" : ".wav";
+                    string name = App.AudioFileNamePattern
+                        .Replace("$F", Path.GetFileNameWithoutExtension(fileName))
+                        .Replace("$S", record.SerialNumber.ToString())
+                        .Replace("$T", sound.Name ?? string.Empty)
+                        .Replace("$Y", start.Year.ToString("D4")).Replace("$M", start.Month.ToString("D2")).Replace("$D", start.Day.ToString("D2"))
+                        .Replace("$h", start.Hour.ToString("D2")).Replace("$m", start.Minute.ToString("D2")).Replace("$s", start.Second.ToString("D2"))
+                        .Replace(".##", ext);
+                    foreach (char c in Path.GetInvalidFileNameChars())
+                        name = name.Replace(c, '_');
+                    string path = destFolder + name;
+                    File.WriteAllBytes(path, sound.Data);
+                    written.Add(path);
+                }
+            }
+            return written;
         }
         #endregion
     }
