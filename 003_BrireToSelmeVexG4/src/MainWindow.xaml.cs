@@ -504,7 +504,7 @@ namespace BrireTo.SelmeVex.G4
         /// Runs the export App.OnStartup queued, writes the export log, and ends G4. Each parameter
         /// list holds (export tag, value), (input tag, file or folder), (destination tag, folder).
         /// Spreadsheets come from the translator in its command-line mode; sound records are the
-        /// recordings inside .ldbin files.
+        /// recordings inside .ldbin files; a USB export reads an instrument's data folder.
         /// </summary>
         private async void RunCommandLineExport()
         {
@@ -524,10 +524,17 @@ namespace BrireTo.SelmeVex.G4
             Action<string> log = audio ? (Action<string>)(s => LogFile.WriteAudioExportLog(s)) : (s => LogFile.WriteFileExportLog(s));
             log($"Export {string.Join(" ", parms.Select(p => p.Item1 + " " + p.Item2))}");
 
-            if (format != "xlsx" && format != "audio")
+            Directory.CreateDirectory(destFolder);
+            if (App.ExportUsbRecords && (format == "ldbin" || format == "xlsx"))
             {
-                // Only spreadsheets and sound records are written by G4; the other formats have no
-                // exporter in this program.
+                // The input is an instrument's data folder (from its USB storage). A private HLD
+                // turns it into an .ldbin file, which is copied or translated.
+                log(await ExportUsbFolder(input, format, destFolder));
+            }
+            else if (format != "xlsx" && format != "audio")
+            {
+                // Only spreadsheets, .ldbin files and sound records are written by G4; the other
+                // formats have no exporter in this program.
                 log($"Export format '{format}' is not available; nothing was exported.");
             }
             else
@@ -535,7 +542,6 @@ namespace BrireTo.SelmeVex.G4
                 IEnumerable<string> files = Directory.Exists(input)
                     ? Directory.GetFiles(input).Where(f => audio ? FileTypeOf(f) == ExportFileType.Bin : FileTypeOf(f) != null && FileTypeOf(f) != ExportFileType.Xlsx)
                     : new[] { input };
-                Directory.CreateDirectory(destFolder);
                 foreach (string file in files)
                 {
                     try
@@ -552,6 +558,30 @@ namespace BrireTo.SelmeVex.G4
                 }
             }
             Application.Current.Shutdown();
+        }
+
+        private async Task<string> ExportUsbFolder(string folder, string format, string destFolder)
+        {
+            bool imported = false;
+            string ldbinFile = string.Empty;
+            ImportViewModel import = new ImportViewModel(Path.GetFileName(folder));
+            await import.ImportFile(folder, App.GetNextAvailablePort(), (success, fileName) =>
+            {
+                imported = success && !string.IsNullOrEmpty(fileName);
+                ldbinFile = fileName;
+                return imported;
+            });
+            if (!imported)
+                return $"{folder}: the folder could not be imported";
+
+            if (format == "ldbin")
+            {
+                string target = destFolder + Path.GetFileName(ldbinFile);
+                File.Copy(ldbinFile, target, true);
+                return $"{folder} -> {target}";
+            }
+            IList<string> written = await TranslateAndLoadFile(ldbinFile, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true);
+            return written.Count > 0 ? $"{folder} -> {string.Join(", ", written)}" : $"{folder}: nothing exported";
         }
 
         /// <summary>

@@ -498,7 +498,6 @@ namespace BrireTo.SelmeVex.G4.Models
                 last = state == DownloadState.Fail ? DownloadState.DownloadTimedOut : state;
                 return updateProgressBar(last, bytesDownloaded, error);
             });
-            download.Start();
             download.Wait();
             return last == DownloadState.Done;
         }
