@@ -86,6 +86,10 @@ namespace BrireTo.SelmeVex.G4
             // AudCal database of the other tabs.
             SetupManager = new ConfigManagerViewModel();
             mainWindowViewModel.MeterCollection.Add(SetupManager);
+
+            // The calibration histories take the calibrations read from every meter ("Add
+            // Calibration"), whether their tab is open or not.
+            CalHistoryManager = new CalHistoryViewModel();
         }
 
         #region Tabs
@@ -138,9 +142,8 @@ namespace BrireTo.SelmeVex.G4
             }
             if (tab == AudCalManager)
                 AudCalManager = null;
-            if (tab == CalHistoryManager)
-                CalHistoryManager = null;
-            tab.Dispose();
+            if (tab != CalHistoryManager)
+                tab.Dispose();
 
             if (mainWindowViewModel.SelectedIndex >= mainWindowViewModel.MeterCollection.Count)
                 mainWindowViewModel.SelectedIndex = mainWindowViewModel.MeterCollection.Count - 1;
@@ -344,8 +347,6 @@ namespace BrireTo.SelmeVex.G4
 
         private void MenuCalHistory_Click(object sender, RoutedEventArgs e)
         {
-            if (CalHistoryManager == null)
-                CalHistoryManager = new CalHistoryViewModel();
             ShowTab(CalHistoryManager);
         }
 
