@@ -7,21 +7,11 @@ namespace System.Windows.Interactivity
 {
     /// <summary>
     /// A collection that is attached to one element and attaches every item to that element:
-    /// items added while attached are attached at once, removed items are detached.
+    /// items added while attached are attached at once.
     /// </summary>
     public abstract class AttachableCollection<T> : Collection<T>, IAttachedObject where T : DependencyObject, IAttachedObject
     {
         private DependencyObject associatedObject;
-
-        protected DependencyObject AssociatedObject
-        {
-            get { return associatedObject; }
-        }
-
-        DependencyObject IAttachedObject.AssociatedObject
-        {
-            get { return associatedObject; }
-        }
 
         public void Attach(DependencyObject dependencyObject)
         {
@@ -34,13 +24,6 @@ namespace System.Windows.Interactivity
                 item.Attach(dependencyObject);
         }
 
-        public void Detach()
-        {
-            foreach (T item in this)
-                item.Detach();
-            associatedObject = null;
-        }
-
         protected override void InsertItem(int index, T item)
         {
             if (item == null)
@@ -51,45 +34,9 @@ namespace System.Windows.Interactivity
             if (associatedObject != null)
                 item.Attach(associatedObject);
         }
-
-        protected override void SetItem(int index, T item)
-        {
-            T old = this[index];
-            if (associatedObject != null)
-                old.Detach();
-            base.SetItem(index, item);
-            if (associatedObject != null)
-                item.Attach(associatedObject);
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            T old = this[index];
-            if (associatedObject != null)
-                old.Detach();
-            base.RemoveItem(index);
-        }
-
-        protected override void ClearItems()
-        {
-            if (associatedObject != null)
-            {
-                foreach (T item in this)
-                    item.Detach();
-            }
-            base.ClearItems();
-        }
     }
 
     public sealed class BehaviorCollection : AttachableCollection<Behavior>
-    {
-    }
-
-    public sealed class TriggerCollection : AttachableCollection<TriggerBase>
-    {
-    }
-
-    public sealed class TriggerActionCollection : AttachableCollection<TriggerAction>
     {
     }
 }

@@ -6,7 +6,7 @@ namespace System.Windows.Interactivity
 {
     /// <summary>
     /// Adds behaviour to the element it is attached to: OnAttached runs when it is attached
-    /// (AssociatedObject is set), OnDetaching before it is detached.
+    /// (AssociatedObject is set).
     /// </summary>
     public abstract class Behavior : DependencyObject, IAttachedObject
     {
@@ -18,17 +18,7 @@ namespace System.Windows.Interactivity
             this.associatedType = associatedType;
         }
 
-        protected Type AssociatedType
-        {
-            get { return associatedType; }
-        }
-
         protected DependencyObject AssociatedObject
-        {
-            get { return associatedObject; }
-        }
-
-        DependencyObject IAttachedObject.AssociatedObject
         {
             get { return associatedObject; }
         }
@@ -46,19 +36,7 @@ namespace System.Windows.Interactivity
             OnAttached();
         }
 
-        public void Detach()
-        {
-            if (associatedObject == null)
-                return;
-            OnDetaching();
-            associatedObject = null;
-        }
-
         protected virtual void OnAttached()
-        {
-        }
-
-        protected virtual void OnDetaching()
         {
         }
     }

@@ -8,10 +8,6 @@ namespace System.Windows.Interactivity
     /// </summary>
     public interface IAttachedObject
     {
-        DependencyObject AssociatedObject { get; }
-
         void Attach(DependencyObject dependencyObject);
-
-        void Detach();
     }
 }
