@@ -93,15 +93,6 @@ namespace CefSharp
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IBrowser browser, IFrame frame)
-        {
-            Browser = browser;
-            Frame = frame;
-        }
-
-        public IBrowser Browser { get; }
-
-        public IFrame Frame { get; }
     }
 
     /// <summary>The browser of a control that has no Chromium behind it.</summary>

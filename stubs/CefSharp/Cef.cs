@@ -1,5 +1,5 @@
 // Stand-in for CefSharp (CefSharp.Wpf): Cef, CefSettings, CefSharpSettings and the cookie manager. There
-// is no Chromium here: the settings and cookies are accepted and kept, and nothing is started.
+// is no Chromium here: the settings and cookies are accepted and dropped, and nothing is started.
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
@@ -31,23 +31,14 @@ namespace CefSharp
     {
         private static readonly CookieManager GlobalCookieManager = new CookieManager();
 
-        internal static bool IsInitialized { get; private set; }
-
-        /// <summary>The settings given to Initialize.</summary>
-        internal static CefSettings Settings { get; private set; }
-
-        internal static bool HighDpiSupportEnabled { get; private set; }
-
         public static void EnableHighDPISupport()
         {
-            HighDpiSupportEnabled = true;
+            // No Chromium to set up.
         }
 
-        /// <summary>Keeps the settings; no browser process is started.</summary>
+        /// <summary>No browser process is started.</summary>
         public static bool Initialize(CefSettings settings)
         {
-            Settings = settings;
-            IsInitialized = true;
             return true;
         }
 
@@ -72,19 +63,10 @@ namespace CefSharp
 
     internal sealed class CookieManager : ICookieManager
     {
-        private readonly Dictionary<string, Cookie> cookies = new Dictionary<string, Cookie>();
-
+        /// <summary>No browser reads cookies here, so none is stored.</summary>
         public Task<bool> SetCookieAsync(string url, Cookie cookie)
         {
-            if (string.IsNullOrEmpty(url) || cookie == null || string.IsNullOrEmpty(cookie.Name))
-            {
-                return Task.FromResult(false);
-            }
-            lock (cookies)
-            {
-                cookies[url + "\n" + cookie.Name] = cookie;
-            }
-            return Task.FromResult(true);
+            return Task.FromResult(false);
         }
     }
 }

@@ -19,15 +19,6 @@ namespace Infralution.Licensing.WPF
     /// <summary>Raised when a licence cannot be authenticated.</summary>
     public class AuthenticatedLicenseException : Exception
     {
-        public AuthenticatedLicenseException(string message)
-            : base(message)
-        {
-        }
-
-        public AuthenticatedLicenseException(string message, Exception innerException)
-            : base(message, innerException)
-        {
-        }
     }
 
     /// <summary>Reads the licence file. No licence is ever found: GetLicense returns null.</summary>
@@ -35,10 +26,7 @@ namespace Infralution.Licensing.WPF
     {
         public AuthenticatedLicenseProvider(string licenseParameters, string licenseFile)
         {
-            LicenseFile = licenseFile;
         }
-
-        public string LicenseFile { get; }
 
         public AuthenticatedLicense GetLicense()
         {

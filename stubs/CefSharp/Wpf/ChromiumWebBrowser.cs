@@ -1,9 +1,8 @@
 // Stand-in for CefSharp (CefSharp.Wpf): the ChromiumWebBrowser control and IWpfWebBrowser. A browser is a
-// renderer, so this is a plain stand-in: it keeps its address, request handler and the objects bound
-// for scripts, but no Chromium runs behind it, so it never becomes initialized, loads nothing, runs
-// no scripts and raises none of its browser events.
+// renderer, so this is a plain stand-in: it keeps its address and request handler, but no Chromium
+// runs behind it, so it never becomes initialized, loads nothing, runs no scripts and raises none of
+// its browser events.
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -25,8 +24,6 @@ namespace CefSharp.Wpf
         public static readonly DependencyProperty AddressProperty = DependencyProperty.Register(
             nameof(Address), typeof(string), typeof(ChromiumWebBrowser), new PropertyMetadata(null));
 
-        private readonly Dictionary<string, KeyValuePair<object, BindingOptions>> boundObjects =
-            new Dictionary<string, KeyValuePair<object, BindingOptions>>();
         private readonly NoBrowser browser = new NoBrowser();
 
         public event EventHandler<ConsoleMessageEventArgs> ConsoleMessage;
@@ -71,9 +68,6 @@ namespace CefSharp.Wpf
             get { return this; }
         }
 
-        /// <summary>The html last given to LoadHtml.</summary>
-        internal string Html { get; private set; }
-
         public IBrowser GetBrowser()
         {
             return browser;
@@ -86,7 +80,6 @@ namespace CefSharp.Wpf
 
         public void LoadHtml(string html, string url)
         {
-            Html = html;
             Address = url;
         }
 
@@ -104,10 +97,9 @@ namespace CefSharp.Wpf
             return Task.FromResult(JavascriptResponse.NotRun());
         }
 
-        /// <summary>Keeps the object under its name for scripts.</summary>
         public void RegisterJsObject(string name, object objectToBind, BindingOptions options = null)
         {
-            boundObjects[name] = new KeyValuePair<object, BindingOptions>(objectToBind, options ?? new BindingOptions());
+            // No scripts run, so nothing is bound.
         }
 
         public void ShowDevTools()
@@ -123,7 +115,6 @@ namespace CefSharp.Wpf
             }
             IsDisposed = true;
             browser.CloseBrowser(true);
-            boundObjects.Clear();
         }
     }
 }
