@@ -113,8 +113,6 @@ namespace CefSharp
             get { return this; }
         }
 
-        public bool IsClosed { get; private set; }
-
         public IBrowserHost GetHost()
         {
             return this;
@@ -122,7 +120,7 @@ namespace CefSharp
 
         public void CloseBrowser(bool forceClose)
         {
-            IsClosed = true;
+            // No page: there is nothing to close.
         }
 
         public void ExecuteJavaScriptAsync(string code, string scriptUrl = "about:blank", int startLine = 1)

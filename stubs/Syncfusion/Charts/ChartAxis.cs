@@ -219,9 +219,6 @@ namespace Syncfusion.UI.Xaml.Charts
         public static readonly DependencyProperty MaximumProperty =
             DependencyProperty.Register("Maximum", typeof(double?), typeof(LogarithmicAxis), new PropertyMetadata(null, OnSetRangeChanged));
 
-        public static readonly DependencyProperty LogarithmicBaseProperty =
-            DependencyProperty.Register("LogarithmicBase", typeof(double), typeof(LogarithmicAxis), new PropertyMetadata(10d));
-
         public double? Minimum
         {
             get { return (double?)GetValue(MinimumProperty); }
@@ -234,12 +231,6 @@ namespace Syncfusion.UI.Xaml.Charts
             set { SetValue(MaximumProperty, value); }
         }
 
-        public double LogarithmicBase
-        {
-            get { return (double)GetValue(LogarithmicBaseProperty); }
-            set { SetValue(LogarithmicBaseProperty, value); }
-        }
-
         protected override DoubleRange SetRange
         {
             get { return new DoubleRange(Minimum ?? double.NaN, Maximum ?? double.NaN); }
@@ -250,9 +241,9 @@ namespace Syncfusion.UI.Xaml.Charts
             DoubleRange range = VisibleRange;
             if (range.IsEmpty || range.Start <= 0 || range.End <= 0 || value <= 0)
                 return 0;
-            double logStart = Math.Log(range.Start, LogarithmicBase);
-            double logDelta = Math.Log(range.End, LogarithmicBase) - logStart;
-            return logDelta == 0 ? 0 : (Math.Log(value, LogarithmicBase) - logStart) / logDelta;
+            double logStart = Math.Log10(range.Start);
+            double logDelta = Math.Log10(range.End) - logStart;
+            return logDelta == 0 ? 0 : (Math.Log10(value) - logStart) / logDelta;
         }
 
         internal override double CoefficientToValue(double coefficient)
@@ -260,9 +251,9 @@ namespace Syncfusion.UI.Xaml.Charts
             DoubleRange range = VisibleRange;
             if (range.IsEmpty || range.Start <= 0 || range.End <= 0)
                 return double.NaN;
-            double logStart = Math.Log(range.Start, LogarithmicBase);
-            double logEnd = Math.Log(range.End, LogarithmicBase);
-            return Math.Pow(LogarithmicBase, logStart + coefficient * (logEnd - logStart));
+            double logStart = Math.Log10(range.Start);
+            double logEnd = Math.Log10(range.End);
+            return Math.Pow(10, logStart + coefficient * (logEnd - logStart));
         }
     }
 

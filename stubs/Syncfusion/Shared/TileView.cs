@@ -11,8 +11,7 @@ namespace Syncfusion.Windows.Shared
     {
         Normal,
         Maximized,
-        Minimized,
-        Hidden
+        Minimized
     }
 
     /// <summary>
@@ -39,15 +38,6 @@ namespace Syncfusion.Windows.Shared
     /// </summary>
     public class TileViewCancelEventArgs : CancelEventArgs
     {
-        public TileViewCancelEventArgs(TileViewItemState oldState, TileViewItemState newState)
-        {
-            OldState = oldState;
-            NewState = newState;
-        }
-
-        public TileViewItemState OldState { get; }
-
-        public TileViewItemState NewState { get; }
     }
 
     public delegate void TileViewEventHandler(object sender, TileViewEventArgs args);
@@ -96,7 +86,7 @@ namespace Syncfusion.Windows.Shared
 
             var oldState = (TileViewItemState)e.OldValue;
             var newState = (TileViewItemState)e.NewValue;
-            var args = new TileViewCancelEventArgs(oldState, newState);
+            var args = new TileViewCancelEventArgs();
             item.StateChanging?.Invoke(item, args);
             if (args.Cancel)
             {

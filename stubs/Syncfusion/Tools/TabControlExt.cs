@@ -12,15 +12,6 @@ namespace Syncfusion.Windows.Tools.Controls
     /// </summary>
     public class SelectedItemChangedEventArgs : CancelEventArgs
     {
-        public SelectedItemChangedEventArgs(object oldSelectedItem, object newSelectedItem)
-        {
-            OldSelectedItem = oldSelectedItem;
-            NewSelectedItem = newSelectedItem;
-        }
-
-        public object OldSelectedItem { get; }
-
-        public object NewSelectedItem { get; }
     }
 
     public delegate void SelectedItemChangedEventHandler(object sender, SelectedItemChangedEventArgs e);
@@ -37,8 +28,7 @@ namespace Syncfusion.Windows.Tools.Controls
                 return;
 
             object oldItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
-            object newItem = e.AddedItems.Count > 0 ? e.AddedItems[0] : null;
-            var args = new SelectedItemChangedEventArgs(oldItem, newItem);
+            var args = new SelectedItemChangedEventArgs();
             SelectedItemChangedEvent?.Invoke(this, args);
             if (args.Cancel && oldItem != null)
             {
