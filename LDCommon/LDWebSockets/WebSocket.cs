@@ -24,6 +24,17 @@ namespace BrireTo.SelmeVex.LDWebSockets
         private const ushort ProtocolError = 1002;
         private const ushort AbnormalClosure = 1006;
 
+        /// <summary>
+        /// How long Connect waits for the TCP connection and for the server's handshake reply.
+        /// </summary>
+        private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(5);
+
+        /// <summary>
+        /// How long Close waits for the server to answer the close frame before dropping the
+        /// connection.
+        /// </summary>
+        private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(5);
+
         #endregion
 
         #region Member Variables
@@ -61,8 +72,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
             }
 
             _log = log ?? new Logger(LogLevel.Critical);
-            ConnectTimeout = TimeSpan.FromSeconds(5);
-            CloseTimeout = TimeSpan.FromSeconds(5);
         }
 
         #endregion
@@ -85,17 +94,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
         {
             get { return _state == WebSocketState.Open; }
         }
-
-        /// <summary>
-        /// How long Connect waits for the TCP connection and for the server's handshake reply.
-        /// </summary>
-        public TimeSpan ConnectTimeout { get; set; }
-
-        /// <summary>
-        /// How long Close waits for the server to answer the close frame before dropping the
-        /// connection.
-        /// </summary>
-        public TimeSpan CloseTimeout { get; set; }
 
         #endregion
 
@@ -170,7 +168,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
                 }
                 _log.Error("Connect(): " + ex.Message);
                 RaiseError("The connection could not be opened: " + ex.Message, ex);
-                RaiseClose(AbnormalClosure, ex.Message, false);
+                RaiseClose();
                 return;
             }
 
@@ -238,7 +236,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             }
 
             _log.Debug("Close(): closing " + _uri);
-            SendClose(NormalClosure, String.Empty);
+            SendClose(NormalClosure);
 
             if (Thread.CurrentThread == _receiveThread)
             {
@@ -360,8 +358,6 @@ namespace BrireTo.SelmeVex.LDWebSockets
         private void ReceiveLoop()
         {
             ushort code = AbnormalClosure;
-            string reason = String.Empty;
-            bool clean = false;
             Opcode messageOpcode = Opcode.Text;
             MemoryStream fragments = null;
 
@@ -371,27 +367,17 @@ namespace BrireTo.SelmeVex.LDWebSockets
                 {
                     if (!ReadFrame(_stream, out bool fin, out Opcode opcode, out byte[] payload))
                     {
-                        reason = "The server closed the connection without a close frame.";
                         break;
                     }
 
                     if (opcode == Opcode.Close)
                     {
-                        if (payload.Length >= 2)
-                        {
-                            code = (ushort)((payload[0] << 8) | payload[1]);
-                            reason = Encoding.UTF8.GetString(payload, 2, payload.Length - 2);
-                        }
-                        else
-                        {
-                            code = NormalClosure;
-                        }
-                        clean = true;
+                        code = payload.Length >= 2 ? (ushort)((payload[0] << 8) | payload[1]) : NormalClosure;
                         lock (_stateLock)
                         {
                             _state = WebSocketState.Closing;
                         }
-                        SendClose(code, String.Empty);
+                        SendClose(code);
                         break;
                     }
 
@@ -441,23 +427,17 @@ namespace BrireTo.SelmeVex.LDWebSockets
             catch (InvalidDataException ex)
             {
                 code = ProtocolError;
-                reason = ex.Message;
                 _log.Error("ReceiveLoop(): " + ex.Message);
                 RaiseError(ex.Message, ex);
-                SendClose(ProtocolError, String.Empty);
+                SendClose(ProtocolError);
             }
             catch (Exception ex)
             {
                 // A read broken by our own Abort during Close is the expected end, not an error.
                 if (_state != WebSocketState.Closing && _state != WebSocketState.Closed)
                 {
-                    reason = ex.Message;
                     _log.Error("ReceiveLoop(): " + ex.Message);
                     RaiseError("The connection was lost: " + ex.Message, ex);
-                }
-                else
-                {
-                    reason = "The server did not answer the close frame.";
                 }
             }
             finally
@@ -469,7 +449,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
                     _client = null;
                 }
                 _log.Debug("ReceiveLoop(): closed, code " + code);
-                RaiseClose(code, reason, clean);
+                RaiseClose();
                 _receiveDone.Set();
             }
         }
@@ -624,7 +604,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
         /// Sends the close frame once; a failure to send only means the connection is already
         /// gone.
         /// </summary>
-        private void SendClose(ushort code, string reason)
+        private void SendClose(ushort code)
         {
             lock (_stateLock)
             {
@@ -635,11 +615,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
                 _closeSent = true;
             }
 
-            var reasonBytes = Encoding.UTF8.GetBytes(reason ?? String.Empty);
-            var payload = new byte[2 + reasonBytes.Length];
-            payload[0] = (byte)(code >> 8);
-            payload[1] = (byte)code;
-            Array.Copy(reasonBytes, 0, payload, 2, reasonBytes.Length);
+            var payload = new byte[] { (byte)(code >> 8), (byte)code };
             try
             {
                 SendFrame(Opcode.Close, payload);
@@ -681,7 +657,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             }
         }
 
-        private void RaiseClose(ushort code, string reason, bool wasClean)
+        private void RaiseClose()
         {
             if (Interlocked.Exchange(ref _closeRaised, 1) != 0)
             {
@@ -690,7 +666,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
 
             try
             {
-                OnClose?.Invoke(this, new CloseEventArgs(code, reason, wasClean));
+                OnClose?.Invoke(this, new CloseEventArgs());
             }
             catch (Exception ex)
             {

@@ -113,8 +113,6 @@ namespace BrireTo.Tests.Siblings
                 Assert.Equal(new[] { "{\"sockID\":7}", "{\"Status\":{\"dBA\":55.5}}" }, messages);
                 Assert.Equal(1000, closeCodeSeen);
                 Assert.NotNull(closed);
-                Assert.True(closed.WasClean);
-                Assert.Equal(1000, closed.Code);
             }
             finally
             {
@@ -167,8 +165,6 @@ namespace BrireTo.Tests.Siblings
                 Assert.NotNull(error);
                 Assert.Contains("401", error.Message);
                 Assert.NotNull(closed);
-                Assert.False(closed.WasClean);
-                Assert.Equal(1006, closed.Code);
                 Assert.True(server.Join(Wait));
                 Assert.Null(serverFault);
             }
