@@ -7,14 +7,11 @@ namespace BrireTo.SelmeVex.LDWebSockets
     /// </summary>
     public class ErrorEventArgs : EventArgs
     {
-        public ErrorEventArgs(string message, Exception exception = null)
+        public ErrorEventArgs(string message)
         {
             Message = message;
-            Exception = exception;
         }
 
         public string Message { get; private set; }
-
-        public Exception Exception { get; private set; }
     }
 }

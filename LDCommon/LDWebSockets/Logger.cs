@@ -17,7 +17,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             Level = level;
         }
 
-        public LogLevel Level { get; set; }
+        private LogLevel Level { get; }
 
         public void Debug(string message)
         {

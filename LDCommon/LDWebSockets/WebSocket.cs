@@ -167,7 +167,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
                     _state = WebSocketState.Closed;
                 }
                 _log.Error("Connect(): " + ex.Message);
-                RaiseError("The connection could not be opened: " + ex.Message, ex);
+                RaiseError("The connection could not be opened: " + ex.Message);
                 RaiseClose();
                 return;
             }
@@ -183,7 +183,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             catch (Exception ex)
             {
                 _log.Error("OnOpen handler failed: " + ex.Message);
-                RaiseError("An OnOpen handler failed: " + ex.Message, ex);
+                RaiseError("An OnOpen handler failed: " + ex.Message);
             }
         }
 
@@ -212,7 +212,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             catch (Exception ex)
             {
                 _log.Error("Send(): " + ex.Message);
-                RaiseError("The message was not sent: " + ex.Message, ex);
+                RaiseError("The message was not sent: " + ex.Message);
                 Abort();
             }
         }
@@ -428,7 +428,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             {
                 code = ProtocolError;
                 _log.Error("ReceiveLoop(): " + ex.Message);
-                RaiseError(ex.Message, ex);
+                RaiseError(ex.Message);
                 SendClose(ProtocolError);
             }
             catch (Exception ex)
@@ -437,7 +437,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
                 if (_state != WebSocketState.Closing && _state != WebSocketState.Closed)
                 {
                     _log.Error("ReceiveLoop(): " + ex.Message);
-                    RaiseError("The connection was lost: " + ex.Message, ex);
+                    RaiseError("The connection was lost: " + ex.Message);
                 }
             }
             finally
@@ -463,7 +463,7 @@ namespace BrireTo.SelmeVex.LDWebSockets
             catch (Exception ex)
             {
                 _log.Error("OnMessage handler failed: " + ex.Message);
-                RaiseError("An OnMessage handler failed: " + ex.Message, ex);
+                RaiseError("An OnMessage handler failed: " + ex.Message);
             }
         }
 
@@ -645,11 +645,11 @@ namespace BrireTo.SelmeVex.LDWebSockets
 
         #region Event Helpers
 
-        private void RaiseError(string message, Exception exception = null)
+        private void RaiseError(string message)
         {
             try
             {
-                OnError?.Invoke(this, new ErrorEventArgs(message, exception));
+                OnError?.Invoke(this, new ErrorEventArgs(message));
             }
             catch (Exception ex)
             {

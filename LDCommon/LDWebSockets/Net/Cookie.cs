@@ -7,16 +7,6 @@ namespace BrireTo.SelmeVex.LDWebSockets.Net
     /// </summary>
     public class Cookie
     {
-        public Cookie()
-        {
-        }
-
-        public Cookie(string name, string value)
-        {
-            Name = name;
-            Value = value;
-        }
-
         public string Name { get; set; }
 
         public string Value { get; set; }
