@@ -48,7 +48,7 @@ namespace LDAudioStreaming
         /// <summary>
         /// Set when decoding stopped on bad data.
         /// </summary>
-        public Exception DecodeError { get; private set; }
+        private Exception DecodeError { get; set; }
 
         /// <summary>
         /// Appends the first count bytes of buffer, Ogg data following what came before.

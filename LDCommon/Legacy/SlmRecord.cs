@@ -121,16 +121,6 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
             return EventTHMngr.NumTHRecords;
         }
 
-        /// <summary>
-        /// The value of an overall result, or SlmConstants.InvalidVal when the record has none of
-        /// that name.
-        /// </summary>
-        public float GetMetric(string name)
-        {
-            SlmMetric metric = Metrics.FirstOrDefault(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase));
-            return metric != null ? metric.Value : SlmConstants.InvalidVal;
-        }
-
         /// <summary>Time-history period (s).</summary>
         public double GetTimeHistorySamplePeriod()
         {

@@ -66,7 +66,7 @@ namespace BrireTo.Tests.Records
             Assert.Equal(54f, rec.THMngr.THRecs[4].THFloatVals[0]);
             Assert.Equal(start + 4, rec.THMngr.THRecs[4].TimeStamp);
             Assert.Equal(1.0, rec.GetTimeHistorySamplePeriod());
-            Assert.Equal(71.2f, rec.GetMetric("LASmax"));
+            Assert.Equal(71.2f, rec.Metrics.Single(m => m.Name == "LASmax").Value);
             Assert.Single(rec.Events);
             Assert.Equal("Site 4", rec.Location);
             Assert.Equal("Windy", rec.MetaRec.GeneralBlock.GeneralInfo.Note);
@@ -117,7 +117,7 @@ namespace BrireTo.Tests.Records
             Assert.Equal(ServiceResponse.Error, result.Item1.Response);
             SlmRecord rec = Assert.Single(result.Item2);
             Assert.Equal(3, rec.GetTimeHistoryCount());
-            Assert.Equal(99f, rec.GetMetric("LCpeak"));
+            Assert.Equal(99f, rec.Metrics.Single(m => m.Name == "LCpeak").Value);
         }
 
         [Fact]

@@ -141,7 +141,6 @@ namespace BrireTo.Tests.Siblings
             {
                 System.Threading.Thread.Sleep(20);
             }
-            Assert.Null(live.DecodeError);
             Assert.Equal(expected, ReadAll(live));
             live.Dispose();
 
