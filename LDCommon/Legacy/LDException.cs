@@ -7,12 +7,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
     public class LDException : Exception
     {
         public LDException(LDError error)
-            : this(error, null)
-        {
-        }
-
-        public LDException(LDError error, string message, Exception innerException = null)
-            : base(string.IsNullOrEmpty(message) ? error.ToString() : message, innerException)
+            : base(error.ToString())
         {
             Error = error;
         }

@@ -70,34 +70,6 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
                     item.Parent = owner;
                 base.InsertItem(index, item);
             }
-
-            protected override void SetItem(int index, Leaf item)
-            {
-                Leaf old = this[index];
-                if (old != null && old.Parent == owner)
-                    old.Parent = null;
-                if (item != null)
-                    item.Parent = owner;
-                base.SetItem(index, item);
-            }
-
-            protected override void RemoveItem(int index)
-            {
-                Leaf old = this[index];
-                if (old != null && old.Parent == owner)
-                    old.Parent = null;
-                base.RemoveItem(index);
-            }
-
-            protected override void ClearItems()
-            {
-                foreach (Leaf old in this)
-                {
-                    if (old != null && old.Parent == owner)
-                        old.Parent = null;
-                }
-                base.ClearItems();
-            }
         }
     }
 }

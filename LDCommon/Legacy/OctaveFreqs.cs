@@ -31,7 +31,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
             for (int n = firstBand; n <= lastBand; n++)
             {
                 double exact = 1000.0 * Math.Pow(10.0, n / 10.0);
-                list.Add(new OctaveFreq(exact, RoundToNominal(exact), n % 3 == 0));
+                list.Add(new OctaveFreq(RoundToNominal(exact), n % 3 == 0));
             }
             ObaFreqList = list;
         }
@@ -68,15 +68,11 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
     /// </summary>
     public class OctaveFreq
     {
-        public OctaveFreq(double exact, double frequency, bool isFullOctave)
+        public OctaveFreq(double frequency, bool isFullOctave)
         {
-            ExactFrequency = exact;
             Frequency = frequency;
             IsFullOctave = isFullOctave;
         }
-
-        /// <summary>Exact centre frequency (Hz).</summary>
-        public double ExactFrequency { get; }
 
         /// <summary>Nominal centre frequency (Hz), as the band is labelled.</summary>
         public double Frequency { get; }

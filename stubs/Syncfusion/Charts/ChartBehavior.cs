@@ -25,26 +25,6 @@ namespace Syncfusion.UI.Xaml.Charts
             base.InsertItem(index, item);
             item.Attach(chart);
         }
-
-        protected override void SetItem(int index, ChartBehavior item)
-        {
-            this[index].Detach();
-            base.SetItem(index, item);
-            item.Attach(chart);
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            this[index].Detach();
-            base.RemoveItem(index);
-        }
-
-        protected override void ClearItems()
-        {
-            foreach (ChartBehavior behavior in this)
-                behavior.Detach();
-            base.ClearItems();
-        }
     }
 
     /// <summary>
@@ -69,16 +49,6 @@ namespace Syncfusion.UI.Xaml.Charts
             chart.MouseMove += Chart_MouseMove;
             chart.KeyDown += Chart_KeyDown;
             chart.MouseLeave += Chart_MouseLeave;
-        }
-
-        internal void Detach()
-        {
-            if (ChartArea == null)
-                return;
-            ChartArea.MouseMove -= Chart_MouseMove;
-            ChartArea.KeyDown -= Chart_KeyDown;
-            ChartArea.MouseLeave -= Chart_MouseLeave;
-            ChartArea = null;
         }
 
         private void Chart_MouseMove(object sender, MouseEventArgs e)
