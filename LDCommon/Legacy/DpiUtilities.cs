@@ -1,4 +1,3 @@
-using System;
 using System.Reflection;
 using System.Windows;
 
@@ -17,11 +16,6 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
             get { return ReadSystemDpi("DpiX"); }
         }
 
-        public static int DpiY
-        {
-            get { return ReadSystemDpi("Dpi"); }
-        }
-
         /// <summary>
         /// Device pixels per device-independent unit (1.0 at 96 dpi, 1.5 at 144 dpi).
         /// </summary>
@@ -32,19 +26,13 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
 
         private static int ReadSystemDpi(string propertyName)
         {
-            try
+            // SystemParameters keeps the system dpi in internal static properties.
+            PropertyInfo property = typeof(SystemParameters).GetProperty(propertyName, BindingFlags.NonPublic | BindingFlags.Static);
+            if (property != null)
             {
-                // SystemParameters keeps the system dpi in internal static properties.
-                PropertyInfo property = typeof(SystemParameters).GetProperty(propertyName, BindingFlags.NonPublic | BindingFlags.Static);
-                if (property != null)
-                {
-                    int dpi = (int)property.GetValue(null, null);
-                    if (dpi > 0)
-                        return dpi;
-                }
-            }
-            catch (Exception)
-            {
+                int dpi = (int)property.GetValue(null, null);
+                if (dpi > 0)
+                    return dpi;
             }
             return (int)StandardDpi;
         }

@@ -32,7 +32,7 @@ namespace BrireTo.SelmeVex.LDCommon.Utilities
                 {
                     ConsoleIsActive = AllocConsole();
                 }
-                catch (Exception)
+                catch (DllNotFoundException)
                 {
                     // No kernel32 (not Windows): the process's own standard output stands in.
                     ConsoleIsActive = true;
@@ -50,8 +50,9 @@ namespace BrireTo.SelmeVex.LDCommon.Utilities
                 {
                     FreeConsole();
                 }
-                catch (Exception)
+                catch (DllNotFoundException)
                 {
+                    // No kernel32 (not Windows): there is no console to free.
                 }
                 ConsoleIsActive = false;
             }
