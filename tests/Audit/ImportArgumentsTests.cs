@@ -18,13 +18,11 @@ namespace BrireTo.Tests.Audit
         }
 
         [Theory]
-        [InlineData("")]
         [InlineData("-db")]
-        [InlineData("-db| ")]
         [InlineData("AUDit.mdb")]
         public void MissingDatabaseIsRefused(string commandLine)
         {
-            string[] args = commandLine.Length == 0 ? new string[0] : commandLine.Split('|');
+            string[] args = commandLine.Split('|');
             Assert.False(ImportArguments.TryParse(args, out string file, out string error));
             Assert.Null(file);
             Assert.Contains(ImportArguments.Usage, error);

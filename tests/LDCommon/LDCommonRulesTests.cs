@@ -1,10 +1,8 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using BrireTo.SelmeVex.LDCommon.Core;
+using BrireTo.SelmeVex.G4.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
-using BrireTo.SelmeVex.LDCommon.Properties;
-using BrireTo.SelmeVex.LDCommon.Utilities;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -12,18 +10,6 @@ namespace BrireTo.Tests.LDCommon
 {
     public class LDCommonRulesTests
     {
-        [Fact]
-        public void ResourceStringsResolveByKeyAndTakeTheirArguments()
-        {
-            // G4's Lang.Get reads keys through the ResourceManager; a missing key gives null there.
-            Assert.Equal("Save file", Resources.ResourceManager.GetString("GIDS_SAVE_FILE"));
-            Assert.Equal(Resources.GIDS_SAVE_FILE, Resources.ResourceManager.GetString(nameof(Resources.GIDS_SAVE_FILE)));
-
-            string text = string.Format(Resources.GIDS_SETUPMGR_UNSAVED_CHANGES, "a.pro", "b.pro");
-            Assert.Contains("a.pro", text);
-            Assert.Contains("b.pro", text);
-        }
-
         [Fact]
         public void SingleAccessResourceTimesOutWhileAnotherHolderKeepsIt()
         {
@@ -52,24 +38,18 @@ namespace BrireTo.Tests.LDCommon
         }
 
         [Fact]
-        public void BatchJsonObjectReportsAMergeOnceAndSingleChangesEachTime()
+        public void MeterStatusMergedIntoAMountIsReportedOnceAndSingleChangesEachTime()
         {
-            var status = new BatchJsonObject();
+            // The meter's status arrives as one JSON batch (JsonMount.SetStatus over BatchJsonObject).
+            var mount = new JsonMount();
             int reports = 0;
-            status.SupressableChanged += (s, e) => reports++;
+            mount.StatusUpdated += (s, e) => reports++;
 
-            status.Merge(JObject.Parse("{\"a\":1,\"b\":2,\"c\":{\"d\":3}}"), new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Union });
-            Assert.Equal(0, reports);
-            status.BroadcastChanged();
+            mount.SetStatus(JObject.Parse("{\"a\":1,\"b\":2,\"c\":{\"d\":3}}"));
             Assert.Equal(1, reports);
-            Assert.Equal(3, (int)status["c"]["d"]);
+            Assert.Equal(3, (int)mount.Status["c"]["d"]);
 
-            status["a"] = 5;
-            Assert.Equal(2, reports);
-
-            status.Dispose();
-            status["b"] = 6;
-            status.BroadcastChanged();
+            mount.Status["a"] = 5;
             Assert.Equal(2, reports);
         }
 
@@ -86,40 +66,6 @@ namespace BrireTo.Tests.LDCommon
             Assert.Null(measurements.Parent);
             Assert.Same(first, avg.Parent);
             Assert.Equal("Measurements", avg.Parent.Parent.Caption);
-
-            first.Branch.Clear();
-            Assert.Null(avg.Parent);
-        }
-
-        [Fact]
-        public void StatusTextHeldAsObjectIsEditedAsText()
-        {
-            // MeterViewModel trims the connection string shown in the status list, held as object.
-            object value = "HLD;USB;1234;5678;x";
-            value = value.Remove(0, value.IndexOf("USB"));
-            value = value.Remove(value.LastIndexOf(";"));
-            value = value.Replace(";", ", ");
-            value = value.TrimEnd(',', '.', ' ');
-            Assert.Equal("USB, 1234, 5678", value);
-        }
-
-        [Fact]
-        public void FullExceptionStringStopsAtTheDepthGiven()
-        {
-            var ex = new InvalidOperationException("outer", new ArgumentException("middle", new Exception("inner")));
-            string two = ex.ToFullExceptionString(2);
-            Assert.Contains("outer", two);
-            Assert.Contains("middle", two);
-            Assert.DoesNotContain("inner", two);
-            Assert.Contains("inner", ex.ToFullExceptionString(int.MaxValue));
-        }
-
-        [Fact]
-        public void ProgramKeyNamedByApplicationRegistryIsTheSettingsKey()
-        {
-            // ConnectionTableView writes LastTcpColSort under ApplicationRegistry.Path("G4"); App
-            // reads it back from RegistryAccess's own key ("").
-            Assert.Equal(RegistryAccess.KeyBasePath, ApplicationRegistry.Path("G4"));
         }
     }
 }

@@ -19,7 +19,7 @@ namespace BrireTo.Modules.ImportAuditDB
         /// <summary>
         /// Whether the progress window offers Cancel.
         /// </summary>
-        public static bool CanCancel { get; private set; } = true;
+        public static bool CanCancel { get; } = true;
 
         /// <summary>
         /// Set by the progress window's view model when the import has run to its end.
