@@ -1,5 +1,3 @@
-using System;
-
 namespace BrireTo.Modules.VelbeLix
 {
     /// <summary>
@@ -14,24 +12,12 @@ namespace BrireTo.Modules.VelbeLix
 
         public static byte[] ToByteArray(this int[] values)
         {
-            if (values == null)
-            {
-                return null;
-            }
-            byte[] data = new byte[values.Length * sizeof(int)];
-            Buffer.BlockCopy(values, 0, data, 0, data.Length);
-            return data;
+            return SelmeVex.LDCommon.Core.LDConvert.ToByteArray(values);
         }
 
         public static byte[] ToByteArray(this short[] values)
         {
-            if (values == null)
-            {
-                return null;
-            }
-            byte[] data = new byte[values.Length * sizeof(short)];
-            Buffer.BlockCopy(values, 0, data, 0, data.Length);
-            return data;
+            return SelmeVex.LDCommon.Core.LDConvert.ToByteArray(values);
         }
 
         /// <summary>

@@ -58,15 +58,15 @@ namespace BrireTo.SelmeVex.LDCommon.Core
         }
 
         /// <summary>
-        /// Packs a float array into bytes (4 bytes per value, machine order); null gives null.
+        /// Packs an array of numbers into bytes (each value in machine order); null gives null.
         /// </summary>
-        public static byte[] ToByteArray(float[] values)
+        public static byte[] ToByteArray(Array values)
         {
             if (values == null)
             {
                 return null;
             }
-            byte[] data = new byte[values.Length * sizeof(float)];
+            byte[] data = new byte[Buffer.ByteLength(values)];
             Buffer.BlockCopy(values, 0, data, 0, data.Length);
             return data;
         }

@@ -207,17 +207,11 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         private void WriteEvents(IWorksheet sheet)
         {
             IRange cells = sheet.Cells;
-            string[] header = { "Event", "Start Time", "Duration (s)", "Leq", "Lmax" };
-            for (int c = 0; c < header.Length; c++)
-            {
-                cells[0, c].Value = header[c];
-            }
+            WriteHeader(cells, "Event", "Start Time", "Duration (s)", "Leq", "Lmax");
             for (int i = 0; i < _rec.Events.Count; i++)
             {
                 EventRecord ev = _rec.Events[i];
-                cells[i + 1, 0].Value = i + 1;
-                cells[i + 1, 1].Value = ToDateTime(ev.StartTime);
-                cells[i + 1, 1].NumberFormat = DateTimeFormat;
+                WriteNumberAndTime(cells, i + 1, ev.StartTime);
                 cells[i + 1, 2].Value = (double)ev.Duration;
                 cells[i + 1, 3].Value = (double)ev.Leq;
                 cells[i + 1, 4].Value = (double)ev.Lmax;
@@ -228,15 +222,11 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         private void WriteOverloads(IWorksheet sheet)
         {
             IRange cells = sheet.Cells;
-            cells[0, 0].Value = "Overload";
-            cells[0, 1].Value = "Time";
-            cells[0, 2].Value = "Duration (s)";
+            WriteHeader(cells, "Overload", "Time", "Duration (s)");
             for (int i = 0; i < _rec.Overloads.Count; i++)
             {
                 OverloadRecord ov = _rec.Overloads[i];
-                cells[i + 1, 0].Value = i + 1;
-                cells[i + 1, 1].Value = ToDateTime(ov.TimeStamp);
-                cells[i + 1, 1].NumberFormat = DateTimeFormat;
+                WriteNumberAndTime(cells, i + 1, ov.TimeStamp);
                 cells[i + 1, 2].Value = (double)ov.Duration;
                 Step();
             }
@@ -245,19 +235,30 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         private void WriteSoundRecords(IWorksheet sheet)
         {
             IRange cells = sheet.Cells;
-            cells[0, 0].Value = "Sound Record";
-            cells[0, 1].Value = "Start Time";
-            cells[0, 2].Value = "Name";
-            cells[0, 3].Value = "Bytes";
+            WriteHeader(cells, "Sound Record", "Start Time", "Name", "Bytes");
             for (int i = 0; i < _rec.SessionLog.AudioData.Count; i++)
             {
                 SoundRecord sound = _rec.SessionLog.AudioData[i];
-                cells[i + 1, 0].Value = i + 1;
-                cells[i + 1, 1].Value = ToDateTime(sound.TimeStamp);
-                cells[i + 1, 1].NumberFormat = DateTimeFormat;
+                WriteNumberAndTime(cells, i + 1, sound.TimeStamp);
                 cells[i + 1, 2].Value = sound.Name;
                 cells[i + 1, 3].Value = sound.Data == null ? 0 : sound.Data.Length;
             }
+        }
+
+        private static void WriteHeader(IRange cells, params string[] header)
+        {
+            for (int c = 0; c < header.Length; c++)
+            {
+                cells[0, c].Value = header[c];
+            }
+        }
+
+        /// <summary>Columns 0 and 1 of a list row: its number (the row) and its time.</summary>
+        private static void WriteNumberAndTime(IRange cells, int row, uint time)
+        {
+            cells[row, 0].Value = row;
+            cells[row, 1].Value = ToDateTime(time);
+            cells[row, 1].NumberFormat = DateTimeFormat;
         }
 
         internal static DateTime ToDateTime(uint secondsSinceEpoch)

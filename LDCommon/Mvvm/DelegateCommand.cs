@@ -1,36 +1,17 @@
 using System;
-using System.Windows.Input;
 
 namespace BrireTo.SelmeVex.LDCommon.Mvvm
 {
     /// <summary>
-    /// A command that runs a delegate; CanExecute asks the optional predicate.
+    /// A command that runs a delegate; CanExecute asks the optional predicate. The command
+    /// parameter is not used.
     /// </summary>
-    public class DelegateCommand : ICommand
+    public class DelegateCommand : DelegateCommand<object>
     {
-        private readonly Action _execute;
-        private readonly Func<bool> _canExecute;
-
         public DelegateCommand(Action execute, Func<bool> canExecute = null)
+            : base(execute == null ? null : new Action<object>(p => execute()),
+                   canExecute == null ? null : new Predicate<object>(p => canExecute()))
         {
-            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            _canExecute = canExecute;
-        }
-
-        public event EventHandler CanExecuteChanged
-        {
-            add { CommandManager.RequerySuggested += value; }
-            remove { CommandManager.RequerySuggested -= value; }
-        }
-
-        public bool CanExecute(object parameter)
-        {
-            return _canExecute == null || _canExecute();
-        }
-
-        public void Execute(object parameter)
-        {
-            _execute();
         }
     }
 }

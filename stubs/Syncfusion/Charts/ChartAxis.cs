@@ -211,31 +211,11 @@ namespace Syncfusion.UI.Xaml.Charts
         }
     }
 
-    public class LogarithmicAxis : RangeAxisBase
+    /// <summary>
+    /// A numerical axis whose values are placed by their base-10 logarithm.
+    /// </summary>
+    public class LogarithmicAxis : NumericalAxis
     {
-        public static readonly DependencyProperty MinimumProperty =
-            DependencyProperty.Register("Minimum", typeof(double?), typeof(LogarithmicAxis), new PropertyMetadata(null, OnSetRangeChanged));
-
-        public static readonly DependencyProperty MaximumProperty =
-            DependencyProperty.Register("Maximum", typeof(double?), typeof(LogarithmicAxis), new PropertyMetadata(null, OnSetRangeChanged));
-
-        public double? Minimum
-        {
-            get { return (double?)GetValue(MinimumProperty); }
-            set { SetValue(MinimumProperty, value); }
-        }
-
-        public double? Maximum
-        {
-            get { return (double?)GetValue(MaximumProperty); }
-            set { SetValue(MaximumProperty, value); }
-        }
-
-        protected override DoubleRange SetRange
-        {
-            get { return new DoubleRange(Minimum ?? double.NaN, Maximum ?? double.NaN); }
-        }
-
         internal override double ValueToCoefficient(double value)
         {
             DoubleRange range = VisibleRange;
