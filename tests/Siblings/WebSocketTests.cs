@@ -23,60 +23,43 @@ namespace BrireTo.Tests.Siblings
         [Fact]
         public void Handshake_Messages_And_Close_Follow_The_Meter_Exchange()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             string cookieSeen = null;
             string pathSeen = null;
             string commandSeen = null;
             int closeCodeSeen = -1;
 
-            Exception serverFault = null;
-            var server = new Thread(() =>
+            Server server = Serve(stream =>
             {
-                try
-                {
-                    using (var client = listener.AcceptTcpClient())
-                    {
-                        client.ReceiveTimeout = (int)Wait.TotalMilliseconds;
-                        var stream = client.GetStream();
-                        var headers = ReadRequest(stream, out pathSeen);
-                        headers.TryGetValue("Cookie", out cookieSeen);
-                        Reply101(stream, headers["Sec-WebSocket-Key"]);
+                var headers = ReadRequest(stream, out pathSeen);
+                headers.TryGetValue("Cookie", out cookieSeen);
+                Reply101(stream, headers["Sec-WebSocket-Key"]);
 
-                        // The meter's first message carries the socket id; the client answers it.
-                        WriteFrame(stream, true, 0x1, Encoding.UTF8.GetBytes("{\"sockID\":7}"));
-                        ReadFrame(stream, out int opcode, out byte[] payload, out bool masked);
-                        Assert.True(masked);
-                        Assert.Equal(0x1, opcode);
-                        commandSeen = Encoding.UTF8.GetString(payload);
+                // The meter's first message carries the socket id; the client answers it.
+                WriteFrame(stream, true, 0x1, Encoding.UTF8.GetBytes("{\"sockID\":7}"));
+                ReadFrame(stream, out int opcode, out byte[] payload, out bool masked);
+                Assert.True(masked);
+                Assert.Equal(0x1, opcode);
+                commandSeen = Encoding.UTF8.GetString(payload);
 
-                        // A status frame split in two, with a ping between the parts.
-                        WriteFrame(stream, false, 0x1, Encoding.UTF8.GetBytes("{\"Status\":"));
-                        WriteFrame(stream, true, 0x9, new byte[] { 1, 2 });
-                        WriteFrame(stream, true, 0x0, Encoding.UTF8.GetBytes("{\"dBA\":55.5}}"));
-                        ReadFrame(stream, out opcode, out payload, out masked);
-                        Assert.Equal(0xA, opcode);
-                        Assert.Equal(new byte[] { 1, 2 }, payload);
+                // A status frame split in two, with a ping between the parts.
+                WriteFrame(stream, false, 0x1, Encoding.UTF8.GetBytes("{\"Status\":"));
+                WriteFrame(stream, true, 0x9, new byte[] { 1, 2 });
+                WriteFrame(stream, true, 0x0, Encoding.UTF8.GetBytes("{\"dBA\":55.5}}"));
+                ReadFrame(stream, out opcode, out payload, out masked);
+                Assert.Equal(0xA, opcode);
+                Assert.Equal(new byte[] { 1, 2 }, payload);
 
-                        // The client's close is answered, which ends the exchange cleanly.
-                        ReadFrame(stream, out opcode, out payload, out masked);
-                        Assert.Equal(0x8, opcode);
-                        closeCodeSeen = (payload[0] << 8) | payload[1];
-                        WriteFrame(stream, true, 0x8, payload);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    serverFault = ex;
-                }
-            }) { IsBackground = true };
-            server.Start();
+                // The client's close is answered, which ends the exchange cleanly.
+                ReadFrame(stream, out opcode, out payload, out masked);
+                Assert.Equal(0x8, opcode);
+                closeCodeSeen = (payload[0] << 8) | payload[1];
+                WriteFrame(stream, true, 0x8, payload);
+            });
 
             try
             {
                 var log = new Logger(LogLevel.Debug);
-                var socket = new WebSocket($"ws://127.0.0.1:{port}/websock", log);
+                var socket = new WebSocket($"ws://127.0.0.1:{server.Port}/websock", log);
                 socket.SetCookie(new BrireTo.SelmeVex.LDWebSockets.Net.Cookie { Name = "sessionid", Value = "abc123" });
                 var messages = new List<string>();
                 var statusReceived = new ManualResetEvent(false);
@@ -104,8 +87,7 @@ namespace BrireTo.Tests.Siblings
                 Assert.True(statusReceived.WaitOne(Wait));
 
                 socket.Close();
-                Assert.True(server.Join(Wait));
-                Assert.Null(serverFault);
+                server.AssertDone();
                 Assert.False(socket.IsConnected);
                 Assert.Equal("/websock", pathSeen);
                 Assert.Equal("sessionid=abc123", cookieSeen);
@@ -116,41 +98,23 @@ namespace BrireTo.Tests.Siblings
             }
             finally
             {
-                listener.Stop();
+                server.Listener.Stop();
             }
         }
 
         [Fact]
         public void Refused_Upgrade_Raises_Error_And_Close_Without_Throwing()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-
-            Exception serverFault = null;
-            var server = new Thread(() =>
+            Server server = Serve(stream =>
             {
-                try
-                {
-                    using (var client = listener.AcceptTcpClient())
-                    {
-                        client.ReceiveTimeout = (int)Wait.TotalMilliseconds;
-                        var stream = client.GetStream();
-                        ReadRequest(stream, out _);
-                        var reply = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nContent-Length: 0\r\n\r\n");
-                        stream.Write(reply, 0, reply.Length);
-                    }
-                }
-                catch (Exception ex)
-                {
-                    serverFault = ex;
-                }
-            }) { IsBackground = true };
-            server.Start();
+                ReadRequest(stream, out _);
+                var reply = Encoding.ASCII.GetBytes("HTTP/1.1 401 Unauthorized\r\nContent-Length: 0\r\n\r\n");
+                stream.Write(reply, 0, reply.Length);
+            });
 
             try
             {
-                var socket = new WebSocket($"ws://127.0.0.1:{port}/websock", new Logger(LogLevel.Critical));
+                var socket = new WebSocket($"ws://127.0.0.1:{server.Port}/websock", new Logger(LogLevel.Critical));
                 ErrorEventArgs error = null;
                 CloseEventArgs closed = null;
                 bool opened = false;
@@ -165,16 +129,57 @@ namespace BrireTo.Tests.Siblings
                 Assert.NotNull(error);
                 Assert.Contains("401", error.Message);
                 Assert.NotNull(closed);
-                Assert.True(server.Join(Wait));
-                Assert.Null(serverFault);
+                server.AssertDone();
             }
             finally
             {
-                listener.Stop();
+                server.Listener.Stop();
             }
         }
 
         #region Server side
+
+        /// <summary>A one-connection server on 127.0.0.1 running on its own thread.</summary>
+        private sealed class Server
+        {
+            public TcpListener Listener;
+            public Thread Thread;
+            public Exception Fault;
+
+            public int Port
+            {
+                get { return ((IPEndPoint)Listener.LocalEndpoint).Port; }
+            }
+
+            public void AssertDone()
+            {
+                Assert.True(Thread.Join(Wait));
+                Assert.Null(Fault);
+            }
+        }
+
+        private static Server Serve(Action<Stream> exchange)
+        {
+            var server = new Server { Listener = new TcpListener(IPAddress.Loopback, 0) };
+            server.Listener.Start();
+            server.Thread = new Thread(() =>
+            {
+                try
+                {
+                    using (var client = server.Listener.AcceptTcpClient())
+                    {
+                        client.ReceiveTimeout = (int)Wait.TotalMilliseconds;
+                        exchange(client.GetStream());
+                    }
+                }
+                catch (Exception ex)
+                {
+                    server.Fault = ex;
+                }
+            }) { IsBackground = true };
+            server.Thread.Start();
+            return server;
+        }
 
         private static Dictionary<string, string> ReadRequest(Stream stream, out string path)
         {
