@@ -27,17 +27,12 @@ namespace BrireTo.Modules.VelbeLix.Common
         public class DomainList
         {
             /// <summary>
-            /// The TransducerType column of the results: the transducer types of DataAccess.TransducerType,
-            /// TDH earphones with foam inserts counted as inserts, and binaural sound field.
+            /// The TransducerType column of the results beyond DataAccess.TransducerType: TDH
+            /// earphones with foam inserts counted as inserts, and binaural sound field.
             /// </summary>
             public enum TransducerType
             {
-                SupraAural = DataAccess.TransducerType.SupraAural,
-                Insert = DataAccess.TransducerType.Insert,
-                CircumAural = DataAccess.TransducerType.CircumAural,
-                Vibrator = DataAccess.TransducerType.Vibrator,
-                Speaker = DataAccess.TransducerType.Speaker,
-                TDH_Inserts = Insert,
+                TDH_Inserts = DataAccess.TransducerType.Insert,
                 Binaural = 5
             }
 
@@ -46,9 +41,7 @@ namespace BrireTo.Modules.VelbeLix.Common
             /// </summary>
             public enum IncidenceAngleType
             {
-                Zero = VelbeLix.IncidenceAngle.Zero,
-                FortyFive = VelbeLix.IncidenceAngle.FortyFive,
-                Ninety = VelbeLix.IncidenceAngle.Ninety
+                Zero = VelbeLix.IncidenceAngle.Zero
             }
         }
     }
