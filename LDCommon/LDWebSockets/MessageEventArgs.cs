@@ -17,9 +17,9 @@ namespace BrireTo.SelmeVex.LDWebSockets
             RawData = rawData ?? new byte[0];
         }
 
-        public Opcode Opcode { get; private set; }
+        private Opcode Opcode { get; }
 
-        public byte[] RawData { get; private set; }
+        private byte[] RawData { get; }
 
         public bool IsText
         {
