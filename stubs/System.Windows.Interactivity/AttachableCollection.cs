@@ -1,4 +1,4 @@
-// Stand-in for System.Windows.Interactivity (Blend SDK): the attached collections.
+// Stand-in for System.Windows.Interactivity (Blend SDK): the attached behaviour collection.
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;
