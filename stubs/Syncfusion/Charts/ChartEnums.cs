@@ -6,7 +6,6 @@ namespace Syncfusion.UI.Xaml.Charts
     /// </summary>
     public enum CoordinateUnit
     {
-        Pixel,
         Axis
     }
 
@@ -18,15 +17,11 @@ namespace Syncfusion.UI.Xaml.Charts
         Left,
         Right,
         Top,
-        Bottom,
         OnTop
     }
 
     public enum ChartSymbol
     {
-        Custom,
-        Ellipse,
-        Triangle,
         InvertedTriangle
     }
 
