@@ -39,13 +39,10 @@ namespace BrireTo.SelmeVex.LDCommon.Utilities
         {
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(FullPath(subKey), false))
-                {
-                    object raw = key?.GetValue(valueName);
-                    if (raw == null)
-                        return defaultValue;
-                    return ConvertTo(raw, defaultValue);
-                }
+                object raw = ReadValue(subKey, valueName);
+                if (raw == null)
+                    return defaultValue;
+                return ConvertTo(raw, defaultValue);
             }
             catch (Exception)
             {
@@ -61,18 +58,24 @@ namespace BrireTo.SelmeVex.LDCommon.Utilities
             value = string.Empty;
             try
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(FullPath(subKey), false))
-                {
-                    object raw = key?.GetValue(valueName);
-                    if (raw == null)
-                        return false;
-                    value = Convert.ToString(raw, CultureInfo.InvariantCulture);
-                    return true;
-                }
+                object raw = ReadValue(subKey, valueName);
+                if (raw == null)
+                    return false;
+                value = Convert.ToString(raw, CultureInfo.InvariantCulture);
+                return true;
             }
             catch (Exception)
             {
                 return false;
+            }
+        }
+
+        /// <summary>The stored value, or null when the key or value is missing.</summary>
+        private static object ReadValue(string subKey, string valueName)
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(FullPath(subKey), false))
+            {
+                return key?.GetValue(valueName);
             }
         }
 
