@@ -79,6 +79,7 @@ namespace BrireTo.SelmeVex.G4
                 // being upgraded.
                 upgradeInProgress = state == "start";
                 MenuConnect.IsEnabled = !upgradeInProgress;
+                MenuConnectTcp.IsEnabled = !upgradeInProgress;
                 MenuUpgrade.IsEnabled = !upgradeInProgress;
             })));
 
@@ -340,6 +341,11 @@ namespace BrireTo.SelmeVex.G4
             new OpenNewMeterDialog() { Owner = this }.ShowDialog();
         }
 
+        private void MenuConnectTcp_Click(object sender, RoutedEventArgs e)
+        {
+            new OpenNewMeterDialog(ConnectionTypes.TCPIP) { Owner = this }.ShowDialog();
+        }
+
         private void MenuUpgrade_Click(object sender, RoutedEventArgs e)
         {
             new OpenNewMeterDialog(true) { Owner = this }.ShowDialog();
@@ -377,7 +383,49 @@ namespace BrireTo.SelmeVex.G4
 
         private void MenuImportHostNames_Click(object sender, RoutedEventArgs e)
         {
-            new ImportHostNames() { Owner = this }.ShowDialog();
+            ImportHostNames dlg = new ImportHostNames() { Owner = this };
+            dlg.ShowDialog();
+            if (dlg.Results != null)
+                ImportHostNamesToCatalog(dlg.Results);
+        }
+
+        /// <summary>
+        /// Adds a TCP/IP meter to the catalogue for each line of a hosts file ("address [name]",
+        /// '#' starting a comment), with the model, port and password chosen in ImportHostNames.
+        /// Overwrite (append false) empties the catalogue first; a host already listed with the
+        /// same port and model is not added again.
+        /// </summary>
+        private static void ImportHostNamesToCatalog(Tuple<string, string, int, string, bool> results)
+        {
+            string[] lines;
+            try
+            {
+                lines = File.ReadAllLines(results.Item1);
+            }
+            catch (Exception ex)
+            {
+                MsgBox.Show(ex.Message, LDResources.GIDS_ERROR, MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            MeterType model = MeterViewModel.ConvertStringToModel(results.Item2);
+            if (!results.Item5)
+                MeterCatalog.Clear(false);
+
+            foreach (string line in lines)
+            {
+                string[] fields = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 0)
+                    continue;
+                bool listed = MeterCatalog.GetMeterIDsList().Select(MeterCatalog.GetMeterCopyById)
+                    .Any(m => m.IpAddress == fields[0] && m.Port == results.Item3 && m.Model == model);
+                if (!listed)
+                {
+                    MeterCatalog.Insert(new MeterUniqueId(fields.Length > 1 ? fields[1] : fields[0], model, string.Empty, fields[0], results.Item3,
+                        results.Item4, MeterUniqueId.AvailConnTypes.TCPIP, MeterUniqueId.ConnectionStates.Unknown, false));
+                }
+            }
+            MeterCatalog.SaveCatalog();
         }
 
         private void MenuClearConnections_Click(object sender, RoutedEventArgs e)

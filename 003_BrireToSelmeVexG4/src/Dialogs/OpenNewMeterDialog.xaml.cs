@@ -122,6 +122,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 default:
                     this.connectionType = ConnectionTypes.USB; break;
             }
+
+            // The TCP/IP constructor opens on the TCP/IP table, for the models reached that way.
+            if (tcpMode && (meterType == MeterType.M831 || meterType == MeterType.HVM200))
+            {
+                this.connectionType = ConnectionTypes.TCPIP;
+            }
             
             // First enumeration. EnumerateUsbDevices fills the catalog, and the catalog is then
             // backed up. The USB table is refreshed when the results arrive.

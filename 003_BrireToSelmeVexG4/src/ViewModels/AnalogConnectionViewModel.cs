@@ -325,8 +325,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             //First get the available options
             foreach (AnalogModemBaud item in System.Enum.GetValues(typeof(AnalogModemBaud)))
             {
-                // Each enum name must contain "Baud"; for example a value named Baud9600 becomes
-                // 9600, and a name without it throws.
+                // The reserved values are no rates (as in the serial view); the others lose
+                // "Baud", so Baud9600 becomes 9600.
+                if (AnalogModemBaud.RESERVED1 == item || AnalogModemBaud.RESERVED2 == item)
+                    continue;
                 var Current_Item = item.ToString().Remove(item.ToString().IndexOf("Baud"), 4);
                 ModemBaudRates.Add(Current_Item);
             }

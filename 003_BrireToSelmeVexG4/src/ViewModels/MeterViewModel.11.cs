@@ -517,7 +517,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     callback(false);
                 }
             };
-            wrapper.OnCreateAsync();
+            // The worker compares the model expected with the one that answers.
+            wrapper.OnCreateAsync(ModelNumber);
         }
 
         #endregion

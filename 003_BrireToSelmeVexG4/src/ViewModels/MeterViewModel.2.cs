@@ -123,23 +123,39 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 			App.Messenger.Register<string>("Show the Delete Files From Meter Dialog", p =>
 			{
+				// The dialog covers every open meter, so only the first meter tab shows it; a
+				// spreadsheet may finish loading off the UI thread.
+				if (App.MeterVMList.FirstOrDefault() != this)
+					return;
+				Application.Current.Dispatcher.Invoke(() =>
+				{
 				var dlg = new DeleteFilesFromMeter();
 				dlg.SerialNumbers = App.MeterVMList.ConvertAll(vm => vm.SerialNumber);
 				dlg.SelectedSerialNumber = SerialNumber;
+				// Each meter offers the files of its data file list, by their names on the meter.
+				var meterFiles = new Dictionary<string, List<DeleteFilesFromMeter.MeterFile>>();
+				foreach (var meterVM in App.MeterVMList)
+				{
+					if (!string.IsNullOrEmpty(meterVM.SerialNumber) && meterVM.MeasDataFileList != null)
+						meterFiles[meterVM.SerialNumber] = meterVM.MeasDataFileList.Select(file => new DeleteFilesFromMeter.MeterFile(file.FileName + "." + file.Extension)).ToList();
+				}
+				dlg.MeterFiles = meterFiles;
 				var result = dlg.ShowDialog();
 				if (result == true)
 				{
 					foreach (var meterVM in App.MeterVMList)
 					{
-						if (dlg.FilesToDelete.TryGetValue(meterVM.SerialNumber, out var filesList))
+						if (meterVM.SerialNumber != null && dlg.FilesToDelete.TryGetValue(meterVM.SerialNumber, out var filesList))
 						{
 							foreach (var fileCollection in filesList)
 							{
 								meterVM.DeleteFiles(Globals.REST_FILE_PATH + fileCollection.Filename);
 							}
+							meterVM.RefreshDataFileList();
 						}
 					}
 				}
+				});
 			});
 
 			App.Messenger.Register<string>("Get the time delta between PC and meter and prompt to adjust if necessary", p =>
@@ -191,28 +207,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 			MessagePump.SleepWithPump(200);
 
-            // Use background thread so that Meters (Tabs) open up in parallel
-            JObject jsonObject = null;
-            bool success = false;
-            string errorMsg = "";
-            backgroundWorker = new BackgroundWorker
-            {
-                WorkerReportsProgress = true,
-                WorkerSupportsCancellation = true
-            };
-            backgroundWorker.DoWork += backgroundWorker_DoWork;
-            // The callback runs only if the tab is not closing, so a cancelled connect never
-            // reports back to the caller.
-            backgroundWorker.RunWorkerCompleted += (sender, e) =>
-            {
-                IsClosing = CloseAndReturn(errorMsg);
-                if (!IsClosing)
-                    callback(success);
-            };
-            if (!backgroundWorker.IsBusy)
-            {
-                backgroundWorker.RunWorkerAsync(connModel);
-            }
+            // Use background thread so that Meters (Tabs) open up in parallel. The connect work
+            // reports its outcome (and the upgrade case) through callback.
+            CreateMeterViewModelAsync(connType, creationFlags, catalogId, callback);
         }
 
         private void RefreshAudCalView(string serialNumber)

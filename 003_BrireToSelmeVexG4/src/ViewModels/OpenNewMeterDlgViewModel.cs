@@ -64,6 +64,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             switch (meterType)
             {
+                case MeterType.LxT:
                 case MeterType.SoundExplorer:
                 case MeterType.SoundPro:
                     // These models can only connect over USB, so USB is forced on.
