@@ -111,6 +111,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 			App.Messenger.Register<string>("Cancel Meter Connection Attempt", p =>
 			{
+				// Only a meter still connecting is cancelled; the meter tabs already open stay.
+				if (backgroundWorker == null || !backgroundWorker.IsBusy)
+					return;
 				IsClosing = true;
 				processSuccess = false;
 				if (backgroundWorker != null)

@@ -175,6 +175,8 @@ namespace BrireTo.SelmeVex.G4.Views
                     this.BtnRebootMeter.Visibility = Visibility.Collapsed;                    
                     //HVM100s & certs: hide cert reminders menu item 
                     this.BtnCertReminders.Visibility = Visibility.Collapsed;
+                    // The HVM100 takes its options back with a recovery code.
+                    this.BtnHvm100Recovery.Visibility = Visibility.Visible;
                 }                
                 //GUIDELINE: Hide 'Calibrate' tab in old meters
                 this.viewModel.IsCalibrateTabVisible = false;
@@ -1548,6 +1550,14 @@ namespace BrireTo.SelmeVex.G4.Views
         private void BtnRestore_Click(object sender, RoutedEventArgs e)
         {
             this.viewModel?.ClickedFormatRestore(true);
+        }
+
+        private void BtnHvm100Recovery_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.viewModel != null)
+            {
+                new HVM100RecoveryDlg(this.viewModel) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
         }
 
         // If any of the meter tabs, except for Audio Stream, are selected, cancel streaming if active
