@@ -342,6 +342,8 @@ namespace BrireTo.SelmeVex.G4
 
         private void MenuUpgrade_Click(object sender, RoutedEventArgs e)
         {
+            // A meter left in an earlier upgrade dialog is released before the next upgrade.
+            App.Messenger.NotifyColleagues(App.CLOSE_UPGRADE_DIALOG, "");
             new OpenNewMeterDialog(true) { Owner = this }.ShowDialog();
         }
 

@@ -907,7 +907,21 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
                     if (!meterViewModel.IsClosing)
                     {
-                        this.Upgrade831C(meterViewModel, meter.ID);
+                        if (App.UseHLDUpgrade)
+                        {
+                            this.Upgrade831C(meterViewModel, meter.ID);
+                        }
+                        else
+                        {
+                            // The HVM200 upgrade page of the meter's HLD drives the upgrade.
+                            App.Messenger.NotifyColleagues("Close the Cancel Connection Dialog", "");
+                            var htmlUpgradeDialog = new HtmlUpgradeDialog(meterViewModel)
+                            {
+                                Owner          = this.Owner,
+                                directPort     = MainWindow.SetupManager.Port
+                            };
+                            htmlUpgradeDialog.Show();
+                        }
                     }
 
                     break;

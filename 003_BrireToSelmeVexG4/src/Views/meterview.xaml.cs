@@ -1332,8 +1332,56 @@ namespace BrireTo.SelmeVex.G4.Views
         #region ScreenGrabber
         public void ScreengrabberConsoleMessageHandler(object sender, ConsoleMessageEventArgs e)
         {
+            string message = e.Message ?? string.Empty;
             this.Dispatcher.BeginInvoke(new System.Action(() => {
+                // The meter's settings page hands G4, on the console, what must be encoded or set
+                // up on the PC before it reaches the meter; G4 answers with a script for the page.
+                ChromiumWebBrowser browser = this.myScreengrabberWebView;
+                MeterViewModel vm = this.viewModel;
+                if (vm == null || browser == null)
+                    return;
+                Action<string> callback = js => browser.ExecuteScriptAsync(js);
+                if (message.StartsWith(VALIDATE_CLOUD))
+                {
+                    Task.Run(() => ValidateCloud(message.Substring(VALIDATE_CLOUD.Length), callback));
+                }
+                else if (message.Contains("AddWifi") || message.Contains("SendProperty") || message.Contains("SendTestEmail"))
+                {
+                    Task.Run(() => vm.InterposeEncryption(message, callback));
+                }
             }));
+        }
+
+        /// <summary>
+        /// "ValidateCloud:" is followed by JSON naming the storage: {"type":"sftp", "host", "user",
+        /// "password", "port"}, {"type":"dropbox"} (signed in through AuthenticateDialog) or
+        /// {"type":"drive"}. The page gets the rclone configuration of that storage, or null when
+        /// it could not be set up.
+        /// </summary>
+        private static void ValidateCloud(string json, Action<string> callback)
+        {
+            string config = null;
+            try
+            {
+                JObject cloud = JObject.Parse(json);
+                switch (((string)cloud["type"] ?? string.Empty).ToLower())
+                {
+                    case "sftp":
+                        config = RClone.ConfigureSFTP((string)cloud["host"], (string)cloud["user"], RClone.EncryptPassword((string)cloud["password"]), (string)cloud["port"]);
+                        break;
+                    case "dropbox":
+                        config = RClone.ConfigureDropBox();
+                        break;
+                    case "drive":
+                        config = RClone.ConfigureGoogleDrive();
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogFile.WriteLog("ValidateCloud: " + ex.Message);
+            }
+            callback(string.Format("cloudValidated({0});", Newtonsoft.Json.JsonConvert.ToString(config)));
         }
         #endregion
         #region Flat File Downloading
@@ -1435,6 +1483,7 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                this.viewModel.UpgradingIntEt = false;
                 this.ButtonCalledFirmware();
             }
         }
@@ -1452,6 +1501,8 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                // UpgradeMeter asks for an 831-INT-ET file instead of running the wizard.
+                this.viewModel.UpgradingIntEt = true;
                 this.ButtonCalledFirmware();
             }
         }
