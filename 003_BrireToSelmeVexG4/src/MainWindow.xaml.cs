@@ -323,8 +323,33 @@ namespace BrireTo.SelmeVex.G4
             OpenFileDialog ofd = new OpenFileDialog() { Filter = "Wave Audio File|*.wav", InitialDirectory = App.AudioOutputFileFolder };
             if (ofd.ShowDialog(this) == true)
             {
-                AudioPlayerDialog player = new AudioPlayerDialog() { Buffer = File.ReadAllBytes(ofd.FileName) };
+                byte[] data = File.ReadAllBytes(ofd.FileName);
+                AudioPlayerDialog player = new AudioPlayerDialog() { Buffer = data };
+                // The player holds the one recording of the file, so Save and Save All both write it.
+                player.SaveClicked += buffer => SaveSoundRecord(buffer, Path.GetFileName(ofd.FileName));
+                player.SaveAllClicked += () => SaveSoundRecord(data, Path.GetFileName(ofd.FileName));
                 player.Show();
+            }
+        }
+
+        /// <summary>
+        /// Saves a recording into the audio output folder, amplified as it is played when the
+        /// Options ask for it. False when the user cancels or the file can't be written.
+        /// </summary>
+        private bool SaveSoundRecord(byte[] buffer, string name)
+        {
+            SaveFileDialog sfd = new SaveFileDialog() { Filter = "Wave Audio File|*.wav", FileName = name, InitialDirectory = App.AudioOutputFileFolder };
+            if (sfd.ShowDialog(this) != true)
+                return false;
+            try
+            {
+                File.WriteAllBytes(sfd.FileName, RegistryAccess.Get("AudioPlayerDialog", "AmplifySoundRecord", true) ? AudioPlayerDialog.NormalizeWav(buffer) : buffer);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MsgBox.Show(LDResources.GIDS_FAILED_TO_SAVE + ":" + ex.Message, Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
             }
         }
 

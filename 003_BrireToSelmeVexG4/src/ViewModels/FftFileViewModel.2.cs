@@ -25,11 +25,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public string TmpFolderFileName { get; set; }
 
         /// <summary>
-        /// The spreadsheet control of the view, set by SetSpreadsheetDataView.
-        /// </summary>
-        public WorkbookView DataViewSpreadSheet { get; set; }
-
-        /// <summary>
         /// Where the user is in the spreadsheet: the sheet shown, the cells selected and the first
         /// row and column in view.
         /// </summary>

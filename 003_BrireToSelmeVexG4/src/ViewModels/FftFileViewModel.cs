@@ -27,7 +27,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
     /// </summary>
     public partial class FftFileViewModel : BaseViewModel
     {
-        public WorkbookView DataSpreadSheet;
+        public WorkbookView DataViewSpreadSheet;
         public List<Double> Frequencies;
         /// <summary>
         /// Filled by LoadFftData as Overall avg, Overall max, then avg and max for each

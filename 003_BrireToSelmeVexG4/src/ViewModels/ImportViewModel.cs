@@ -71,6 +71,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         default: mode = InstrumentMode.SPECTRAN_V3; break;
       }
 
+      // Dispose closes the daemon on this port and gives the port back to the pool.
+      Port = port;
       MeterModel model = new MeterModel();
       string args = string.Format("-p {0} -r Resources -c DIRECT;0;800", port);
       mHLDProcess = CommandLineApp.LaunchLDDaemon(args);

@@ -91,6 +91,7 @@ namespace BrireTo.SelmeVex.G4.Views{
 
         public void GenerateReport()
         {
+            GenerateReportHandler(this, EventArgs.Empty);
         }
         private void GenerateReportHandler(object sender, EventArgs e)
         {
@@ -194,6 +195,9 @@ namespace BrireTo.SelmeVex.G4.Views{
                             // once.
                             vm.HtmlChartsRowHeight = new GridLength(ChartAndSpSheet.ActualHeight / 2, GridUnitType.Pixel);
                             audioPlayerBridge.SetSources(vm.SlmRecord.SessionLog.AudioData);
+                            // The charts page, served by the Setup Manager's HLD beside the report
+                            // page; once it has loaded, LoadingStateChanged hands it the chart data.
+                            HtmlChartsBrowser.Address = $"http://localhost:{App.SetupManagerPort}/{Lang.Language}/reports/SlmCharts.html";
                         }
                         else
                         {

@@ -25,6 +25,10 @@ namespace CefSharp.Wpf
         public static readonly DependencyProperty AddressProperty = DependencyProperty.Register(
             nameof(Address), typeof(string), typeof(ChromiumWebBrowser), new PropertyMetadata(null));
 
+        /// <summary>The browser behind the control, for view models that bind to it (the control itself).</summary>
+        public static readonly DependencyProperty WebBrowserProperty = DependencyProperty.Register(
+            nameof(WebBrowser), typeof(IWebBrowser), typeof(ChromiumWebBrowser), new PropertyMetadata(null));
+
         private readonly Dictionary<string, KeyValuePair<object, BindingOptions>> boundObjects =
             new Dictionary<string, KeyValuePair<object, BindingOptions>>();
         private readonly NoBrowser browser = new NoBrowser();
@@ -68,7 +72,13 @@ namespace CefSharp.Wpf
 
         public IWebBrowser WebBrowser
         {
-            get { return this; }
+            get { return (IWebBrowser)GetValue(WebBrowserProperty); }
+            set { SetValue(WebBrowserProperty, value); }
+        }
+
+        public ChromiumWebBrowser()
+        {
+            WebBrowser = this;
         }
 
         /// <summary>The html last given to LoadHtml.</summary>
