@@ -1035,23 +1035,23 @@ namespace BrireTo.SelmeVex.G4.Models
                         if (tones.Count > 0)
                         {
                             result.Add(tones);
-                            // Assignment follows only the lists that have tones. If the overall
-                            // row has none, the first history row with tones is stored as the
-                            // overall one. The history index advances only on a store, not once
-                            // per row.
+                            // Row 0 is the overall spectrum and each later row the next history
+                            // entry, whether or not the rows before it have tones.
                             if (first)
                             {
                                 rec.FftOverall.ToneInfo = tones;
-                                first = false;
                             }
                             else
                             {
                                 if (fileDataIndex < rec.FftHistory.Count)
                                 {
-                                    rec.FftHistory[fileDataIndex++].ToneInfo = tones;
+                                    rec.FftHistory[fileDataIndex].ToneInfo = tones;
                                 }
                             }
                         }
+                        if (!first)
+                            fileDataIndex++;
+                        first = false;
                     }
                 }
             }
