@@ -287,6 +287,10 @@ namespace BrireTo.SelmeVex.G4.Models
                 // result into false.
                 success = false;
             }
+            // No spreadsheet is built after a failed or cancelled translation, so its loading tab
+            // is closed here.
+            if (!success || cancel)
+                App.Messenger.NotifyColleagues("Close Active Tab Quietly", header);
             return success;
         }
 

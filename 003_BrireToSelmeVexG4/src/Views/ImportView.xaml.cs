@@ -8,7 +8,7 @@ namespace BrireTo.SelmeVex.G4.Views {
 	/// </summary>
 	public partial class ImportView {
 		/// <summary>
-		/// This view has an empty layout and no logic of its own.
+		/// This view shows the progress of the import and has no logic of its own.
 		/// </summary>
 		public ImportView() {
 			InitializeComponent();

@@ -561,28 +561,28 @@ namespace BrireTo.SelmeVex.G4.Views{
         
         /// <summary>
         /// Refreshes annotations on every heat map and on the time-history chart after any one of
-        /// them changes. All eight OBA view models must exist: if a file has only full or only
-        /// third octave data, the missing ones are null and this throws.
+        /// them changes. A file with only full or only third octave data has no view models for
+        /// the other band width.
         /// </summary>
         private void OnAnnotationChangedEvent(object sender, BrireTo.SelmeVex.LDCommon.Utilities.AnnotationChangedEventArgs e)
         {
             
-            xObaFullViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            xObaFullViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            yObaFullViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            yObaFullViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            zObaFullViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            zObaFullViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            sumObaFullViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            sumObaFullViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            xObaThirdViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            xObaThirdViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            yObaThirdViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            yObaThirdViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            zObaThirdViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            zObaThirdViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
-            sumObaThirdViewModel.rmsMelvaNia.heatmapView.UpdateAnnotations();
-            sumObaThirdViewModel.peakMelvaNia.heatmapView.UpdateAnnotations();
+            xObaFullViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            xObaFullViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            yObaFullViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            yObaFullViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            zObaFullViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            zObaFullViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            sumObaFullViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            sumObaFullViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            xObaThirdViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            xObaThirdViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            yObaThirdViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            yObaThirdViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            zObaThirdViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            zObaThirdViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
+            sumObaThirdViewModel?.rmsMelvaNia.heatmapView.UpdateAnnotations();
+            sumObaThirdViewModel?.peakMelvaNia.heatmapView.UpdateAnnotations();
             viewModel.TimeHistoryChart.LdChartView.UpdateAnnotations();
         } 
 
