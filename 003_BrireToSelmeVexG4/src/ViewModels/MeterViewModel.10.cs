@@ -251,6 +251,38 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
+        /// <summary>
+        /// "ValidateCloud:" is followed by JSON naming the storage: {"type":"sftp", "host", "user",
+        /// "password", "port"}, {"type":"dropbox"} (signed in through AuthenticateDialog) or
+        /// {"type":"drive"}. The page gets the rclone configuration of that storage, or null when
+        /// it could not be set up.
+        /// </summary>
+        public static void ValidateCloud(string json, Action<string> callback)
+        {
+            string config = null;
+            try
+            {
+                JObject cloud = JObject.Parse(json);
+                switch (((string)cloud["type"] ?? string.Empty).ToLower())
+                {
+                    case "sftp":
+                        config = RClone.ConfigureSFTP((string)cloud["host"], (string)cloud["user"], RClone.EncryptPassword((string)cloud["password"]), (string)cloud["port"]);
+                        break;
+                    case "dropbox":
+                        config = RClone.ConfigureDropBox();
+                        break;
+                    case "drive":
+                        config = RClone.ConfigureGoogleDrive();
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogFile.WriteLog("ValidateCloud: " + ex.Message);
+            }
+            callback(string.Format("cloudValidated({0});", JsonConvert.ToString(config)));
+        }
+
         public async Task TransferFile(bool upload, VerbatimTransferFileType type, string remoteFileName, string localFileName)
         {
             var transfer = false;

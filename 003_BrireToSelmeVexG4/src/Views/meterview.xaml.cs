@@ -1343,7 +1343,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 Action<string> callback = js => browser.ExecuteScriptAsync(js);
                 if (message.StartsWith(VALIDATE_CLOUD))
                 {
-                    Task.Run(() => ValidateCloud(message.Substring(VALIDATE_CLOUD.Length), callback));
+                    Task.Run(() => MeterViewModel.ValidateCloud(message.Substring(VALIDATE_CLOUD.Length), callback));
                 }
                 else if (message.Contains("AddWifi") || message.Contains("SendProperty") || message.Contains("SendTestEmail"))
                 {
@@ -1352,37 +1352,6 @@ namespace BrireTo.SelmeVex.G4.Views
             }));
         }
 
-        /// <summary>
-        /// "ValidateCloud:" is followed by JSON naming the storage: {"type":"sftp", "host", "user",
-        /// "password", "port"}, {"type":"dropbox"} (signed in through AuthenticateDialog) or
-        /// {"type":"drive"}. The page gets the rclone configuration of that storage, or null when
-        /// it could not be set up.
-        /// </summary>
-        private static void ValidateCloud(string json, Action<string> callback)
-        {
-            string config = null;
-            try
-            {
-                JObject cloud = JObject.Parse(json);
-                switch (((string)cloud["type"] ?? string.Empty).ToLower())
-                {
-                    case "sftp":
-                        config = RClone.ConfigureSFTP((string)cloud["host"], (string)cloud["user"], RClone.EncryptPassword((string)cloud["password"]), (string)cloud["port"]);
-                        break;
-                    case "dropbox":
-                        config = RClone.ConfigureDropBox();
-                        break;
-                    case "drive":
-                        config = RClone.ConfigureGoogleDrive();
-                        break;
-                }
-            }
-            catch (Exception ex)
-            {
-                LogFile.WriteLog("ValidateCloud: " + ex.Message);
-            }
-            callback(string.Format("cloudValidated({0});", Newtonsoft.Json.JsonConvert.ToString(config)));
-        }
         #endregion
         #region Flat File Downloading
         private void DownloadCancelButton_Click(object sender, RoutedEventArgs e)
