@@ -17,5 +17,17 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             InitializeComponent();
         }
+
+        private void ShowAll_Checked(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is CalHistoryViewModel vm)
+                vm.ShowMeter = ShowMeter.All;
+        }
+
+        private void ShowOne_Checked(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is CalHistoryViewModel vm)
+                vm.ShowMeter = ShowMeter.One;
+        }
     }
 }

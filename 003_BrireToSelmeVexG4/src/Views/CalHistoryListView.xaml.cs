@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Globalization;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.ViewModels;
+using BrireTo.SelmeVex.LDCommon.Legacy;
 
 namespace BrireTo.SelmeVex.G4.Views
 {
@@ -19,14 +20,14 @@ namespace BrireTo.SelmeVex.G4.Views
             // culture instead of the WPF default en-US.
             Language = System.Windows.Markup.XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag);
             InitializeComponent();
-            // The message carries the selected view type. "Normal" picks the calibration list, and
+            // The message carries the selected view type. LegacyCalibration picks the calibration list, and
             // any other value picks the cal-check list.
             App.Messenger.Register<string>("Return focus of CalHistory tab to the CalHistoryList", (p) => SetFocusToListView(p));
         }
         private void SetFocusToListView(string selView)
         {
             // Find the DataGrid associated with the selected View Type tab
-            DataGrid dataGrid = selView == "Normal" ? lvCalHistoryList : lvCalCheckHistoryList;
+            DataGrid dataGrid = selView == CalibrationType.LegacyCalibration.ToString() ? lvCalHistoryList : lvCalCheckHistoryList;
             // -1 means nothing is selected, and then no focus is moved.
             int index = dataGrid.SelectedIndex; // find out what row is currently selected
             if (index >= 0) // if any row is selected
