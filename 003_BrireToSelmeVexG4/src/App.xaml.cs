@@ -154,10 +154,10 @@ namespace BrireTo.SelmeVex.G4
         private static SortedSet<int> _usedPorts = new SortedSet<int>();
         /// <summary>
         /// Static field initializers run before the static constructor body, so this is read before
-        /// GetNextAvailablePort is first called there. A non-numeric registry value makes int.Parse
-        /// throw during type initialization.
+        /// GetNextAvailablePort is first called there. A non-numeric registry value (the Options
+        /// dialog stores the text as typed) gives the default 2508.
         /// </summary>
-        private static int _basePort = int.Parse((RegistryAccess.Get<string>("Options", "StartingPort", "2508")).ToString());
+        private static int _basePort = int.TryParse((RegistryAccess.Get<string>("Options", "StartingPort", "2508")).ToString(), out int startingPort) ? startingPort : 2508;
         public static bool ShowHLD { get; set; }
         public static JobManager JobManager { get; set; }
         public static int SetupManagerPort { get; set; }
@@ -332,7 +332,7 @@ namespace BrireTo.SelmeVex.G4
                             // The -dfn value replaces the file name pattern that the constructor
                             // read from the registry.
                             AudioFileNamePattern = (args[posDP + 1]);
-                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern", true);
+                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern = {AudioFileNamePattern}", true);
                         }
                     }
                     else if (posUk >= 0 && posIF >= 0)
@@ -350,7 +350,7 @@ namespace BrireTo.SelmeVex.G4
                         if (posDP >= 0)
                         {
                             AudioFileNamePattern = (args[posDP + 1]);
-                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern", true);
+                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern = {AudioFileNamePattern}", true);
                         }
                     }
                 }

@@ -60,6 +60,10 @@ namespace BrireTo.SelmeVex.G4
             staticMainWindow = this;
             mainWindowViewModel = new MainWindowViewModel();
             DataContext = mainWindowViewModel;
+            // An installed licence counts from the start, without a dialog; the evaluation is
+            // offered when an HVM connects.
+            if (App.LicenseMgr != null)
+                MainWindowViewModel.HvmLicenseValid = App.LicenseMgr.CheckHvmLicense(true);
 
             translatorModel = new TranslatorModel(mainWindowViewModel);
             xlsxFileModel = new XlsxFileModel(mainWindowViewModel);
@@ -505,7 +509,8 @@ namespace BrireTo.SelmeVex.G4
         /// Runs the export App.OnStartup queued, writes the export log, and ends G4. Each parameter
         /// list holds (export tag, value), (input tag, file or folder), (destination tag, folder).
         /// Spreadsheets come from the translator in its command-line mode; sound records are the
-        /// recordings inside .ldbin files; a USB export reads an instrument's data folder.
+        /// recordings inside .ldbin files; xml and json hold the translated records; a USB export
+        /// reads an instrument's data folder.
         /// </summary>
         private async void RunCommandLineExport()
         {
@@ -526,17 +531,12 @@ namespace BrireTo.SelmeVex.G4
             log($"Export {string.Join(" ", parms.Select(p => p.Item1 + " " + p.Item2))}");
 
             Directory.CreateDirectory(destFolder);
-            if (App.ExportUsbRecords && (format == "ldbin" || format == "xlsx"))
+            if (App.ExportUsbRecords)
             {
                 // The input is an instrument's data folder (from its USB storage). A private HLD
-                // turns it into an .ldbin file, which is copied or translated.
+                // turns it into an .ldbin file, which is copied, translated to xlsx or written as
+                // records.
                 log(await ExportUsbFolder(input, format, destFolder));
-            }
-            else if (format != "xlsx" && format != "audio")
-            {
-                // Only spreadsheets, .ldbin files and sound records are written by G4; the other
-                // formats have no exporter in this program.
-                log($"Export format '{format}' is not available; nothing was exported.");
             }
             else
             {
@@ -547,9 +547,9 @@ namespace BrireTo.SelmeVex.G4
                 {
                     try
                     {
-                        IList<string> written = audio
-                            ? await Task.Run(() => ExportSoundRecords(file, destFolder))
-                            : await TranslateAndLoadFile(file, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true);
+                        IList<string> written = format == "xlsx"
+                            ? await TranslateAndLoadFile(file, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true)
+                            : await Task.Run(() => ExportRecords(file, format, destFolder));
                         log(written.Count > 0 ? $"{file} -> {string.Join(", ", written)}" : $"{file}: nothing exported");
                     }
                     catch (Exception ex)
@@ -581,50 +581,28 @@ namespace BrireTo.SelmeVex.G4
                 File.Copy(ldbinFile, target, true);
                 return $"{folder} -> {target}";
             }
-            IList<string> written = await TranslateAndLoadFile(ldbinFile, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true);
+            IList<string> written = format == "xlsx"
+                ? await TranslateAndLoadFile(ldbinFile, false, true, MainWindowViewModel.AutomergeHVM100Records, destFolder, true)
+                : await Task.Run(() => ExportRecords(ldbinFile, format, destFolder));
             return written.Count > 0 ? $"{folder} -> {string.Join(", ", written)}" : $"{folder}: nothing exported";
         }
 
         /// <summary>
-        /// Writes every sound record of an .ldbin file into the folder, named by
-        /// App.AudioFileNamePattern: $F the data file's name, $S the meter's serial number, $T the
-        /// recording's name, $Y $M $D $h $m $s its start, and ".##" the extension of its format
-        /// (.wav or .ogg).
+        /// Translates a data file and writes its sound records ("audio", .ldbin files only) or its
+        /// records ("xml", "json") into the folder, named by App.AudioFileNamePattern.
         /// </summary>
-        private IList<string> ExportSoundRecords(string fileName, string destFolder)
+        private IList<string> ExportRecords(string fileName, string format, string destFolder)
         {
-            var written = new List<string>();
             bool display = false, export = false;
-            if (FileTypeOf(fileName) != ExportFileType.Bin
-                || !translatorModel.TranslateFile(fileName, ExportFileType.Bin, out IList<object> records, out bool cancel, ref display, ref export)
+            ExportFileType? fileType = FileTypeOf(fileName);
+            if (fileType == null || fileType == ExportFileType.Xlsx || (format == "audio" && fileType != ExportFileType.Bin)
+                || !translatorModel.TranslateFile(fileName, fileType.Value, out IList<object> records, out bool cancel, ref display, ref export, MainWindowViewModel.AutomergeHVM100Records)
                 || cancel || records == null)
-                return written;
+                return new List<string>();
 
-            foreach (SlmRecord record in records.OfType<SlmRecord>())
-            {
-                if (record.SessionLog == null)
-                    continue;
-                foreach (SoundRecord sound in record.SessionLog.AudioData)
-                {
-                    if (sound.Data == null || sound.Data.Length < 4)
-                        continue;
-                    DateTime start = SlmConstants.Epoch.AddSeconds(sound.TimeStamp);
-                    string ext = Encoding.ASCII.GetString(sound.Data, 0, 4) == "OggS" ? ".ogg" : ".wav";
-                    string name = App.AudioFileNamePattern
-                        .Replace("$F", Path.GetFileNameWithoutExtension(fileName))
-                        .Replace("$S", record.SerialNumber.ToString())
-                        .Replace("$T", sound.Name ?? string.Empty)
-                        .Replace("$Y", start.Year.ToString("D4")).Replace("$M", start.Month.ToString("D2")).Replace("$D", start.Day.ToString("D2"))
-                        .Replace("$h", start.Hour.ToString("D2")).Replace("$m", start.Minute.ToString("D2")).Replace("$s", start.Second.ToString("D2"))
-                        .Replace(".##", ext);
-                    foreach (char c in Path.GetInvalidFileNameChars())
-                        name = name.Replace(c, '_');
-                    string path = destFolder + name;
-                    File.WriteAllBytes(path, sound.Data);
-                    written.Add(path);
-                }
-            }
-            return written;
+            return format == "audio"
+                ? RecordExport.WriteSoundRecords(fileName, records.OfType<SlmRecord>(), App.AudioFileNamePattern, destFolder)
+                : RecordExport.WriteRecords(fileName, records, format, App.AudioFileNamePattern, destFolder);
         }
         #endregion
     }

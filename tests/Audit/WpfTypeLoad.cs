@@ -29,6 +29,8 @@ namespace BrireTo.Tests.Audit
                 _presentationFramework = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("PresentationFramework"), AssemblyBuilderAccess.Run);
                 ModuleBuilder module = _presentationFramework.DefineDynamicModule("PresentationFramework");
                 module.DefineType("System.Windows.Application", TypeAttributes.Public | TypeAttributes.Class).CreateType();
+                // G4's converters implement it (tests/G4); none of its members is called through it.
+                module.DefineType("System.Windows.Data.IValueConverter", TypeAttributes.Public | TypeAttributes.Interface | TypeAttributes.Abstract).CreateType();
                 AppDomain.CurrentDomain.AssemblyResolve += (s, e) =>
                     new AssemblyName(e.Name).Name == "PresentationFramework" ? _presentationFramework : null;
             }

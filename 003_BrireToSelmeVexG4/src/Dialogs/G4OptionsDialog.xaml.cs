@@ -36,7 +36,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             var AmplifySoundRecord = RegistryAccess.Get<bool>("AudioPlayerDialog", "AmplifySoundRecord",true);
             cbAmplifySoundRecord.IsChecked = AmplifySoundRecord;
 
-            var theme = RegistryAccess.Get<string>("Options", "ColorTheme", "Dark");
+            var theme = RegistryAccess.Get<string>("Options", "ColorTheme", ColorTheme.Light.ToString());
 
             EnableAudCal.IsChecked = RegistryAccess.Get<bool>("Options", "EnableAudCal", false);
             AutoOpenAudCalTab.IsChecked = RegistryAccess.Get<bool>("Options", "AutoOpenAudCalTab", false);

@@ -299,9 +299,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             {
                 this.result = retValue;
                 Close();
-                // Owner is null when the main window was not initialized at show time, and this
-                // line then throws inside the click handler.
-                this.Owner.Activate();
+                // Owner is null when the main window was not initialized at show time.
+                this.Owner?.Activate();
             };
 
             Buttons.Children.Add(btn);

@@ -10,8 +10,10 @@ namespace BrireTo.SelmeVex.G4.Utilities {
     }
 
     /// <summary>
-    /// Value type, so assignment copies the fields.
+    /// Value type, so assignment copies the fields. The strings are marshalled in the character set
+    /// of ProxyConfig's InternetQueryOption (Auto), which fills them.
     /// </summary>
+    [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
     public struct InternetProxyInfo {
         public InternetOpenType AccessType;
         public string ProxyAddress;
