@@ -587,6 +587,8 @@ namespace BrireTo.SelmeVex.G4
         public void SetColorTheme(ColorTheme color)
         {
             LogFile.WriteLog("SetColorTheme() - entering SetColorTheme");
+            // The web pages loaded from now on take the same theme (GetHtmlColorThemeScript).
+            ThemeColor = color;
             try
             {
                 Application.Current.Resources.MergedDictionaries.Clear();
