@@ -70,6 +70,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
             // see if pcid is available
             if (string.IsNullOrEmpty(pc.SerialNumber))
                 pc.SerialNumber = EnsurePCIDAvailable();
+            pc.MeterType = MeterType.PCVersion;
 
 			// ensure the database schemas match
 			var pcSchema = GetEntries(pc, "rSchemaInfo");
@@ -125,6 +126,10 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			// now update sync history
 			UpdateSyncHistory(pc, meter.SerialNumber, oldPCLastSync, timeStamp);
 			UpdateSyncHistory(meter, pc.SerialNumber, oldMeterLastSync, timeStamp);
+
+			// the computer now holds every test, so the meter's old ones can go
+			if (trimTests)
+				metrics.DeletedFromMeter = Trim(meter);
 				
 			metrics.Status = true;
 

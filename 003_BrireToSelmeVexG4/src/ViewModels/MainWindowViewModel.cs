@@ -247,7 +247,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         } else {
           int port = App.GetNextAvailablePort( );
 
-          using ( System.Diagnostics.Process dbProc = CommandLineApp.LaunchLDDaemon( string.Format( "-p {0} -c DIRECT;0;500 -db {1}", port, fileName ) ) ) {
+          using ( System.Diagnostics.Process dbProc = CommandLineApp.LaunchLDDaemon( string.Format( "-p {0} -c DIRECT;0;500 -db \"{1}\"", port, fileName ) ) ) {
             JObject json;
 
             // The file name's hash code serves as the serial number that identifies the backup
@@ -300,9 +300,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
     }
 
     public void GenerateAndDisplayCalDueReport( ) {
-      // CurrentDispatcher is the dispatcher of the calling thread. When called from a sync
-      // continuation, that can be a worker thread rather than the UI thread.
-      Dispatcher.CurrentDispatcher.Invoke( ( ) => {
+      // The dialog is shown on the UI thread, also when called from a sync continuation.
+      Application.Current.Dispatcher.Invoke( ( ) => {
         CalDueReport cdReport = DataBaseSync.GenerateCalDueReport( CreateLocalHostMeterModel( App.SetupManagerPort ) );
         if(cdReport.Customers.Count > 0) {
             AudCalDueNotificationDlg dlg = new AudCalDueNotificationDlg() {

@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Threading;
 using CefSharp;
 using BrireTo.SelmeVex.G4.Core;
@@ -19,6 +20,19 @@ namespace BrireTo.SelmeVex.G4.Views
             // "audCalBridge".
             AudCalBrowser.RegisterJsObject("audCalBridge", new SavePDFBridge("audCalReportDir"));
             DataContext = MainWindow.AudCalManager;
+            // The tab reloads this browser after an AUDit import or a sync.
+            if (MainWindow.AudCalManager != null)
+                MainWindow.AudCalManager.AudCalBrowser = AudCalBrowser;
+        }
+
+        private void AudCalBrowser_PreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            MainWindow.AudCalManager?.KeyDownEventCommand.Execute(e);
+        }
+
+        private void AudCalBrowser_PreviewKeyUp(object sender, KeyEventArgs e)
+        {
+            MainWindow.AudCalManager?.KeyUpEventCommand.Execute(e);
         }
     }
 }

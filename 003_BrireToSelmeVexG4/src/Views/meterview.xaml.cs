@@ -125,6 +125,8 @@ namespace BrireTo.SelmeVex.G4.Views
             // can find it.
             this.MeterManagerBrowser.RegisterJsObject("audioBackend", this.audioStreamingComm, null);
             this.BrowserAudCal.RegisterJsObject("audCalBridge", new SavePDFBridge("audCalReportDir"), null);
+            // The view model reloads this browser when its AudCal data was synced.
+            viewModel.AudCalBrowser = this.BrowserAudCal;
 
             #region MapSettingsJson
             currentSettingsMount.MapSettings(viewModel.JsSettingsMount);

@@ -45,6 +45,13 @@ CREATE TABLE IF NOT EXISTS Locations (
     Name TEXT,
     Address TEXT,
     Contact TEXT,
+    Address1 TEXT,
+    City TEXT,
+    State TEXT,
+    PostalCode TEXT,
+    ContactName TEXT,
+    ContactPhone TEXT,
+    ContactEmail TEXT,
     RecordStatus INT NOT NULL DEFAULT 0,
     CreatedOn INTEGER NOT NULL DEFAULT 0,
     LastModified INTEGER NOT NULL DEFAULT 0
