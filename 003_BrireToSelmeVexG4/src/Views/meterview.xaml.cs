@@ -125,6 +125,8 @@ namespace BrireTo.SelmeVex.G4.Views
             // can find it.
             this.MeterManagerBrowser.RegisterJsObject("audioBackend", this.audioStreamingComm, null);
             this.BrowserAudCal.RegisterJsObject("audCalBridge", new SavePDFBridge("audCalReportDir"), null);
+            // The view model reloads this browser when its AudCal data was synced.
+            viewModel.AudCalBrowser = this.BrowserAudCal;
 
             #region MapSettingsJson
             currentSettingsMount.MapSettings(viewModel.JsSettingsMount);
@@ -1334,9 +1336,26 @@ namespace BrireTo.SelmeVex.G4.Views
         #region ScreenGrabber
         public void ScreengrabberConsoleMessageHandler(object sender, ConsoleMessageEventArgs e)
         {
+            string message = e.Message ?? string.Empty;
             this.Dispatcher.BeginInvoke(new System.Action(() => {
+                // The meter's settings page hands G4, on the console, what must be encoded or set
+                // up on the PC before it reaches the meter; G4 answers with a script for the page.
+                ChromiumWebBrowser browser = this.myScreengrabberWebView;
+                MeterViewModel vm = this.viewModel;
+                if (vm == null || browser == null)
+                    return;
+                Action<string> callback = js => browser.ExecuteScriptAsync(js);
+                if (message.StartsWith(VALIDATE_CLOUD))
+                {
+                    Task.Run(() => MeterViewModel.ValidateCloud(message.Substring(VALIDATE_CLOUD.Length), callback));
+                }
+                else if (message.Contains("AddWifi") || message.Contains("SendProperty") || message.Contains("SendTestEmail"))
+                {
+                    Task.Run(() => vm.InterposeEncryption(message, callback));
+                }
             }));
         }
+
         #endregion
         #region Flat File Downloading
         private void DownloadCancelButton_Click(object sender, RoutedEventArgs e)
@@ -1437,6 +1456,7 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                this.viewModel.UpgradingIntEt = false;
                 this.ButtonCalledFirmware();
             }
         }
@@ -1454,6 +1474,8 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                // UpgradeMeter asks for an 831-INT-ET file instead of running the wizard.
+                this.viewModel.UpgradingIntEt = true;
                 this.ButtonCalledFirmware();
             }
         }
