@@ -122,6 +122,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 default:
                     this.connectionType = ConnectionTypes.USB; break;
             }
+
+            // The TCP/IP constructor opens on the TCP/IP table, for the models reached that way.
+            if (tcpMode && (meterType == MeterType.M831 || meterType == MeterType.HVM200))
+            {
+                this.connectionType = ConnectionTypes.TCPIP;
+            }
             
             // First enumeration. EnumerateUsbDevices fills the catalog, and the catalog is then
             // backed up. The USB table is refreshed when the results arrive.
@@ -907,7 +913,21 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
                     if (!meterViewModel.IsClosing)
                     {
-                        this.Upgrade831C(meterViewModel, meter.ID);
+                        if (App.UseHLDUpgrade)
+                        {
+                            this.Upgrade831C(meterViewModel, meter.ID);
+                        }
+                        else
+                        {
+                            // The HVM200 upgrade page of the meter's HLD drives the upgrade.
+                            App.Messenger.NotifyColleagues("Close the Cancel Connection Dialog", "");
+                            var htmlUpgradeDialog = new HtmlUpgradeDialog(meterViewModel)
+                            {
+                                Owner          = this.Owner,
+                                directPort     = MainWindow.SetupManager.Port
+                            };
+                            htmlUpgradeDialog.Show();
+                        }
                     }
 
                     break;

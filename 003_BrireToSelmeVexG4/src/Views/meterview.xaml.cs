@@ -125,6 +125,8 @@ namespace BrireTo.SelmeVex.G4.Views
             // can find it.
             this.MeterManagerBrowser.RegisterJsObject("audioBackend", this.audioStreamingComm, null);
             this.BrowserAudCal.RegisterJsObject("audCalBridge", new SavePDFBridge("audCalReportDir"), null);
+            // The view model reloads this browser when its AudCal data was synced.
+            viewModel.AudCalBrowser = this.BrowserAudCal;
 
             #region MapSettingsJson
             currentSettingsMount.MapSettings(viewModel.JsSettingsMount);
@@ -175,6 +177,8 @@ namespace BrireTo.SelmeVex.G4.Views
                     this.BtnRebootMeter.Visibility = Visibility.Collapsed;                    
                     //HVM100s & certs: hide cert reminders menu item 
                     this.BtnCertReminders.Visibility = Visibility.Collapsed;
+                    // The HVM100 takes its options back with a recovery code.
+                    this.BtnHvm100Recovery.Visibility = Visibility.Visible;
                 }                
                 //GUIDELINE: Hide 'Calibrate' tab in old meters
                 this.viewModel.IsCalibrateTabVisible = false;
@@ -1332,9 +1336,26 @@ namespace BrireTo.SelmeVex.G4.Views
         #region ScreenGrabber
         public void ScreengrabberConsoleMessageHandler(object sender, ConsoleMessageEventArgs e)
         {
+            string message = e.Message ?? string.Empty;
             this.Dispatcher.BeginInvoke(new System.Action(() => {
+                // The meter's settings page hands G4, on the console, what must be encoded or set
+                // up on the PC before it reaches the meter; G4 answers with a script for the page.
+                ChromiumWebBrowser browser = this.myScreengrabberWebView;
+                MeterViewModel vm = this.viewModel;
+                if (vm == null || browser == null)
+                    return;
+                Action<string> callback = js => browser.ExecuteScriptAsync(js);
+                if (message.StartsWith(VALIDATE_CLOUD))
+                {
+                    Task.Run(() => MeterViewModel.ValidateCloud(message.Substring(VALIDATE_CLOUD.Length), callback));
+                }
+                else if (message.Contains("AddWifi") || message.Contains("SendProperty") || message.Contains("SendTestEmail"))
+                {
+                    Task.Run(() => vm.InterposeEncryption(message, callback));
+                }
             }));
         }
+
         #endregion
         #region Flat File Downloading
         private void DownloadCancelButton_Click(object sender, RoutedEventArgs e)
@@ -1435,6 +1456,7 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                this.viewModel.UpgradingIntEt = false;
                 this.ButtonCalledFirmware();
             }
         }
@@ -1452,6 +1474,8 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                // UpgradeMeter asks for an 831-INT-ET file instead of running the wizard.
+                this.viewModel.UpgradingIntEt = true;
                 this.ButtonCalledFirmware();
             }
         }
@@ -1548,6 +1572,14 @@ namespace BrireTo.SelmeVex.G4.Views
         private void BtnRestore_Click(object sender, RoutedEventArgs e)
         {
             this.viewModel?.ClickedFormatRestore(true);
+        }
+
+        private void BtnHvm100Recovery_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.viewModel != null)
+            {
+                new HVM100RecoveryDlg(this.viewModel) { Owner = Window.GetWindow(this) }.ShowDialog();
+            }
         }
 
         // If any of the meter tabs, except for Audio Stream, are selected, cancel streaming if active
