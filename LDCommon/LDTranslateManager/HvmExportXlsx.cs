@@ -31,13 +31,11 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         };
 
         private readonly HvmRecord _rec;
-        private readonly XlxsOutputStyle _style;
         private int _lastPercent = -1;
 
-        public HvmExportXlsx(HvmRecord rec, XlxsOutputStyle style)
+        public HvmExportXlsx(HvmRecord rec)
         {
             _rec = rec;
-            _style = style;
         }
 
         /// <summary>Progress in percent, as text.</summary>

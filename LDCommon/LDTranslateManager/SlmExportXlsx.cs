@@ -31,15 +31,13 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         private const int SlmLastBand = 13;
 
         private readonly SlmRecord _rec;
-        private readonly XlxsOutputStyle _style;
         private int _rowsDone;
         private int _rowsTotal;
         private int _lastPercent = -1;
 
-        public SlmExportXlsx(SlmRecord rec, XlxsOutputStyle style)
+        public SlmExportXlsx(SlmRecord rec)
         {
             _rec = rec;
-            _style = style;
         }
 
         /// <summary>Progress in percent, as text.</summary>

@@ -284,7 +284,7 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         /// </summary>
         public string HvmExportToXlsx(HvmRecord rec, XlxsOutputStyle style)
         {
-            var export = new HvmExportXlsx(rec, style);
+            var export = new HvmExportXlsx(rec);
             export.ProgressEvent += (sender, progress) => HvmTransMgrProgressEvent?.Invoke(sender, progress);
             string path = TempXlsxPath(string.Format("{0}_{1}", rec.Model, Path.GetFileNameWithoutExtension(rec.FileName)));
             export.Save(path);

@@ -178,7 +178,7 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         /// </summary>
         public string SlmExportToXlsx(SlmRecord rec, XlxsOutputStyle style)
         {
-            var export = new SlmExportXlsx(rec, style);
+            var export = new SlmExportXlsx(rec);
             export.ProgressEvent += (sender, progress) => TransMgrProgressEvent?.Invoke(sender, progress);
             string path = TempXlsxPath(string.Format("SLM_{0}_{1}", rec.SerialNumber.ToString().PadLeft(7, '0'), rec.DataFileName));
             export.Save(path);

@@ -42,7 +42,7 @@ namespace BrireTo.SelmeVex.LDCommon.Utilities
                 object raw = ReadValue(subKey, valueName);
                 if (raw == null)
                     return defaultValue;
-                return ConvertTo(raw, defaultValue);
+                return ConvertTo<T>(raw);
             }
             catch (Exception)
             {
@@ -159,7 +159,7 @@ namespace BrireTo.SelmeVex.LDCommon.Utilities
             }
         }
 
-        private static T ConvertTo<T>(object raw, T defaultValue)
+        private static T ConvertTo<T>(object raw)
         {
             Type target = typeof(T);
             if (target == typeof(object))
