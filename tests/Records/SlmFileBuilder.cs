@@ -158,17 +158,6 @@ namespace BrireTo.Tests.Records
             });
         }
 
-        public SlmFileBuilder Sound(string name, byte[] data)
-        {
-            return Block(0x17, 1, w =>
-            {
-                w.Write(StartTime);
-                Name(w, name, 32);
-                w.Write((uint)data.Length);
-                w.Write(data);
-            });
-        }
-
         /// <summary>The record: its head block, then the blocks added so far.</summary>
         public byte[] Record()
         {
