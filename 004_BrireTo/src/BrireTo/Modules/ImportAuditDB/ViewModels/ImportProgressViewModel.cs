@@ -103,6 +103,8 @@ namespace BrireTo.Modules.ImportAuditDB.ViewModels
             Task.Run(() => OnLoadedAsync()).ContinueWith(t =>
             {
                 App.ImportSucceeded = t.Status == TaskStatus.RanToCompletion;
+                if (t.IsFaulted)
+                    Console.Error.WriteLine(t.Exception.GetBaseException().Message);
 
                 // close the view
                 Application.Current.Dispatcher.Invoke(() => CloseAction?.Invoke());
