@@ -12,7 +12,7 @@ namespace SpreadsheetGear
         {
             var xl = new XLWorkbook();
             xl.Worksheets.Add("Sheet1");
-            return new Workbook(xl, null, CultureInfo.CurrentCulture);
+            return new Workbook(xl, CultureInfo.CurrentCulture);
         }
 
         /// <summary>Opens an .xlsx file.</summary>
@@ -24,7 +24,7 @@ namespace SpreadsheetGear
         /// <summary>Opens an .xlsx file; the culture is the one its text is shown in.</summary>
         public static IWorkbook GetWorkbook(string fileName, CultureInfo culture)
         {
-            return new Workbook(new XLWorkbook(fileName), fileName, culture ?? CultureInfo.CurrentCulture);
+            return new Workbook(new XLWorkbook(fileName), culture ?? CultureInfo.CurrentCulture);
         }
     }
 }

@@ -13,10 +13,9 @@ namespace SpreadsheetGear
         private readonly List<Worksheet> sheets = new List<Worksheet>();
         private Worksheet activeSheet;
 
-        internal Workbook(XLWorkbook xl, string fullName, CultureInfo culture)
+        internal Workbook(XLWorkbook xl, CultureInfo culture)
         {
             Xl = xl;
-            FullName = fullName;
             Culture = culture;
             foreach (IXLWorksheet xlSheet in xl.Worksheets.OrderBy(s => s.Position))
             {
@@ -32,11 +31,6 @@ namespace SpreadsheetGear
         /// <summary>What a view locks (GetLock) while it works on this workbook.</summary>
         internal object SyncRoot { get; } = new object();
 
-        internal List<Worksheet> Sheets
-        {
-            get { return sheets; }
-        }
-
         public IWorksheets Worksheets { get; }
 
         /// <summary>The sheet a view shows; the first sheet until another is made active.</summary>
@@ -44,9 +38,6 @@ namespace SpreadsheetGear
         {
             get { return activeSheet ?? sheets.FirstOrDefault(); }
         }
-
-        /// <summary>The file the workbook was opened from or last saved to; null for a new one.</summary>
-        internal string FullName { get; private set; }
 
         public bool IsModified { get; set; }
 
@@ -63,7 +54,6 @@ namespace SpreadsheetGear
         public void SaveAs(string fileName, FileFormat fileFormat)
         {
             Xl.SaveAs(fileName);
-            FullName = fileName;
             IsModified = false;
         }
 
