@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Dialogs;
 using NodaTime;
 using NodaTime.TimeZones;
 using Syncfusion.Windows.Tools.Controls;
