@@ -93,6 +93,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         private void Cancel_Button_Click(object sender, RoutedEventArgs e)
         {
+            Close();
         }
 
         private void tbUnlockCode_PreviewTextInput(object sender, TextCompositionEventArgs e)
