@@ -464,8 +464,8 @@ namespace BrireTo.SelmeVex.G4.Models
                 {
                     var x = result["Progress"];
                     bytesDownloaded = (int)(x["downloaded"] ?? 0);
-                    finished = (bool)(x["finished"] ?? false);
-                    ZModemState = (string)x["state"];  //Well, this may not matter, since the overall fileSize will need to be updated to read the new fileSize after append completed.
+                    finished = (bool)(x["finished"] ?? false);  //Well, this may not matter, since the overall fileSize will need to be updated to read the new fileSize after append completed.
+                    ZModemState = (string)x["state"];
                 }
             }
             catch (LDException e)

@@ -177,20 +177,34 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
             if (disposing && mHLDProcess != null)
             {
-                try
-                {
-                    if (!mHLDProcess.HasExited && !mHLDProcess.WaitForExit(1500))
-                    {
-                        mHLDProcess.Kill();
-                    }
-                    mHLDProcess.Dispose();
-                }
-                catch (Exception)
-                {
-                }
+                EndHLDProcess();
+                mHLDProcess.Dispose();
                 mHLDProcess = null;
             }
             _baseDisposed = true;
+        }
+
+        /// <summary>
+        /// Gives the HLD of the tab 1.5 s to end and then ends it. One that ended meanwhile is
+        /// passed over; one that cannot be ended is logged.
+        /// </summary>
+        protected void EndHLDProcess()
+        {
+            try
+            {
+                if (!mHLDProcess.HasExited && !mHLDProcess.WaitForExit(1500))
+                {
+                    mHLDProcess.Kill();
+                }
+            }
+            catch (InvalidOperationException)
+            {
+                // It ended between the check and Kill.
+            }
+            catch (System.ComponentModel.Win32Exception ex)
+            {
+                Utilities.LogFile.WriteLog("Ending HLD failed: " + ex.Message);
+            }
         }
         #endregion
     }

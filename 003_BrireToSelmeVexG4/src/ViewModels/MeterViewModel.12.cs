@@ -37,14 +37,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             CloseDownNicely();
             if (waitForExit && mHLDProcess != null)
             {
-                try
-                {
-                    if (!mHLDProcess.WaitForExit(1500))
-                        mHLDProcess.Kill();
-                }
-                catch
-                {
-                }
+                EndHLDProcess();
             }
         }
 

@@ -57,7 +57,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             : base(header, ConnectionTypes.Offline)
         {
             FileName = fileName;
-            FileSize = fileSize;
             BaseModel = baseModel;
             TabColor = (Color)Application.Current.Resources["TabColorFile"];
             TabType = TabType.Xlsx;
@@ -91,8 +90,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// The xlsx file the tab shows.
         /// </summary>
         public string FileName { get; private set; }
-
-        public long FileSize { get; private set; }
 
         /// <summary>
         /// The model that loads and saves the spreadsheet (a TranslatorModel or an XlsxFileModel).
