@@ -205,6 +205,24 @@ namespace BrireTo.SelmeVex.G4.Models
         }
 
         /// <summary>
+        /// The "Save As..." of a file tab's spreadsheet: asks where, then saves there (a failure
+        /// is shown by SaveSpreadsheetToFile).
+        /// </summary>
+        public void SaveSpreadsheetAs(WorkbookView dataViewSpreadSheet, string sourcePath, Window owner)
+        {
+            var dlg = new Microsoft.Win32.SaveFileDialog()
+            {
+                Filter = "Excel Workbook (*.xlsx)|*.xlsx",
+                FileName = Path.GetFileName(sourcePath),
+                InitialDirectory = App.DefXlsFilePath
+            };
+            if (dlg.ShowDialog(owner) == true)
+            {
+                SaveSpreadsheetToFile(dataViewSpreadSheet, sourcePath, dlg.FileName);
+            }
+        }
+
+        /// <summary>
         /// Copies edited summary cells in column B back into the record and its metadata. Only
         /// non-empty cells that differ are copied, and each change sets IsModified.
         /// </summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -8,14 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using BrireTo.SelmeVex.G4.Core;
-using BrireTo.SelmeVex.G4.Dialogs;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.GalviLia;
 using BrireTo.SelmeVex.GalviLia.Models;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.MetaData;
-using Microsoft.Win32;
 using SpreadsheetGear.Windows.Controls;
 
 namespace BrireTo.SelmeVex.G4.ViewModels
@@ -269,7 +266,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             ContextMenu menu = new ContextMenu();
 
             MenuItem saveAs = new MenuItem() { Header = "Save As..." };
-            saveAs.Click += (s, e) => SaveSpreadsheetAs();
+            saveAs.Click += (s, e) => BaseModel.SaveSpreadsheetAs(_dataViewSpreadSheet, FileName, Application.Current.MainWindow);
             menu.Items.Add(saveAs);
 
             MenuItem openInExcel = new MenuItem() { Header = "Open in Excel" };
@@ -294,23 +291,6 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
 
             _dataViewSpreadSheet.ContextMenu = menu;
-        }
-
-        private void SaveSpreadsheetAs()
-        {
-            SaveFileDialog dlg = new SaveFileDialog()
-            {
-                Filter = "Excel Workbook (*.xlsx)|*.xlsx",
-                FileName = Path.GetFileName(FileName),
-                InitialDirectory = App.DefXlsFilePath
-            };
-            if (dlg.ShowDialog(Application.Current.MainWindow) == true)
-            {
-                if (!BaseModel.SaveSpreadsheetToFile(_dataViewSpreadSheet, FileName, dlg.FileName))
-                {
-                    MsgBox.Show(LDCommon.Properties.Resources.GIDS_CANNOT_SAVE_TO_FILE, Header, MessageBoxButton.OK, MessageBoxImage.Warning);
-                }
-            }
         }
         #endregion
 

@@ -103,12 +103,7 @@ namespace BrireTo.SelmeVex.G4.Views
 				}
 				// The spreadsheet is saved from its context menu, as on the other file tabs.
 				MenuItem saveAs = new MenuItem() { Header = "Save As..." };
-				saveAs.Click += (s, args) =>
-				{
-				    var dlg = new Microsoft.Win32.SaveFileDialog() { Filter = "Excel Workbook (*.xlsx)|*.xlsx", FileName = System.IO.Path.GetFileName(viewModel.TmpFolderFileName), InitialDirectory = App.DefXlsFilePath };
-				    if (dlg.ShowDialog(System.Windows.Window.GetWindow(this)) == true)
-				        viewModel.SaveSpreadsheetToFile(viewModel.TmpFolderFileName, dlg.FileName);
-				};
+				saveAs.Click += (s, args) => viewModel.BaseModel.SaveSpreadsheetAs(viewModel.DataViewSpreadSheet, viewModel.TmpFolderFileName, System.Windows.Window.GetWindow(this));
 				viewModel.DataViewSpreadSheet.ContextMenu.Items.Add(saveAs);
                 
 			} catch (Exception) {
