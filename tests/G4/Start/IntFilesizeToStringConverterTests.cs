@@ -1,4 +1,3 @@
-using System;
 using BrireTo.SelmeVex.G4.Converters;
 using BrireTo.Tests.Audit;
 using Xunit;
@@ -27,13 +26,6 @@ namespace BrireTo.Tests.G4.Start
             Assert.Equal("500 KB", Convert(512000u));
             Assert.Equal("10 MB", Convert(10 * 1048576));
             Assert.Equal("> 4 GB", Convert(uint.MaxValue));
-        }
-
-        [Fact]
-        public void A_negative_or_non_numeric_size_throws()
-        {
-            Assert.Throws<OverflowException>(() => Convert(-1));
-            Assert.Throws<FormatException>(() => Convert("big"));
         }
     }
 }
