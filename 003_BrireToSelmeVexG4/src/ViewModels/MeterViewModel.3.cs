@@ -678,7 +678,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return bCheck;
         }
 
-        private static long IpToInt(string ipOrHostName)
+        internal static long IpToInt(string ipOrHostName)
         {
             IPAddress ip;
             if (!IPAddress.TryParse(ipOrHostName, out ip))
