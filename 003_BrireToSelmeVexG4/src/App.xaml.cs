@@ -332,7 +332,7 @@ namespace BrireTo.SelmeVex.G4
                             // The -dfn value replaces the file name pattern that the constructor
                             // read from the registry.
                             AudioFileNamePattern = (args[posDP + 1]);
-                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern", true);
+                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern = {AudioFileNamePattern}", true);
                         }
                     }
                     else if (posUk >= 0 && posIF >= 0)
@@ -350,7 +350,7 @@ namespace BrireTo.SelmeVex.G4
                         if (posDP >= 0)
                         {
                             AudioFileNamePattern = (args[posDP + 1]);
-                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern", true);
+                            LogFile.WriteAudioExportLog($"App.AudioFileNamePattern = {AudioFileNamePattern}", true);
                         }
                     }
                 }
