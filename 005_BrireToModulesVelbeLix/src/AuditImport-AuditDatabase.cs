@@ -150,7 +150,8 @@ namespace BrireTo.Modules.VelbeLix
 
         /// <summary>
         /// Adds the legacy records to the AudCal context and saves them in one go. All of them
-        /// are filed under one location named after the AUDit database.
+        /// are filed under one location named after the AUDit database, under a customer of that
+        /// name.
         /// </summary>
         internal void ImportRecords(AudCalContext db, string locationName, IList<CalData> tests, IList<AmbientLevelData> ambients, IProgress<string> progress, CancellationToken ct)
         {
@@ -191,6 +192,7 @@ namespace BrireTo.Modules.VelbeLix
                 loc = new Location()
                 {
                     Id = GetNewId(KeyToken),
+                    CustomerId = AddCustomer(db, name).Id,
                     Name = name,
                     RecordStatus = (int)RecordStatus.Active,
                     CreatedOn = ts,
@@ -199,6 +201,29 @@ namespace BrireTo.Modules.VelbeLix
                 db.Locations.Add(loc);
             }
             return loc;
+        }
+
+        /// <summary>
+        /// G4's cal-due report lists locations by customer, so the location is filed under a
+        /// customer of the same name.
+        /// </summary>
+        private Customer AddCustomer(AudCalContext db, string name)
+        {
+            Customer cust = db.Customers.Local.FirstOrDefault(x => x.Name == name) ?? db.Customers.FirstOrDefault(x => x.Name == name);
+            if (cust == null)
+            {
+                long ts = GetUnixTimestamp();
+                cust = new Customer()
+                {
+                    Id = GetNewId(KeyToken),
+                    Name = name,
+                    RecordStatus = (int)RecordStatus.Active,
+                    CreatedOn = ts,
+                    LastModified = ts
+                };
+                db.Customers.Add(cust);
+            }
+            return cust;
         }
 
         /// <summary>

@@ -37,7 +37,7 @@ namespace BrireTo.Tests.Audit
         /// </summary>
         private static T Empty<T>() => LDConvert.ByteArrayToStruct<T>(new byte[Marshal.SizeOf(typeof(T))]);
 
-        private static CalData AudiometerTest(string meterSerial)
+        internal static CalData AudiometerTest(string meterSerial)
         {
             CalData cal = Empty<CalData>();
             cal.Setup.Audiometer.Manufacturer = "Acme";
@@ -82,7 +82,10 @@ namespace BrireTo.Tests.Audit
             using (AudCalContext db = Import(AudiometerTest("1234"), AudiometerTest("1234")))
             {
                 Assert.Equal(3, db.TestSuiteResults.Count());
-                Assert.Single(db.Locations);
+                // The location is filed under a customer of its name, also added once.
+                Customer customer = Assert.Single(db.Customers);
+                Assert.Equal("Clinic", customer.Name);
+                Assert.Equal(customer.Id, Assert.Single(db.Locations).CustomerId);
                 Assert.Single(db.Audiometers);
                 Meter meter = Assert.Single(db.Meters);
                 Assert.Equal("1234", meter.SerialNumber);

@@ -27,6 +27,7 @@ namespace BrireTo.Modules.VelbeLix.DataAccess
 
         public DbSet<Manufacturer> Manufacturers { get; set; }
         public DbSet<Model> Models { get; set; }
+        public DbSet<Customer> Customers { get; set; }
         public DbSet<Location> Locations { get; set; }
         public DbSet<Meter> Meters { get; set; }
         public DbSet<Preamp> Preamps { get; set; }

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using BrireTo.Modules.VelbeLix;
 using BrireTo.SelmeVex.G4.Models;
 using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.LDCommon.Core;
@@ -8,6 +10,7 @@ using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using BrireTo.Tests.Audit;
 using Xunit;
+using AudCalContext = BrireTo.Modules.VelbeLix.DataAccess.AudCalContext;
 
 namespace BrireTo.Tests.G4.AudCal
 {
@@ -168,6 +171,27 @@ namespace BrireTo.Tests.G4.AudCal
             Pc.Asked.Clear();
             Assert.Empty(DataBaseSync.GenerateCalDueReport(Pc).Customers);
             Assert.Empty(Pc.Asked);
+        }
+
+        [AudCalFact]
+        public void CalDueReportReadsAnImportedAuditDatabase()
+        {
+            RegistryAccess.Set("Options", "NotifyOfCalDue", true);
+            RegistryAccess.Set("Options", "NotificationWindow", "30");
+            string file = NewFile();
+            using (AudCalContext db = AudCalContext.OpenOrCreate(file))
+            using (var import = new AuditImport())
+            {
+                import.ImportRecords(db, "Clinic", new[] { AuditImportTests.AudiometerTest("1234") }, new AmbientLevelData[0], null, CancellationToken.None);
+            }
+            _pc = new AudCalDbMeter(file, MeterType.None, "PC-1");
+
+            // Without a due date in the record the audiometer is due from the import on.
+            Customer customer = Assert.Single(DataBaseSync.GenerateCalDueReport(Pc).Customers);
+            Assert.Equal("Clinic", customer.CustomerName);
+            Location location = Assert.Single(customer.Locations);
+            Assert.Equal("Clinic", location.LocationName);
+            Assert.Equal("A100", Assert.Single(location.Audiometers).SerialNumber);
         }
 
         [AudCalFact]
