@@ -103,6 +103,7 @@ namespace BrireTo.SelmeVex.G4
         /// </summary>
         public static void AddToMeterCollection(MeterViewModel meter, TabType tabType)
         {
+            meter.StartStatusTimer();
             meter.TabType = tabType;
             mainWindowViewModel.MeterCollection.Add(meter);
             mainWindowViewModel.SelectedIndex = mainWindowViewModel.MeterCollection.IndexOf(meter);

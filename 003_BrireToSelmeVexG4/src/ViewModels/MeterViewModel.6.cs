@@ -250,5 +250,24 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
             App.Messenger.NotifyColleagues("Update state of Ops buttons", "");
         }
+
+        /// <summary>
+        /// The status timer of a connected tab: a first pass at once, so the model flags are set
+        /// before the tab's view is laid out, then one pass each period (the rate the meter's
+        /// status stream is asked for) until the tab closes, skipped while SuspendStatus is set.
+        /// </summary>
+        public void StartStatusTimer()
+        {
+            PopulateStatus();
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                while (!IsClosing)
+                {
+                    await System.Threading.Tasks.Task.Delay((ConnectionType == ConnectionTypes.TCPIP) ? 2000 : 1000);
+                    if (!SuspendStatus)
+                        PopulateStatus(statusTileSize);
+                }
+            });
+        }
     }
 }
