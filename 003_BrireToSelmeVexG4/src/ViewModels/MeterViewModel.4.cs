@@ -649,12 +649,16 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                                     if (streamDownload)
                                     {
-                                        // The progress callback is empty. Wait blocks this thread
-                                        // until the stream transfer finishes, and if the transfer
-                                        // faulted it rethrows as an AggregateException.
+                                        // The callback's answer stops the transfer on Cancel. Wait
+                                        // blocks this thread until the stream transfer finishes, and
+                                        // if the transfer faulted it rethrows as an AggregateException.
                                         meterModel.StreamDownload(file.Index, file.FileSize, downLoadFile, (state, bytesDownloaded, error) =>
                                         {
-                                            return true;
+                                            if (state == MeterModel.DownloadState.Fail)
+                                                success = false;
+                                            else if (state == MeterModel.DownloadState.Cancelled)
+                                                DownloadCancelled = true;
+                                            return !ct.IsCancellationRequested;
                                         }).Wait();
 
                                         // After the last file of an HVM100 download, the ASCII
@@ -682,7 +686,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         file.DownloadSucceeded = success;
                                         previousFilesDownloaded += offset;
                                         fileCnt++;
-                                        filesDownloaded.Add(fullPathFile);
+                                        if (success)
+                                            filesDownloaded.Add(fullPathFile);
                                         #endregion
                                     }
                                 }
