@@ -15,7 +15,7 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
                 case PreampType.PT_FREE_HALFIN_CLASS1A:
                     return "1/2\" free-field Class 1A";
                 case PreampType.PT_BODY_1P5IN_CSR:
-                    return meterType == MeterType.S831 || meterType == MeterType.s831 ? "831 body 1.5\" CSR" : "Body 1.5\" CSR";
+                    return meterType == MeterType.M831 ? "831 body 1.5\" CSR" : "Body 1.5\" CSR";
                 default:
                     return "Preamp " + (int)preampType;
             }

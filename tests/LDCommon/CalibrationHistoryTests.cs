@@ -128,5 +128,15 @@ namespace BrireTo.Tests.LDCommon
             Assert.Equal(SlmConstants.FullOctaveBins, cal.Bins);
             Assert.Equal(91f, cal.SpectralData[11]);
         }
+
+        [Fact]
+        public void An831GetsTheTypeOfThe831BranchOfTheHistory()
+        {
+            // G4's UpdateCalHistoryLog reads the cal checks of, and names the 831 body preamp for,
+            // the type SlmConvert gives the model an 831 reports.
+            MeterType type = SlmConvert.GetMeterTypeFromModel("831");
+            Assert.Equal(MeterType.M831, type);
+            Assert.Equal("831 body 1.5\" CSR", SlmLegacy.GetPreampName(type, PreampType.PT_BODY_1P5IN_CSR));
+        }
     }
 }

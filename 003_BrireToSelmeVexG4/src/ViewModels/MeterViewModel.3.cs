@@ -410,8 +410,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // zero, are shown as preamp type 0.
             switch (meter.MeterType)
             {
-                case MeterType.S831:
-                case MeterType.s831:
+                case MeterType.M831:
                     maxPreampType = PreampType.PT_BODY_1P5IN_CSR;
                     break;
                 default:
@@ -451,7 +450,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 }
 
                 //VerA
-                if (MeterType.S831 == meter.MeterType || MeterType.s831 == meter.MeterType)
+                if (MeterType.M831 == meter.MeterType)
                 {
                     Tuple<LDError, CalCheckHistory_t> rtn2 = meter.ReadCalCheckHistories();
                     error = rtn2.Item1;
