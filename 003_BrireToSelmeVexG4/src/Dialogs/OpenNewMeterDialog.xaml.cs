@@ -1335,8 +1335,9 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             foreach (GridViewColumn column in CommonConnPanel.TcpConnGridView.Columns)
             {
                 // Header tags carry a "Field" suffix. It is removed before comparing with the
-                // saved sort column name, and null is returned if no column matches.
-                if (((string)((GridViewColumnHeader)column.Header).Tag).Replace("Field", "") == colName)
+                // saved sort column name, and null is returned if no column matches. A column
+                // without a header (Column_Id) is skipped.
+                if (column.Header is GridViewColumnHeader header && ((string)header.Tag).Replace("Field", "") == colName)
                 {
                     columnFromName = (GridViewColumnHeader)column.Header;
                     break;
