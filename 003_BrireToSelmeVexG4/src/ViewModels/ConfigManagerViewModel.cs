@@ -316,11 +316,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				request.Method = "GET";
 
 				// The session cookie goes only on the request sent to the meter: the download when
-				// going to the PC, the upload when going to the meter. activeMeter must already be
-				// resolved, as this reads the field, not ActiveMeter.
+				// going to the PC, the upload when going to the meter. ActiveMeter is read first, as
+				// the activeMeter field stays null until something has read it.
 				if (dir == TransferDirection.ToPc)
 				{
-					if (!string.IsNullOrEmpty(this.activeMeter.meterModel.SessionCookie))
+					if (!string.IsNullOrEmpty(this.ActiveMeter.meterModel.SessionCookie))
 						request.Headers.Add("Cookie", activeMeter.meterModel.SessionCookie);
 				}
 
@@ -355,7 +355,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 					if (dir == TransferDirection.ToMeter)
 					{
-						if (!string.IsNullOrEmpty(this.activeMeter.meterModel.SessionCookie))
+						if (!string.IsNullOrEmpty(this.ActiveMeter.meterModel.SessionCookie))
 							post_request.Headers.Add("Cookie", activeMeter.meterModel.SessionCookie);
 					}
 

@@ -819,6 +819,8 @@ namespace BrireTo.SelmeVex.G4.Views
                 }
                 lastSelectedMeterName = meterName;
             }
+            // ActiveMeter and TransferPropertyFile look the chosen meter up under this name.
+            viewModel.SelectedMeterHeader = meterName;
 
             foreach (MeterViewModel bs in MainWindow.mainWindowViewModel.MeterCollection.OfType<MeterViewModel>())
             {
