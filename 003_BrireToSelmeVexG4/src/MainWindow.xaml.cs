@@ -110,12 +110,12 @@ namespace BrireTo.SelmeVex.G4
         }
 
         /// <summary>
-        /// "Active" (or an empty header) means the selected tab.
+        /// "Active" means the selected tab.
         /// </summary>
         private BaseViewModel FindTab(string header)
         {
             var tabs = mainWindowViewModel.MeterCollection;
-            if (string.IsNullOrEmpty(header) || header == "Active")
+            if (header == "Active")
             {
                 int index = mainWindowViewModel.SelectedIndex;
                 return index >= 0 && index < tabs.Count ? tabs[index] : null;
