@@ -254,6 +254,9 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             if (sender is TextBox tb)
             {
+                // The row whose cell has the focus becomes the selected row, which the cell
+                // handlers below write to.
+                dlgConnectionTable.SelectedItem = tb.DataContext;
                 if (tb.Text == HIDE_PWD || tb.Text == HIDE_NO_PWD)
                 {
                     ConnectionParameters cp = (ConnectionParameters)dlgConnectionTable.SelectedValue;
@@ -415,6 +418,7 @@ namespace BrireTo.SelmeVex.G4.Views
         /// </summary>
         private void tbPassword_GotFocus(object sender, RoutedEventArgs e)
         {
+            dlgConnectionTable.SelectedItem = (sender as TextBox).DataContext;  // GotFocus runs before GotKeyboardFocus
             int selRowIdx = dlgConnectionTable.SelectedIndex;
             LastSelectedItem = selRowIdx;
             (dlgConnectionTable.Items[LastSelectedItem] as ConnectionParameters).HidePassword = false; // ensure password text is there
