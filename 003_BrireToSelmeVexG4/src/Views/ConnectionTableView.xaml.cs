@@ -460,13 +460,13 @@ namespace BrireTo.SelmeVex.G4.Views
         private void tbName_TextChanged(object sender, TextChangedEventArgs e)
         {
             ConnectionParameters cp = (ConnectionParameters) dlgConnectionTable.SelectedItem;;
-            MeterCatalog.SetProperty<string>(GetSelectedRowCatalogId(dlgConnectionTable), "MeterName", (sender as TextBox).Text);
+            MeterCatalog.SetProperty<string>(((ConnectionParameters)(sender as TextBox).DataContext).CatalogId, "MeterName", (sender as TextBox).Text);
         }
 
         private void tbIpAddress_TextChanged(object sender, TextChangedEventArgs e)
         {
             ConnectionParameters cp = (ConnectionParameters)dlgConnectionTable.SelectedItem;;
-            int catId = GetSelectedRowCatalogId(dlgConnectionTable);
+            int catId = ((ConnectionParameters)(sender as TextBox).DataContext).CatalogId;
             MeterCatalog.SetProperty<string>(catId, "IpAddress", (sender as TextBox).Text);
             // Any edit to the address drops the cached verification, so the next check runs the
             // lookup again.
@@ -481,7 +481,7 @@ namespace BrireTo.SelmeVex.G4.Views
             // port.
             if (int.TryParse((sender as TextBox).Text, out port))
             {
-                MeterCatalog.SetProperty<int>(GetSelectedRowCatalogId(dlgConnectionTable), "Port", port);
+                MeterCatalog.SetProperty<int>(((ConnectionParameters)(sender as TextBox).DataContext).CatalogId, "Port", port);
             }
         }
 
@@ -492,7 +492,7 @@ namespace BrireTo.SelmeVex.G4.Views
             if ((sender as TextBox).Text != HIDE_PWD)       // hidden, don't corrupt it
             {
                 ConnectionParameters cp = (ConnectionParameters)dlgConnectionTable.SelectedItem;;
-                MeterCatalog.SetProperty<string>(GetSelectedRowCatalogId(dlgConnectionTable), "Password", (sender as TextBox).Text);
+                MeterCatalog.SetProperty<string>(((ConnectionParameters)(sender as TextBox).DataContext).CatalogId, "Password", (sender as TextBox).Text);
             }
         }
 
