@@ -242,6 +242,8 @@ namespace BrireTo.SelmeVex.G4
         {
             return Task.Run(() =>
             {
+                // A translator of its own: it keeps this translation's loading tab.
+                TranslatorModel translatorModel = new TranslatorModel(mainWindowViewModel);
                 IList<string> xlsxFiles = new List<string>();
                 ExportFileType? fileType = FileTypeOf(fileName);
                 if (fileType == null)
