@@ -1,6 +1,7 @@
 // Stand-in for SpreadsheetGear 2017 (SpreadsheetGear2017.Windows.WPF): the WorkbookView control. A
 // plain stand-in: it holds the workbook, its active sheet and the selection, and locks the workbook,
 // but draws no grid and takes no input, so none of its events is raised; print preview shows nothing.
+// Like the real control it always has a context menu (here an empty one).
 using System;
 using System.Collections.Generic;
 using System.Threading;
@@ -17,9 +18,10 @@ namespace SpreadsheetGear.Windows.Controls
 
         public WorkbookView()
         {
+            ContextMenu = new ContextMenu();
         }
 
-        public WorkbookView(IWorkbook workbook)
+        public WorkbookView(IWorkbook workbook) : this()
         {
             activeWorkbook = workbook;
         }
