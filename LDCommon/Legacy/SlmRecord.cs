@@ -71,6 +71,21 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
 
         public MetaRecord MetaRec { get; set; }
 
+        /// <summary>
+        /// A copy that shares the record's data but has meta information of its own (the same
+        /// general block, a copy of the edit bands), so bands can be added beside the original.
+        /// </summary>
+        public SlmRecord CopyWithOwnMetaRecord()
+        {
+            var copy = (SlmRecord)MemberwiseClone();
+            copy.MetaRec = new MetaRecord { GeneralBlock = MetaRec?.GeneralBlock };
+            foreach (EditBandInfo band in MetaRec?.EditBandBlock.EditBands.Values ?? Enumerable.Empty<EditBandInfo>())
+            {
+                copy.MetaRec.EditBandBlock.Add(band);
+            }
+            return copy;
+        }
+
         #endregion
 
         #region Property blocks

@@ -374,7 +374,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             foreach (H1IntervalData sample in HvmRecord.HVMSampleData)
             {
                 var point = new TimeHistPointModel(numMetrics) { TimeStamp = sample.TimeStamp };
-                double[] values = { sample.RmsX, sample.RmsY, sample.RmsZ, sample.RmsSum, sample.PeakX, sample.PeakY, sample.PeakZ, sample.PeakSum };
+                double[] values = { sample.RmsX, sample.PeakX, sample.RmsY, sample.PeakY, sample.RmsZ, sample.PeakZ, sample.RmsSum, sample.PeakSum };
                 Array.Copy(values, point.Metrics, Math.Min(numMetrics, values.Length));
                 data.Add(point);
             }
@@ -382,7 +382,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             TimeHistoryChart = new LDChartControl(HvmRecord)
             {
                 TimeHistoryData = data,
-                SeriesNames = new List<string> { "RMS X", "RMS Y", "RMS Z", "RMS Sum", "Peak X", "Peak Y", "Peak Z", "Peak Sum" }.Take(numMetrics).ToList()
+                SeriesNames = new List<string> { "RMS X", "Peak X", "RMS Y", "Peak Y", "RMS Z", "Peak Z", "RMS Sum", "Peak Sum" }.Take(numMetrics).ToList()
             };
             TimeHistoryChart.BuildChart(container, FileName);
         }
@@ -396,12 +396,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             if (SlmRecord == null || band == null)
                 return;
 
-            if (SlmRecord.MetaRec != null)
-            {
-                SlmRecord.MetaRec.EditBandBlock.Add(band);
-                SlmRecord.MetaRec.IsModified = true;
-            }
-            ModifiedSlmRecord = SlmRecord;
+            if (ModifiedSlmRecord == null)
+                ModifiedSlmRecord = SlmRecord.CopyWithOwnMetaRecord();
+            ModifiedSlmRecord.MetaRec.EditBandBlock.Add(band);
+            ModifiedSlmRecord.MetaRec.IsModified = true;
         }
         #endregion
     }
