@@ -22,7 +22,7 @@ namespace BrireTo.SelmeVex.LDTranslateManager
 
         public static readonly string[] LevelColumns =
         {
-            "X RMS", "Y RMS", "Z RMS", "Sum RMS", "X Peak", "Y Peak", "Z Peak", "Sum Peak",
+            "X RMS", "X Peak", "Y RMS", "Y Peak", "Z RMS", "Z Peak", "Sum RMS", "Sum Peak",
         };
 
         private static readonly string[] BinColumns =
@@ -160,9 +160,11 @@ namespace BrireTo.SelmeVex.LDTranslateManager
         {
             cells[0, 0].Value = "Record";
             cells[0, 1].Value = "Time";
+            // A third-octave record leaves an empty column after each axis, which the report hides.
+            int gap = _rec.Mode == OperatingMode.ThirdOct ? 1 : 0;
             for (int c = 0; c < LevelColumns.Length; c++)
             {
-                cells[0, c + 2].Value = LevelColumns[c];
+                cells[0, c + 2 + gap * (c / 2)].Value = LevelColumns[c];
             }
             List<H1IntervalData> samples = _rec.HVMSampleData;
             for (int i = 0; i < samples.Count; i++)
@@ -171,10 +173,10 @@ namespace BrireTo.SelmeVex.LDTranslateManager
                 cells[i + 1, 0].Value = i + 1;
                 cells[i + 1, 1].Value = s.TimeStamp;
                 cells[i + 1, 1].NumberFormat = SlmExportXlsx.DateTimeFormat;
-                double[] v = { s.RmsX, s.RmsY, s.RmsZ, s.RmsSum, s.PeakX, s.PeakY, s.PeakZ, s.PeakSum };
+                double[] v = { s.RmsX, s.PeakX, s.RmsY, s.PeakY, s.RmsZ, s.PeakZ, s.RmsSum, s.PeakSum };
                 for (int c = 0; c < v.Length; c++)
                 {
-                    cells[i + 1, c + 2].Value = v[c];
+                    cells[i + 1, c + 2 + gap * (c / 2)].Value = v[c];
                 }
                 Report(i + 1, samples.Count);
             }

@@ -56,7 +56,7 @@ namespace BrireTo.SelmeVex.LDTranslateManager
                 {
                     if (f[0] == "Record")
                     {
-                        rec = new HvmRecord { FileName = filename, Model = "HVM200" };
+                        rec = new HvmRecord { FileName = filename, Model = "HVM200", StorePeak = StorePeakEn.eStoke };
                         records.Add(rec);
                         fullBands = thirdBands = 0;
                         continue;
@@ -230,6 +230,7 @@ namespace BrireTo.SelmeVex.LDTranslateManager
             {
                 FileName = filename,
                 Model = "HVM100",
+                StorePeak = StorePeakEn.eStoke,
                 IntervalTime = new HvmInterval(interval),
                 SelectedUnitsString = UnitsText(units),
                 OverloadThreshold = threshold,

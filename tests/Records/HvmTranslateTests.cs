@@ -44,13 +44,17 @@ namespace BrireTo.Tests.Records
             csv.AppendLine("Record,2").AppendLine("Interval,10").AppendLine("Units,g").AppendLine("Bands,13,0");
             string bands = string.Join(",", Enumerable.Range(0, 13).Select(b => Levels(b * 10)));
             csv.AppendLine("S,2024-05-01T13:00:00," + Levels(1) + "," + bands);
+            csv.AppendLine("Record,3").AppendLine("Bands,0,39");
+            csv.AppendLine("S,2024-05-01T14:00:00," + Levels(1) + "," + string.Join(",", Enumerable.Range(0, 39).Select(b => Levels(b))));
             string path = Path.Combine(_dir, "HVM200_1.hvm2");
             File.WriteAllText(path, csv.ToString());
             var manager = new TranslateManager("hvm");
 
             IList<HvmRecord> records = manager.TranslateHvm200BinaryData(path);
 
-            Assert.Equal(2, records.Count);
+            Assert.Equal(3, records.Count);
+            // Both layouts carry peaks, so the chart draws the peak series beside the RMS ones.
+            Assert.All(records, r => Assert.Equal(StorePeakEn.eStoke, r.StorePeak));
             Assert.Equal(2, records[0].NumberOfTimeSlots);
             Assert.Equal(1, records[0].OverUnder);
             Assert.True(records[1].FullOba);
@@ -60,8 +64,12 @@ namespace BrireTo.Tests.Records
             HvmRecord rec = records[0];
             rec.User = "Bob";
             string xlsx = manager.HvmExportToXlsx(rec, XlxsOutputStyle.plain);
+            string thirdXlsx = manager.HvmExportToXlsx(records[2], XlxsOutputStyle.plain);
             try
             {
+                // The report shows or hides column C onwards by the chart's series, RMS and peak
+                // per axis; a third-octave sheet has a column after each axis that it hides.
+                var columns = new List<string> { "X RMS", "X Peak", "Y RMS", "Y Peak", "Z RMS", "Z Peak", "Sum RMS", "Sum Peak" };
                 using (var wb = new XLWorkbook(xlsx))
                 {
                     IXLWorksheet summary = wb.Worksheet("Summary");
@@ -71,18 +79,29 @@ namespace BrireTo.Tests.Records
                     Assert.Equal(Math.Sqrt(5), overall.CellBelow().CellRight().GetDouble(), 6);
                     Assert.Equal(7.0, overall.CellBelow().CellRight().CellRight().GetDouble(), 6);
                     IXLWorksheet th = wb.Worksheet("Time History");
-                    Assert.Equal("Sum Peak", th.Cell("J1").GetString());
-                    Assert.Equal(10.0, th.Cell("J3").GetDouble(), 6);
+                    Assert.Equal(columns, Enumerable.Range(3, 8).Select(c => th.Cell(1, c).GetString()));
+                    Assert.Equal(new[] { 3.0, 7, 4, 8, 5, 9, 6, 10 }, Enumerable.Range(3, 8).Select(c => th.Cell(3, c).GetDouble()));
+                }
+                columns.Insert(2, "");
+                columns.Insert(5, "");
+                columns.Insert(8, "");
+                columns.Insert(11, "");
+                using (var wb = new XLWorkbook(thirdXlsx))
+                {
+                    IXLWorksheet th = wb.Worksheet("Time History");
+                    Assert.Equal(columns, Enumerable.Range(3, 12).Select(c => th.Cell(1, c).GetString()));
+                    Assert.Equal(8.0, th.Cell("M2").GetDouble(), 6);
                 }
             }
             finally
             {
                 File.Delete(xlsx);
+                File.Delete(thirdXlsx);
             }
 
             File.AppendAllText(path, "S,2024-05-01T13:00:10,1,2\n");
             var ex = Assert.Throws<InvalidDataException>(() => manager.TranslateHvm200BinaryData(path));
-            Assert.Contains("Line 14", ex.Message);
+            Assert.Contains("Line 17", ex.Message);
         }
 
         private static byte[] Hvm100(params uint[][] records)
@@ -122,6 +141,7 @@ namespace BrireTo.Tests.Records
             Assert.Equal(new[] { 3, 2, 1 }, apart.Item1.Select(r => r.NumberOfTimeSlots));
             Assert.Equal(string.Empty, apart.Item2);
             Assert.Equal("HVM100", apart.Item1[0].Model);
+            Assert.Equal(StorePeakEn.eStoke, apart.Item1[0].StorePeak);
             Assert.Equal("m/s²", apart.Item1[0].SelectedUnitsString);
 
             // HVM100 sheets keep the general information one row lower than HVM200 sheets.

@@ -384,6 +384,12 @@ namespace BrireTo.SelmeVex.GalviLia.Views
                         this.NavigatorChart.Series[i].IsSeriesVisible = plotVisibility[i];
                     }
                 }
+                else
+                {
+                    // The first load holds a flag per new series too, as the HVM report reads them.
+                    this.plotVisibility.Clear();
+                    this.plotVisibility.AddRange(this.chart.Series.Select(s => s.IsSeriesVisible));
+                }
 
             }
         }
