@@ -190,9 +190,7 @@ namespace BrireTo.SelmeVex.G4.Views{
                         {
                             vm.HtmlChartsVisible = true;
                             vm.TabSplitterVisible = true;
-                            // Uses ActualHeight as measured at load time; this height is set only
-                            // once.
-                            vm.HtmlChartsRowHeight = new GridLength(ChartAndSpSheet.ActualHeight / 2, GridUnitType.Pixel);
+                            SizeChartsRow(vm);
                             audioPlayerBridge.SetSources(vm.SlmRecord.SessionLog.AudioData);
                             // The charts page, served by the Setup Manager's HLD beside the report
                             // page; once it has loaded, LoadingStateChanged hands it the chart data.
@@ -219,7 +217,7 @@ namespace BrireTo.SelmeVex.G4.Views{
                         if (vm.HvmRecord.NumberOfTimeSlots > 0)
                         {
                             vm.SetSpreadsheetDataView(cntrl.hvmDataViewSpreadSheet);
-                            vm.HtmlChartsRowHeight = new GridLength(ChartAndSpSheet.ActualHeight / 2, GridUnitType.Pixel);
+                            SizeChartsRow(vm);
 
                         }
                         else
@@ -337,6 +335,28 @@ namespace BrireTo.SelmeVex.G4.Views{
             {
                 
             }
+        }
+
+        /// <summary>
+        /// Gives the charts row half the view's height. A tab opened behind another is collapsed
+        /// and has no height yet, so its row is sized when the tab is first shown, unless its
+        /// charts have been dropped meanwhile.
+        /// </summary>
+        private void SizeChartsRow(XlsxFileViewModel vm)
+        {
+            if (ChartAndSpSheet.ActualHeight > 0)
+            {
+                vm.HtmlChartsRowHeight = new GridLength(ChartAndSpSheet.ActualHeight / 2, GridUnitType.Pixel);
+                return;
+            }
+            SizeChangedEventHandler shown = null;
+            shown = (s, e) =>
+            {
+                ChartAndSpSheet.SizeChanged -= shown;
+                if (vm.TabSplitterVisible)
+                    SizeChartsRow(vm);
+            };
+            ChartAndSpSheet.SizeChanged += shown;
         }
 
         private void HtmlChartsBrowser_PreviewMouseWheel(object sender, System.Windows.Input.MouseWheelEventArgs e)
