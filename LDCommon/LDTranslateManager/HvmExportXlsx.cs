@@ -173,7 +173,7 @@ namespace BrireTo.SelmeVex.LDTranslateManager
                 cells[i + 1, 0].Value = i + 1;
                 cells[i + 1, 1].Value = s.TimeStamp;
                 cells[i + 1, 1].NumberFormat = SlmExportXlsx.DateTimeFormat;
-                double[] v = { s.RmsX, s.PeakX, s.RmsY, s.PeakY, s.RmsZ, s.PeakZ, s.RmsSum, s.PeakSum };
+                double[] v = s.GetLevels();
                 for (int c = 0; c < v.Length; c++)
                 {
                     cells[i + 1, c + 2 + gap * (c / 2)].Value = v[c];

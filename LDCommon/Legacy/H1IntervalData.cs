@@ -20,6 +20,15 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
         public double PeakY { get; set; }
         public double PeakZ { get; set; }
         public double PeakSum { get; set; }
+
+        /// <summary>
+        /// The eight levels in the order the time-history chart plots them and the Time History
+        /// sheet holds them: RMS then peak of X, Y, Z and their sum.
+        /// </summary>
+        public double[] GetLevels()
+        {
+            return new[] { RmsX, PeakX, RmsY, PeakY, RmsZ, PeakZ, RmsSum, PeakSum };
+        }
     }
 
     /// <summary>

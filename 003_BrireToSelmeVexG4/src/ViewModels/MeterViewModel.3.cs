@@ -695,6 +695,33 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             return (UInt32)IPAddress.NetworkToHostOrder(BitConverter.ToInt32(ip.GetAddressBytes(), 0));
         }
 
+        /// <summary>
+        /// The helper process is disconnected and then shut down so the upgrader can have the
+        /// meter to itself. Kill is tried after a 1.5 s wait, and its errors are ignored, for
+        /// example when the process has already exited.
+        /// </summary>
+        internal void ReleaseMeterToUpgrader()
+        {
+            if (ConnectionTypes.TCPIP == this.ConnectionType)
+            {
+                JObject byref = null;
+                this.meterModel.PostCommandToHLD("/sdk?func=Disconnect&Speed", "Success", out byref);
+            }
+            if (this.mHLDProcess != null)
+            {
+                this.CloseDownNicely();
+                this.mHLDProcess.WaitForExit(1500);
+                try
+                {
+                    this.mHLDProcess.Kill();
+                    this.mHLDProcess = (Process)null;
+                }
+                catch
+                {
+                }
+            }
+        }
+
         public bool UpgradeMeter(MeterUniqueId meter, String connector = "", bool force = false)
         {
             string connect = this.ConnectionString;
@@ -727,27 +754,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     connect = connector;
                 }
-                if (ConnectionTypes.TCPIP == this.ConnectionType)
-                {
-                    JObject byref = null;
-                    // The helper process is disconnected and then shut down so the upgrader can
-                    // have the meter to itself. Kill is tried after a 1.5 s wait, and its errors
-                    // are ignored, for example when the process has already exited.
-                    this.meterModel.PostCommandToHLD("/sdk?func=Disconnect&Speed", "Success", out byref);
-                }
-                if (this.mHLDProcess != null)
-                {
-                    this.CloseDownNicely();
-                    this.mHLDProcess.WaitForExit(1500);
-                    try
-                    {
-                        this.mHLDProcess.Kill();
-                        this.mHLDProcess = (Process)null;
-                    }
-                    catch
-                    {
-                    }
-                }
+                this.ReleaseMeterToUpgrader();
                 App.Messenger.NotifyColleagues<string>("831A firmware upgrade in progress", "start");
                 // The upgrade UI runs on the dispatcher. The finally block always puts the catalog
                 // state back to Known and sends the finished notices, even when the upgrade fails.

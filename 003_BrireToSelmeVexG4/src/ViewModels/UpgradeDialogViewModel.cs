@@ -214,12 +214,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             try
             {
                 meterViewModel.SuspendStatus = true;
-                // As MeterViewModel.UpgradeMeter does, the tab's HLD lets go of the meter (a TCP/IP
-                // link is disconnected first) and is ended, so the upgrader has the meter to itself.
-                if (meterViewModel.ConnectionType == ConnectionTypes.TCPIP)
-                    meterViewModel.meterModel.PostCommandToHLD("/sdk?func=Disconnect&Speed", "Success", out _);
-                if (meterViewModel.mHLDProcess != null)
-                    meterViewModel.CloseDown(true);
+                // As MeterViewModel.UpgradeMeter does, the tab's HLD lets go of the meter first.
+                meterViewModel.ReleaseMeterToUpgrader();
                 int result = await Task.Run(() => MeterViewModel.UploadNoWizard(type, connect, file, true));
                 LogFile.WriteUpgradeLog($"UploadNoWizard({type}, {connect}, {file}) returned {result}", false, meterViewModel.SerialNumber);
                 ResultsMessage = result == 0 ? LDCommon.Properties.Resources.GIDS_FIRMUPG_G4_SUCCESS : LDCommon.Properties.Resources.GIDS_FIRMUPG_G4_FAIL;

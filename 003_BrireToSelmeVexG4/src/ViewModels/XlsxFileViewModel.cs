@@ -374,7 +374,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             foreach (H1IntervalData sample in HvmRecord.HVMSampleData)
             {
                 var point = new TimeHistPointModel(numMetrics) { TimeStamp = sample.TimeStamp };
-                double[] values = { sample.RmsX, sample.PeakX, sample.RmsY, sample.PeakY, sample.RmsZ, sample.PeakZ, sample.RmsSum, sample.PeakSum };
+                double[] values = sample.GetLevels();
                 Array.Copy(values, point.Metrics, Math.Min(numMetrics, values.Length));
                 data.Add(point);
             }

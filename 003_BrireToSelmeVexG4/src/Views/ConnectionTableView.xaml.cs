@@ -460,13 +460,13 @@ namespace BrireTo.SelmeVex.G4.Views
         private void tbName_TextChanged(object sender, TextChangedEventArgs e)
         {
             ConnectionParameters cp = (ConnectionParameters) dlgConnectionTable.SelectedItem;;
-            MeterCatalog.SetProperty<string>(((ConnectionParameters)(sender as TextBox).DataContext).CatalogId, "MeterName", (sender as TextBox).Text);
+            MeterCatalog.SetProperty<string>(GetRowCatalogId(sender), "MeterName", (sender as TextBox).Text);
         }
 
         private void tbIpAddress_TextChanged(object sender, TextChangedEventArgs e)
         {
             ConnectionParameters cp = (ConnectionParameters)dlgConnectionTable.SelectedItem;;
-            int catId = ((ConnectionParameters)(sender as TextBox).DataContext).CatalogId;
+            int catId = GetRowCatalogId(sender);
             MeterCatalog.SetProperty<string>(catId, "IpAddress", (sender as TextBox).Text);
             // Any edit to the address drops the cached verification, so the next check runs the
             // lookup again.
@@ -481,7 +481,7 @@ namespace BrireTo.SelmeVex.G4.Views
             // port.
             if (int.TryParse((sender as TextBox).Text, out port))
             {
-                MeterCatalog.SetProperty<int>(((ConnectionParameters)(sender as TextBox).DataContext).CatalogId, "Port", port);
+                MeterCatalog.SetProperty<int>(GetRowCatalogId(sender), "Port", port);
             }
         }
 
@@ -492,18 +492,16 @@ namespace BrireTo.SelmeVex.G4.Views
             if ((sender as TextBox).Text != HIDE_PWD)       // hidden, don't corrupt it
             {
                 ConnectionParameters cp = (ConnectionParameters)dlgConnectionTable.SelectedItem;;
-                MeterCatalog.SetProperty<string>(((ConnectionParameters)(sender as TextBox).DataContext).CatalogId, "Password", (sender as TextBox).Text);
+                MeterCatalog.SetProperty<string>(GetRowCatalogId(sender), "Password", (sender as TextBox).Text);
             }
         }
 
         /// <summary>
-        /// The parameter is not used; the row is always looked up through dlgConnectionTable's
-        /// selection.
+        /// The catalogue id of the row a cell belongs to, which need not be the selected row.
         /// </summary>
-        private int GetSelectedRowCatalogId(ListView connectionTable)
+        private int GetRowCatalogId(object cell)
         {
-            int index = dlgConnectionTable.SelectedIndex;
-            return (dlgConnectionTable.Items[index] as ConnectionParameters).CatalogId;
+            return ((cell as TextBox).DataContext as ConnectionParameters).CatalogId;
         }
         #endregion
         #region Search filtering
