@@ -55,9 +55,14 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 			});
 			t.Start();
 
+			// Only a message for this dialog's own meter closes it; senders name the tab by its
+			// header, as MainWindow.FindTab reads it.
 			App.Messenger.Register<String>("Close Active Tab Quietly", p =>
 			{
-				this.Close();
+				if (p == viewModel.Header)
+				{
+					this.Close();
+				}
 			});
 		}
 

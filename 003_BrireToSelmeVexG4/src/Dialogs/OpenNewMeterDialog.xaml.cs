@@ -129,6 +129,11 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 this.connectionType = ConnectionTypes.TCPIP;
             }
             
+            // The parameterless and ConnectionTypes constructors leave _upgradeMeter false, so
+            // upgrade mode here comes only from the bool constructor. ConfigureConnectionDialog
+            // reads it to refuse analog and serial.
+            this.viewModel.UpgradeMeter = this._upgradeMeter;
+
             // First enumeration. EnumerateUsbDevices fills the catalog, and the catalog is then
             // backed up. The USB table is refreshed when the results arrive.
             GetListOfUsbDevices(EnumerateUsbDevices, MeterCatalog.BackupCatalog);
@@ -136,9 +141,6 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
             this.Title = CommonResources.GIDS_CONNECT_TO_METER;
 
-            // The parameterless and ConnectionTypes constructors leave _upgradeMeter false, so
-            // upgrade mode here comes only from the bool constructor.
-            this.viewModel.UpgradeMeter = this._upgradeMeter;
             this.IfUpgradeDisableControls();
         }
 
@@ -1737,7 +1739,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 this.ShowAnalog(this.analogConnViewModel);
                 this.lastConnectionType = ConnectionTypes.Analog;
             }
-            else if (this.connectionType == ConnectionTypes.Serial)
+            else if (this.connectionType == ConnectionTypes.Serial && (!this.viewModel.UpgradeMeter || this.meterType == MeterType.HVM100))
             {
                 this.ShowSerial();
                 this.lastConnectionType = ConnectionTypes.Serial;
@@ -1752,11 +1754,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 }
 
                 this.ShowUsb();
+                this.connectionType = ConnectionTypes.USB;
                 this.lastConnectionType = ConnectionTypes.USB;
             }
 
-            // Remembers the view actually shown, which may be USB when analog was refused in
-            // upgrade mode.
+            // Remembers the view actually shown, which may be USB when analog or serial was
+            // refused in upgrade mode (an HVM100 is upgraded over serial).
             if (this.meterType == MeterType.M831)
             {
                 this.viewModel.last831ConnType = this.connectionType;

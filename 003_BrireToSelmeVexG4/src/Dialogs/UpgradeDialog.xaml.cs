@@ -102,6 +102,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                     // An invalid downgrade clears the file name so that file cannot be uploaded;
                     // the other cases only warn and keep the file.
                     viewModel.FwFileName = String.Empty;
+                    viewModel.FilePathName = String.Empty;
                     break;
                 case UpgradeDialogViewModel.upgradeDirection.UpgradeWithWarning:
                     MsgBox.Show(String.Format(LDCommon.Properties.Resources.GIDS_theresNoGoingBack,

@@ -722,6 +722,35 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
         }
 
+        /// <summary>
+        /// The connection string SlmUpload takes for this meter's link (a TCP/IP tab's own
+        /// ConnectionString is "address:port"); UpgradeMeter and the upgrade dialog's Upload use it.
+        /// </summary>
+        internal string UpgradeConnectString()
+        {
+            string connect = this.ConnectionString;
+            if (ConnectionTypes.USB == this.ConnectionType)
+            {
+                if (this.ModelNumber == "" || this.SerialNumber == "")
+                {
+                    // With no model or serial known, the USB link is taken from the second
+                    // field of the current connection string.
+                    connect = "USB;" + this.ConnectionString.Split(';')[1] + ";300";
+                }
+                else
+                {
+                    // Example: serial "831 01234" and model "831C" give "USB;S01234M831C;300".
+                    connect = string.Format("USB;S{0}M{1};300", (object)this.SerialNumber.Replace("831 ", ""), (object)this.ModelNumber.Trim());
+                }
+            }
+            else if (ConnectionTypes.TCPIP == this.ConnectionType)
+            {
+                long num1 = IpToInt(this.IpAddress);
+                connect = string.Format("IPSBC;{0};{1};{2};{3}", (object)num1, (object)this.Port, (object)8000, (object)this.Password);
+            }
+            return connect;
+        }
+
         public bool UpgradeMeter(MeterUniqueId meter, String connector = "", bool force = false)
         {
             string connect = this.ConnectionString;
@@ -729,25 +758,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // Device 1 is never upgraded, though the method still returns true.
             if (this.DeviceID != 1)
             {
-                if (ConnectionTypes.USB == this.ConnectionType)
-                {
-                    if (this.ModelNumber == "" || this.SerialNumber == "")
-                    {
-                        // With no model or serial known, the USB link is taken from the second
-                        // field of the current connection string.
-                        connect = "USB;" + this.ConnectionString.Split(';')[1] + ";300";
-                    }
-                    else
-                    {
-                        // Example: serial "831 01234" and model "831C" give "USB;S01234M831C;300".
-                        connect = string.Format("USB;S{0}M{1};300", (object)this.SerialNumber.Replace("831 ", ""), (object)this.ModelNumber.Trim());
-                    }
-                }
-                else if (ConnectionTypes.TCPIP == this.ConnectionType)
-                {
-                    long num1 = IpToInt(this.IpAddress);
-                    connect = string.Format("IPSBC;{0};{1};{2};{3}", (object)num1, (object)this.Port, (object)8000, (object)this.Password);
-                }
+                connect = this.UpgradeConnectString();
                 // A supplied connector replaces the built connection string only when force is
                 // set. The non-short-circuit & evaluates both sides.
                 if (connector != "" & force)

@@ -199,13 +199,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 return;
 
             SBCUploadType type = optionsUpdate ? SBCUploadType.Options : (FwUpgChkBoxSelected ? SBCUploadType.Firmware : SBCUploadType.IntEtFW);
-            // The connection string SlmUpload takes, built as MeterViewModel.UpgradeMeter builds it
-            // (a TCP/IP tab's own ConnectionString is "address:port").
-            string connect = meterViewModel.ConnectionType == ConnectionTypes.USB
-                ? string.Format("USB;S{0}M{1};300", meterViewModel.SerialNumber.Replace("831 ", ""), meterViewModel.ModelNumber.Trim())
-                : meterViewModel.ConnectionType == ConnectionTypes.TCPIP
-                    ? string.Format("IPSBC;{0};{1};{2};{3}", MeterViewModel.IpToInt(meterViewModel.IpAddress), meterViewModel.Port, 8000, meterViewModel.Password)
-                    : meterViewModel.ConnectionString;
+            // The connection string SlmUpload takes, the one MeterViewModel.UpgradeMeter uses.
+            string connect = meterViewModel.UpgradeConnectString();
             string file = FilePathName;
 
             _uploading = true;

@@ -513,6 +513,11 @@ namespace BrireTo.SelmeVex.G4.Views
         /// <param name="e">The <see cref="RoutedEventArgs" /> instance containing the event data.</param>
         private async void ButtonClick_MoveToPc(object sender, RoutedEventArgs e)
         {
+            if (this.MeasConnectedMetersDropdown.SelectedValue == null)
+            {
+                return;
+            }
+
             if (this.viewModel.WhichPropertyType == PropertyType.System)
             {
                 await this.MoveSysPropsToPc();
@@ -1325,7 +1330,8 @@ namespace BrireTo.SelmeVex.G4.Views
 
         private void RefreshSlmBrowser(Tuple<bool, string> parms)
         {
-            SetupManagerSelectMeterToShow("MeasConnectedMetersDropdown");
+            // A closed meter's tab leaves no selection: pick a remaining meter as on connect.
+            SetupManagerSelectMeterToShow(MeasConnectedMetersDropdown.SelectedValue == null ? "" : "MeasConnectedMetersDropdown");
         }
 
 }
