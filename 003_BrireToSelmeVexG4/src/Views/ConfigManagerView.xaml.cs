@@ -418,6 +418,11 @@ namespace BrireTo.SelmeVex.G4.Views
         /// <param name="e">The <see cref="RoutedEventArgs" /> instance containing the event data.</param>
         private async void ButtonClick_MoveToSlm(object sender, RoutedEventArgs e)
         {
+            if (this.MeasConnectedMetersDropdown.SelectedValue == null)
+            {
+                return;
+            }
+
             if (this.viewModel.WhichPropertyType == PropertyType.System)
             {
                 await this.MoveSysPropsToSlm();
