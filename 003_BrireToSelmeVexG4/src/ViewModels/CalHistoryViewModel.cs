@@ -326,8 +326,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
 
             // This is registered even when loading timed out, so calibrations received later are
-            // still added to whatever the model holds.
-            App.Messenger.Register<IList<Calibration>>("Add Calibration", p => AddCalibrations(p));
+            // still added to whatever the model holds. They are sent from worker threads, so they
+            // are added on the UI thread, which owns the bound lists and the history's view.
+            App.Messenger.Register<IList<Calibration>>("Add Calibration", p => App.Current.Dispatcher.Invoke(() => AddCalibrations(p)));
             TabColor = (Color)Application.Current.Resources["TabColorConfig"];
             TabType = TabType.CalHistory;
         }

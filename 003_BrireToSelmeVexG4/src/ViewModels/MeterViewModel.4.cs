@@ -654,6 +654,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         // if the transfer faulted it rethrows as an AggregateException.
                                         meterModel.StreamDownload(file.Index, file.FileSize, downLoadFile, (state, bytesDownloaded, error) =>
                                         {
+                                            UpdateTotalFilesProgressBar((uint)(previousFilesDownloaded + bytesDownloaded), totalBytesToDownload);
+                                            offset = bytesDownloaded;
                                             if (state == MeterModel.DownloadState.Fail)
                                                 success = false;
                                             else if (state == MeterModel.DownloadState.Cancelled)
@@ -675,6 +677,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                             downLoadFile.Write(BitConverter.GetBytes(ver), 0, 4);
                                         }
                                     }
+
+                                    // Each file is closed once written, so the next file's OpenWrite
+                                    // and the processing after the download find it free.
+                                    downLoadFile?.Close();
+                                    downLoadFile = null;
 
                                     // A cancelled file is not counted. fileCnt and
                                     // previousFilesDownloaded advance only for files that were not

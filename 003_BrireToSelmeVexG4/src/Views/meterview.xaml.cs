@@ -601,6 +601,7 @@ namespace BrireTo.SelmeVex.G4.Views
             // deselects everything. SelectionChanged keeps it in step with the list.
             if (SelectButton.Content.ToString() == BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_SELECT_ALL)
             {
+                viewModel.SelectAllFiles();
                 for (int i = 0; i < DataFileList.Items.Count; i++)
                 {
                     DataFileList.SelectedItems.Add(DataFileList.Items[i]);
@@ -608,6 +609,7 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                viewModel.DeselectAllFiles();
                 DataFileList.SelectedItems.Clear();
             }
             DataFileList.Focus();
