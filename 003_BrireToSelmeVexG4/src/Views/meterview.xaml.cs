@@ -794,6 +794,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 // Disable suspend the status timer during downloading
                 viewModel.SuspendStatus = false;
 
+                viewModel.DeselectAllFiles();
                 DataFileList.SelectedItems.Clear();
                 SelectButton.Content = BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_SELECT_ALL;
 
@@ -832,6 +833,7 @@ namespace BrireTo.SelmeVex.G4.Views
                                                     // user's selection for a retry.
                                                     if (result.AnySuccess)
                                                     {
+                                                        viewModel.DeselectAllFiles();
                                                         DataFileList.SelectedItems.Clear();
                                                     }
                                                     this.Cursor = System.Windows.Input.Cursors.Arrow;
