@@ -149,7 +149,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
                     ImageBrush chartBrush = new ImageBrush();
                     BitmapImage img = new BitmapImage();
                     img.BeginInit();
-                    img.UriSource = new Uri(imageName, UriKind.Relative);
+                    img.UriSource = new Uri(imageName, UriKind.Absolute);
                     img.EndInit();
                     chartBrush.Stretch = Stretch.Fill;
                     chartBrush.ImageSource = img;
@@ -160,6 +160,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
                     viewModel.XAxisMinValue = begin;
                     viewModel.XAxisMaxValue = end;
                     MelvaNiaView heatmapChartSingleOba = new MelvaNiaView(viewModel);
+                    heatmapChartSingleOba.updateNotes = updateNotes;   // the new view keeps the note handlers
                     viewModel.ChartContainer.Children.Add(heatmapChartSingleOba);
                 }
             }

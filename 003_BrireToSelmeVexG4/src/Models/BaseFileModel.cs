@@ -163,7 +163,8 @@ namespace BrireTo.SelmeVex.G4.Models
                 {
                     dataViewSpreadSheet.ActiveWorkbook.SaveAs(destPath, FileFormat.OpenXMLWorkbook);
                 }
-                else
+                // An unmodified workbook saved onto its own file is left as it is.
+                else if (!string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(destPath), StringComparison.OrdinalIgnoreCase))
                 {
                     if (File.Exists(destPath))
                     {

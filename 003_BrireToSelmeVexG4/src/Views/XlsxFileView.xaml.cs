@@ -223,6 +223,8 @@ namespace BrireTo.SelmeVex.G4.Views{
                         else
                         {
                             vm.TabSplitterVisible = false;
+                            vm.HvmSpreadsheetVisible = false;
+                            vm.SlmSpreadsheetVisible = true;
                             vm.SetSpreadsheetDataView(cntrl.slmDataViewSpreadSheet);
                         }
                     }

@@ -258,8 +258,20 @@ namespace Syncfusion.UI.Xaml.Charts
         }
     }
 
+    /// <summary>
+    /// The chart's legend. CheckBoxVisibility shows a check box per series that toggles its
+    /// IsSeriesVisible (this stand-in draws none).
+    /// </summary>
     public class ChartLegend : ContentControl
     {
+        public static readonly DependencyProperty CheckBoxVisibilityProperty =
+            DependencyProperty.Register("CheckBoxVisibility", typeof(Visibility), typeof(ChartLegend), new PropertyMetadata(Visibility.Collapsed));
+
+        public Visibility CheckBoxVisibility
+        {
+            get { return (Visibility)GetValue(CheckBoxVisibilityProperty); }
+            set { SetValue(CheckBoxVisibilityProperty, value); }
+        }
     }
 
     /// <summary>
