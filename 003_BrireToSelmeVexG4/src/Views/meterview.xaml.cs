@@ -601,6 +601,7 @@ namespace BrireTo.SelmeVex.G4.Views
             // deselects everything. SelectionChanged keeps it in step with the list.
             if (SelectButton.Content.ToString() == BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_SELECT_ALL)
             {
+                viewModel.SelectAllFiles();
                 for (int i = 0; i < DataFileList.Items.Count; i++)
                 {
                     DataFileList.SelectedItems.Add(DataFileList.Items[i]);
@@ -608,6 +609,7 @@ namespace BrireTo.SelmeVex.G4.Views
             }
             else
             {
+                viewModel.DeselectAllFiles();
                 DataFileList.SelectedItems.Clear();
             }
             DataFileList.Focus();
@@ -792,6 +794,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 // Disable suspend the status timer during downloading
                 viewModel.SuspendStatus = false;
 
+                viewModel.DeselectAllFiles();
                 DataFileList.SelectedItems.Clear();
                 SelectButton.Content = BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_SELECT_ALL;
 
@@ -830,6 +833,7 @@ namespace BrireTo.SelmeVex.G4.Views
                                                     // user's selection for a retry.
                                                     if (result.AnySuccess)
                                                     {
+                                                        viewModel.DeselectAllFiles();
                                                         DataFileList.SelectedItems.Clear();
                                                     }
                                                     this.Cursor = System.Windows.Input.Cursors.Arrow;
