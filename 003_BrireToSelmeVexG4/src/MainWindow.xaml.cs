@@ -142,6 +142,8 @@ namespace BrireTo.SelmeVex.G4
             if (tab is MeterViewModel meter)
             {
                 meter.IsClosing = true;
+                // Back to Unknown, as the meter's own close paths set it, so Connect lists it again.
+                MeterCatalog.SetProperty(meter.meterModel.CatalogID, "ConnectionState", MeterUniqueId.ConnectionStates.Unknown);
                 MeterListing.Remove(meter.Header);
                 SetupManager.MetersConnected = MeterListing.Count > 0;
                 App.Messenger.NotifyColleagues(App.CONNECTION_STATUS_HAS_CHANGED, new Tuple<bool, string>(true, meter.Header));

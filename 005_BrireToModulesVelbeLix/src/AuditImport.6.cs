@@ -148,8 +148,9 @@ namespace BrireTo.Modules.VelbeLix
             if (strs.Length >= 3)
             {
                 int.TryParse(strs[0], out int yr);
-                // Unparsable or out-of-range parts fall back to 1970, month 1 or day 1.
-                yr = (yr < 1970 || yr > DateTime.Now.Year) ? 1970 : yr;
+                // Unparsable or out-of-range parts fall back to 1970, month 1 or day 1. A due date
+                // may lie in a later year, up to the last one a DateTime holds.
+                yr = (yr < 1970 || yr > DateTime.MaxValue.Year) ? 1970 : yr;
                 int.TryParse(strs[1], out int mo);
                 mo = (mo <= 0 || mo > 12) ? 1 : mo;
                 int.TryParse(strs[2], out int da);

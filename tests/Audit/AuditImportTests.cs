@@ -113,16 +113,22 @@ namespace BrireTo.Tests.Audit
         }
 
         [AudCalFact]
-        public void InvalidDatesFallBack()
+        public void LaterYearsStayAndInvalidDatesFallBack()
         {
+            // A yearly calibration falls due next year.
+            int nextYear = DateTime.Now.Year + 1;
+            CalData due = AudiometerTest("3");
+            due.Setup.Slm.CalDueDate = nextYear + "-06-15";
             CalData odd = AudiometerTest("1");
             odd.Setup.Slm.CalDueDate = "1969-13-40";
             CalData impossible = AudiometerTest("2");
             impossible.Setup.Slm.CalDueDate = "2015/02/30";
             long before = (long)(DateTime.UtcNow - SlmConstants.Epoch).TotalSeconds;
 
-            using (AudCalContext db = Import(odd, impossible))
+            using (AudCalContext db = Import(odd, impossible, due))
             {
+                long dueLocal = (new DateTime(nextYear, 6, 15).ToUniversalTime() - SlmConstants.Epoch).Ticks / TimeSpan.TicksPerSecond;
+                Assert.Equal(dueLocal, db.Meters.Single(m => m.SerialNumber == "3").CalDueDate);
                 // Out-of-range parts become 1970, month 1, day 1 (local time).
                 long epochLocal = (new DateTime(1970, 1, 1).ToUniversalTime() - SlmConstants.Epoch).Ticks / TimeSpan.TicksPerSecond;
                 Assert.Equal(epochLocal, db.Meters.Single(m => m.SerialNumber == "1").CalDueDate);

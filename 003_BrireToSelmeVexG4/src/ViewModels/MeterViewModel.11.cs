@@ -563,7 +563,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     }
 
                     int fileCnt = 0;
-                    long startingTime = DateTime.Now.Ticks;
+                    long startingTime = System.Diagnostics.Stopwatch.GetTimestamp();
                     int previousFilesDownloaded = 0;
 
                     foreach (var file in markedForDownload)

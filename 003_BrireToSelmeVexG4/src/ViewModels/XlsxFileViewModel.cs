@@ -382,7 +382,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             TimeHistoryChart = new LDChartControl(HvmRecord)
             {
                 TimeHistoryData = data,
-                SeriesNames = new List<string> { "RMS X", "Peak X", "RMS Y", "Peak Y", "RMS Z", "Peak Z", "RMS Sum", "Peak Sum" }.Take(numMetrics).ToList()
+                // No spaces: LDChartView cuts a hidden series' label at its first space.
+                SeriesNames = new List<string> { "RMS-X", "Peak-X", "RMS-Y", "Peak-Y", "RMS-Z", "Peak-Z", "RMS-Sum", "Peak-Sum" }.Take(numMetrics).ToList()
             };
             TimeHistoryChart.BuildChart(container, FileName);
         }

@@ -1259,14 +1259,14 @@ namespace BrireTo.SelmeVex.G4.Views
 
                 if (this.viewModel.MetersConnected && m_selectedMeterVM != null && this.mySlmMeasPropsWebView != null && mySlmMeasPropsWebView.IsBrowserInitialized)
                 {
-                    string addy = "http://" + m_selectedMeterVM.IpAddress + ":" + m_selectedMeterVM.Port + "/" + Core.Lang.Language + "/Awesome.html?tbName=Power&system&meter&g4=true&" + m_pcSelectedModel;
+                    string addy = m_selectedMeterVM.BaseUrl + "/" + Core.Lang.Language + "/Awesome.html?tbName=Power&system&meter&g4=true&" + m_pcSelectedModel;
                     if (viewModel.ActiveMeter.HLDVersion.CompareTo("2.313") < 0)
                     {
-                        addy = "http://" + m_selectedMeterVM.IpAddress + ":" + m_selectedMeterVM.Port + "/index.html?system&meter&g4=true&" + m_pcSelectedModel;
+                        addy = m_selectedMeterVM.BaseUrl + "/index.html?system&meter&g4=true&" + m_pcSelectedModel;
                     }
                     else if (m_selectedMeterVM.IsHVM)
                     {
-                        addy = "http://" + m_selectedMeterVM.IpAddress + ":" + m_selectedMeterVM.Port + "/" + Core.Lang.Language + "/HVM/StreamingData.html?tb=6&Settings&g4=true&" + m_pcSelectedModel;
+                        addy = m_selectedMeterVM.BaseUrl + "/" + Core.Lang.Language + "/HVM/StreamingData.html?tb=6&Settings&g4=true&" + m_pcSelectedModel;
                         if (this.mySlmMeasPropsWebView.Address.Contains("HVM"))
                         {
                             return;
@@ -1303,7 +1303,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
                 if (this.viewModel.MetersConnected && m_selectedMeterVM != null && this.mySlmMeasPropsWebView != null && mySlmMeasPropsWebView.IsBrowserInitialized)
                 {
-                    string redirectUrl = "http://" + m_selectedMeterVM.IpAddress + ":" + m_selectedMeterVM.Port;
+                    string redirectUrl = m_selectedMeterVM.BaseUrl;
 
                     if (viewModel.ActiveMeter.HLDVersion.CompareTo("2.313") < 0)
                     {

@@ -58,6 +58,7 @@ namespace BrireTo.SelmeVex.G4.Views
         {
 			
 			try {
+				loadedViewModel = viewModel;
 				viewModel.PlotTonalityGraphs += ShowTonalityGraphs;
 				fftChart.MouseMove += FftChart_MouseMove;
 				viewModel.SetSpreadsheetDataView(FftDataViewSpreadSheet);
@@ -111,7 +112,9 @@ namespace BrireTo.SelmeVex.G4.Views
         }
 		void OnUnloaded(object sender, RoutedEventArgs e)
 		{
-			viewModel.PlotTonalityGraphs -= ShowTonalityGraphs;
+			// The view model kept when loaded: a closed tab's DataContext is already disconnected.
+			if (loadedViewModel != null)
+				loadedViewModel.PlotTonalityGraphs -= ShowTonalityGraphs;
 			fftChart.MouseMove -= FftChart_MouseMove;
 			// The timer itself is neither stopped nor disposed, so a tick already queued can still
 			// reach the dispatcher after unloading.
@@ -125,6 +128,7 @@ namespace BrireTo.SelmeVex.G4.Views
         /// Viewmodel property
         /// </summary>
 		public FftFileViewModel viewModel => DataContext as FftFileViewModel;
+		FftFileViewModel loadedViewModel;
 
         #endregion
 

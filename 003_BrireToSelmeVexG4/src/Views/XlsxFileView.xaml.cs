@@ -109,8 +109,8 @@ namespace BrireTo.SelmeVex.G4.Views{
         public XlsxFileViewModel viewModel => this.DataContext as XlsxFileViewModel;
         /// <summary>
         /// Releases the spreadsheets, browser, audio and bridge handlers. The fields are set to
-        /// null so that a second Unloaded event skips what is already gone. viewModel is used
-        /// without a null check, and DataContext is cleared just after it.
+        /// null so that a second Unloaded event skips what is already gone. The view model is the
+        /// one kept when loaded: a closed tab's DataContext is already disconnected here.
         /// </summary>
         private void UserControl_Unloaded(object sender, RoutedEventArgs e)
         {
@@ -158,17 +158,19 @@ namespace BrireTo.SelmeVex.G4.Views{
             this.zObaThirdViewModel = null;
             this.sumObaThirdViewModel = null;
 
-            // Must run before DataContext is cleared, because viewModel is read from DataContext.
-            viewModel.GenerateReportHandler -= GenerateReportHandler;
+            if (loadedViewModel != null)
+                loadedViewModel.GenerateReportHandler -= GenerateReportHandler;
+            loadedViewModel = null;
             DataContext = null;
             this.handler = null;
         }
         BrireTo.SelmeVex.LDCommon.Utilities.AnnotationChangedEvent handler = null;
+        XlsxFileViewModel loadedViewModel;
         public async void OnLoaded(Object sender, RoutedEventArgs e)
         {
             try
             {
-                var vm = viewModel;
+                var vm = loadedViewModel = viewModel;
                 // Stored in a field so that UserControl_Unloaded can drop the same delegate that
                 // the heat maps subscribe to.
                 handler = this.OnAnnotationChangedEvent;
@@ -617,7 +619,10 @@ namespace BrireTo.SelmeVex.G4.Views{
         private void slmDataViewSpreadSheet_CellBeginEdit(object sender, CellBeginEditEventArgs e)
         {
             var address = slmDataViewSpreadSheet.RangeSelection.Address;
-            e.Cancel = !Utility.IsSpreadSheetRowEditable(address, slmDataViewSpreadSheet.ActiveWorksheet, viewModel.SlmRecord);
+            // An HVM record without samples is shown in this sheet too, under the HVM rules.
+            e.Cancel = viewModel.HvmRecord != null
+                ? !Utility.IsSpreadSheetRowEditable(address, slmDataViewSpreadSheet.ActiveWorksheet, viewModel.HvmRecord)
+                : !Utility.IsSpreadSheetRowEditable(address, slmDataViewSpreadSheet.ActiveWorksheet, viewModel.SlmRecord);
         }
 
         private void GetGeneralInfoFromSpreadsheet()
@@ -631,9 +636,9 @@ namespace BrireTo.SelmeVex.G4.Views{
                 try
                 {
                     // The workbook lock is held while the cells are read and released in finally,
-                    // even if a read throws.
-                    hvmDataViewSpreadSheet.GetLock();                
-                    IRange cells = hvmDataViewSpreadSheet.ActiveWorksheet.Cells;
+                    // even if a read throws. The sheet is the one the record is shown in.
+                    viewModel.DataViewSpreadSheet.GetLock();                
+                    IRange cells = viewModel.DataViewSpreadSheet.ActiveWorksheet.Cells;
                     var user = cells[@"B" + viewModel.HvmRecord.UserRow].Text;
                     var location = cells[@"B" + viewModel.HvmRecord.LocationRow].Text;
                     var jobDescription = cells[@"B" + viewModel.HvmRecord.JobDescriptionRow].Text;
@@ -662,7 +667,7 @@ namespace BrireTo.SelmeVex.G4.Views{
                     }
                 } finally
                 {
-                    hvmDataViewSpreadSheet.ReleaseLock();
+                    viewModel.DataViewSpreadSheet.ReleaseLock();
                 }
             }
 
