@@ -72,9 +72,9 @@ namespace BrireTo.SelmeVex.G4
 
             MeterViewModel.TranslateAndLoadFile += MeterViewModel_TranslateAndLoadFile;
 
-            App.Messenger.Register<string>(App.CLOSE_ACTIVE_TAB_QUIETLY, (string header) => CloseTab(FindTab(header), false));
-            App.Messenger.Register<string>(App.CLOSE_ACTIVE_TAB_WITH_DLG, (string header) => CloseTab(FindTab(header), true));
-            App.Messenger.Register<string>(App.ALL_FILES_LOADED, (string header) => CloseTab(FindTab(header), false));
+            App.Messenger.Register<string>(App.CLOSE_ACTIVE_TAB_QUIETLY, (string header) => CloseTab(header, false));
+            App.Messenger.Register<string>(App.CLOSE_ACTIVE_TAB_WITH_DLG, (string header) => CloseTab(header, true));
+            App.Messenger.Register<string>(App.ALL_FILES_LOADED, (string header) => CloseTab(header, false));
             App.Messenger.Register<string>(App.SPREADSHEET_LOADED, (string p) => Dispatcher.BeginInvoke(new Action(() => Cursor = null)));
             App.Messenger.Register<string>(App.TRANSLATION_COMPLETED, (string p) => Dispatcher.BeginInvoke(new Action(() => Cursor = null)));
             App.Messenger.Register<string>(App.BEGIN_831A_FIRMWARE_UPGRADE, (string state) => Dispatcher.BeginInvoke(new Action(() =>
@@ -122,6 +122,15 @@ namespace BrireTo.SelmeVex.G4
                 return index >= 0 && index < tabs.Count ? tabs[index] : null;
             }
             return tabs.FirstOrDefault(t => t.Header == header);
+        }
+
+        /// <summary>
+        /// The close messages come from worker threads, and from handlers that go on using their
+        /// tab after sending one, so the lookup and the close are queued on the UI thread together.
+        /// </summary>
+        private void CloseTab(string header, bool askFirst)
+        {
+            Dispatcher.BeginInvoke(new Action(() => CloseTab(FindTab(header), askFirst)));
         }
 
         private void CloseTab(BaseViewModel tab, bool askFirst)

@@ -33,6 +33,7 @@ namespace BrireTo.SelmeVex.G4.Models
 
                 viewModel.ToolTipText = tip;
                 mainWindowViewModel.MeterCollection.Add(viewModel );
+                mainWindowViewModel.SelectedIndex = mainWindowViewModel.MeterCollection.IndexOf(viewModel);
             }
             catch (Exception ex)
             {
