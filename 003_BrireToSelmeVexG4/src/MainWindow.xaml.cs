@@ -135,11 +135,6 @@ namespace BrireTo.SelmeVex.G4
 
         private void CloseTab(BaseViewModel tab, bool askFirst)
         {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.BeginInvoke(new Action(() => CloseTab(tab, askFirst)));
-                return;
-            }
             // The Setup Manager lives as long as the window.
             if (tab == null || tab == SetupManager || !mainWindowViewModel.MeterCollection.Contains(tab))
                 return;
