@@ -369,7 +369,7 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
             // elsewhere keep the old location.
             if ((rightMouseDownPosX >= seriesClipRect.Left) && (rightMouseDownPosX <= seriesClipRect.Right)
                 && (rightMouseDownPosY >= seriesClipRect.Top) && (rightMouseDownPosY <= seriesClipRect.Bottom)) {
-                view.viewModel.AnnotationLocation = string.Format("{0},{1}", curXPos, curYPos);
+                view.viewModel.AnnotationLocation = string.Format(CultureInfo.InvariantCulture, "{0},{1}", curXPos, curYPos);
             }
         }
 

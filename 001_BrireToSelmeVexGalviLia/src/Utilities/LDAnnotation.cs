@@ -2,6 +2,7 @@ using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
 using Syncfusion.UI.Xaml.Charts;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Windows;
@@ -31,7 +32,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
             {
                 string[] locations = location.Split(',');
                 double oaDate = 0;
-                if (double.TryParse(locations[0], out oaDate))
+                if (double.TryParse(locations[0], NumberStyles.Float, CultureInfo.InvariantCulture, out oaDate))
                 {
                     DateTime dt = DateTime.FromOADate(oaDate);
 
