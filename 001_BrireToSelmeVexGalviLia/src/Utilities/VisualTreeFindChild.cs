@@ -28,7 +28,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                 }
                 else
                 {
-                    // A T whose name does not match is skipped, and its own children are not
+                    // A T whose name does not match is skipped, but its own children are
                     // searched.
                     if (!string.IsNullOrEmpty(childName))
                     {
@@ -39,7 +39,11 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                             break;
                         }
                         else
-                            continue;
+                        {
+                            result = FindChild<T>(child, childName);
+                            if (result != null)
+                                break;
+                        }
                     }
                     else
                     {
