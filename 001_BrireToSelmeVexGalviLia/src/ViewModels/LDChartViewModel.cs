@@ -24,7 +24,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
     /// per-metric offset flags and the edit bands. It raises ExcludeRows and ModifyRows so
     /// listeners can mirror each band onto the record's sample rows.
     /// </summary>
-    public class LDChartViewModel
+    public class LDChartViewModel : INotifyPropertyChanged
     {
         public List<TimeHistPointModel> datalist { get; private set; }
         public List<TimeHistPointModel> modifieddatalist { get; private set; }
@@ -227,7 +227,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
             }
             else
             {
-                ModifyRows?.Invoke(start, end, 
+                ModifyRows?.Invoke(startMin, endMin, 
                     true, (float)eb.StripLine.Offset, DeviceType.Hvm, false, false);
                 for (int i = start; i <= end; i++)
                 {
@@ -278,7 +278,7 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
             }
             else
             {
-                ModifyRows?.Invoke(start, end, false,
+                ModifyRows?.Invoke(startMin, endMin, false,
                     (float)eb.StripLine.Offset, DeviceType.Hvm, false, false);
                 for (int i = start; i <= end; i++)
                 {
