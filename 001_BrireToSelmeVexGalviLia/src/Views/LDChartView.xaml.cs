@@ -314,6 +314,11 @@ namespace BrireTo.SelmeVex.GalviLia.Views
 
                 this.chartDataSeries = vModel.datalist;
 
+                if (vModel.datalist.Count() == 0)
+                {
+                    return;
+                }
+
                 int NumberOfPlots = vModel.datalist[0].Metrics.Count();
 
                 // An end index of 0 means the whole list, so both ZoomToFullExtent and the default
