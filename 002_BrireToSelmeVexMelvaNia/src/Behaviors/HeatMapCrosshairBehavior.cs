@@ -57,8 +57,8 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
         /// </summary>
         public void ProcessRightLeftArrowKeys(KeyEventArgs e)
         {
-            // Once set, this makes OnMouseMove return early, so mouse tracking stays off after an
-            // arrow key.
+            // While set, this makes OnMouseMove return early, so the pointer update below does not
+            // reset the arrow key index.
             keyDownEventInProgress = true;
             Point mousepoint = new Point(0, 0);
 
@@ -99,6 +99,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                     loopCnt++;
                 }
             }
+            keyDownEventInProgress = false;
         }
 
         /// <summary>
