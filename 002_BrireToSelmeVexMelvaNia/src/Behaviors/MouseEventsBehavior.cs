@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Interactivity;
@@ -21,6 +22,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
         private double rightMouseDownPosY = 0;
         private double leftMouseDownPosX = 0;
         private double leftMouseDownPosY = 0;
+        private double zoomAnchorX = 0;
 
         protected override void OnAttached()
         {
@@ -60,6 +62,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             {
                 // Adding the Stripline to the X axis
                 if (zoomBand != null) return;
+                zoomAnchorX = valX;
                 fill = new SolidColorBrush(Colors.Cyan);
                 fill.Opacity = 0.4;
                 // The band starts with a width of 0 at the pressed position; mouse moves then
@@ -115,16 +118,16 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             }
             else if (this.zoomBand != null)
             {
-                double start = zoomBand.Start;
+                double start = zoomAnchorX;
                 double end = valX;
-                // When the drag goes left of the start, the band is flipped so Start stays the
-                // smaller value and the old right edge becomes the end.
-                if (valX <= zoomBand.Start)
+                // When the drag goes left of the press point, the band is flipped so Start stays
+                // the smaller value and the press point becomes the end.
+                if (valX <= zoomAnchorX)
                 {
-                    end = zoomBand.Start + zoomBand.Width;
+                    end = zoomAnchorX;
                     start = valX;
-                    zoomBand.Start = start;
                 }
+                zoomBand.Start = start;
 
                 double width = GetWidthFromEndMinusStart(start, end);
                 zoomBand.Width = width;
@@ -178,13 +181,13 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                 if (this.zoomBand != null)
                 {
                     Double end = valX;
-                    double start = zoomBand.Start;
-                    if (valX <= zoomBand.Start)
+                    double start = zoomAnchorX;
+                    if (valX <= zoomAnchorX)
                     {
-                        end = zoomBand.Start + zoomBand.Width;
+                        end = zoomAnchorX;
                         start = valX;
-                        zoomBand.Start = start;
                     }
+                    zoomBand.Start = start;
 
                     double width = GetWidthFromEndMinusStart(start, end);
                     zoomBand.Width = width;
@@ -223,10 +226,10 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                 double valX = behavior.valX;
                 double valY = behavior.valY;
                 var seriesClipRect = view.HeatMap.SeriesClipRect;
-                if (rightMouseDownPosX >= seriesClipRect.Left || rightMouseDownPosX <= seriesClipRect.Right
-                    || rightMouseDownPosX >= seriesClipRect.Top || rightMouseDownPosX <= seriesClipRect.Bottom)
+                if (rightMouseDownPosX >= seriesClipRect.Left && rightMouseDownPosX <= seriesClipRect.Right
+                    && rightMouseDownPosY >= seriesClipRect.Top && rightMouseDownPosY <= seriesClipRect.Bottom)
                 {
-                    view.viewModel.AnnotationLocation = string.Format("{0},{1}", valX, valY);
+                    view.viewModel.AnnotationLocation = string.Format(CultureInfo.InvariantCulture, "{0},{1}", valX, valY);
                 }
             }
         }
