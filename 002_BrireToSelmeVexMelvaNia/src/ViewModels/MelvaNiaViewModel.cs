@@ -10,7 +10,7 @@ namespace BrireTo.SelmeVex.MelvaNia.ViewModels
     /// Property bag shared by the control and by every view rebuilt from it. Each setter raises
     /// PropertyChanged even when the value is unchanged.
     /// </summary>
-    public class MelvaNiaViewModel
+    public class MelvaNiaViewModel : System.ComponentModel.INotifyPropertyChanged
     {
         private HvmRecord _hvmRecord;
         private SeriesName _seriesName;
