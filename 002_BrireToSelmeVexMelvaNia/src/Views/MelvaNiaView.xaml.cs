@@ -8,6 +8,7 @@ using Syncfusion.UI.Xaml.Charts;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -140,8 +141,8 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
                 string imagePath = viewModel.LdChartBackground.ImageSource.ToString();
                 if (imagePath.IndexOf("file:") >= 0)
                     imagePath = imagePath.Substring(8);
-                int pos = imagePath.IndexOf('_');
-                imagePath = imagePath.Substring(0, pos);
+                // Drops the "_axis_series_bands" suffix and any zoom suffix that SaveHeatMap added.
+                imagePath = Regex.Replace(imagePath, @"(_[^_]+){3}(_zm\$*)?\.bmp$", string.Empty);
                 string imageName = string.Empty;
                 imageName = heatmapModel.CreateSingleObaHeatMap(viewModel, imagePath, begin, end);
                 if (!string.IsNullOrEmpty(imageName))
