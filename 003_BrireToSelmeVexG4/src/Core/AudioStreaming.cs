@@ -161,10 +161,26 @@ namespace BrireTo.SelmeVex.G4.Core
             }
             else
             {
-                if (_fs != null)
+                bool closed = false;
+                lock (_mutex)
                 {
-                    _fs.Close();
-                    _fs = null;
+                    if (_fs != null)
+                    {
+                        if (_audioStream != null)
+                        {
+                            CloseFileIfNeeded();
+                        }
+                        else
+                        {
+                            _fs.Close();
+                            _fs = null;
+                        }
+                        _save = false;
+                        closed = true;
+                    }
+                }
+                if (closed)
+                {
                     SetSaveState(save);
                 }
             }
@@ -305,12 +321,15 @@ namespace BrireTo.SelmeVex.G4.Core
                                                     _audioStream = new LDWaveStream(audioBuffer, totalRead, sampleRate, 1);
                                                     _audioStream.DynamicGain = _dynamicRange;
 
-                                                    if (_fs != null)
+                                                    lock (_mutex)
                                                     {
-                                                        // Leaves 44 bytes at the start of the file for the
-                                                        // WAV header, which CloseFileIfNeeded writes once
-                                                        // the data length is known.
-                                                        _fs.Seek(44, SeekOrigin.Begin);
+                                                        if (_fs != null)
+                                                        {
+                                                            // Leaves 44 bytes at the start of the file for the
+                                                            // WAV header, which CloseFileIfNeeded writes once
+                                                            // the data length is known.
+                                                            _fs.Seek(44, SeekOrigin.Begin);
+                                                        }
                                                     }
                                                 }
                                             }
@@ -318,9 +337,12 @@ namespace BrireTo.SelmeVex.G4.Core
                                             {
                                                 _audioStream.PushBytes(audioBuffer, totalRead);
                                             }
-                                            if (_fs != null)
+                                            lock (_mutex)
                                             {
-                                                _fs.Write(audioBuffer, 0, totalRead);
+                                                if (_fs != null)
+                                                {
+                                                    _fs.Write(audioBuffer, 0, totalRead);
+                                                }
                                             }
                                             
                                         }
@@ -418,6 +440,10 @@ namespace BrireTo.SelmeVex.G4.Core
                         Stop();
                     }
                 }
+            }
+            else
+            {
+                Stop();
             }
         }
 
