@@ -149,7 +149,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             // remaining bytes zero.
             while (wavStream256.Length > wavStream256.Position && iPos < inWav.Length)
             {
-                iPos += wavStream256.Read(outWav, iPos, 4096);
+                iPos += wavStream256.Read(outWav, iPos, Math.Min(4096, inWav.Length - iPos));
             }
             return outWav;
         }
