@@ -38,6 +38,42 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             InitializeComponent();
         }
 
+        // Exposed to page script in place of the dialog; accepts a token only while the
+        // browser shows a page on the host the dialog was opened with.
+        private class TokenReceiver
+        {
+            private readonly AuthenticateDialog _dialog;
+            private readonly string _host;
+
+            public TokenReceiver(AuthenticateDialog dialog, string url)
+            {
+                _dialog = dialog;
+                Uri start;
+                _host = Uri.TryCreate(url, UriKind.Absolute, out start) ? start.Host : null;
+            }
+
+            public string Token
+            {
+                get
+                {
+                    return _dialog.Token;
+                }
+                set
+                {
+                    _dialog.Dispatcher.Invoke(() =>
+                    {
+                        Uri current;
+                        if (_host != null
+                            && Uri.TryCreate(_dialog.AuthenticationBrowser.Address, UriKind.Absolute, out current)
+                            && string.Equals(current.Host, _host, StringComparison.OrdinalIgnoreCase))
+                        {
+                            _dialog.Token = value;
+                        }
+                    });
+                }
+            }
+        }
+
         public static string Authenticate(string url)
         {
             string token = null;
@@ -48,9 +84,9 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 AuthenticateDialog a = new AuthenticateDialog();
                 a.Owner = Application.Current.MainWindow;
                 a.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-                // Exposes this dialog to page script as "authenticator" so the script can assign
-                // Token.
-                a.AuthenticationBrowser.RegisterJsObject("authenticator", a);
+                // Exposes a receiver for this dialog to page script as "authenticator" so the script
+                // can assign Token.
+                a.AuthenticationBrowser.RegisterJsObject("authenticator", new TokenReceiver(a, url));
                 a.AuthenticationBrowser.Address = url;
                 a.ShowDialog();
                 // Null if the user closed the window before a token arrived.
