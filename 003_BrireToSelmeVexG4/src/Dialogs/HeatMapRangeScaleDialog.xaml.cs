@@ -26,9 +26,17 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
 		private void OkayButton_Click(object sender, RoutedEventArgs e)
 		{
-			MaxScaleValue = Convert.ToDouble(ScaleMaxValue.Text);
+			if (!double.TryParse(ScaleMaxValue.Text, out double maxValue) || !double.TryParse(ScaleMinValue.Text, out double minValue))
+			{
+				MsgBox.Show(LDCommon.Properties.Resources.GIDS_INVALID_NUMBER, LDCommon.Properties.Resources.GIDS_WARNING,
+					MessageBoxButton.OK, MessageBoxImage.Warning, MessageBoxResult.None, WindowStyle.None,
+					MsgBox.DontShowList.ShowAlways);
+				return;
+			}
 
-			MinScaleValue = Convert.ToDouble(ScaleMinValue.Text);
+			MaxScaleValue = maxValue;
+
+			MinScaleValue = minValue;
 
 			this.DialogResult = true;
 			this.Close();
