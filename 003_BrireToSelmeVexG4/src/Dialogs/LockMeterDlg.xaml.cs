@@ -74,15 +74,16 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                     break;
             }
 
-            if (string.IsNullOrEmpty(tbUnlockCode.Text))
+            int unlockCode;
+            if (string.IsNullOrEmpty(tbUnlockCode.Text) || !int.TryParse(tbUnlockCode.Text, out unlockCode))
             {
                 MsgBox.Show(BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_mustEnterUnlockCode, BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
             else
             {
-                // PreviewTextInput blocks non-digits when typing, but a digit string longer than
-                // int range, e.g. 99999999999, makes Convert.ToInt32 throw.
-                MVM.SendLockSettingsToMeter(mode, Convert.ToInt32(tbUnlockCode.Text), cbAllowCalWhenLocked.IsChecked.Value);
+                // PreviewTextInput blocks non-digits when typing; pasted text or a digit string
+                // beyond int range, e.g. 99999999999, fails to parse and gets the warning above.
+                MVM.SendLockSettingsToMeter(mode, unlockCode, cbAllowCalWhenLocked.IsChecked.Value);
                 // The local copy is updated at once, so the Ops buttons reflect the new mode
                 // before the meter confirms.
                 MVM.lockMode = mode;
