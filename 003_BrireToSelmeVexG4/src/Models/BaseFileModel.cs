@@ -59,7 +59,7 @@ namespace BrireTo.SelmeVex.G4.Models
 
                             success = true;
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (!(ex is OutOfMemoryException))
                         {
                             MsgBox.Show(string.Format(Resources.GIDS_SPREADSHEET_FAILED_OPEN, ex.Message), Resources.GIDS_ERROR, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
                             success = false;
@@ -117,7 +117,7 @@ namespace BrireTo.SelmeVex.G4.Models
                     CloseDown = true;
                     // Memory exhaustion gets an offer to open the file in its associated
                     // application instead.
-                    if (ex.GetType() == typeof(OutOfMemoryException))
+                    if (ex.GetBaseException() is OutOfMemoryException)
                     {
                         LogFile.WriteLog("Could not load the xlsx file: " + xlsxFileName + ".");
                         var response = MsgBox.Show(Resources.GIDS_FILE_TOO_LARGE_OPEN_EXCEL, Resources.GIDS_FILE_TOO_LARGE,
@@ -125,6 +125,9 @@ namespace BrireTo.SelmeVex.G4.Models
                         
                         if (response == MessageBoxResult.Yes)
                             LaunchExcelFile(xlsxFileName);
+
+                        App.Messenger.NotifyColleagues("Spreadsheet Has Completed Loading", xlsxFileName);
+                        App.Messenger.NotifyColleagues("Close Active Tab Quietly", "Active");
                     }                
                 }
             }
@@ -193,7 +196,8 @@ namespace BrireTo.SelmeVex.G4.Models
                     MsgBox.Show(string.Format(Resources.GIDS_SPREADSHEET_ERROR_DURING_SAVE, ex.Message), Resources.GIDS_FAILED_TO_SAVE,
                         MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
 
-                    File.Delete(destPath);
+                    if (!string.Equals(destPath, sourcePath, StringComparison.OrdinalIgnoreCase))
+                        File.Delete(destPath);
                 }
                 saved = false;
             }
