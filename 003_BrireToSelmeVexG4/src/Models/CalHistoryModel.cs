@@ -97,13 +97,13 @@ namespace BrireTo.SelmeVex.G4.Models
         }
 
         /// <summary>
-        /// With copy true, the original file stays in place until SaveLogFile overwrites it with
-        /// the remaining entries. With copy false, it is moved away.
+        /// With copy true and entries remaining, the original file stays in place until
+        /// SaveLogFile overwrites it with them. Otherwise, it is moved away.
         /// </summary>
         private void ReportErrorWithCalHistFile(string msg, bool copy = false)
         {
             // If we can't parse the file, preserve it - rename and start over.
-            string newFileName = ArchiveFile(LogPath, copy);
+            string newFileName = ArchiveFile(LogPath, copy && CalHistories.Count > 0);
 
             string dlgMsg = msg + Environment.NewLine + Environment.NewLine + newFileName;
 
