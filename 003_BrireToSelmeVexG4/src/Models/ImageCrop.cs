@@ -79,9 +79,14 @@ namespace BrireTo.SelmeVex.G4.Models
             try { webResponse = (HttpWebResponse)request.GetResponse(); }
             catch (Exception) { }
 
-            if (webResponse != null && webResponse.StatusCode == HttpStatusCode.OK)
+            using (webResponse)
             {
-                result = new System.Drawing.Bitmap(webResponse.GetResponseStream());
+                if (webResponse != null && webResponse.StatusCode == HttpStatusCode.OK)
+                {
+                    var imageData = new System.IO.MemoryStream();
+                    using (var responseStream = webResponse.GetResponseStream()) responseStream.CopyTo(imageData);
+                    result = new System.Drawing.Bitmap(imageData);
+                }
             }
 
             return result;
