@@ -317,8 +317,8 @@ namespace BrireTo.SelmeVex.G4.Models
 
                                 int bytesWritten = inData.Read(responseData, 0, bytesToDownload);
                                 if (bytesWritten == 0)
-                                    // There is nothing to download... wait so that we don't loop infinitely
-                                    Thread.Sleep(200);
+                                    // The stream ended before the whole file arrived... restart from the last good block
+                                    throw new IOException("Stream ended before the full file was received.");
                                 else
                                 {
                                     outStream.Write(responseData, 0, bytesWritten);
@@ -858,6 +858,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 {
                     jsonObject = new JObject();
                     jsonObject.Add("Message", $"Unable to parse JSON. {e.Message}");
+                    passed = false;
                 }
             }
             else
@@ -1395,7 +1396,7 @@ namespace BrireTo.SelmeVex.G4.Models
 
                         int fileNameExtension = 0;
 
-                        if (Int32.TryParse((string)(jSystemProperties["TAG_FILE_EXTENSION"] ?? ""), out fileNameExtension))
+                        if (jSystemProperties != null && Int32.TryParse((string)(jSystemProperties["TAG_FILE_EXTENSION"] ?? ""), out fileNameExtension))
                         {
                             fileNameExtension %= 1000;
                             fileName = $"{fileName}.{fileNameExtension:d3}";
