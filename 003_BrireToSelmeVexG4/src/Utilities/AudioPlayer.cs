@@ -89,8 +89,8 @@ namespace BrireTo.SelmeVex.G4.Utilities {
         public void Close() {
             timer.Stop();
             if (_source != null && _player != null) {
-                if (_player.PlaybackState == PlaybackState.Stopped) {
-                    // A stopped player raises no further PlaybackStopped, so it is disposed here.
+                if (_player.PlaybackState != PlaybackState.Playing) {
+                    // A stopped or paused player is not stopped by Stop, so it is disposed here.
                     DisposeOfDeadPlayer(_player, _source);
                 } else {
                     // A running player is parked and disposed from Player_PlaybackStopped once
