@@ -284,7 +284,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			foreach (var item in changes)
 			{
 				query["args"] = item;
-				if (dest.GetJSON("/sdk?func=dbquery", UTF8Encoding.ASCII.GetBytes(query.ToString()), "Success", out JObject ret) && metrics != null)
+				if (dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Success", out JObject ret) && metrics != null)
                 {
                     if (qid.StartsWith("c"))
                     {
@@ -382,7 +382,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
 			// update the old entry to avoid conflict, then insert the new
 			JObject status;
-			if (dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status))
+			if (dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Success", out status))
 			{
 				query = new JObject()
 				{
@@ -391,7 +391,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 				};
 
 				// next update everything that references the old entry
-				if (dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status))
+				if (dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Success", out status))
 				{
 					query = new JObject()
 					{
@@ -406,14 +406,14 @@ namespace BrireTo.SelmeVex.G4.Utilities
 						query[ "qid" ] = $"u{table}";
 						dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status);
 					}
-				}
 
-				query = new JObject()
-				{
-					[ "qid" ] = "d" + referencedTable,
-					[ "where" ] = "Id=" + oldId
-				};
-				dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status);
+					query = new JObject()
+					{
+						[ "qid" ] = "d" + referencedTable,
+						[ "where" ] = "Id=" + oldId
+					};
+					dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status);
+				}
 			}
 		}
 
