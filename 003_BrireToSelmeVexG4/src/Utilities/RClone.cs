@@ -53,8 +53,8 @@ namespace BrireTo.SelmeVex.G4.Utilities {
             Process process = new Process();
             process.StartInfo.FileName = "cmd.exe";
             // The outer quotes wrap the whole command so cmd /C keeps the quoted exe path intact.
-            // The config path is not quoted and must not contain spaces.
-            process.StartInfo.Arguments = "/C \"\"" + _rclonePath + "\\rclone.exe\"\" --config=" + path + " config";
+            // The config path is quoted as well so that it may contain spaces.
+            process.StartInfo.Arguments = "/C \"\"" + _rclonePath + "\\rclone.exe\" --config=\"" + path + "\" config\"";
             process.StartInfo.UseShellExecute = false;
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.RedirectStandardOutput = true;
