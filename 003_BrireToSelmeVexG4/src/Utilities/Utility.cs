@@ -44,38 +44,40 @@ namespace BrireTo.SelmeVex.G4.Utilities
         /// </summary>
         public static bool UploadFile(string ipadd, int port, byte[] byteArray)
         {
-            var sockClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            // Two-minute send and receive timeouts; a meter that never answers makes Receive throw
-            // after this long.
-            sockClient.ReceiveTimeout = 120000;
-            sockClient.SendTimeout = 120000;
-
-            // Basic method of determining if an IP address or a host name is being passed.
-            var check = 0;
-            if (int.TryParse(ipadd.Split(new char[] { '.' })[0], out check))
+            using (var sockClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
             {
-                var endPoint =
-                    new IPEndPoint(IPAddress.Parse(ipadd), port);
-                sockClient.Connect(endPoint);
-            }
-            else
-            {
-                sockClient.Connect(ipadd, port);
-            }
+                // Two-minute send and receive timeouts; a meter that never answers makes Receive throw
+                // after this long.
+                sockClient.ReceiveTimeout = 120000;
+                sockClient.SendTimeout = 120000;
 
-            var response = new byte[7024];
-            var length = byteArray.Length;
-            // A single Send may report fewer bytes than asked; the user is warned but the rest is
-            // not resent.
-            var bytesSent = sockClient.Send(byteArray, length, SocketFlags.None);
-            if (bytesSent < length)
-            {
-                MsgBox.Show(Resources.GIDS_ERROR_SENDING_PROPERTY_FILE, "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
-            }
+                // Basic method of determining if an IP address or a host name is being passed.
+                var check = 0;
+                if (int.TryParse(ipadd.Split(new char[] { '.' })[0], out check))
+                {
+                    var endPoint =
+                        new IPEndPoint(IPAddress.Parse(ipadd), port);
+                    sockClient.Connect(endPoint);
+                }
+                else
+                {
+                    sockClient.Connect(ipadd, port);
+                }
 
-            sockClient.Receive(response);
-            var respStr = System.Text.Encoding.ASCII.GetString(response);
-            return true;
+                var response = new byte[7024];
+                var length = byteArray.Length;
+                // A single Send may report fewer bytes than asked; the user is warned but the rest is
+                // not resent.
+                var bytesSent = sockClient.Send(byteArray, length, SocketFlags.None);
+                if (bytesSent < length)
+                {
+                    MsgBox.Show(Resources.GIDS_ERROR_SENDING_PROPERTY_FILE, "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                }
+
+                sockClient.Receive(response);
+                var respStr = System.Text.Encoding.ASCII.GetString(response);
+                return true;
+            }
         }
 
         /// <summary>
@@ -107,8 +109,11 @@ namespace BrireTo.SelmeVex.G4.Utilities
             }
 
 
+            if (!bSuccess)
+                return bErrors;
+
             bSuccess = false;
-            // If both queries failed, json may still be unset, so this indexer can throw.
+            // json is only indexed once one of the queries has succeeded.
             foreach (var portInfo in json["Ports"])
             {
                 var desc = ((string)portInfo["name"]).Trim();
