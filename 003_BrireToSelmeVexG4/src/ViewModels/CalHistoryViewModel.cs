@@ -544,7 +544,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     if (PreampType.LDPrm2103 == h.PreampType && h.SpectralDataAvailable)
                     {
                         IsPrm2103 = true;
-                        ObaBandwidth bw = (SlmConstants.FullOctaveBins == SelectedHistory.Bins) ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
+                        ObaBandwidth bw = (SlmConstants.FullOctaveBins == h.Bins) ? ObaBandwidth.FullOctave : ObaBandwidth.ThirdOctave;
 
                         // Each band series reads a fixed bin index, with one index for full-octave
                         // data and another for third-octave data. Both indices must lie within
