@@ -274,12 +274,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 								//get all params on FileNameTag and create load data webpage
 
 								var sc = "getAllPropertyData('" + theTag + "', wrapFunction(RunRules, this, ['" + (propType == PropertyType.System ? "System" : "Measure") + "', '" + model + "', true]));";
-								browser.EvaluateScriptAsync(sc, TimeSpan.FromSeconds(25));
-								// The rules script is started without await, and this fixed
-								// one-second wait is all that gives RunRules time to set
-								// RunRulesChanged before it is read below. If the script is
-								// slower, the prompt is skipped.
-								System.Threading.Thread.Sleep(1000);
+								await browser.EvaluateScriptAsync(sc, TimeSpan.FromSeconds(25));
+								// The rules script is awaited, and a short non-blocking wait
+								// follows so RunRules can set RunRulesChanged before it is
+								// read below.
+								await Task.Delay(1000);
 
 								if (RunRulesChanged)
 								{
