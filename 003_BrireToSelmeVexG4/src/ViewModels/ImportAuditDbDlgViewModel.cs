@@ -72,6 +72,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         // Checking "use default" clears the folder path, and unchecking it restores the stored
         // default folder, which is empty unless set elsewhere.
         AudCalFolderPath = value ? string.Empty : _defaultAudCalFolder;
+        UpdateCanImport( );
       }
     }
     private bool _useDefault = true;
