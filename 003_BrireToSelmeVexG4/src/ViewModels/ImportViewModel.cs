@@ -96,6 +96,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
       string escapedDirName = HttpUtility.UrlEncode(fileDir.Parent.FullName.Substring(fileDir.Root.FullName.Length));
       if (string.IsNullOrEmpty(escapedDirName)) escapedDirName = HttpUtility.UrlEncode(".");
 
+      try {
       result = model.PostCommandToHLD(IpAddress, port, string.Format("/sdk?func=setfilepath&root=" + escapedRootPath + "&dirname=" + escapedDirName), "Success", out JObject json);
 
       // stage 3: get data pertaining to the file
@@ -168,11 +169,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         Thread.Sleep(0);
       }
       
+      } finally {
       // close down
       TaskUtility.Catch(model.CallSdk("closeDown", new LDArgs { { "speed", 1 } }, true));
       // Dispose also asks the daemon to close down and releases the port, so it must run after the
       // last SDK call.
       Dispose();
+      }
      
       return result;
     }
