@@ -177,7 +177,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // JsonConvert.ToString quotes and escapes both values, so quotes in the ssid or
                 // password keep the JSON valid.
                 var loginStr = "{\"ssid\":" + JsonConvert.ToString(ssid) + ", \"password\":" + JsonConvert.ToString(pw) + "}";
-                bytes = System.Text.Encoding.ASCII.GetBytes(loginStr);
+                bytes = System.Text.Encoding.UTF8.GetBytes(loginStr);
                 if (meterModel.GetJSON("/sdk?func=AddWifi", bytes, "Success", out jsonObject))
                 {
                     if (callback != null)
@@ -425,6 +425,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         buffers.Enqueue(buffer);
                                     });
                                 }
+                                else
+                                {
+                                    buffers.Enqueue(buffer);
+                                }
                                 blockNum++;
                             }
                         }
@@ -435,8 +439,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             Task.Delay(10).Wait();
                         }
                     }
-                    // Close is issued once every block has been queued. It does not wait for the
-                    // send callbacks.
+                    // Close is issued once every block has been queued and every send callback
+                    // has returned its buffer.
+                    while (buffers.Count < blocks)
+                    {
+                        Task.Delay(10).Wait();
+                    }
                     meterModel.GetJSONAsync($"/v2/sdk?func=upload&stage=close&key={key}", "blockCount", res =>
                     {
                     });
