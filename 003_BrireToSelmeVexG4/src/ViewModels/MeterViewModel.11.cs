@@ -220,6 +220,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                         CloseDown(true);
 
                                         CommandLineApp.LaunchHvmProgrammer();
+                                        return;
                                     }
                                 }
                             }
@@ -626,7 +627,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 {
                                     // update cache to what we have downloaded so far
                                     uint downloadedInFile = 0U;
-                                    downLoadFile.Seek(16 + (fileCnt - 1) * 4, SeekOrigin.Begin);
+                                    downLoadFile.Seek(12 + (fileCnt - 1) * 4, SeekOrigin.Begin);
 
                                     // A user cancel zeroes the slots of this file and all later
                                     // ones. A timeout zeroes only this file's slot, because later
