@@ -599,7 +599,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                                                 done = true;
                                                             }
                                                         }
-                                                    } while (!done && SlmCore.Succeeded(zModemResult));
+                                                    } while (!done);
 
                                                     // On cancel or failure, each remaining 4-byte slot
                                                     // is written with zero, starting at byte 16 +
