@@ -471,7 +471,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // previous step's error flag and skips its own work when it is true, so one
                 // failure short-circuits the rest.
                 startBuildingFilesListTask.ContinueWith<bool>(t => CheckIfFileListReady(t.Result))
-                                          .ContinueWith<bool>(t => GetFileList(t.Result));
+                                          .ContinueWith<bool>(t => GetFileList(t.Result))
+                                          .ContinueWith(t => CleanUpDataFileListing(), TaskContinuationOptions.OnlyOnFaulted);
 
 
                 startBuildingFilesListTask.Start();
@@ -547,6 +548,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             }
                             LDCommon.Utilities.MessagePump.SleepWithPump(1000);
                         }
+                    }
+                    else
+                    {
+                        timeoutInMS -= 1000;
+                        LDCommon.Utilities.MessagePump.SleepWithPump(1000);
                     }
                 }
                 // A zero budget here means the user declined to extend the wait; an isClosing
