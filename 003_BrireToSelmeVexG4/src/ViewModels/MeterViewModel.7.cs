@@ -937,7 +937,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     }
 
                     // Reached only when the block above completes without throwing.
-                    lostConnectionCounter = 0;
+                    if(null != jsStatus)
+                        lostConnectionCounter = 0;
                 }
             }
             catch
