@@ -380,7 +380,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             {
 
                             }
-                            CalSettings.CalibratorLevel = CalSettings.CalibratorList[0].Level;
+                            if (CalSettings.CalibratorList.Count > 0)
+                                CalSettings.CalibratorLevel = CalSettings.CalibratorList[0].Level;
                             // The cache is a copy taken after the lists are filled.
                             // SendCalSettingsToMeter compares against it to send only the values
                             // that changed.
@@ -847,7 +848,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                 if (meterModel.Is831C() && hasStableDelta)
                 {
-                    cmd += String.Format("&tagid={0}&type={1}&index={2}&value={3}", 0x44543033, 3, 0, dtAvgAsMs);
+                    cmd += String.Format(CultureInfo.InvariantCulture, "&tagid={0}&type={1}&index={2}&value={3}", 0x44543033, 3, 0, dtAvgAsMs);
                 }
                 else
                 {
