@@ -433,12 +433,23 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             if (series == SeriesName.OBARMS)
             {
-                // Picks up edited limit strings and the current auto-scale setting.
-                rmsMelvaNia.RedrawHeatmapWithNewScale(autoScaleOption, Convert.ToDouble(ZAxisMaxValRms), Convert.ToDouble(ZAxisMinValRms));
+                // Picks up edited limit strings and the current auto-scale setting; limits that do
+                // not parse as numbers leave the current scale in place.
+                double maxRms, minRms;
+                if (!double.TryParse(ZAxisMaxValRms, out maxRms) || !double.TryParse(ZAxisMinValRms, out minRms))
+                {
+                    return;
+                }
+                rmsMelvaNia.RedrawHeatmapWithNewScale(autoScaleOption, maxRms, minRms);
             }
             else
             {
-                peakMelvaNia.RedrawHeatmapWithNewScale(autoScaleOption, Convert.ToDouble(ZAxisMaxValPeak), Convert.ToDouble(ZAxisMinValPeak));
+                double maxPeak, minPeak;
+                if (!double.TryParse(ZAxisMaxValPeak, out maxPeak) || !double.TryParse(ZAxisMinValPeak, out minPeak))
+                {
+                    return;
+                }
+                peakMelvaNia.RedrawHeatmapWithNewScale(autoScaleOption, maxPeak, minPeak);
             }
         }
     }
