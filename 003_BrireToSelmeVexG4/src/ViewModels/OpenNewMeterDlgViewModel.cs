@@ -96,13 +96,14 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     DeviceType = DeviceType.USB;
                     break;
                 case MeterType.HVM100:
-                    // Only serial is enabled, but no connection checkbox is checked here, so the
-                    // dialog's existing choice stays.
+                    // Only serial is enabled, so serial is checked, which clears the other
+                    // connection buttons of its group.
                     newMeterDlg.UsbCheckbox.IsEnabled = false;
                     newMeterDlg.TcpipCheckbox.IsEnabled = false;
                     newMeterDlg.SerialCheckbox.IsEnabled = true;
                     newMeterDlg.AnalogCheckbox.IsEnabled = false;
                     newMeterDlg.HVM100Device.IsChecked = true;
+                    newMeterDlg.SerialCheckbox.IsChecked = true;
                     DeviceType = DeviceType.USB;
                     break;
                 // The SLM allows all four connections; a remembered type that is not USB
