@@ -68,8 +68,8 @@ namespace BrireTo.SelmeVex.G4.Views
 				DisplayFftDataInChart();
 				//Show Delete From Meter Pop Up Alert
 				App.Messenger.NotifyColleagues("Show the Delete Files From Meter Dialog", "");
-				// Reached only if every step above succeeds; an exception skips it, and mouse
-				// moves then stay blocked.
+				// Reached only if every step above succeeds; on an exception the catch block
+				// removes the handler instead.
 				this.PreviewMouseMove -= MouseEventHandler;
 				viewModel.WorkbookLoaded();
 				List<MenuItem> menuItem = new List<MenuItem>();
@@ -108,6 +108,7 @@ namespace BrireTo.SelmeVex.G4.Views
 				viewModel.DataViewSpreadSheet.ContextMenu.Items.Add(saveAs);
                 
 			} catch (Exception) {
+				this.PreviewMouseMove -= MouseEventHandler;
 			}
         }
 		void OnUnloaded(object sender, RoutedEventArgs e)
