@@ -114,6 +114,7 @@ namespace BrireTo.Modules.VelbeLix
             {
                 // The binaural row uses column 2's transducer and receiver set, but its
                 // TransducerType is always TDH_Inserts.
+                transducerType = _transTypeMap[j];
                 bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
 
                     //save single binaural TDH frequency result
