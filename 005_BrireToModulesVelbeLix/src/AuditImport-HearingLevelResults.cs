@@ -108,6 +108,7 @@ namespace BrireTo.Modules.VelbeLix
             //TDH-insert + Binaural tests
             if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
             {
+                transducerType = _transTypeMap[j];
                 bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
 
                 //save single binaural TDH Hearing Level result 
