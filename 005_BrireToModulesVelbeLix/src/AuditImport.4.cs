@@ -91,7 +91,7 @@ namespace BrireTo.Modules.VelbeLix
                 switch (keyParam)
                 {
                     case ReceiverSet.MastCoupMic:
-                        output = db.ReceiverSets.Local.FirstOrDefault(x => x.MastoidId == mastId && x.CouplerId == coupId && x.MicrophoneId == micId);
+                        output = db.ReceiverSets.Local.FirstOrDefault(x => x.MastoidId == mastId && x.CouplerId == coupId && (x.MicrophoneId == null || x.MicrophoneId == 0));
                         // This fallback matches a set with the same mastoid and coupler whose
                         // microphone is unset (null or 0). The microphone is then filled in.
                         if (output == null)
@@ -111,7 +111,7 @@ namespace BrireTo.Modules.VelbeLix
                         }
                         else
                         {
-                            output = db.ReceiverSets.Local.FirstOrDefault(x => x.MastoidId == mastId && x.CouplerId == coupId && x.MicrophoneId == micId);
+                            output = db.ReceiverSets.Local.FirstOrDefault(x => (x.MastoidId == null || x.MastoidId == 0) && x.CouplerId == coupId && x.MicrophoneId == micId);
                             // This is the second fallback: a set with the same coupler and
                             // microphone but no mastoid, which then gets the mastoid filled in.
                             if (output == null)
@@ -125,7 +125,7 @@ namespace BrireTo.Modules.VelbeLix
                         }
                         break;
                     case ReceiverSet.MastCoup:
-                        output = db.ReceiverSets.Local.FirstOrDefault(x => x.MastoidId == mastId && x.CouplerId == coupId);
+                        output = db.ReceiverSets.Local.FirstOrDefault(x => (x.MastoidId == null || x.MastoidId == 0) && x.CouplerId == coupId);
                         if (output == null)
                             output = db.ReceiverSets.FirstOrDefault(x => (x.MastoidId == null || x.MastoidId == 0) && x.CouplerId == coupId);
                         if (output != null && mast != null && mast.Id == mastId)
@@ -136,7 +136,7 @@ namespace BrireTo.Modules.VelbeLix
                         }
                         break;
                     case ReceiverSet.CoupMic:
-                        output = db.ReceiverSets.Local.FirstOrDefault(x => (x.MastoidId == null || x.MastoidId == 0) && x.CouplerId == coupId && x.MicrophoneId == micId);
+                        output = db.ReceiverSets.Local.FirstOrDefault(x => x.CouplerId == coupId && (x.MicrophoneId == null || x.MicrophoneId == 0));
                         if (output == null)
                             output = db.ReceiverSets.FirstOrDefault(x => x.CouplerId == coupId && (x.MicrophoneId == null || x.MicrophoneId == 0));
                         if (output != null && mic != null && mic.Id == micId)
