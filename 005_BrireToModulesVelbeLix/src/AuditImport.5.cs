@@ -202,6 +202,7 @@ namespace BrireTo.Modules.VelbeLix {
             //plus one for binaural
             trans = 2; //legacy binaural results were on speaker results, test type is for binaural
             totalTests = (row * 5) + trans;
+            test = _transTypeMap[trans];
             // Binaural is tried once, outside the transducer loop, and its status goes in bits
             // 16–23. The mapping lookup uses trans 2, so the binaural row carries that
             // transducer's id and receiver set.
@@ -432,6 +433,7 @@ namespace BrireTo.Modules.VelbeLix {
             //plus one for binaural
             trans = 2; //legacy binaural results were on speaker results, test type is for binaural
             totalTests = (row * 5) + trans;
+            test = _transTypeMap[trans];
             if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
                 var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                 res = AddSpeechResults(calData, trans, TestSide.Binaural);
