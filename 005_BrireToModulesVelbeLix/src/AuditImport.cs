@@ -425,7 +425,7 @@ namespace BrireTo.Modules.VelbeLix
                         break;
                 }
 
-                var man2 = AddManufacturer(db, manString);
+                var man2 = db.Manufacturers.Find(manId) ?? AddManufacturer(db, manString);
                 var mod = AddModel(db, modelString, EquipmentType.Coupler);
 
                 var timestamp = GetUnixTimestamp();
