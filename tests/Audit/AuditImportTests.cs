@@ -113,6 +113,53 @@ namespace BrireTo.Tests.Audit
         }
 
         [AudCalFact]
+        public void BinauralFlagsGoToTheSpeakerColumn()
+        {
+            // Each row is run on the speaker, whose binaural pass follows the transducer loop,
+            // and on the inserts, a later column of that loop.
+            LegacyTestType[] rows = { LegacyTestType.HearingLevel, LegacyTestType.Frequency, LegacyTestType.NarrowBandLevel, LegacyTestType.Speech };
+            CalData cal = AudiometerTest("1");
+            foreach (LegacyTestType row in rows)
+            {
+                cal.TestResults[(int)row * 5 + (int)LegacyTransducerType.Speaker] = (int)LegacyTestResult.Pass;
+                cal.TestResults[(int)row * 5 + (int)LegacyTransducerType.Insert] = (int)LegacyTestResult.Pass;
+            }
+
+            using (AudCalContext db = Import(cal))
+            {
+                TestSuiteResult tsr = db.TestSuiteResults.Single();
+                int[] results = new int[tsr.TestResults.Length / sizeof(int)];
+                Buffer.BlockCopy(tsr.TestResults, 0, results, 0, tsr.TestResults.Length);
+                foreach (TestType row in new[] { TestType.HearingLevel, TestType.Frequency, TestType.NarrowBandLevel, TestType.Speech })
+                {
+                    Assert.Equal((int)TestStatus.Pass << 16, results[(int)row * 5 + (int)TransducerType.Speaker] & 0xFF0000);
+                    Assert.Equal(0, results[(int)row * 5 + (int)TransducerType.Insert] & 0xFF0000);
+                }
+            }
+        }
+
+        [AudCalFact]
+        public void MastoidsOfOneMakerShareTheirCoupler()
+        {
+            CalData WithMastoid(string serial)
+            {
+                CalData cal = AudiometerTest("1");
+                cal.Setup.Mastoid.Manufacturer = "Acme";
+                cal.Setup.Mastoid.Model = "M-1";
+                cal.Setup.Mastoid.SerialNumber = serial;
+                cal.Setup.Mastoid.Response[(int)FreqIndex.F1000] = 1.5f;
+                return cal;
+            }
+
+            using (AudCalContext db = Import(WithMastoid("M1"), WithMastoid("M2")))
+            {
+                Assert.Equal(2, db.Mastoids.Count());
+                Coupler coupler = Assert.Single(db.Couplers);
+                Assert.Equal(2, db.MastoidCouplerResponseXrefs.Count(x => x.CouplerId == coupler.Id));
+            }
+        }
+
+        [AudCalFact]
         public void LaterYearsStayAndInvalidDatesFallBack()
         {
             // A yearly calibration falls due next year.

@@ -143,6 +143,22 @@ namespace BrireTo.Tests.G4.AudCal
         }
 
         [AudCalFact]
+        public void AccentedNamesCrossUnchanged()
+        {
+            const string customer = "Clínica Sør", model = "AD-1 Série";
+            AddAudiometerSite(Pc, _now - 500);
+            Pc.Sql("UPDATE Customers SET Name=@p0", customer);
+            Pc.Sql("UPDATE Models SET Name=@p0", model);
+            // The meter's own copy of the model is newer, so the computer's replaces it.
+            Meter.Sql("INSERT INTO Models (Id, Name, EquipmentType, CreatedOn, LastModified) VALUES (20, @p1, 6, @p0, @p0)", _now - 100, model);
+
+            Assert.True(DataBaseSync.Sync(Pc, Meter, false).Status);
+
+            Assert.Equal(1, Meter.Sql("SELECT COUNT(*) FROM Customers WHERE Id=3 AND Name=@p0", customer));
+            Assert.Equal(1, Meter.Sql("SELECT COUNT(*) FROM Models WHERE Id=2 AND Name=@p0", model));
+        }
+
+        [AudCalFact]
         public void CalDueReportListsTheAudiometersDueWithinTheWindowByCustomerAndLocation()
         {
             RegistryAccess.Set("Options", "NotifyOfCalDue", true);
