@@ -15,7 +15,7 @@ using AudCalContext = BrireTo.Modules.VelbeLix.DataAccess.AudCalContext;
 namespace BrireTo.Tests.G4.AudCal
 {
     /// <summary>
-    /// G22: DataBaseSync between the computer's AudCal database and a meter's, the trim of the
+    /// DataBaseSync between the computer's AudCal database and a meter's, the trim of the
     /// meter's old tests and the cal-due report, each side an AudCal SQLite file answering the
     /// dbquery protocol through IMeter.
     /// </summary>

@@ -7,7 +7,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.AudCal
 {
     /// <summary>
-    /// G23: the import dialog's OK command and the way G4 runs the importer and reads its result.
+    /// The import dialog's OK command and the way G4 runs the importer and reads its result.
     /// </summary>
     public class ImportAuditDbDlgTests
     {

@@ -8,7 +8,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.Files
 {
     /// <summary>
-    /// G20: the sound records G4 plays are wave or Ogg Vorbis; AudioPlayer picks the stream by the
+    /// The sound records G4 plays are wave or Ogg Vorbis; AudioPlayer picks the stream by the
     /// first bytes of the record and reads its running time from it.
     /// </summary>
     public class AudioPlayerTests

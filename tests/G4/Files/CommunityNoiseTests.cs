@@ -10,7 +10,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.Files
 {
     /// <summary>
-    /// G16: the branches of G4's community-noise sums that tests/Records doesn't reach: the
+    /// The branches of G4's community-noise sums that tests/Records doesn't reach: the
     /// metric chosen, samples after the last edit band, and a record without edit bands.
     /// </summary>
     public class CommunityNoiseTests

@@ -7,7 +7,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.Files
 {
     /// <summary>
-    /// G15: the spreadsheets of a file with several records are exported side by side; a name
+    /// The spreadsheets of a file with several records are exported side by side; a name
     /// already on disk gets the next free numbered suffix.
     /// </summary>
     public class TranslatorModelTests

@@ -9,7 +9,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.Meter
 {
     /// <summary>
-    /// G4: the meter catalogue behind the connection tables (Core/MeterCatalog, MeterUniqueId):
+    /// The meter catalogue behind the connection tables (Core/MeterCatalog, MeterUniqueId):
     /// what is saved is read back at the next start with no meter connected, lookups treat every
     /// 831 as one model, and the property accessors refuse wrong names and types. The catalogue
     /// lives in G4's shared data folder (SlmCore.GetDefaultPath), so a catalogue file is laid

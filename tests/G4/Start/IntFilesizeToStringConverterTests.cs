@@ -5,7 +5,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.Start
 {
     /// <summary>
-    /// G27: file sizes shown in KB below 10 MiB, in MB up to 4 GB, and "> 4 GB" beyond.
+    /// File sizes shown in KB below 10 MiB, in MB up to 4 GB, and "> 4 GB" beyond.
     /// </summary>
     public class IntFilesizeToStringConverterTests
     {

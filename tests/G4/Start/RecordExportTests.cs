@@ -13,7 +13,7 @@ using Xunit;
 namespace BrireTo.Tests.G4.Start
 {
     /// <summary>
-    /// G2: the command-line exports -exportXml/-el and -exportUsb/-eu with xml or json, and
+    /// The command-line exports -exportXml/-el and -exportUsb/-eu with xml or json, and
     /// -exportAudio, write what MainWindow.ExportRecords hands them from TranslatorModel's
     /// records, named by App.AudioFileNamePattern. (The argument parsing itself sits in
     /// App.OnStartup, and App cannot load without WPF.)
