@@ -94,11 +94,11 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors
                         index = index >= viewModel.plotList[0].Count ? viewModel.plotList[0].Count - 1 : index;
                         // The point's data values are turned back into chart coordinates and fed
                         // to the trackball as if the pointer were there.
-                        double valX = Math.Round( chart.ValueToPoint( chart.PrimaryAxis, viewModel.plotList[0][index].xDateTime.ToOADate() ), 12 );
-                        double valY = Math.Round( chart.ValueToPoint( chart.SecondaryAxis, viewModel.plotList[0][index].yVal ), 5 );
+                        double pixelX = Math.Round( chart.ValueToPoint( chart.PrimaryAxis, viewModel.plotList[0][index].xDateTime.ToOADate() ), 12 );
+                        double pixelY = Math.Round( chart.ValueToPoint( chart.SecondaryAxis, viewModel.plotList[0][index].yVal ), 5 );
 
-                        Point testMousePoint = new Point(valX, valY);
-                        this.OnPointerPositionChanged(testMousePoint);
+                        Point pointerPosition = new Point(pixelX, pixelY);
+                        this.OnPointerPositionChanged(pointerPosition);
 
                         loopCnt++;
                     }
@@ -109,16 +109,16 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors
         /// <summary>
         /// Implementation of GetDataIndexOfCursor
         /// </summary>
-        private int GetDataIndexOfCursor( SfChart chart, LDChartViewModel Data, Point cursor)
+        private int GetDataIndexOfCursor( SfChart chart, LDChartViewModel viewModel, Point cursor)
         {
-            double X = 0, Y = 0, Distance = 0;
+            double X = 0, Y = 0, stackedY = 0;
             int index = 0;
-            (this.ChartArea.Series[0] as ChartSeries).FindNearestChartPoint(cursor, out X, out Y, out Distance);
+            this.ChartArea.Series[0].FindNearestChartPoint(cursor, out X, out Y, out stackedY);
             // Exact OA-date match against the nearest point of Series[0]. No match yields 0, the
             // first point. Duplicate times give the first.
-            index = Data.plotList[0].Where(value => value.xDateTime.ToOADate() == X).Select(value => Data.plotList[0].IndexOf(value)).FirstOrDefault();
+            index = viewModel.plotList[0].Where(value => value.xDateTime.ToOADate() == X).Select(value => viewModel.plotList[0].IndexOf(value)).FirstOrDefault();
             if (index < 0) index = 0;
-            if (index > Data.plotList[0].Count - 1) index = Data.plotList[0].Count - 1;
+            if (index > viewModel.plotList[0].Count - 1) index = viewModel.plotList[0].Count - 1;
 
             return index;
         }

@@ -193,9 +193,9 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
                     // Band width in pixels: its share of the visible axis range times the chart
                     // width less 80 px. If the label is narrower than the band, the tooltip is
                     // turned off because the label shows on the band itself.
-                    double minWidth = view.viewModel.EditBandsList[selectedStripline].StripLine.Width / (view.xAxisMax - view.xAxisMin) * (view.chart.ActualWidth - 80);
+                    double bandWidthPixels = view.viewModel.EditBandsList[selectedStripline].StripLine.Width / (view.xAxisMax - view.xAxisMin) * (view.chart.ActualWidth - 80);
                     if (StripLineStartTextLabel != null) {
-                        view.viewModel.EditBandsList[selectedStripline].DisableToolTip = StripLineStartTextLabel.Width >= minWidth ? false : true;
+                        view.viewModel.EditBandsList[selectedStripline].DisableToolTip = StripLineStartTextLabel.Width >= bandWidthPixels ? false : true;
                     }
                     view.UpdateBandsOnChart();
 
@@ -237,9 +237,9 @@ namespace BrireTo.SelmeVex.GalviLia.Behaviors {
         /// </summary>
         private void Navigator_MouseWheel(object sender, MouseWheelEventArgs e) {
             if (!MouseWheelWaitingForTimer) {
-                // One-shot timer with period -1 fires once after 1200 ms; until then further wheel
-                // ticks are dropped, so a fast scroll makes one zoom or pan step rather than many.
-                MouseWheelTimer = new System.Threading.Timer(OnTimerElapsed, null, 1200, -1);
+                // One-shot timer with an infinite period fires once after 1200 ms; until then further
+                // wheel ticks are dropped, so a fast scroll makes one zoom or pan step rather than many.
+                MouseWheelTimer = new System.Threading.Timer(OnTimerElapsed, null, 1200, Timeout.Infinite);
                 MouseWheelWaitingForTimer = true;
                 LDChartView view = sender as LDChartView;
                 if (view == null) {

@@ -46,7 +46,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
 
                 //Always add the first point
                 plotList.Add(new TimeHistDataPoint(data[a_index].TimeStamp.ToOADate(),
-                                                    Math.Max(0, (double)((double)data[a_index].Metrics[m]))));
+                                                    Math.Max(0, data[a_index].Metrics[m])));
 
                 //downsampling loop
                 for (i = 0; i < threshold - 2; i++)
@@ -65,7 +65,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                     for (; avgRangeStart < avgRangeEnd; avgRangeStart++)
                     {
                         avgX += data[avgRangeStart].TimeStamp.ToOADate();
-                        avgY += (double)data[avgRangeStart].Metrics[m];
+                        avgY += data[avgRangeStart].Metrics[m];
                     }
                     avgX /= avgRangeLength;
                     avgY /= avgRangeLength;
@@ -76,7 +76,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
 
                     // Point a
                     double ax = data[a_index].TimeStamp.ToOADate(); // (left previously adopted point);
-                    double ay = (double)data[a_index].Metrics[m];
+                    double ay = data[a_index].Metrics[m];
 
                     // Starting below zero ensures the first candidate is taken even when every
                     // area is zero.
@@ -85,13 +85,13 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                     for (; rangeOffs < rangeTo; rangeOffs++)
                     {
                         // Calculate triangle area over three points
-                        area = Math.Abs((ax - avgX) * ((double)data[rangeOffs].Metrics[m] - ay) -
+                        area = Math.Abs((ax - avgX) * (data[rangeOffs].Metrics[m] - ay) -
                                   ((ax - data[rangeOffs].TimeStamp.ToOADate()) * (avgY - ay))) * 0.5;
                         if (area > maxArea)
                         {
                             maxArea = area;
                             nextA = new TimeHistDataPoint(data[rangeOffs].TimeStamp.ToOADate(),
-                                                            Math.Max(0, (double)((double)data[rangeOffs].Metrics[m])));
+                                                            Math.Max(0, data[rangeOffs].Metrics[m]));
                             maxAIndex = rangeOffs;
                         }
                     }
@@ -102,14 +102,14 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                 }
                 // Always ends with data[xEnd - 1].
                 plotList.Add(new TimeHistDataPoint(data[diff + xBeg - 1].TimeStamp.ToOADate(),
-                                                    Math.Max(0, (double)((double)data[diff + xBeg - 1].Metrics[m]))));
+                                                    Math.Max(0, data[diff + xBeg - 1].Metrics[m])));
             }
             else //no reduction needed
             {
                 plotList = new List<TimeHistDataPoint>(data.Count);
                 for (int i = xBeg; i < xEnd; i++)
                 {
-                    TimeHistDataPoint dataPoint = new TimeHistDataPoint(data[i].TimeStamp, Math.Max(0, (double)((double)data[i].Metrics[m])));
+                    TimeHistDataPoint dataPoint = new TimeHistDataPoint(data[i].TimeStamp, Math.Max(0, data[i].Metrics[m]));
 
                     plotList.Add(dataPoint);
                 }

@@ -26,7 +26,6 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
         public static MeterAnnotation AddNoteToChart(SfChart chart, string location)
         {
             MeterAnnotation note = null;
-            string noteText = string.Empty;
 
             if (!string.IsNullOrEmpty(location))
             {
@@ -93,7 +92,7 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
         /// </summary>
         public static void InsertNoteIntoPlot(HvmRecord hvmRecord, SfChart chart, MeterAnnotation note)
         {
-            string lochtalPath = string.Empty;
+            string iconPath = string.Empty;
 
             //Image
             if (note.type == AnnotationTypes.Text ||
@@ -105,19 +104,19 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                     // White pencil when an area background is set.
                     if (chart.AreaBackground == null)
                     {
-                        lochtalPath = $"{G4_RESOURCE_ROOT}Images/Pencil.png";
+                        iconPath = $"{G4_RESOURCE_ROOT}Images/Pencil.png";
                     }
                     else
                     {
-                        lochtalPath = $"{G4_RESOURCE_ROOT}Images/Pencil-White.png";
+                        iconPath = $"{G4_RESOURCE_ROOT}Images/Pencil-White.png";
                     }
-                    noteAnnotation.ImageSource = new BitmapImage(new Uri(lochtalPath, UriKind.Absolute));
+                    noteAnnotation.ImageSource = new BitmapImage(new Uri(iconPath, UriKind.Absolute));
                 }
                 catch (Exception err)
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
-                        MessageBox.Show($"Exception while loading image\n\nPath: {lochtalPath}\n\nException: {err.Message}");
+                        MessageBox.Show($"Exception while loading image\n\nPath: {iconPath}\n\nException: {err.Message}");
                     });
                 }
 
@@ -171,9 +170,8 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                         noteAnnotation.Y2 = 530.21 * Math.Log(tmpHeight) - 2375.8;
                     }
                 }
-                catch (Exception err)
+                catch (Exception)
                 {
-                    string s = err.Message;
                 }
 
                 noteAnnotation.ToolTipContent = note.noteText;

@@ -197,15 +197,15 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
             if (included == null)
                 included = new int[datalist.Count];
 
-            int startMin = 0;
-            int endMin = 0;
+            int startRow = 0;
+            int endRow = 0;
             int start = 0;
             int end = 0;
 
             FindStartAndEndIndexes(eb, datalist, 0, out start, out end);
             // Sample rows are indexed independently of datalist, so the band is searched again
             // there. ExcludeRows receives these indexes.
-            FindStartAndEndIndexes(eb, HvmRecord.HVMSampleData, 0, out startMin, out endMin);
+            FindStartAndEndIndexes(eb, HvmRecord.HVMSampleData, 0, out startRow, out endRow);
 
             if (eb.BandType == EditBandType.eExcludeData)
             {
@@ -223,11 +223,11 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
                         modifieddatalist.Add(datalist[i]);
                 }
 
-                ExcludeRows?.Invoke(startMin, endMin, true);
+                ExcludeRows?.Invoke(startRow, endRow, true);
             }
             else
             {
-                ModifyRows?.Invoke(startMin, endMin, 
+                ModifyRows?.Invoke(startRow, endRow, 
                     true, (float)eb.StripLine.Offset, DeviceType.Hvm, false, false);
                 for (int i = start; i <= end; i++)
                 {
@@ -254,11 +254,11 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
 
             int start = 0;
             int end = 0;
-            int startMin = 0;
-            int endMin = 0;
+            int startRow = 0;
+            int endRow = 0;
 
             FindStartAndEndIndexes(eb, datalist, 0, out start, out end);
-            FindStartAndEndIndexes(eb, HvmRecord.HVMSampleData, 0, out startMin, out endMin);
+            FindStartAndEndIndexes(eb, HvmRecord.HVMSampleData, 0, out startRow, out endRow);
 
             if (eb.BandType == EditBandType.eExcludeData)
             {
@@ -274,11 +274,11 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
                         modifieddatalist.Add(datalist[i]);
                 }
 
-                ExcludeRows?.Invoke(startMin, endMin, false);
+                ExcludeRows?.Invoke(startRow, endRow, false);
             }
             else
             {
-                ModifyRows?.Invoke(startMin, endMin, false,
+                ModifyRows?.Invoke(startRow, endRow, false,
                     (float)eb.StripLine.Offset, DeviceType.Hvm, false, false);
                 for (int i = start; i <= end; i++)
                 {
@@ -388,9 +388,9 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
         /// One bisection step: narrows [top, bottom) around the target and moves index to the new
         /// midpoint. Returns true only on equal ticks.
         /// </summary>
-        private static bool FindPoint(DateTime TimeStamp, DateTime start, ref int index, ref int bottom, ref int top)
+        private static bool FindPoint(DateTime TimeStamp, DateTime target, ref int index, ref int bottom, ref int top)
         {
-            int result = DateTime.Compare(TimeStamp, start);
+            int result = DateTime.Compare(TimeStamp, target);
             if (result > 0)
             {
                 bottom = index;
@@ -504,11 +504,11 @@ namespace BrireTo.SelmeVex.GalviLia.ViewModels
 
         #region Property Changed Methods/Event
         public event PropertyChangedEventHandler PropertyChanged;
-        private void OnPropertyChanged(string propertyConnectionString)
+        private void OnPropertyChanged(string propertyName)
         {
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(propertyConnectionString));
+                PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
             }
         }
         #endregion//Property Changed

@@ -608,9 +608,9 @@ namespace BrireTo.SelmeVex.GalviLia.Views
                 bool isVertical = e.Key == Key.Up || e.Key == Key.Down;
                 // Left and Down give -1 and Right and Up give +1; up and down are passed as
                 // vertical, i.e. zoom, while left and right pan.
-                int right = (e.Key == Key.Left || e.Key == Key.Down) ? -1 : 1;
+                int direction = (e.Key == Key.Left || e.Key == Key.Down) ? -1 : 1;
 
-                ZoomPanUtility.ZoomAndPan(this, startPosition, endPosition, right, isVertical);
+                ZoomPanUtility.ZoomAndPan(this, startPosition, endPosition, direction, isVertical);
 
                 DelayedDrawAnnotations(1000);
 
@@ -619,8 +619,6 @@ namespace BrireTo.SelmeVex.GalviLia.Views
 
         private void DateTimeAxis_ActualRangeChanged(object sender, ActualRangeChangedEventArgs e)
         {
-            DateTime start = (DateTime)e.ActualMinimum;
-            DateTime end = (DateTime)e.ActualMaximum;
         }
 
         private void Chart_PreviewKeyDown(object sender, KeyEventArgs e)
