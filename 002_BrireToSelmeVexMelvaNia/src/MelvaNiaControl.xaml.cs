@@ -48,10 +48,10 @@ namespace BrireTo.SelmeVex.MelvaNia
             viewModel.AutoScale = autoScale;
             viewModel.ZAxisMaxValue = _zAxisMax;
             viewModel.ZAxisMinValue = _zAxisMin;
-            BuimelvaNiaChart(chartContainer, axis, obaType);
+            BuildMelvaNiaChart(chartContainer, axis, obaType);
         }
 
-        private MelvaNiaView BuimelvaNiaChart(Grid chartContainer, LDAxis axis, ObaType obaType)
+        private MelvaNiaView BuildMelvaNiaChart(Grid chartContainer, LDAxis axis, ObaType obaType)
         {
             viewModel.ObaTypeSelected = obaType;
             viewModel.SelectedAxis = axis;

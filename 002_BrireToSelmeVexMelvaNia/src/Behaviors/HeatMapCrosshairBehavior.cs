@@ -63,7 +63,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             Point mousepoint = new Point(0, 0);
 
             var chart = e.Source as SfChart;
-            var viewModel = ((FrameworkElement)ChartArea).DataContext as MelvaNiaViewModel;
+            var viewModel = ChartArea.DataContext as MelvaNiaViewModel;
 
             var mousePosition = System.Windows.Input.Mouse.GetPosition(chart);
             var seriesClipRect = chart.SeriesClipRect;
@@ -106,7 +106,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
         /// FindNearestChartPoint is called on the first series, but its outputs are not used and 0
         /// is always returned.
         /// </summary>
-        int GetDataIndexOfCursor(SfChart chart, MelvaNiaViewModel Data, Point cursor)
+        int GetDataIndexOfCursor(SfChart chart, MelvaNiaViewModel viewModel, Point cursor)
         {
             double x = 0;
             double y = 0;
@@ -124,7 +124,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             // the cursor.
             index = -1;
 
-            var viewModel = ((FrameworkElement)ChartArea).DataContext as MelvaNiaViewModel;
+            var viewModel = ChartArea.DataContext as MelvaNiaViewModel;
 
             if (viewModel != null)
             {
@@ -141,10 +141,10 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
 
                     // The axis value is an OLE Automation date; it is rounded to the nearest
                     // second before the timestamp search.
-                    DateTime gmtVal = RoundToSeconds(DateTime.FromOADate(valX));
+                    DateTime pointerTime = RoundToSeconds(DateTime.FromOADate(valX));
                     int startIndex = 0;
 
-                    int xIndex = FindIndexOfValue(viewModel.H200Data, gmtVal, startLooking: startIndex);
+                    int xIndex = FindIndexOfValue(viewModel.H200Data, pointerTime, startLooking: startIndex);
                     // Clamps the time index to the range 0 to Count - 1.
                     xIndex = xIndex < 0 ? 0 : xIndex;
                     xIndex = xIndex >= viewModel.H200Data.Count - 1 ? viewModel.H200Data.Count - 1 : xIndex;
@@ -191,28 +191,28 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
         /// 0, and negative values are raised to 0.
         /// </summary>
         private static double
-        FindMagnitude(MelvaNiaViewModel Data, int timeIndex, int freqIndex)
+        FindMagnitude(MelvaNiaViewModel viewModel, int timeIndex, int freqIndex)
         {
             double retVal = 0;
-            var h2Data = Data.H200Data[timeIndex] as H2IntervalData;
-            if (Data.ObaTypeSelected == ObaType.Full)
+            var h2Data = viewModel.H200Data[timeIndex] as H2IntervalData;
+            if (viewModel.ObaTypeSelected == ObaType.Full)
             {
-                switch (Data.SelectedAxis)
+                switch (viewModel.SelectedAxis)
                 {
                     case LDAxis.X:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsX
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsX
                                         : h2Data.FullOba[freqIndex].PeakX;
                         break;
                     case LDAxis.Y:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsY
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsY
                                         : h2Data.FullOba[freqIndex].PeakY;
                         break;
                     case LDAxis.Z:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsZ
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsZ
                                         : h2Data.FullOba[freqIndex].PeakZ;
                         break;
                     case LDAxis.Combined:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsSum
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.FullOba[freqIndex].RmsSum
                                         : h2Data.FullOba[freqIndex].PeakSum;
                         break;
                     default:
@@ -221,22 +221,22 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
             }
             else
             {
-                switch (Data.SelectedAxis)
+                switch (viewModel.SelectedAxis)
                 {
                     case LDAxis.X:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsX
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsX
                                     : h2Data.ThirdOba[freqIndex].PeakX;
                         break;
                     case LDAxis.Y:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsY
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsY
                                     : h2Data.ThirdOba[freqIndex].PeakY;
                         break;
                     case LDAxis.Z:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsZ
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsZ
                                     : h2Data.ThirdOba[freqIndex].PeakZ;
                         break;
                     case LDAxis.Combined:
-                        retVal = (Data.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsSum
+                        retVal = (viewModel.SeriesName == SeriesName.RMS) ? h2Data.ThirdOba[freqIndex].RmsSum
                                     : h2Data.ThirdOba[freqIndex].PeakSum;
                         break;
                 }

@@ -16,7 +16,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
         /// Minimum drag distance in device-independent pixels that counts as a zoom drag rather
         /// than a click.
         /// </summary>
-        private const int MIN_WIDTH_OF_BAND_INDEX = 1;
+        private const int MIN_ZOOM_DRAG_PIXELS = 1;
         private ChartStripLine zoomBand;
         private double rightMouseDownPosX = 0;
         private double rightMouseDownPosY = 0;
@@ -167,7 +167,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
 
             // A release within one pixel of the press counts as a click, and the band is removed
             // unless Shift is held.
-            if (Math.Abs(mouseX - leftMouseDownPosX) < MIN_WIDTH_OF_BAND_INDEX)
+            if (Math.Abs(mouseX - leftMouseDownPosX) < MIN_ZOOM_DRAG_PIXELS)
             {
                 //Do nohting.Clik happened at same position or user not traveling beyond band width
                 if (Keyboard.Modifiers != ModifierKeys.Shift && this.zoomBand != null)

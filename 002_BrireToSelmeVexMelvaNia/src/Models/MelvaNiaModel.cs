@@ -29,7 +29,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Models
         {
             // Palette runs from hue 235 down to 1, so index 0 is the low end (blue side) and the
             // last index, 234, is red; 235 entries in all.
-            for (double i = 235; i > 0; i--)
+            for (double i = HSV_MAX_COLOR_ANGLE; i > 0; i--)
             {
                 var color = ColorFromHSV(i, .75, 1);
                 colorPalette.Add(color);
@@ -51,10 +51,6 @@ namespace BrireTo.SelmeVex.MelvaNia.Models
                 thisHvmH1intervals.Add(viewModel.HvmRecord.HVMSampleData[i]);
             }
 
-            if (thisHvmH1intervals.Count < MAX_BITMAP_WIDTH)
-            {
-                int dataCount = thisHvmH1intervals.Count;
-            }
             string retVal = string.Empty;
 
             string dir = Path.GetDirectoryName(filePathName);
@@ -399,9 +395,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Models
                 int stepsBetweenChecks = (int)Math.Truncate(((double)fullData.Count / maxWidth));
 
                 int count = 0;
-                H2IntervalData interval = new H2IntervalData();
-
-                interval = InitializeObaBins();
+                H2IntervalData interval = InitializeObaBins();
 
                 foreach (H2IntervalData clampInterval in fullData)
                 {
@@ -441,7 +435,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Models
                     // inputs; leftover intervals at the end are dropped.
                     if ((count + 1) % stepsBetweenChecks == 0)
                     {
-                        retData.Add((H1IntervalData)interval);
+                        retData.Add(interval);
                         interval = InitializeObaBins();
                     }
                     count++;

@@ -284,12 +284,12 @@ namespace BrireTo.SelmeVex.MelvaNia.ViewModels
         /// <summary>
         /// The argument is the property name.
         /// </summary>
-        private void OnPropertyChanged(string propertyConnectionString)
+        private void OnPropertyChanged(string propertyName)
         {
             // Only invoke event if not null
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyConnectionString));
+                PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
             }
         }
         #endregion

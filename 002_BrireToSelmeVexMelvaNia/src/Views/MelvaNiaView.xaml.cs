@@ -110,7 +110,6 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
             {
                 updateNotes(this, eChanged);
             }
-            eChanged = null;
         }
 
         //Swaps the item's template for the delete template
@@ -193,7 +192,7 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
                     minScale = result;
             }
 
-            bool result2 = true;
+            bool success = true;
             // DrawHeatmaps returns the maps in this order: X, Y, Z, Sum, each RMS then Peak. At
             // least eight bitmaps are expected.
             List<System.Drawing.Bitmap> bitmapList = null;
@@ -239,10 +238,10 @@ namespace BrireTo.SelmeVex.MelvaNia.Views
             catch (Exception ex)
             {
                 // Any failure returns false. Files saved before the failure stay on disk.
-                result2 = false;
+                success = false;
                 ConsoleHelper.WriteLine(string.Format("Exception occurred while creating HeatMaps: {0}", ex.Message));
             }
-            return result2;
+            return success;
         }
 
         private void HeatMap_PreviewKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
