@@ -45,12 +45,11 @@ namespace BrireTo.Modules.VelbeLix
 
             // A booth is identified by name within its location. Local is checked before the
             // database so that booths added earlier in this import and not yet saved are reused.
-            Booth l = db.Booths.Local.FirstOrDefault(x => x.BoothName == boothName && x.LocationId == loc.Id);
-            if (l == null)
+            b = db.Booths.Local.FirstOrDefault(x => x.BoothName == boothName && x.LocationId == loc.Id);
+            if (b == null)
             {
-                l = db.Booths.FirstOrDefault(x => x.BoothName == boothName && x.LocationId == loc.Id);
+                b = db.Booths.FirstOrDefault(x => x.BoothName == boothName && x.LocationId == loc.Id);
             }
-            b = l;
 
             if (b == null)
             {
@@ -142,12 +141,11 @@ namespace BrireTo.Modules.VelbeLix
             // Local is searched first so that a transducer added earlier in this import, and not
             // yet saved, is reused. A database query would not return it, and a duplicate would be
             // created.
-            Transducer t = db.Transducers.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.SerialRight == right && x.TransducerType == (int)tranType);
-            if (t == null)
+            e = db.Transducers.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.SerialRight == right && x.TransducerType == (int)tranType);
+            if (e == null)
             {
-                t = db.Transducers.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.SerialRight == right && x.TransducerType == (int)tranType);
+                e = db.Transducers.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.SerialRight == right && x.TransducerType == (int)tranType);
             }
-            e = t;
 
             // The manufacturer is used only when creating a record. An existing transducer is
             // matched on model, serials and type alone, even if its manufacturer differs.
@@ -272,12 +270,11 @@ namespace BrireTo.Modules.VelbeLix
             string right = string.Empty;
             // Vibrators have only one serial, stored as SerialLeft with an empty SerialRight, so
             // matching ignores SerialRight.
-            Transducer t2 = db.Transducers.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.TransducerType == tranType);
-            if (t2 == null)
+            t = db.Transducers.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.TransducerType == tranType);
+            if (t == null)
             {
-                t2 = db.Transducers.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.TransducerType == tranType);
+                t = db.Transducers.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialLeft == left && x.TransducerType == tranType);
             }
-            t = t2;
             if (t == null)
             {
                 if (string.IsNullOrWhiteSpace(item.Manufacturer))
@@ -360,16 +357,15 @@ namespace BrireTo.Modules.VelbeLix
             // maps to the same speaker record.
             string left = string.IsNullOrWhiteSpace(item.SerialNumber) ? "Unknown-L" : item.SerialNumber + "-L";
             string right = string.IsNullOrWhiteSpace(item.SerialNumber) ? "Unknown-R" : item.SerialNumber + "-R";
-            Transducer t2 = db.Transducers.Local.FirstOrDefault(x => x.ModelId == mod.Id &&
+            t = db.Transducers.Local.FirstOrDefault(x => x.ModelId == mod.Id &&
                                                                      x.SerialLeft == left && x.SerialRight == right &&
                                                                      x.TransducerType == tranType);
-            if (t2 == null)
+            if (t == null)
             {
-                t2 = db.Transducers.FirstOrDefault(x =>
+                t = db.Transducers.FirstOrDefault(x =>
                     x.ModelId == mod.Id && x.SerialLeft == left && x.SerialRight == right &&
                     x.TransducerType == tranType);
             }
-            t = t2;
             if (t == null)
             {
                 if (string.IsNullOrWhiteSpace(item.Manufacturer))

@@ -99,11 +99,10 @@ namespace BrireTo.Modules.VelbeLix
         private long GetNewId() { return GetNewId(KeyToken); }
         private long GetNewId(long keyToken)
         {
-            long xlk = keyToken;
             // The base is incremented before use, so every call consumes a fresh value even with
             // the same token.
             long xlb = ++KeyBase;
-            return GetNewId(xlk, xlb);
+            return GetNewId(keyToken, xlb);
         }
 
         /// <summary>
@@ -113,13 +112,8 @@ namespace BrireTo.Modules.VelbeLix
         /// </summary>
         private long GetNewId(long keyToken, long keyBase)
         {
-            long result = 0;
             long xlmask = 0xFFFF;
-            long xlkt = keyToken;
-            long xlkb = keyBase;
-            xlkb = xlkb & (~(xlmask << 48));
-            result = xlkb | (xlkt << 48);
-            return result;
+            return (keyBase & (~(xlmask << 48))) | (keyToken << 48);
         }
 
         private long GetUnixTimestamp() { return GetUnixTimestamp(DateTime.UtcNow); }
@@ -158,7 +152,7 @@ namespace BrireTo.Modules.VelbeLix
                 // A day the month lacks, such as 2015/02/30, throws here and leaves dt at the
                 // current local time.
                 try { dt = new DateTime(yr, mo, da); }
-                catch (Exception e) { _ = e.Message; }
+                catch (Exception) { }
                 result = GetUnixTimestamp(dt);
             }
             return result;
@@ -197,7 +191,7 @@ namespace BrireTo.Modules.VelbeLix
                     }
                 }
             }
-            catch (Exception e) { _ = e.Message; }
+            catch (Exception) { }
             return results;
         }
 
@@ -215,7 +209,7 @@ namespace BrireTo.Modules.VelbeLix
                     }
                 }
             }
-            catch (Exception e) { _ = e.Message; }
+            catch (Exception) { }
             return results;
         }
 

@@ -39,8 +39,7 @@ namespace BrireTo.Modules.VelbeLix
             // in this import until they are saved. Without it, two records naming one manufacturer
             // in the same pass would add two rows. Matching ignores case and surrounding spaces,
             // so " abc " and "ABC" resolve to the same entry.
-            Manufacturer m = db.Manufacturers.Local.FirstOrDefault(x => x.Name.Trim().ToLower() == name.Trim().ToLower()) ?? db.Manufacturers.FirstOrDefault(x => x.Name.Trim().ToLower() == name.Trim().ToLower());
-            man = m;
+            man = db.Manufacturers.Local.FirstOrDefault(x => x.Name.Trim().ToLower() == name.Trim().ToLower()) ?? db.Manufacturers.FirstOrDefault(x => x.Name.Trim().ToLower() == name.Trim().ToLower());
 
             if (man == null)
             {
@@ -76,8 +75,7 @@ namespace BrireTo.Modules.VelbeLix
 
             // This uses the same Local-then-database order as manufacturers, so models added
             // earlier in this pass are reused.
-            var m = db.Models.Local.FirstOrDefault(x => x.Name.Trim().ToLower() == model.Trim().ToLower() && x.EquipmentType == (int)type) ?? db.Models.FirstOrDefault(x => x.Name.Trim().ToLower() == model.Trim().ToLower() && x.EquipmentType == (int)type);
-            mod = m;
+            mod = db.Models.Local.FirstOrDefault(x => x.Name.Trim().ToLower() == model.Trim().ToLower() && x.EquipmentType == (int)type) ?? db.Models.FirstOrDefault(x => x.Name.Trim().ToLower() == model.Trim().ToLower() && x.EquipmentType == (int)type);
             if (mod == null)
             {
                 var timestamp = GetUnixTimestamp();
@@ -107,8 +105,7 @@ namespace BrireTo.Modules.VelbeLix
             Meter m = null;
 
             Model mod = AddModel(db, item.Model, EquipmentType.Meter);
-            var mm = db.Meters.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Meters.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
-            m = mm;
+            m = db.Meters.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Meters.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
 
             if (m == null)
             {
@@ -153,8 +150,7 @@ namespace BrireTo.Modules.VelbeLix
             Preamp p = null;
 
             Model mod = AddModel(db, item.Model, EquipmentType.Preamp);
-            var pre = db.Preamps.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Preamps.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
-            p = pre;
+            p = db.Preamps.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Preamps.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
 
             if (p == null)
             {
@@ -198,8 +194,7 @@ namespace BrireTo.Modules.VelbeLix
 
             Calibrator c = null;
             Model mod = AddModel(db, item.Model, EquipmentType.Calibrator);
-            var pre = db.Calibrators.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Calibrators.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
-            c = pre;
+            c = db.Calibrators.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Calibrators.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
 
             if (c == null)
             {
@@ -245,8 +240,7 @@ namespace BrireTo.Modules.VelbeLix
             Microphone m = null;
 
             Model mod = AddModel(db, item.Model, EquipmentType.Microphone);
-            var mic = db.Microphones.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Microphones.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
-            m = mic;
+            m = db.Microphones.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Microphones.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
 
             if (m == null)
             {
@@ -288,8 +282,7 @@ namespace BrireTo.Modules.VelbeLix
             Mastoid m = null;
 
             Model mod = AddModel(db, item.Model, EquipmentType.Mastoid);
-            var mastoid = db.Mastoids.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Mastoids.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
-            m = mastoid;
+            m = db.Mastoids.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Mastoids.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
 
             if (m == null)
             {
@@ -345,10 +338,7 @@ namespace BrireTo.Modules.VelbeLix
         private Coupler AddCoupler(AudCalContext db, int type, long manId)
         {
             Coupler cp = null;
-            var cu = db.Couplers.Local.FirstOrDefault(x => x.LegacyCouplerType == type && x.ManufacturerId == manId) ?? db.Couplers.FirstOrDefault(x => x.LegacyCouplerType == type && x.ManufacturerId == manId);
-
-
-            cp = cu;
+            cp = db.Couplers.Local.FirstOrDefault(x => x.LegacyCouplerType == type && x.ManufacturerId == manId) ?? db.Couplers.FirstOrDefault(x => x.LegacyCouplerType == type && x.ManufacturerId == manId);
             if (cp == null)
             {                
                 // Only the C318, C9A and None cases depend on this flag. The other legacy types
@@ -575,8 +565,7 @@ namespace BrireTo.Modules.VelbeLix
             Audiometer m = null;
 
             Model mod = AddModel(db, item.Model, EquipmentType.Audiometer);
-            var aud = db.Audiometers.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Audiometers.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
-            m = aud;
+            m = db.Audiometers.Local.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber) ?? db.Audiometers.FirstOrDefault(x => x.ModelId == mod.Id && x.SerialNumber == item.SerialNumber);
 
             if (m == null)
             {
