@@ -16,22 +16,22 @@ namespace BrireTo.Modules.VelbeLix {
             DataAccess.FreqModulationResult res = null;
             int trans = 0;
             int row = 6;
-            int test = 0;
-            int subTest = 6;
+            int transducerType = 0;
+            int testType = 6;
             // One timestamp per call, so every row added here shares CreatedOn and LastModified.
             long ts = GetUnixTimestamp();
-            int totalTests = 0;
+            int resultIndex = 0;
             for (trans = 0; trans < 5; trans++) {
                 // TestResults is flat with five transducer slots per test row, so row 6 and
                 // transducer 3 read entry 33.
-                totalTests = (row * 5) + trans;
+                resultIndex = (row * 5) + trans;
                 // Not-selected and aborted tests are skipped entirely, and their status bytes are
                 // left untouched. The matrix marks which transducers the legacy format supports
                 // for this test.
-                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
+                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestAborted) {
                     // The current transducer type is both the stored TransducerType and the column
                     // used in testResults and testSelected.
-                    test = _transTypeMap[trans];
+                    transducerType = _transTypeMap[trans];
                     var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                     // Each ear is imported only if its array has an entry for this transducer.
                     if (trans < calData.FreqMod.Length) {
@@ -39,7 +39,7 @@ namespace BrireTo.Modules.VelbeLix {
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Left;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -50,28 +50,28 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.FreqModulationResults.Add(res);
-                            // Arguments go in as (transducer type, test), so subTest must equal
+                            // Arguments go in as (transducer type, test), so testType must equal
                             // this test's TestType value for the right bit to be set. It is
                             // reached only when a row was actually added.
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
                         // Left-ear status goes in the low byte, right in bits 8–15 and binaural in
                         // bits 16–23 of the same cell. Both ears read the one shared TestResults
                         // entry, so they always get the same verdict. Pass and Fail are OR'd in
                         // rather than assigned, and any other status clears only this ear's byte.
                         // The status is written even when validation produced no row.
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail
-                            : testResults[subTest, test] & ~0x000000ff;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail
+                            : testResults[testType, transducerType] & ~0x000000ff;
                     }
                     if (trans < calData.FreqModR.Length) {
                         res = AddFreqModulationResults(calData.FreqModR[trans]);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Right;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -80,13 +80,13 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.FreqModulationResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass << 8
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail << 8
-                            : testResults[subTest, test] & ~0x0000ff00;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass << 8
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail << 8
+                            : testResults[testType, transducerType] & ~0x0000ff00;
                     }
                 }
             }
@@ -144,21 +144,21 @@ namespace BrireTo.Modules.VelbeLix {
             DataAccess.NarrowBandResult res = null;
             int trans = 0;
             int row = 7;
-            int test = 0;
-            int subTest = 7;
-            int totalTests = 0;
+            int transducerType = 0;
+            int testType = 7;
+            int resultIndex = 0;
             long ts = GetUnixTimestamp();
             for (trans = 0; trans < 5; trans++) {
-                totalTests = (row * 5) + trans;
-                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
-                    test = _transTypeMap[trans];
+                resultIndex = (row * 5) + trans;
+                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestAborted) {
+                    transducerType = _transTypeMap[trans];
                     var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                     if (trans < calData.NarrowBand.Length) {
                         res = AddNarrowBandResults(calData, trans, TestSide.Left);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Left;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -167,20 +167,20 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.NarrowBandResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail
-                            : testResults[subTest, test] & ~0x000000ff;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail
+                            : testResults[testType, transducerType] & ~0x000000ff;
                     }
                     if (trans < calData.NarrowBandR.Length) {
                         res = AddNarrowBandResults(calData, trans, TestSide.Right);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Right;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -189,24 +189,24 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.NarrowBandResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass << 8
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail << 8
-                            : testResults[subTest, test] & ~0x0000ff00;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass << 8
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail << 8
+                            : testResults[testType, transducerType] & ~0x0000ff00;
                     }
                 }
             }
             //plus one for binaural
             trans = 2; //legacy binaural results were on speaker results, test type is for binaural
-            totalTests = (row * 5) + trans;
-            test = _transTypeMap[trans];
+            resultIndex = (row * 5) + trans;
+            transducerType = _transTypeMap[trans];
             // Binaural is tried once, outside the transducer loop, and its status goes in bits
             // 16–23. The mapping lookup uses trans 2, so the binaural row carries that
             // transducer's id and receiver set.
-            if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
+            if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestAborted) {
                 var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                 res = AddNarrowBandResults(calData, trans, TestSide.Binaural);
                 if (res != null) {
@@ -221,13 +221,13 @@ namespace BrireTo.Modules.VelbeLix {
                         res.ReceiverSetId = transRcvrSetId.receiverSetId;
                     }
                     db.NarrowBandResults.Add(res);
-                    SetTestSelected(test, subTest, ref testSelected);
+                    SetTestSelected(transducerType, testType, ref testSelected);
                 }
-                testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass << 16
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail << 16
-                            : testResults[subTest, test] & ~0x00ff0000;
+                testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass << 16
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail << 16
+                            : testResults[testType, transducerType] & ~0x00ff0000;
             }
         }
 
@@ -275,21 +275,21 @@ namespace BrireTo.Modules.VelbeLix {
             DataAccess.BroadBandResult res = null;
             int trans = 0;
             int row = 8;
-            int test = 0;
-            int subTest = 8;
-            int totalTests = 0;
+            int transducerType = 0;
+            int testType = 8;
+            int resultIndex = 0;
             long ts = GetUnixTimestamp();
             for (trans = 0; trans < 5; trans++) {
-                totalTests = (row * 5) + trans;
-                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
-                    test = _transTypeMap[trans];
+                resultIndex = (row * 5) + trans;
+                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestAborted) {
+                    transducerType = _transTypeMap[trans];
                     var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                     if (trans < calData.BroadBand.Length) {
                         res = AddBroadBandResults(calData, trans, TestSide.Left);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Left;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -298,20 +298,20 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.BroadBandResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail
-                            : testResults[subTest, test] & ~0x000000ff;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail
+                            : testResults[testType, transducerType] & ~0x000000ff;
                     }
                     if (trans < calData.BroadBandR.Length) {
                         res = AddBroadBandResults(calData, trans, TestSide.Right);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Right;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -320,13 +320,13 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.BroadBandResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass << 8
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail << 8
-                            : testResults[subTest, test] & ~0x0000ff00;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass << 8
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail << 8
+                            : testResults[testType, transducerType] & ~0x0000ff00;
                     }
                 }
             }
@@ -375,21 +375,21 @@ namespace BrireTo.Modules.VelbeLix {
             DataAccess.SpeechResult res = null;
             int trans = 0;
             int row = 9;
-            int test = 0;
-            int subTest = 9;
-            int totalTests = 0;
+            int transducerType = 0;
+            int testType = 9;
+            int resultIndex = 0;
             long ts = GetUnixTimestamp();
             for (trans = 0; trans < 5; trans++) {
-                totalTests = (row * 5) + trans;
-                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
-                    test = _transTypeMap[trans];
+                resultIndex = (row * 5) + trans;
+                if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestAborted) {
+                    transducerType = _transTypeMap[trans];
                     var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                     if (trans < calData.Speech.Length) {
                         res = AddSpeechResults(calData, trans, TestSide.Left);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Left;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -398,20 +398,20 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.SpeechResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail
-                            : testResults[subTest, test] & ~0x000000ff;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail
+                            : testResults[testType, transducerType] & ~0x000000ff;
                     }
                     if (trans < calData.SpeechR.Length) {
                         res = AddSpeechResults(calData, trans, TestSide.Right);
                         if (res != null) {
                             res.TestSuiteResult = tsr;
                             res.TestSuiteResultId = tsr.Id;
-                            res.TransducerType = test;
+                            res.TransducerType = transducerType;
                             res.SideTested = (int)TestSide.Right;
                             res.CreatedOn = ts;
                             res.LastModified = ts;
@@ -420,21 +420,21 @@ namespace BrireTo.Modules.VelbeLix {
                                 res.ReceiverSetId = transRcvrSetId.receiverSetId;
                             }
                             db.SpeechResults.Add(res);
-                            SetTestSelected(test, subTest, ref testSelected);
+                            SetTestSelected(transducerType, testType, ref testSelected);
                         }
-                        testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass << 8
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail << 8
-                            : testResults[subTest, test] & ~0x0000ff00;
+                        testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass << 8
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail << 8
+                            : testResults[testType, transducerType] & ~0x0000ff00;
                     }
                 }
             }
             //plus one for binaural
             trans = 2; //legacy binaural results were on speaker results, test type is for binaural
-            totalTests = (row * 5) + trans;
-            test = _transTypeMap[trans];
-            if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[totalTests] != (int)LegacyTestStatus.TestAborted) {
+            resultIndex = (row * 5) + trans;
+            transducerType = _transTypeMap[trans];
+            if (LegacyTestTransducerMatrix[row, trans] && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestNotSelected && calData.TestResults[resultIndex] != (int)LegacyTestStatus.TestAborted) {
                 var transMapExists = _transReceiverSetMap.TryGetValue((LegacyTransducerType)trans, out TransducerReceiverSetIdPair transRcvrSetId);
                 res = AddSpeechResults(calData, trans, TestSide.Binaural);
                 if (res != null) {
@@ -449,13 +449,13 @@ namespace BrireTo.Modules.VelbeLix {
                         res.ReceiverSetId = transRcvrSetId.receiverSetId;
                     }
                     db.SpeechResults.Add(res);
-                    SetTestSelected(test, subTest, ref testSelected);
+                    SetTestSelected(transducerType, testType, ref testSelected);
                 }
-                testResults[subTest, test] = (int)LegacyTestStatus.TestPassed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Pass << 16
-                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[totalTests]
-                            ? testResults[subTest, test] | (int)TestStatus.Fail << 16
-                            : testResults[subTest, test] & ~0x00ff0000;
+                testResults[testType, transducerType] = (int)LegacyTestStatus.TestPassed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Pass << 16
+                            : (int)LegacyTestStatus.TestFailed == calData.TestResults[resultIndex]
+                            ? testResults[testType, transducerType] | (int)TestStatus.Fail << 16
+                            : testResults[testType, transducerType] & ~0x00ff0000;
             }
         }
 
@@ -533,8 +533,8 @@ namespace BrireTo.Modules.VelbeLix {
         /// change nothing further, and unknown test types set nothing. testSelected is indexed by
         /// transducer type, so it must be long enough for every mapped type.
         /// </summary>
-        private void SetTestSelected(int trans, int test, ref int[] testSelected) {
-            switch ((TestType)test) {
+        private void SetTestSelected(int trans, int transducerType, ref int[] testSelected) {
+            switch ((TestType)transducerType) {
                 case TestType.HarmonicDistortion: testSelected[trans] |= 0x01; break;
                 case TestType.Frequency: testSelected[trans] |= 0x02; break;
                 case TestType.HearingLevel: testSelected[trans] |= 0x04; break;
@@ -642,18 +642,18 @@ namespace BrireTo.Modules.VelbeLix {
         }
 
         private float[] ExpandLinearitySplArray(float[] measuredSpl) {
-            float[] lin41Spl = new float [LinearityLevels];
+            float[] expandedSpl = new float [LinearityLevels];
             int ndx = 0;
             for (int i = 0; i < measuredSpl.Length; i++) {
                 // Measured levels are shifted up by LinearityNoiseFloorOffset into an array
                 // LinearityLevels long. Lower slots stay 0, and values that would land past the
                 // end are dropped. With an offset of 3, input 0 lands in slot 3.
                 ndx = i + LinearityNoiseFloorOffset;
-                if (ndx < lin41Spl.Length) {
-                    lin41Spl[ndx] = measuredSpl[i];
+                if (ndx < expandedSpl.Length) {
+                    expandedSpl[ndx] = measuredSpl[i];
                 }
             }
-            return lin41Spl;
+            return expandedSpl;
         }
 
         private float GetLegacyRetSpl(CalData calData, int trans, int freqNdx, LegacyTestType testType, TestSide side) {

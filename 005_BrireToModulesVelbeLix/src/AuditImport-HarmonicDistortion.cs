@@ -158,12 +158,12 @@ namespace BrireTo.Modules.VelbeLix
         private float[] ConvertHarmonicDistortionToPercentage(float[] level, float[] harmonic)
         {
             float[] distPercent = new float[25];
-            float tm = 0.0f;
+            float relativeDb = 0.0f;
             for (int i = 0; i < 25; i++)
             {
-                tm = harmonic[i] - level[i];
+                relativeDb = harmonic[i] - level[i];
                 // An exact 0 dB difference is stored as 0 instead of being passed to dBToVolts.
-                distPercent[i] = tm == 0.0f ? 0.0f : SlmConvert.dBToVolts(tm);
+                distPercent[i] = relativeDb == 0.0f ? 0.0f : SlmConvert.dBToVolts(relativeDb);
             }
             return distPercent;
         }

@@ -111,12 +111,12 @@ namespace BrireTo.Modules.VelbeLix
             LinearityResult item = null;
 
             // Right reads LinearityR and any other side reads Linearity.
-            LinearityData lnList = (side == TestSide.Left) ? calData.Linearity[trans] : calData.LinearityR[trans];
+            LinearityData linearity = (side == TestSide.Left) ? calData.Linearity[trans] : calData.LinearityR[trans];
 
             // The SPL is expanded before conversion, so the hearing level array follows the
             // expanded layout. Unlike the other result types, both arrays are stored whole, with
             // no Skip(2).
-            float[] mspl = ExpandLinearitySplArray(lnList.MeasuredSpl);
+            float[] mspl = ExpandLinearitySplArray(linearity.MeasuredSpl);
 
             //convert SLM spl to calculated hearing level using calibration table
             float[] hlvl = ConvertMeasuredSplToHearingLevel(calData, trans, LegacyTestType.Linearity, side, mspl);
@@ -128,12 +128,12 @@ namespace BrireTo.Modules.VelbeLix
                     Id = GetNewId(KeyToken),
                     MeasuredSPL = mspl.ToByteArray(),
                     HearingLevel = hlvl.ToByteArray(),
-                    AccumulatedError = lnList.AcumError,
-                    Frequency = lnList.Frequency,
-                    NoiseFloor = lnList.NoiseFloor,
-                    dBMaxLevel = (int)lnList.MaxLevel,
-                    dBStep = (int)lnList.dBstep,
-                    TestType = (int)lnList.TestType,
+                    AccumulatedError = linearity.AcumError,
+                    Frequency = linearity.Frequency,
+                    NoiseFloor = linearity.NoiseFloor,
+                    dBMaxLevel = (int)linearity.MaxLevel,
+                    dBStep = (int)linearity.dBstep,
+                    TestType = (int)linearity.TestType,
                     IncidenceAngle = (int)AppConstants.DomainList.IncidenceAngleType.Zero
                 };
             }

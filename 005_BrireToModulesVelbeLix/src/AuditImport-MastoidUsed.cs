@@ -12,15 +12,15 @@ namespace BrireTo.Modules.VelbeLix
         {
             // Searches only entities already loaded into the context, so no database query runs
             // and unloaded rows never match.
-            var dt =
+            var mastoids =
             from e in db.EquipmentUsedInTests.Local
             join m in db.Mastoids.Local on e.EquipmentId equals m.Id
             where e.TestResultId == tsr.Id && e.EquipmentType == 2 && m.CouplerId == coup.Id
             select m;
-            if (dt == null)
+            if (mastoids == null)
                 return null;
             // Null when nothing matches; with several matches, the first in local order wins.
-            return dt.FirstOrDefault();
+            return mastoids.FirstOrDefault();
         }
     }
 }

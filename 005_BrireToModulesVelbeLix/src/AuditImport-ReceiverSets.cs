@@ -18,12 +18,12 @@ namespace BrireTo.Modules.VelbeLix
             Coupler coup = null;
             Microphone mic = null;
 
-            ReceiverSet keyParam = ReceiverSet.Invalid;
+            ReceiverSetKey keyParam = ReceiverSetKey.Invalid;
             // Only five id combinations are looked up. Any other combination, such as all null or
             // a mastoid without a coupler, leaves keyParam Invalid and always ends in a new set.
             if (mastId != null && coupId != null && micId != null)
             {
-                keyParam = ReceiverSet.MastCoupMic;
+                keyParam = ReceiverSetKey.MastCoupMic;
                 // Local is searched first so entities added earlier in this context but not yet
                 // saved are found. A database query does not return unsaved additions.
                 mast = db.Mastoids.Local.FirstOrDefault(x => x.Id == mastId);
@@ -41,7 +41,7 @@ namespace BrireTo.Modules.VelbeLix
             }
             else if (mastId != null && coupId != null && micId == null)
             {
-                keyParam = ReceiverSet.MastCoup;
+                keyParam = ReceiverSetKey.MastCoup;
                 mast = db.Mastoids.Local.FirstOrDefault(x => x.Id == mastId);
                 if (mast == null)
                     mast = db.Mastoids.FirstOrDefault(x => x.Id == mastId);
@@ -54,7 +54,7 @@ namespace BrireTo.Modules.VelbeLix
             }
             else if (mastId == null && coupId != null && micId != null)
             {
-                keyParam = ReceiverSet.CoupMic;
+                keyParam = ReceiverSetKey.CoupMic;
                 coup = db.Couplers.Local.FirstOrDefault(x => x.Id == coupId);
                 if (coup == null)
                     coup = db.Couplers.FirstOrDefault(x => x.Id == coupId);
@@ -67,7 +67,7 @@ namespace BrireTo.Modules.VelbeLix
             }
             else if (mastId == null && coupId != null && micId == null)
             {
-                keyParam = ReceiverSet.CoupOnly;
+                keyParam = ReceiverSetKey.CoupOnly;
                 coup = db.Couplers.Local.FirstOrDefault(x => x.Id == coupId);
                 if (coup == null)
                     coup = db.Couplers.FirstOrDefault(x => x.Id == coupId);
@@ -77,7 +77,7 @@ namespace BrireTo.Modules.VelbeLix
             }
             else if (mastId == null && coupId == null && micId != null)
             {
-                keyParam = ReceiverSet.MicOnly;
+                keyParam = ReceiverSetKey.MicOnly;
                 mic = db.Microphones.Local.FirstOrDefault(x => x.Id == micId);
                 if (mic == null)
                     mic = db.Microphones.FirstOrDefault(x => x.Id == micId);
@@ -90,7 +90,7 @@ namespace BrireTo.Modules.VelbeLix
             {
                 switch (keyParam)
                 {
-                    case ReceiverSet.MastCoupMic:
+                    case ReceiverSetKey.MastCoupMic:
                         output = db.ReceiverSets.Local.FirstOrDefault(x => x.MastoidId == mastId && x.CouplerId == coupId && (x.MicrophoneId == null || x.MicrophoneId == 0));
                         // This fallback matches a set with the same mastoid and coupler whose
                         // microphone is unset (null or 0). The microphone is then filled in.
@@ -124,7 +124,7 @@ namespace BrireTo.Modules.VelbeLix
                             }
                         }
                         break;
-                    case ReceiverSet.MastCoup:
+                    case ReceiverSetKey.MastCoup:
                         output = db.ReceiverSets.Local.FirstOrDefault(x => (x.MastoidId == null || x.MastoidId == 0) && x.CouplerId == coupId);
                         if (output == null)
                             output = db.ReceiverSets.FirstOrDefault(x => (x.MastoidId == null || x.MastoidId == 0) && x.CouplerId == coupId);
@@ -135,7 +135,7 @@ namespace BrireTo.Modules.VelbeLix
                             output.MastoidId = mast.Id;
                         }
                         break;
-                    case ReceiverSet.CoupMic:
+                    case ReceiverSetKey.CoupMic:
                         output = db.ReceiverSets.Local.FirstOrDefault(x => x.CouplerId == coupId && (x.MicrophoneId == null || x.MicrophoneId == 0));
                         if (output == null)
                             output = db.ReceiverSets.FirstOrDefault(x => x.CouplerId == coupId && (x.MicrophoneId == null || x.MicrophoneId == 0));

@@ -86,7 +86,7 @@ namespace BrireTo.Modules.VelbeLix
                    !string.IsNullOrWhiteSpace(equip.SerialNumber);
         }
 
-        private enum ReceiverSet
+        private enum ReceiverSetKey
         {
             Invalid,
             MastCoupMic,
@@ -133,12 +133,12 @@ namespace BrireTo.Modules.VelbeLix
         /// Expects year, month and day in that order, separated by '-' or '/'. Fewer than three
         /// parts gives the current time.
         /// </summary>
-        private long ConvertLegacyAuditDate(string calDueDate)
+        private long ConvertLegacyAuditDate(string legacyDate)
         {
             long result = GetUnixTimestamp();
             DateTime dt = DateTime.Now;
             char[] tkns = new char[] { '-', '/' };
-            string[] strs = calDueDate.Split(tkns);
+            string[] strs = legacyDate.Split(tkns);
             if (strs.Length >= 3)
             {
                 int.TryParse(strs[0], out int yr);
