@@ -742,7 +742,7 @@ namespace BrireTo.Modules.VelbeLix
                     {
                         Transducer tspeak = AddSpeaker(db, setup.Speaker[i], aud);
                         // Both speakers use coupler slot 0, so they share that slot's microphone.
-                        Coupler c = AddCoupler(db, 0, BrireToManId);
+                        Coupler c = AddCoupler(db, (int)LegacyCouplerType.None, BrireToManId);
                        
                         Microphone mic = GetMicrophoneUsedInTest(db, tsr, c);
 

@@ -16,9 +16,9 @@ namespace BrireTo.Modules.VelbeLix
         {
             CrossTalkResult item = null;
             int j = 0;
-            int i = 5; //transducer row number
+            int i = (int)LegacyTestType.CrossTalk; //transducer row number
             int transducerType = 0;
-            int testSelectedIdx = 5; //CrossTalk
+            int testSelectedIdx = (int)TestType.CrossTalk; //CrossTalk
             long date = GetUnixTimestamp();
             int idx = 0;
 
@@ -29,7 +29,7 @@ namespace BrireTo.Modules.VelbeLix
                 idx = i * 5 + j;
 
                 //CrossTalk is currently only used by TDH-permanent in all rows.
-                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
                 {
                     transducerType = _transTypeMap[j];
                     bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
@@ -60,8 +60,8 @@ namespace BrireTo.Modules.VelbeLix
                         // other code clears only the low byte and leaves the second byte as it
                         // was.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 | 0x06 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 | 0x05 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 | 0x06 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 | 0x05 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF; //do Not Test or Error
                     }
                 }

@@ -15,9 +15,9 @@ namespace BrireTo.Modules.VelbeLix {
         private void AddFreqModulationResults(DataAccess.AudCalContext db, DataAccess.TestSuiteResult tsr, CalData calData, ref int[,] testResults, ref int[] testSelected) {
             DataAccess.FreqModulationResult res = null;
             int trans = 0;
-            int row = 6;
+            int row = (int)LegacyTestType.FrequencyModulation;
             int transducerType = 0;
-            int testType = 6;
+            int testType = (int)TestType.FrequencyModulation;
             // One timestamp per call, so every row added here shares CreatedOn and LastModified.
             long ts = GetUnixTimestamp();
             int resultIndex = 0;
@@ -94,12 +94,12 @@ namespace BrireTo.Modules.VelbeLix {
 
         private DataAccess.FreqModulationResult AddFreqModulationResults(FreqModulationData item) {
             DataAccess.FreqModulationResult fmRes = null;
-            int[] flag0 = new int[39];
-            int[] flag1 = new int[39];
+            int[] flag0 = new int[AuditConstants.NUMTOTFREQS];
+            int[] flag1 = new int[AuditConstants.NUMTOTFREQS];
             // Flags are copied into fixed 39-entry arrays: shorter input is zero-padded and longer
             // input is cut at 39. The loop is bounded by Flag0 only, and Flag1 is read at the same
             // indexes.
-            for (int i = 0; i < 39 && i < item.Flag0.Length; i++) {
+            for (int i = 0; i < AuditConstants.NUMTOTFREQS && i < item.Flag0.Length; i++) {
                 flag0[i] = item.Flag0[i];
                 flag1[i] = item.Flag1[i];
             }
@@ -143,9 +143,9 @@ namespace BrireTo.Modules.VelbeLix {
         private void AddNarrowBandResults(DataAccess.AudCalContext db, DataAccess.TestSuiteResult tsr, CalData calData, ref int[,] testResults, ref int[] testSelected) {
             DataAccess.NarrowBandResult res = null;
             int trans = 0;
-            int row = 7;
+            int row = (int)LegacyTestType.NarrowBandLevel;
             int transducerType = 0;
-            int testType = 7;
+            int testType = (int)TestType.NarrowBandLevel;
             int resultIndex = 0;
             long ts = GetUnixTimestamp();
             for (trans = 0; trans < 5; trans++) {
@@ -235,12 +235,12 @@ namespace BrireTo.Modules.VelbeLix {
             DataAccess.NarrowBandResult nbRes = null;
             // Any side other than Left or Right reads the single NarrowBandB record, so trans
             // selects data only for the per-ear arrays.
-            NarrowBandData item = ((int)side == (int)TestSide.Left ? calData.NarrowBand[trans] : TestSide.Right == side ? calData.NarrowBandR[trans] : calData.NarrowBandB);
+            NarrowBandData item = (side == TestSide.Left ? calData.NarrowBand[trans] : TestSide.Right == side ? calData.NarrowBandR[trans] : calData.NarrowBandB);
             float[] hl = ConvertMeasuredSplToHearingLevel(calData, trans, LegacyTestType.NarrowBandLevel, side, item.MeasuredSpl);
             // Selected HL values are padded or cut to 39 entries like the FM flags. Measured SPL
             // and hearing level keep their own length.
-            int[] selectedHl = new int[39];
-            for(int i = 0; i < 39 && i < item.SelectedHL.Length; i++) {
+            int[] selectedHl = new int[AuditConstants.NUMTOTFREQS];
+            for(int i = 0; i < AuditConstants.NUMTOTFREQS && i < item.SelectedHL.Length; i++) {
                 selectedHl[i] = item.SelectedHL[i];
             }
             // Validation sees the full arrays, including the two leading entries that Skip(2)
@@ -274,9 +274,9 @@ namespace BrireTo.Modules.VelbeLix {
         private void AddBroadBandResults(DataAccess.AudCalContext db, DataAccess.TestSuiteResult tsr, CalData calData, ref int[,] testResults, ref int[] testSelected) {
             DataAccess.BroadBandResult res = null;
             int trans = 0;
-            int row = 8;
+            int row = (int)LegacyTestType.BroadBandNoise;
             int transducerType = 0;
-            int testType = 8;
+            int testType = (int)TestType.BroadBandNoise;
             int resultIndex = 0;
             long ts = GetUnixTimestamp();
             for (trans = 0; trans < 5; trans++) {
@@ -336,7 +336,7 @@ namespace BrireTo.Modules.VelbeLix {
             DataAccess.BroadBandResult bbRes = null;
             // Only Left reads BroadBand; any other side reads BroadBandR. Broad band has no
             // binaural record.
-            BroadBandData item = ((int)side == (int)TestSide.Left) ? calData.BroadBand[trans] : calData.BroadBandR[trans];
+            BroadBandData item = (side == TestSide.Left) ? calData.BroadBand[trans] : calData.BroadBandR[trans];
             // The flat legacy FFT buffer is reshaped into 3 rows of LegacyFftSamples for storage.
             // Validation checks the flat array.
             float[,] fftData = ConvertLegacyFftData(item.FFTData, 3, LegacyFftSamples);
@@ -374,9 +374,9 @@ namespace BrireTo.Modules.VelbeLix {
         private void AddSpeechResults(DataAccess.AudCalContext db, DataAccess.TestSuiteResult tsr, CalData calData, ref int[,] testResults, ref int[] testSelected) {
             DataAccess.SpeechResult res = null;
             int trans = 0;
-            int row = 9;
+            int row = (int)LegacyTestType.Speech;
             int transducerType = 0;
-            int testType = 9;
+            int testType = (int)TestType.Speech;
             int resultIndex = 0;
             long ts = GetUnixTimestamp();
             for (trans = 0; trans < 5; trans++) {
@@ -461,7 +461,7 @@ namespace BrireTo.Modules.VelbeLix {
 
         private DataAccess.SpeechResult AddSpeechResults(CalData calData, int trans, TestSide side) {
             DataAccess.SpeechResult spRes = null;
-            SpeechData item = (int)side == (int)TestSide.Left ? calData.Speech[trans] : TestSide.Right == side ? calData.SpeechR[trans] : calData.SpeechB;
+            SpeechData item = side == TestSide.Left ? calData.Speech[trans] : TestSide.Right == side ? calData.SpeechR[trans] : calData.SpeechB;
             float[] hl = ConvertMeasuredSplToHearingLevel(calData, trans, LegacyTestType.Speech, side, item.MeasuredSpl);
             if (ValidateSpeechResults(item.MeasuredSpl, hl)) {
                 // Exact zero SPL entries become InvalidVal in both arrays, so they read as not
@@ -589,7 +589,7 @@ namespace BrireTo.Modules.VelbeLix {
                     break;
                 case LegacyTestType.Linearity:
                     //Linearity Test Hearing Level = Measured SPL - Equivalent Linear HL RETSpl at Linearity Frequency
-                    LinearityData lData = ((int)side == (int)TestSide.Left) ? calData.Linearity[trans] : calData.LinearityR[trans];
+                    LinearityData lData = (side == TestSide.Left) ? calData.Linearity[trans] : calData.LinearityR[trans];
                     // Finds the first audiometric frequency at or above the linearity frequency.
                     // If every frequency is below it, freqNdx ends at the count and table lookups
                     // return 0. For example, frequencies 500, 1000 and 2000 with a test at 1000
@@ -674,11 +674,11 @@ namespace BrireTo.Modules.VelbeLix {
                     // through to the mastoid table.
                     switch (testType) { 
                         case LegacyTestType.HearingLevel:
-                            var hlData = ((int)side == (int)TestSide.Left) ? calData.HLfreq[trans] : (TestSide.Right == side) ? calData.HLfreqR[trans] : calData.HLfreqB;
+                            var hlData = (side == TestSide.Left) ? calData.HLfreq[trans] : (TestSide.Right == side) ? calData.HLfreqR[trans] : calData.HLfreqB;
                             forehead = hlData.Forehead;
                             break;
                         case LegacyTestType.Speech:
-                            var sData = ((int)side == (int)TestSide.Left) ? calData.Speech[trans] : (TestSide.Right == side) ? calData.SpeechR[trans] : calData.SpeechB;
+                            var sData = (side == TestSide.Left) ? calData.Speech[trans] : (TestSide.Right == side) ? calData.SpeechR[trans] : calData.SpeechB;
                             forehead = sData.Forehead;
                             break;
                     }
@@ -698,17 +698,17 @@ namespace BrireTo.Modules.VelbeLix {
                     // adjustments.
                     switch (testType) { 
                         case LegacyTestType.HearingLevel:
-                            var hlData = ((int)side == (int)TestSide.Left) ? calData.HLfreq[trans] : (TestSide.Right == side) ? calData.HLfreqR[trans] : calData.HLfreqB;
+                            var hlData = (side == TestSide.Left) ? calData.HLfreq[trans] : (TestSide.Right == side) ? calData.HLfreqR[trans] : calData.HLfreqB;
                             incidence = hlData.IncidenceAngle;
                             binaural = hlData.Binaural;
                             break;
                         case LegacyTestType.NarrowBandLevel:
-                            var nbData = ((int)side == (int)TestSide.Left) ? calData.NarrowBand[trans] : (TestSide.Right == side) ? calData.NarrowBandR[trans] : calData.NarrowBandB;
+                            var nbData = (side == TestSide.Left) ? calData.NarrowBand[trans] : (TestSide.Right == side) ? calData.NarrowBandR[trans] : calData.NarrowBandB;
                             incidence = nbData.IncidenceAngle;
                             binaural = nbData.Binaural;
                             break;
                         case LegacyTestType.Speech:
-                            var sData = ((int)side == (int)TestSide.Left) ? calData.Speech[trans] : (TestSide.Right == side) ? calData.SpeechR[trans] : calData.SpeechB;
+                            var sData = (side == TestSide.Left) ? calData.Speech[trans] : (TestSide.Right == side) ? calData.SpeechR[trans] : calData.SpeechB;
                             incidence = sData.IncidenceAngle;
                             binaural = sData.Binaural;
                             break;

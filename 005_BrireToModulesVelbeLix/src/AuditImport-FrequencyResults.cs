@@ -19,9 +19,9 @@ namespace BrireTo.Modules.VelbeLix
         {
             FrequencyResult item = null;
             int j = 0;
-            int i = 1; //transducer row number
+            int i = (int)LegacyTestType.Frequency; //transducer row number
             int transducerType = 0;
-            int testSelectedIdx = 1; //Frequency
+            int testSelectedIdx = (int)TestType.Frequency; //Frequency
             long date = GetUnixTimestamp();
             int idx = 0;
 
@@ -32,7 +32,7 @@ namespace BrireTo.Modules.VelbeLix
                 idx = i * 5 + j;
 
                 //Binaural applies only to TDH foam-inserts
-                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
                 {
                     transducerType = _transTypeMap[j];
                     // When no pair is found, the row is still stored, only without TransducerId
@@ -65,8 +65,8 @@ namespace BrireTo.Modules.VelbeLix
                         // -1 ORs in 0x06 and 1 ORs in 0x05; any other code clears the low byte.
                         // The flag is set whether or not a row was built.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF; //do Not Test or Error
                     }
 
@@ -96,8 +96,8 @@ namespace BrireTo.Modules.VelbeLix
                         // Right side: -1 ORs in 0x0600 and 1 ORs in 0x0500; any other code clears
                         // the second byte only.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF00; //do Not Test or Error
                     }
                 }
@@ -110,7 +110,7 @@ namespace BrireTo.Modules.VelbeLix
             idx = i * 5 + j;
 
             //TDH-insert + Binaural tests
-            if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+            if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
             {
                 // The binaural row uses column 2's transducer and receiver set, but its
                 // TransducerType is always TDH_Inserts.
@@ -141,8 +141,8 @@ namespace BrireTo.Modules.VelbeLix
                 // Binaural flags go in the third byte: -1 ORs in 0x060000 and 1 ORs in 0x050000.
                 // Any other code clears only that byte.
                 testResults[testSelectedIdx, transducerType] =
-                        (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x060000 :
-                        (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x050000 :
+                        ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x060000 :
+                        ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x050000 :
                         testResults[testSelectedIdx, transducerType] & ~0xFF0000; //do Not Test or Error
             }
         }

@@ -20,9 +20,9 @@ namespace BrireTo.Modules.VelbeLix
         {
             DistortionResult item = null;
             int j = 0;
-            int i = 3; //transducer row number
+            int i = (int)LegacyTestType.HarmonicDistortion; //transducer row number
             int transducerType = 0;
-            int testSelectedIdx = 0; //Harmonic Distortion
+            int testSelectedIdx = (int)TestType.HarmonicDistortion; //Harmonic Distortion
             long date = GetUnixTimestamp();
             int idx = 0;
 
@@ -35,7 +35,7 @@ namespace BrireTo.Modules.VelbeLix
                 idx = i * 5 + j;
 
                 //Harmonic Distortion is currently only used by TDH-permanent in all rows.
-                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
                 {
                     transducerType = _transTypeMap[j];
                     // When no pair is found, the row is still stored, only without TransducerId
@@ -70,8 +70,8 @@ namespace BrireTo.Modules.VelbeLix
                         // 0x05. Any other code clears the low byte and leaves the higher bytes
                         // untouched.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF; //do Not Test or Error
                     }
 
@@ -101,8 +101,8 @@ namespace BrireTo.Modules.VelbeLix
                         // The same rule applies to the right side, one byte up. For example, a
                         // left pass and a right fail give 0x0605.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF00; //do Not Test or Error
                     }
                 }
@@ -157,9 +157,9 @@ namespace BrireTo.Modules.VelbeLix
         /// </summary>
         private float[] ConvertHarmonicDistortionToPercentage(float[] level, float[] harmonic)
         {
-            float[] distPercent = new float[25];
+            float[] distPercent = new float[AuditConstants.NUMLOWFREQS];
             float relativeDb = 0.0f;
-            for (int i = 0; i < 25; i++)
+            for (int i = 0; i < AuditConstants.NUMLOWFREQS; i++)
             {
                 relativeDb = harmonic[i] - level[i];
                 // An exact 0 dB difference is stored as 0 instead of being passed to dBToVolts.

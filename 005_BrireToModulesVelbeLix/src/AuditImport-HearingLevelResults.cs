@@ -18,9 +18,9 @@ namespace BrireTo.Modules.VelbeLix
         {
             HearingLevelResult item = null;
             int j = 0;
-            int i = 0; //transducer row number
+            int i = (int)LegacyTestType.HearingLevel; //transducer row number
             int transducerType = 0;
-            int testSelectedIdx = 2; //HearingLevel
+            int testSelectedIdx = (int)TestType.HearingLevel; //HearingLevel
             long date = GetUnixTimestamp();
             int idx = 0;
 
@@ -31,7 +31,7 @@ namespace BrireTo.Modules.VelbeLix
                 idx = i * 5 + j;
 
                 //Binaural applies only to TDH foam-inserts
-                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
                 {
                     transducerType = _transTypeMap[j];
                     bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
@@ -62,8 +62,8 @@ namespace BrireTo.Modules.VelbeLix
                         }
 
                         testResults[testSelectedIdx, transducerType] =
-                                (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
-                                (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
+                                ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
+                                ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
                                 testResults[testSelectedIdx, transducerType] & ~0xFF; //do Not Test or Error
                     }
 
@@ -92,8 +92,8 @@ namespace BrireTo.Modules.VelbeLix
                         // Right side: -1 ORs in 0x0600 and 1 ORs in 0x0500; any other code clears
                         // the second byte. The flag is set even when the builder returned null.
                         testResults[testSelectedIdx, transducerType] =
-                                (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
-                                (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
+                                ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
+                                ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
                                 testResults[testSelectedIdx, transducerType] & ~0xFF00; //do Not Test or Error
                     }
                 }
@@ -106,7 +106,7 @@ namespace BrireTo.Modules.VelbeLix
             idx = i * 5 + j;
 
             //TDH-insert + Binaural tests
-            if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+            if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
             {
                 transducerType = _transTypeMap[j];
                 bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
@@ -134,8 +134,8 @@ namespace BrireTo.Modules.VelbeLix
                 // Binaural flags go in the third byte: -1 ORs in 0x060000 and 1 ORs in 0x050000.
                 // Any other code clears only that byte.
                 testResults[testSelectedIdx, transducerType] =
-                        (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x060000 :
-                        (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x050000 :
+                        ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x060000 :
+                        ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x050000 :
                         testResults[testSelectedIdx, transducerType] & ~0xFF0000; //do Not Test or Error
             }
         }
@@ -155,8 +155,8 @@ namespace BrireTo.Modules.VelbeLix
 
             // SelectedHL is copied into a fixed 39-slot array. Longer input is cut off at 39
             // entries and shorter input is padded with zeros, so the stored length never varies.
-            int[] shl = new int[39];
-            for (int i = 0; i < 39 && i < hearlevData.SelectedHL.Length; i++)
+            int[] shl = new int[AuditConstants.NUMTOTFREQS];
+            for (int i = 0; i < AuditConstants.NUMTOTFREQS && i < hearlevData.SelectedHL.Length; i++)
                 shl[i] = hearlevData.SelectedHL[i];
 
             // The result is kept if any one of measured SPL, computed hearing level or selected HL

@@ -18,9 +18,9 @@ namespace BrireTo.Modules.VelbeLix
         {
             LinearityResult item = null;
             int j = 0;
-            int i = 2; //transducer row number
+            int i = (int)LegacyTestType.Linearity; //transducer row number
             int transducerType = 0;
-            int testSelectedIdx = 3; //Linearity
+            int testSelectedIdx = (int)TestType.Linearity; //Linearity
             long date = GetUnixTimestamp();
             int idx = 0;
 
@@ -31,7 +31,7 @@ namespace BrireTo.Modules.VelbeLix
                 idx = i * 5 + j;
 
                 //Linearity is currently only used by TDH-permanent in all rows.
-                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
                 {
                     transducerType = _transTypeMap[j];
                     bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
@@ -64,8 +64,8 @@ namespace BrireTo.Modules.VelbeLix
                         // -1 ORs in 0x06 and 1 ORs in 0x05; any other code clears the low byte.
                         // The flag is set even when the builder returned null.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF; //do Not Test or Error
                     }
 
@@ -95,8 +95,8 @@ namespace BrireTo.Modules.VelbeLix
                         // Right side: -1 ORs in 0x0600 and 1 ORs in 0x0500; any other code clears
                         // the second byte only.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0600 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x0500 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF00; //do Not Test or Error
                     }
                 }

@@ -15,7 +15,7 @@ namespace BrireTo.Modules.VelbeLix
             var mastoids =
             from e in db.EquipmentUsedInTests.Local
             join m in db.Mastoids.Local on e.EquipmentId equals m.Id
-            where e.TestResultId == tsr.Id && e.EquipmentType == 2 && m.CouplerId == coup.Id
+            where e.TestResultId == tsr.Id && e.EquipmentType == (int)EquipmentType.Mastoid && m.CouplerId == coup.Id
             select m;
             if (mastoids == null)
                 return null;

@@ -17,9 +17,9 @@ namespace BrireTo.Modules.VelbeLix
         {
             PulseResult item = null;
             int j = 0;
-            int i = 4; //transducer row number
+            int i = (int)LegacyTestType.Pulse; //transducer row number
             int transducerType = 0;
-            int testSelectedIdx = 4; //Pulse
+            int testSelectedIdx = (int)TestType.Pulse; //Pulse
             long date = GetUnixTimestamp();
             int idx = 0;
 
@@ -30,7 +30,7 @@ namespace BrireTo.Modules.VelbeLix
                 idx = i * 5 + j;
 
                 //Pulse is currently only used by TDH-permanent in all rows.
-                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != 0 && 99 != calData.TestResults[idx])
+                if (LegacyTestTransducerMatrix[i, j] && calData.TestResults[idx] != (int)LegacyTestStatus.TestNotSelected && (int)LegacyTestStatus.TestAborted != calData.TestResults[idx])
                 {
                     transducerType = _transTypeMap[j];
                     bool savedToDb = _transReceiverSetMap.TryGetValue((LegacyTransducerType)j, out TransducerReceiverSetIdPair pair);
@@ -61,8 +61,8 @@ namespace BrireTo.Modules.VelbeLix
 
                         // -1 ORs in 0x06 and 1 ORs in 0x05; any other code clears the low byte.
                         testResults[testSelectedIdx, transducerType] =
-                            (-1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
-                            (1 == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
+                            ((int)LegacyTestStatus.TestFailed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x06 :
+                            ((int)LegacyTestStatus.TestPassed == calData.TestResults[idx]) ? testResults[testSelectedIdx, transducerType] | 0x05 :
                             testResults[testSelectedIdx, transducerType] & ~0xFF; //do Not Test or Error
                     }
                 }

@@ -18,43 +18,43 @@ namespace BrireTo.Modules.VelbeLix
         public int[] TestResults;
 
         public TestSetupData Setup;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public HearingLevelData[] HLfreq; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public HearingLevelData[] HLfreqR; //[MAUD_HEARINGTEST];
         /// <summary>
         /// The single B entries sit between the per-transducer arrays, so their position in the
         /// field order matters.
         /// </summary>
         public HearingLevelData HLfreqB;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public LinearityData[] Linearity;//[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public LinearityData[] LinearityR;//[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public DistortionData[] Distortion; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public DistortionData[] DistortionR; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public PulseData[] Pulse; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public CrossTalkData[] CrossTalk;//[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public FreqModulationData[] FreqMod; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public FreqModulationData[] FreqModR; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public NarrowBandData[] NarrowBand; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public NarrowBandData[] NarrowBandR; //[MAUD_HEARINGTEST];
         public NarrowBandData NarrowBandB;
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public BroadBandData[] BroadBand; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public BroadBandData[] BroadBandR; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public SpeechData[] Speech; //[MAUD_HEARINGTEST];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMTRANSDUCERS)]
         public SpeechData[] SpeechR; //[MAUD_HEARINGTEST];
         public SpeechData SpeechB;
         public TestNoteData Notes;

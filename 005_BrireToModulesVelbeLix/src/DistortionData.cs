@@ -10,22 +10,22 @@ namespace BrireTo.Modules.VelbeLix
     [Serializable]
     public struct DistortionData
     {
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] FundamentalFreq; //[MAUD_HEARINGTEST][MA_25];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] FundamentalLevel; //[MAUD_HEARINGTEST][MA_25];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] Harmonic2; //[MAUD_HEARINGTEST][MA_25];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] Harmonic3; //[MAUD_HEARINGTEST][MA_25];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] Harmonic4; //[MAUD_HEARINGTEST][MA_25];
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] Harmonic5;//[MAUD_HEARINGTEST][MA_25];
         /// <summary>
         /// Kept as a stored value per tone alongside the individual harmonic levels.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 25, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMLOWFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] THDpercent;//[MAUD_HEARINGTEST][MA_25];
     }
 }

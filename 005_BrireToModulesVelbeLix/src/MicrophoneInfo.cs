@@ -28,7 +28,7 @@ namespace BrireTo.Modules.VelbeLix
         /// <summary>
         /// Holds 14 values, matching NUMHIFREQS.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14, ArraySubType = UnmanagedType.R4)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.NUMHIFREQS, ArraySubType = UnmanagedType.R4)]
         public float[] GridCorrection;
     }
 }

@@ -9,7 +9,7 @@ namespace BrireTo.Modules.VelbeLix
         /// <summary>
         /// One entry per test, 15, matching T_NUMTESTS.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 15, ArraySubType = UnmanagedType.Bool)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = AuditConstants.T_NUMTESTS, ArraySubType = UnmanagedType.Bool)]
         public bool[] IncludeTests;
     }
 }
