@@ -11,20 +11,19 @@ namespace BrireTo.SelmeVex.LDCommon.Legacy
         /// </summary>
         public static string TransferStateToString(string state)
         {
-            string name = state;
-            if (string.IsNullOrEmpty(name))
+            if (string.IsNullOrEmpty(state))
                 return string.Empty;
 
-            var text = new StringBuilder(name.Length + 8);
-            for (int i = 0; i < name.Length; i++)
+            var text = new StringBuilder(state.Length + 8);
+            for (int i = 0; i < state.Length; i++)
             {
-                char c = name[i];
+                char c = state[i];
                 if (c == '_')
                 {
                     text.Append(' ');
                     continue;
                 }
-                if (i > 0 && char.IsUpper(c) && char.IsLower(name[i - 1]))
+                if (i > 0 && char.IsUpper(c) && char.IsLower(state[i - 1]))
                     text.Append(' ');
                 text.Append(text.Length == 0 ? char.ToUpperInvariant(c) : char.ToLowerInvariant(c));
             }
