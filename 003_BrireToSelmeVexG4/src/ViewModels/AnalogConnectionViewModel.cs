@@ -264,16 +264,16 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         public void PopulatePortsList()
         {
             //Insert both the NON-  and TAPIEX tagged ports into our string list.
-            bool tapiRtsconfig = UseTAPI;
+            bool useTapi = UseTAPI;
             // Cleared first so repeated calls, such as after a TAPI toggle, do not duplicate
             // ports.
             ModemPorts.Clear();
             // The helper may change the TAPI flag through the ref argument, and the result is
             // pushed back into UseTAPI.
-            Utility.GetComPorts(ModemPorts, ref tapiRtsconfig);
+            Utility.GetComPorts(ModemPorts, ref useTapi);
             // Setting the same value is a no-op; a different value triggers a second repopulate
             // with the new flag.
-            UseTAPI = tapiRtsconfig;
+            UseTAPI = useTapi;
 
             if (ModemPorts.Count == 0)
             {

@@ -4,6 +4,7 @@ using BrireTo.SelmeVex.G4.Utilities;
 using BrireTo.SelmeVex.LDCommon.Core;
 using BrireTo.SelmeVex.LDCommon.Legacy;
 using BrireTo.SelmeVex.LDCommon.Utilities;
+using BrireTo.SelmeVex.LDTranslateManager;
 using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
@@ -138,10 +139,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         using (var stream = new BinaryWriter(outFileInfo.Open(FileMode.Create, FileAccess.ReadWrite, FileShare.Read))) {
           // The ldbin header is five 32-bit ints (magic, magic, version, count, size), 20 bytes in
           // all, followed directly by the raw download.
-          stream.Write((int)0x00004c44); // magic 'LD\0\0'
-          stream.Write((int)0x0042494E); // magic 'BIN\0'
-          stream.Write((int)0x00000001); // version
-          stream.Write((int)0x00000001); // count
+          stream.Write(TranslateManager.LdbinMagic1); // magic 'LD\0\0'
+          stream.Write(TranslateManager.LdbinMagic2); // magic 'BIN\0'
+          stream.Write(TranslateManager.LdbinVersion); // version
+          stream.Write(0x00000001); // count
           stream.Write((int)fileSize);   // file size
           model.StreamDownload(index, fileSize, stream.BaseStream, (MeterModel.DownloadState state, int downloaded, LDError error) => {
             // Progress is a fraction from 0 to 1 during streaming. Returning false from the

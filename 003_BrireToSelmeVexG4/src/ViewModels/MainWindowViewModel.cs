@@ -211,9 +211,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
       MeterViewModel model = MeterCollection[SelectedIndex] as MeterViewModel;
 
       if ( model != null && model.Is831C ) {
-        MeterModel is800DB = CreateLocalHostMeterModel( App.SetupManagerPort );
+        MeterModel g4DbMeter = CreateLocalHostMeterModel( App.SetupManagerPort );
 
-        SyncBetween( is800DB, model.meterModel, false, suppressEmptyReport )
+        SyncBetween( g4DbMeter, model.meterModel, false, suppressEmptyReport )
           .Then( ( SyncMetrics metrics ) => {
             if ( metrics.Status ) {
               // The cal-due report is offered only when the computer's database gained or changed
@@ -253,9 +253,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
             // The file name's hash code serves as the serial number that identifies the backup
             // "meter" during the sync.
             MeterModel backupMeterModel = CreateLocalHostMeterModel( port, fileName.GetHashCode( ).ToString( ) );
-            MeterModel is800DB = CreateLocalHostMeterModel( App.SetupManagerPort );
+            MeterModel g4DbMeter = CreateLocalHostMeterModel( App.SetupManagerPort );
 
-            SyncBetween( is800DB, backupMeterModel, true ).Then( ( ) => {
+            SyncBetween( g4DbMeter, backupMeterModel, true ).Then( ( ) => {
               if ( !backupMeterModel.GetJSON( "/sdk?func=closeDown&Speed=1", "Success", out json ) ) {
                 dbProc.Close( );
               }

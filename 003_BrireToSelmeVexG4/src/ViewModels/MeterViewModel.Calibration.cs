@@ -421,17 +421,17 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // The meter's system properties may not have arrived yet. The check is retried up
                 // to five times with a growing delay of 1 to 5 seconds; after that the connect
                 // prompt is marked as done.
-                if (meterModel?.jSystemProperties == null && _count < 5)
+                if (meterModel?.jSystemProperties == null && sysPropsRetryCount < 5)
                 {
-                    _count++;
+                    sysPropsRetryCount++;
                     Task.Run(async () =>
                     {
-                        await Task.Delay(_count * 1000);
+                        await Task.Delay(sysPropsRetryCount * 1000);
                         App.Messenger.NotifyColleagues("Get the time delta between PC and meter and prompt to adjust if necessary", "");
                     });
                     return;
                 }
-                if (_count >= 5)
+                if (sysPropsRetryCount >= 5)
                 {
                     NaggedOnConnect = true;
                 }
@@ -453,13 +453,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         DateTime pcTime = DateTime.Now;
 
                         // Convert meter local date/time to UTC.
-                        string meterWinZoneId = "";
+                        string meterIanaZoneId = "";
                         // Fallback values in case GetMeterZoneInfo does not set them.
                         int meterTzOffsetHrs = -6;
-                        int meterDst = 0;
-                        GetMeterZoneInfo(ref meterWinZoneId, ref meterTzOffsetHrs, ref meterDst);
+                        int meterTzOffsetMin = 0;
+                        GetMeterZoneInfo(ref meterIanaZoneId, ref meterTzOffsetHrs, ref meterTzOffsetMin);
                         LocalDateTime meterLDateTime = LocalDateTime.FromDateTime(dt);
-                        DateTimeZone meterDateTimeZone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(meterWinZoneId);
+                        DateTimeZone meterDateTimeZone = DateTimeZoneProviders.Tzdb.GetZoneOrNull(meterIanaZoneId);
                         // The meter reports local time; lenient mapping resolves times that are
                         // skipped or repeated at DST changes instead of throwing.
                         ZonedDateTime zdt = meterLDateTime.InZoneLeniently(meterDateTimeZone);

@@ -224,18 +224,18 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 {
                     // Retry window in seconds, chosen by connection type. Serial and analog get
                     // the longest window (120 s), USB 20 s, TCP/IP 32 s, and any other type 8 s.
-                    int i = 8;
+                    int retryWindowSeconds = 8;
                     switch (ConnectionType)
                     {
                         case ConnectionTypes.Serial:
                         case ConnectionTypes.Analog:
-                            i = 120; //trying to avoid "Failed, the communications port is busy" or else we don't know which comm port is associated to a particular meter
+                            retryWindowSeconds = 120; //trying to avoid "Failed, the communications port is busy" or else we don't know which comm port is associated to a particular meter
                             break;
                         case ConnectionTypes.USB:
-                            i = 20;
+                            retryWindowSeconds = 20;
                             break;
                         case ConnectionTypes.TCPIP:
-                            i = 32;
+                            retryWindowSeconds = 32;
                             break;
                     }
                     DateTime startTime = DateTime.Now;
@@ -243,7 +243,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     // failResponseCount is only counted down. Nothing reads it, so a wrong-model
                     // reply does not end the loop early.
                     int failResponseCount = 3;
-                    while ((DateTime.Now - startTime).TotalSeconds < i)
+                    while ((DateTime.Now - startTime).TotalSeconds < retryWindowSeconds)
                     {
                         try
                         {
@@ -704,8 +704,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             if (ConnectionTypes.TCPIP == this.ConnectionType)
             {
-                JObject byref = null;
-                this.meterModel.PostCommandToHLD("/sdk?func=Disconnect&Speed", "Success", out byref);
+                JObject response = null;
+                this.meterModel.PostCommandToHLD("/sdk?func=Disconnect&Speed", "Success", out response);
             }
             if (this.mHLDProcess != null)
             {
@@ -745,8 +745,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             }
             else if (ConnectionTypes.TCPIP == this.ConnectionType)
             {
-                long num1 = IpToInt(this.IpAddress);
-                connect = string.Format("IPSBC;{0};{1};{2};{3}", (object)num1, (object)this.Port, (object)8000, (object)this.Password);
+                long ipAsNumber = IpToInt(this.IpAddress);
+                connect = string.Format("IPSBC;{0};{1};{2};{3}", (object)ipAsNumber, (object)this.Port, (object)8000, (object)this.Password);
             }
             return connect;
         }

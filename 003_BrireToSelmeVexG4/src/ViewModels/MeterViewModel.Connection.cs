@@ -646,9 +646,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 			var endpoint = new IPEndPoint(IPAddress.Parse(IpAddress), Port);
 			version = "0";
 
-			using (var page = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+			using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
 			{
-				try { page.Connect(endpoint); }
+				try { socket.Connect(endpoint); }
 				catch { result = LDError.NET_ServerOffLine; }
 
 				if (result == LDError.LDERR_NoError)
@@ -661,7 +661,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 					intVersionCmd[2] = 0x00;
 					intVersionCmd[3] = 0x00;
 
-					if (page.Send(intVersionCmd, intVersionCmd.Length, 0) < intVersionCmd.Length)
+					if (socket.Send(intVersionCmd, intVersionCmd.Length, 0) < intVersionCmd.Length)
 					{
 						result = LDError.NET_Send;
 					}
@@ -672,7 +672,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 				{
 					try
 					{
-						using (var ns = new NetworkStream(page))
+						using (var ns = new NetworkStream(socket))
 						{
 							using (var br = new BinaryReader(ns))
 							{

@@ -193,17 +193,17 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // {"files":[{"name":"a.x","fs":2},{"name":"b.y","fs":3}]}.
                 if(Is831C)
                 {
-                    StringBuilder response = new StringBuilder();
-                    response.Append("{\"files\":[");
+                    StringBuilder requestBody = new StringBuilder();
+                    requestBody.Append("{\"files\":[");
                     foreach (var file in list)
                     {
-                        response.Append(string.Format("{{\"name\":\"{0}.{1}\",\"fs\":{2}}},", file.FileName, file.Extension, file.OnUSB ? 3 : 2));
+                        requestBody.Append(string.Format("{{\"name\":\"{0}.{1}\",\"fs\":{2}}},", file.FileName, file.Extension, file.OnUSB ? 3 : 2));
                     }
                     // Drops the trailing comma after the last entry. With nothing selected it
                     // removes the opening "[" instead.
-                    response.Remove(response.Length - 1, 1);
-                    response.Append("]}");
-                    this.meterModel.PostCommandToHLD("/sdk?func=filecmd&cmd=12", Encoding.UTF8.GetBytes(response.ToString()), "Success", out var array);
+                    requestBody.Remove(requestBody.Length - 1, 1);
+                    requestBody.Append("]}");
+                    this.meterModel.PostCommandToHLD("/sdk?func=filecmd&cmd=12", Encoding.UTF8.GetBytes(requestBody.ToString()), "Success", out var array);
                     SuspendStatus = false;
                     return Task.Factory.StartNew(() => new TaskUtility.MultiResult<DataFileInfo>());
                 }

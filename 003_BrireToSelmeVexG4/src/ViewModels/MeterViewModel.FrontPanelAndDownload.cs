@@ -319,7 +319,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         {
             #region Initialize variables
             List<string> filesDownloaded = new List<string>();
-            bool canDownloadFiles = false;
+            bool selectionHasMixedModes = false;
             // When the selection is empty, HVM meters fall back to HagScan and other meters fall
             // back to None. Otherwise the first selected file's mode is used.
             var downloadState = meterModel.MeterType == MeterType.MTE_HVM ? InstrumentMode.HagScan : InstrumentMode.None;
@@ -338,8 +338,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             {
                 #region Open Current File
                 // Selected files are marked as they are read. Each file's mode is compared with
-                // the first selected file's mode, and a mismatch stops the loop. Despite its name,
-                // canDownloadFiles is true when the selection mixes modes.
+                // the first selected file's mode, and a mismatch stops the loop.
                 foreach (var f in MeasDataFileList.Where(t => t.IsSelected))
                 {
                     f.MarkedForDownload = true;
@@ -353,7 +352,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     }
                     else if (f.Mode != downloadState)
                     {
-                        canDownloadFiles = true;
+                        selectionHasMixedModes = true;
                         break;
                     }
                 }
@@ -364,7 +363,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 #endregion
 
                 #region Download checked files
-                if (canDownloadFiles)
+                if (selectionHasMixedModes)
                 {
                     MsgBox.Show(BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_CANT_DL_FILES_DIFF_MODES, "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
                     success = false;
@@ -448,10 +447,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                                         downLoadFile = System.IO.File.OpenWrite(PathName);
 
-                                        downLoadFile.Write(BitConverter.GetBytes(19524), 0, 4);
+                                        downLoadFile.Write(BitConverter.GetBytes(TranslateManager.LdbinMagic1), 0, 4);
 
-                                        downLoadFile.Write(BitConverter.GetBytes(4344142), 0, 4);
-                                        downLoadFile.Write(BitConverter.GetBytes(1), 0, 4);
+                                        downLoadFile.Write(BitConverter.GetBytes(TranslateManager.LdbinMagic2), 0, 4);
+                                        downLoadFile.Write(BitConverter.GetBytes(TranslateManager.LdbinVersion), 0, 4);
                                         downLoadFile.Write(BitConverter.GetBytes(1), 0, 4);
 
                                         // The header keeps the size as a 32-bit int, so a file
@@ -575,8 +574,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                                             // offset. For example, if earlier files summed to
                                                             // 4000 bytes and the offset is 1500, the value is
                                                             // 5500.
-                                                            var downloadedInFile = (uint)(previousFilesDownloaded + offset);
-                                                            UpdateTotalFilesProgressBar(downloadedInFile, totalBytesToDownload);
+                                                            var totalBytesDownloaded = (uint)(previousFilesDownloaded + offset);
+                                                            UpdateTotalFilesProgressBar(totalBytesDownloaded, totalBytesToDownload);
                                                             // Each poll waits 3 seconds, so progress on a serial
                                                             // or analog link updates at most once every 3
                                                             // seconds.
@@ -585,7 +584,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                                             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
                                                                 new Action(() =>
                                                                 {
-                                                                    TransferCompleteStatusBar.Value = downloadedInFile;
+                                                                    TransferCompleteStatusBar.Value = totalBytesDownloaded;
 
                                                                     var transmitString = D4cUtilities.TransferStateToString(meterModel.ZModemState);
                                                                 }));
@@ -809,12 +808,12 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         // replaced with \raw\.
                         string fileDownloadPath = Path.GetDirectoryName(filesDownloaded[0]);
 
-                        //Bug #4063: Need proper directory for HVM X raw files
+                        // Need proper directory for HVM X raw files
                         string saveRawFilesPath;
                         char s = Path.DirectorySeparatorChar;
                         saveRawFilesPath = fileDownloadPath + s;
 
-                        //Bug #4063: Need proper directory for HVM X raw files
+                        // Need proper directory for HVM X raw files
                         saveRawFilesPath = saveRawFilesPath.Replace(@"LDbin", @"raw");
                         string rawFilesNotProcessed = string.Empty;
                         foreach (var fileName in filesDownloaded)
@@ -833,7 +832,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                         if (!string.IsNullOrEmpty(rawFilesNotProcessed))
                         {
-                            //Bug #4063: Need proper directory for HVM X raw files
+                            // Need proper directory for HVM X raw files
                             saveRawFilesPath = saveRawFilesPath.Replace("\\hvm\\", "\\raw\\");
                             string DisplayMsg = string.Format("{0}\r\n\r\n{1}\r\n\r\n{2}",
                                 BrireTo.SelmeVex.LDCommon.Properties.Resources.GIDS_RAW_FILES_SAVED_NOT_PROCESSED,

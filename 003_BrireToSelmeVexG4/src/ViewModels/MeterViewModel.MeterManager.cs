@@ -107,8 +107,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 if (ianaZoneId != null)
                 {
                     var altName = string.Empty;
-                    // Where WindowsToAltIanaMap has an entry, its name replaces the canonical one.
-                    ianaZoneId = WindowsToAltIanaMap.TryGetValue(ianaZoneId, out altName) ? altName : ianaZoneId;
+                    // Where IanaToAltIanaMap has an entry, its name replaces the canonical one.
+                    ianaZoneId = IanaToAltIanaMap.TryGetValue(ianaZoneId, out altName) ? altName : ianaZoneId;
                 }
             }
             return ianaZoneId;

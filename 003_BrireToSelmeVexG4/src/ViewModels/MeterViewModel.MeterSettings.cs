@@ -209,7 +209,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
         /// </summary>
         public StateButtons GetMeterState(uint runFlags)
         {
-            // MM-9 We need to account for multiple configurations
+            // We need to account for multiple configurations
             StateButtons newState = StateButtons.Stop;
 
             if (this.meterOperationState == StateButtons.Calibrating)
@@ -607,20 +607,20 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 "Success",
                 (jsonObj) => {
                     var certTxt = String.Empty;
-                    long int64;
+                    long rawValue;
                     var interval = 0;
                     var reminder = 0;
                     long xepoch = 0;
 
                     try
                     {
-                        int64 = (long)jsonObj["CertSettings"]["interval"];
+                        rawValue = (long)jsonObj["CertSettings"]["interval"];
                         // Values outside the int range become 0 instead of throwing.
-                        interval = int64 > Int32.MaxValue || int64 < Int32.MinValue ? 0 : (int)int64;
-                        int64 = (int)jsonObj["CertSettings"]["reminder"];
-                        reminder = int64 > Int32.MaxValue || int64 < Int32.MinValue ? 0 : (int)int64;
+                        interval = rawValue > Int32.MaxValue || rawValue < Int32.MinValue ? 0 : (int)rawValue;
+                        rawValue = (int)jsonObj["CertSettings"]["reminder"];
+                        reminder = rawValue > Int32.MaxValue || rawValue < Int32.MinValue ? 0 : (int)rawValue;
                         xepoch = (long)jsonObj["CertSettings"]["xtime"];
-                        DateTime dtEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+                        DateTime dtEpoch = LDCommon.Core.SlmConstants.Epoch;
                         DateTime dt = dtEpoch.AddSeconds(xepoch);
 
                         // An xtime of 0 means no certification date, so a fixed resource text is
@@ -675,13 +675,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                         cmd,
                         "Success",
                         (jsonObj2) => {
-                            int int32 = (int)jsonObj2["LockSettings"]["lockMode"];
+                            int lockModeValue = (int)jsonObj2["LockSettings"]["lockMode"];
                             int unlockCode = (int)jsonObj2["LockSettings"]["lockCode"];
                             bool calWhenLocked = (bool)jsonObj2["LockSettings"]["calWhenLocked"];
                             
                             // Stores the mode in the view model's own field as well as passing it
                             // on through done.
-                            lockMode = (LDCommon.Legacy.LockMode)int32;
+                            lockMode = (LDCommon.Legacy.LockMode)lockModeValue;
                             done(new LockModel(lockMode, unlockCode, calWhenLocked));
                         },
                         (err, msg) => {
@@ -779,21 +779,21 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             var meterTime = LDCommon.Core.SlmConstants.Epoch;
             UInt32 tv_sec = 0;
             UInt32 tv_usec = 0;
-            long  cake_t1 = 0;
-            long cake_t2 = 0;
+            long  startTicks = 0;
+            long endTicks = 0;
             var cmd = string.Format("/sdk?func=getMinStatus");
 
-            cake_t1 = Stopwatch.GetTimestamp();
+            startTicks = Stopwatch.GetTimestamp();
             meterModel.PostCommandToHLD(cmd, "Success", out pResponse);
-            cake_t2 = Stopwatch.GetTimestamp();
+            endTicks = Stopwatch.GetTimestamp();
             // Only positive durations go into the average, so CommandCount never increases for a
             // zero sample.
-            if ((cake_t2 - cake_t1) > 0)
+            if ((endTicks - startTicks) > 0)
             {
                 lock (_timeLock)
                 {
                     CommandCount++;
-                    CommandSum += (UInt64)(cake_t2 - cake_t1);
+                    CommandSum += (UInt64)(endTicks - startTicks);
                     CommandAverage = CommandSum / CommandCount;
                 }
             }
@@ -831,8 +831,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             bool dtResult = false;
             UInt32 sec = 0;
             UInt32 usec = 0;
-            long cake_t1 = 0;
-            long cake_t2 = 0;
+            long startTicks = 0;
+            long endTicks = 0;
             TimeSpan ts = DateTime.Now - LDCommon.Core.SlmConstants.Epoch;
 
             var cmd = "/sdk?func=setProperty";
@@ -853,9 +853,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 else
                 {
                     string pTimezone = "";
-                    int pDstStart = -6;
-                    int pDstEnd = 0;
-                    GetMeterZoneInfo(ref pTimezone, ref pDstStart, ref pDstEnd);
+                    int tzOffsetHrs = -6;
+                    int tzOffsetMin = 0;
+                    GetMeterZoneInfo(ref pTimezone, ref tzOffsetHrs, ref tzOffsetMin);
 
                     // Converts the PC's local time into the meter's time zone, so the meter
                     // receives its own local wall-clock time in seconds.
@@ -876,18 +876,18 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 cmd += String.Format("&tagid={0}&type={1}&index={2}&value={3},{4}", 0x44543032, 8, 0, sec, usec);
             }
 
-            cake_t1 = Stopwatch.GetTimestamp();
+            startTicks = Stopwatch.GetTimestamp();
             dtResult = meterModel.PostCommandToHLD(cmd, "Success", out pResponse);
-            cake_t2 = Stopwatch.GetTimestamp();
+            endTicks = Stopwatch.GetTimestamp();
             // Samples collected before the clock was set would skew the average, so they are
             // discarded whether or not the write succeeded.
             ResetDelta();
-            if ((cake_t2 - cake_t1) > 0)
+            if ((endTicks - startTicks) > 0)
             {
                 lock (_timeLock)
                 {
                     CommandCount++;
-                    CommandSum += (UInt64)(cake_t2 - cake_t1);
+                    CommandSum += (UInt64)(endTicks - startTicks);
                     CommandAverage = CommandSum / CommandCount;
                 }
             }

@@ -53,10 +53,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             uint statusFlags = 0;
             uint freeMemory = 0;
             uint totalMemory = 0;
-            int meterInstrumentMode = 0;
+            int parsedInt = 0;
             int uiMeterState = 0;
             uint uiRunFlags = 0;
-            float fBatVolt = 0;
+            float parsedFloat = 0;
             string sModel = "";
 
             JObject jsStatus = (JObject)jsonObject["Status"];
@@ -114,9 +114,9 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                     }
 
                     string meterZone = "";
-                    int meterOffset = -6;
-                    int meterDSTOffset = 0;
-                    GetMeterZoneInfo(ref meterZone, ref meterOffset, ref meterDSTOffset);
+                    int meterTzOffsetHrs = -6;
+                    int meterTzOffsetMin = 0;
+                    GetMeterZoneInfo(ref meterZone, ref meterTzOffsetHrs, ref meterTzOffsetMin);
 
                     uint tv_sec = 0;
                     uint tv_usec = 0;
@@ -229,10 +229,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                 // nMode is read again here even when it was judged bogus above, so the mode row
                 // still follows whatever integer the meter sent.
-                isValidSlmStatus = int.TryParse(jsStatus["nMode"].ToString(), out meterInstrumentMode);
+                isValidSlmStatus = int.TryParse(jsStatus["nMode"].ToString(), out parsedInt);
                 if(isValidSlmStatus)
                 {
-                    int legacyInstrumentMode = meterInstrumentMode;
+                    int legacyInstrumentMode = parsedInt;
                     MeterInstrumentMode = (InstrumentMode)legacyInstrumentMode;
                     IsAudCalMode = InstrumentMode.AudCal == MeterInstrumentMode;
                     IsCalibrateTabVisible = true;
@@ -456,7 +456,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 // progress is dropped, not queued. The gate is reopened only after
                                 // the handling below completes.
                                 bool pollIt = true;
-                                lock(mutext)
+                                lock(notifLock)
                                 {
                                     if (handleNotif == false)
                                         pollIt = false;
@@ -484,7 +484,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                       MsgBox.Show(Resources.GIDS_FILE_OPERATION_ERROR, "", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
                                       meterModel.PostCommandToHLD($"/sdk?func=acknotif&id={(uint)notifID}&code={notifFlags}", "Success", out response);
                                    }
-                                   lock(mutext)
+                                   lock(notifLock)
                                    {
                                        handleNotif = true;
                                    }
@@ -708,10 +708,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             }
                         }
 
-                        isValidSlmStatus = float.TryParse(jsStatus["fBatVolt"].ToString(), out fBatVolt);
+                        isValidSlmStatus = float.TryParse(jsStatus["fBatVolt"].ToString(), out parsedFloat);
                         if(isValidSlmStatus)
                         {
-                            float batteryVoltage = fBatVolt;
+                            float batteryVoltage = parsedFloat;
                             statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.BAT_VOLTAGE select X).FirstOrDefault();
                             if(IsHVM)
                             {
@@ -768,10 +768,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             }
                         }
 
-                        isValidSlmStatus = float.TryParse(jsStatus["fExtVolt"].ToString(), out fBatVolt);
+                        isValidSlmStatus = float.TryParse(jsStatus["fExtVolt"].ToString(), out parsedFloat);
                         if(isValidSlmStatus)
                         {
-                            float externalVoltage = fBatVolt;
+                            float externalVoltage = parsedFloat;
                             if(IsHVM)
                             {
                                 statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.EXT_VOLTAGE select X).FirstOrDefault();
@@ -814,10 +814,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                     statusItem.Value = $"{0:N1} V";
                                     statusItem.ShowInMaxNormalView = false;
                                 }
-                                isValidSlmStatus = int.TryParse(jsStatus["LockMode"].ToString(), out meterInstrumentMode);
+                                isValidSlmStatus = int.TryParse(jsStatus["LockMode"].ToString(), out parsedInt);
                                 if(isValidSlmStatus)
                                 {
-                                    int localLockModeValue = meterInstrumentMode;
+                                    int localLockModeValue = parsedInt;
                                     statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.LOCKMODE select X).FirstOrDefault();
                                     statusItem.ShowInMaxNormalView = true;
                                     // Lock modes outside 0 to 3 leave the row text and lockMode
@@ -877,10 +877,10 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             {
                                 string qTempStr = "° C";
                                 string notAvail = "-----";
-                                isValidSlmStatus = int.TryParse(status["Units"].ToString(), out meterInstrumentMode);
+                                isValidSlmStatus = int.TryParse(status["Units"].ToString(), out parsedInt);
                                 // Units 1 switches the temperature and dew point suffix to
                                 // Fahrenheit.
-                                if(isValidSlmStatus && meterInstrumentMode == 1)
+                                if(isValidSlmStatus && parsedInt == 1)
                                 {
                                     qTempStr = "° F";
                                 }
@@ -895,38 +895,38 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 // Only enabled for a newer PRM2103 Integral Preamplifier
                                 if(preamp == "PRM2103")
                                 {
-                                    isValidSlmStatus = float.TryParse(status["Version"].ToString(), out fBatVolt);
+                                    isValidSlmStatus = float.TryParse(status["Version"].ToString(), out parsedFloat);
                                     if(isValidSlmStatus)
                                     {
                                         statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.PREAMP_FWVERSION select X).FirstOrDefault();
-                                        statusItem.Value = fBatVolt > 0 ? String.Format("{0:N2}", fBatVolt) : notAvail;
+                                        statusItem.Value = parsedFloat > 0 ? String.Format("{0:N2}", parsedFloat) : notAvail;
                                         statusItem.ShowInMaxNormalView = true;
                                     }
                                     statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.PREAMP_HEATER select X).FirstOrDefault();
-                                    // fBatVolt still holds the parsed version here. If the version
+                                    // parsedFloat still holds the parsed version here. If the version
                                     // failed to parse or was not positive, the heater shows as
                                     // unavailable.
-                                    statusItem.Value = fBatVolt > 0 ? status["Heater"].ToString() : notAvail;
+                                    statusItem.Value = parsedFloat > 0 ? status["Heater"].ToString() : notAvail;
                                     statusItem.ShowInMaxNormalView = true;
                                 }
                                 statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.PREAMP_TEMPERATURE select X).FirstOrDefault();
-                                fBatVolt = SlmConstants.InvalidVal;
-                                isValidSlmStatus = float.TryParse(status["Temp"].ToString(), out fBatVolt);
+                                parsedFloat = SlmConstants.InvalidVal;
+                                isValidSlmStatus = float.TryParse(status["Temp"].ToString(), out parsedFloat);
                                 // Readings at or just above the invalid sentinel (within 0.05) are
                                 // shown as unavailable. The raw status text is displayed, not the
                                 // parsed number.
-                                statusItem.Value = (isValidSlmStatus && fBatVolt > SlmConstants.InvalidVal + 0.05) ? $"{status["Temp"].ToString()}{qTempStr}" : notAvail;
+                                statusItem.Value = (isValidSlmStatus && parsedFloat > SlmConstants.InvalidVal + 0.05) ? $"{status["Temp"].ToString()}{qTempStr}" : notAvail;
                                 statusItem.ShowInMaxNormalView = true;
                                 statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.PREAMP_RELHUMIDITY select X).FirstOrDefault();
                                 string tempStr = status["RH"].ToString().Replace("%", "").TrimEnd();
-                                fBatVolt = SlmConstants.InvalidVal;
-                                isValidSlmStatus = float.TryParse(tempStr, out fBatVolt);
-                                statusItem.Value = (isValidSlmStatus && fBatVolt > SlmConstants.InvalidVal + 0.05) ? $"{status["RH"]}" : notAvail;
+                                parsedFloat = SlmConstants.InvalidVal;
+                                isValidSlmStatus = float.TryParse(tempStr, out parsedFloat);
+                                statusItem.Value = (isValidSlmStatus && parsedFloat > SlmConstants.InvalidVal + 0.05) ? $"{status["RH"]}" : notAvail;
                                 statusItem.ShowInMaxNormalView = true;
                                 statusItem = (from X in itemList where X.ItemID == SlmStatusItem.ID.PREAMP_DEWPOINT select X).FirstOrDefault();
-                                fBatVolt = SlmConstants.InvalidVal;
-                                isValidSlmStatus = float.TryParse(status["DewPoint"].ToString(), out fBatVolt);
-                                statusItem.Value = (isValidSlmStatus && fBatVolt > SlmConstants.InvalidVal + 0.05) ? $"{status["DewPoint"].ToString()}{qTempStr}" : notAvail;
+                                parsedFloat = SlmConstants.InvalidVal;
+                                isValidSlmStatus = float.TryParse(status["DewPoint"].ToString(), out parsedFloat);
+                                statusItem.Value = (isValidSlmStatus && parsedFloat > SlmConstants.InvalidVal + 0.05) ? $"{status["DewPoint"].ToString()}{qTempStr}" : notAvail;
                                 statusItem.ShowInMaxNormalView = true;
                             }
                         }

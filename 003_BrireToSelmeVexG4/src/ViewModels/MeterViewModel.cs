@@ -127,11 +127,11 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
             }
         }
         public InstrumentMode MeterInstrumentMode { get; set; }
-        public object mutext = new object();
+        public object notifLock = new object();
         private bool handleNotif = true;
         private object _timeLock = new object();
         private ManualResetEvent manualResetEvent = new ManualResetEvent(false);
-        private int _count;
+        private int sysPropsRetryCount;
 
 #region AudCal
 
@@ -342,7 +342,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         private string _selectedWinZoneId = TimeZoneInfo.Local.Id;
 
         public string MeterWinZoneId { get; set; } = TimeZoneInfo.Local.Id;
-        private IDictionary<string, string> _windowsToAltIanaMap = new Dictionary<string, string>() {
+        private IDictionary<string, string> _ianaToAltIanaMap = new Dictionary<string, string>() {
                 { "America/New_York", "US/Eastern" },
                 { "America/Chicago", "US/Central" },
                 { "America/Denver", "US/Mountain" },
@@ -413,13 +413,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels {
         /// Gets or sets the windows to alt iana map.
         /// </summary>
         /// <value>The windows to alt iana map.</value>
-        public IDictionary<string, string> WindowsToAltIanaMap
+        public IDictionary<string, string> IanaToAltIanaMap
         {
-            get { return this._windowsToAltIanaMap; }
+            get { return this._ianaToAltIanaMap; }
             set
             {
-                if (this._windowsToAltIanaMap != value) {
-                    this._windowsToAltIanaMap = value;
+                if (this._ianaToAltIanaMap != value) {
+                    this._ianaToAltIanaMap = value;
                 }
             }
         }

@@ -183,7 +183,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 //GUIDELINE: Hide 'Calibrate' tab in old meters
                 this.viewModel.IsCalibrateTabVisible = false;
 
-                //HAL-1411: Makes HVM200s load in a zoomed-in state
+                // Makes HVM200s load in a zoomed-in state
                 this.btnZoomIn.Visibility = Visibility.Hidden;
                 // zoomed is set to false first so that ZoomInClick takes the zoom-in branch. It is
                 // then set back to true to match the zoomed-in state it produced.
@@ -2444,7 +2444,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     this.myScreengrabberWebView.ExecuteScriptAsync(js);
                 }
 
-                // Per HAL-1513
+                // An HVM200 with firmware 1.3 or later is left as it is.
                 else if (this.viewModel.meterModel.IsHVM200() && this.viewModel.MeterFirmwareVersion.CompareTo("1.3") >= 0)
                 {
                     // Do nothing
