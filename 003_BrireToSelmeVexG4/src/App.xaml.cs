@@ -317,11 +317,11 @@ namespace BrireTo.SelmeVex.G4
                     }
                     else if (posXm >= 0 && posIF >= 0)
                     {
-                        string jsonNTxml = (args[posXm + 1]?.ToLower() ?? "xml");
+                        string fmt = (args[posXm + 1]?.ToLower() ?? "xml");
                         // Any format other than xml or json falls back to xml. For example, "-el
                         // -if ..." takes "-if" as the format and exports xml.
-                        jsonNTxml = (jsonNTxml != "xml" && jsonNTxml != "json") ? "xml" : jsonNTxml;
-                        ExportXmlParms.Add(new Tuple<string, string>((args[posXm]), jsonNTxml));
+                        fmt = (fmt != "xml" && fmt != "json") ? "xml" : fmt;
+                        ExportXmlParms.Add(new Tuple<string, string>((args[posXm]), fmt));
                         ExportXmlParms.Add(new Tuple<string, string>((args[posIF]), (args[posIF + 1])));
                         Tuple<string, string> tDF = posDF >= 0 ? new Tuple<string, string>((args[posDF]), (args[posDF + 1])) : new Tuple<string, string>(string.Empty, string.Empty);
                         ExportXmlParms.Add(tDF);
@@ -717,36 +717,36 @@ namespace BrireTo.SelmeVex.G4
         {
             try
             {
-                string path1, path2;
+                string oldPath, newPath;
 
-                path1 = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\PCB Lornetro\\SlmUtility-G4\\";
-                path2 = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\PCB Lornetro\\G4\\";
-                CreateNewFolders(path1, path2);
+                oldPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\PCB Lornetro\\SlmUtility-G4\\";
+                newPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\PCB Lornetro\\G4\\";
+                CreateNewFolders(oldPath, newPath);
 
-                path1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\SlmUtility-G4\\mnt";
-                path2 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\G4\\mnt";
-                CreateNewFolders(path1, path2);
+                oldPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\SlmUtility-G4\\mnt";
+                newPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\G4\\mnt";
+                CreateNewFolders(oldPath, newPath);
 
-                path1 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\SlmUtility-G4\\Logs";
-                path2 = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\G4\\Logs";
-                CreateNewFolders(path1, path2);
+                oldPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\SlmUtility-G4\\Logs";
+                newPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\PCB Lornetro\\G4\\Logs";
+                CreateNewFolders(oldPath, newPath);
 
-                path1 = RegistryAccess.Get<string>("Options", "DownloadFileSaveFolder", App.DefLdbinFilePath).ToString();
+                oldPath = RegistryAccess.Get<string>("Options", "DownloadFileSaveFolder", App.DefLdbinFilePath).ToString();
                 // A stored folder setting is rewritten only when it still points under
                 // SlmUtility-G4; the registry is updated before the folder is moved.
-                if (path1.Contains("SlmUtility-G4"))
+                if (oldPath.Contains("SlmUtility-G4"))
                 {
-                    path2 = path1.Replace("SlmUtility-G4", "G4");
-                    RegistryAccess.Set<string>("Options", "DownloadFileSaveFolder", path2);
-                    CreateNewFolders(path1, path2);
+                    newPath = oldPath.Replace("SlmUtility-G4", "G4");
+                    RegistryAccess.Set<string>("Options", "DownloadFileSaveFolder", newPath);
+                    CreateNewFolders(oldPath, newPath);
                 }
 
-                path1 = RegistryAccess.Get<string>("Options", "XlsxFileSaveFolder", App.DefXlsFilePath).ToString();
-                if (path1.Contains("SlmUtility-G4"))
+                oldPath = RegistryAccess.Get<string>("Options", "XlsxFileSaveFolder", App.DefXlsFilePath).ToString();
+                if (oldPath.Contains("SlmUtility-G4"))
                 {
-                    path2 = path1.Replace("SlmUtility-G4", "G4");
-                    RegistryAccess.Set<string>("Options", "XlsxFileSaveFolder", path2);
-                    CreateNewFolders(path1, path2);
+                    newPath = oldPath.Replace("SlmUtility-G4", "G4");
+                    RegistryAccess.Set<string>("Options", "XlsxFileSaveFolder", newPath);
+                    CreateNewFolders(oldPath, newPath);
                 }
 
             }
@@ -850,7 +850,7 @@ namespace BrireTo.SelmeVex.G4
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler((s, e) =>
             {
                 // Nested AggregateExceptions are flattened so every inner exception is logged.
-                if (e.ExceptionObject as AggregateException is AggregateException exceptions)
+                if (e.ExceptionObject is AggregateException exceptions)
                 {
                     exceptions = exceptions.Flatten();
 

@@ -270,35 +270,35 @@ namespace BrireTo.SelmeVex.G4.Core
                                 httpRequest.Headers.Add("Cookie", _meter.SessionCookie);
                             }
 
-                            using (var response2 = httpRequest.GetResponse())
+                            using (var audioResponse = httpRequest.GetResponse())
                             {
                                 _meter.StreamingAudio = true;
                                 if (_browser != null && !_browser.IsDisposed && _playing)
                                 {
-                                    ConsoleHelper.WriteLine($"Received {response2.ContentLength} from the server");
-                                    if (response2.ContentLength > 0)
+                                    ConsoleHelper.WriteLine($"Received {audioResponse.ContentLength} from the server");
+                                    if (audioResponse.ContentLength > 0)
                                     {
-                                        using (var strm = response2.GetResponseStream())
+                                        using (var strm = audioResponse.GetResponseStream())
                                         {
-                                            if (audioBuffer.Length < response2.ContentLength)
+                                            if (audioBuffer.Length < audioResponse.ContentLength)
                                             {
                                                 // Grows the buffer to fit the reply and never
                                                 // shrinks it, so it stays at the largest chunk seen.
-                                                audioBuffer = new byte[response2.ContentLength];
+                                                audioBuffer = new byte[audioResponse.ContentLength];
                                             }
                                             
                                             // Allows up to five empty reads, 10 ms apart, before
                                             // giving up on a short body. totalRead may then be
                                             // less than ContentLength.
-                                            int fiveTimes = 5;
+                                            int emptyReadsLeft = 5;
                                             int read = 0;
                                             int totalRead = 0;
-                                            while (totalRead < response2.ContentLength && fiveTimes > 0)
+                                            while (totalRead < audioResponse.ContentLength && emptyReadsLeft > 0)
                                             {
                                                 read = strm.Read(audioBuffer, totalRead, audioBuffer.Length - totalRead);
                                                 if (read <= 0)
                                                 {
-                                                    fiveTimes--; 
+                                                    emptyReadsLeft--; 
                                                     Thread.Sleep(10);
                                                 }
                                                 else
@@ -328,7 +328,7 @@ namespace BrireTo.SelmeVex.G4.Core
                                                             // Leaves 44 bytes at the start of the file for the
                                                             // WAV header, which CloseFileIfNeeded writes once
                                                             // the data length is known.
-                                                            _fs.Seek(44, SeekOrigin.Begin);
+                                                            _fs.Seek(WaveAudio.HeaderSize, SeekOrigin.Begin);
                                                         }
                                                     }
                                                 }
@@ -456,7 +456,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     // Data length is the file position minus the 44-byte header. For example, a
                     // position of 16044 gives 16000 bytes. The cast to int limits the file to 2
                     // GB.
-                    int count = (int)_fs.Position - 44;
+                    int count = (int)_fs.Position - WaveAudio.HeaderSize;
                     _fs.Seek(0, SeekOrigin.Begin);
 
                     WaveAudio.WriteHeader(new BinaryWriter(_fs), _audioStream.SampleRate, _audioStream.Channels, 16, count);

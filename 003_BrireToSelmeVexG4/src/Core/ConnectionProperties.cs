@@ -293,15 +293,15 @@ namespace BrireTo.SelmeVex.G4.Core
         /// <summary>
         /// Indexer that validates the data
         /// </summary>
-        /// <param name="value">Value</param>
+        /// <param name="columnName">Name of the property to validate</param>
         /// <returns>The error or null</returns>
-        public string this[string value]
+        public string this[string columnName]
         {
             get
             {
                 string _message = null;
 
-                if (value == "Connection")
+                if (columnName == "Connection")
                 {
                     // primary property required
                     if (string.IsNullOrEmpty(ConnectionString) || ConnectionString.Length < 3)
@@ -310,7 +310,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     }
                 }
 
-                if (value == "IpAddress")
+                if (columnName == "IpAddress")
                 {
                     // primary property required
                     if (string.IsNullOrEmpty(IpAddress) || IpAddress.Length < 8)
@@ -319,7 +319,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     }
                 }
 
-                if (value == "IpPort")
+                if (columnName == "IpPort")
                 {
                     // primary property required
                     if (Port < 75 || Port > 65535)
@@ -328,7 +328,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     }
                 }
 
-                if (value == "MeterName")
+                if (columnName == "MeterName")
                 {
                     // primary property required
                     if (string.IsNullOrEmpty(MeterName) || MeterName.Length < 1)
@@ -337,7 +337,7 @@ namespace BrireTo.SelmeVex.G4.Core
                     }
                 }
 
-                if (value == "Password")
+                if (columnName == "Password")
                 {
                     // primary property required
                     if (string.IsNullOrEmpty(Password) || Password.Length < 1)

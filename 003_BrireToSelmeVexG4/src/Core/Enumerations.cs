@@ -65,10 +65,10 @@ namespace BrireTo.SelmeVex.G4.Core {
         /// <summary>
         /// Explicit numbers, starting at 1 so 0 matches no type.
         /// </summary>
-        MeasurementProperties = (int)0x01,
-        EventTriggers = (int)0x02,
-        Data = (int)0x03,
-        Firmware = (int)0x04,
+        MeasurementProperties = 0x01,
+        EventTriggers = 0x02,
+        Data = 0x03,
+        Firmware = 0x04,
     };
 
     public enum StatusType

@@ -144,20 +144,20 @@ namespace BrireTo.SelmeVex.G4.Core
         /// <summary>
         /// Returns null when the value is valid, and for any key not listed here.
         /// </summary>
-        public string this[string value]
+        public string this[string columnName]
         {
             get
             {
                 string message = null;
 
-                if (value == "Connection")
+                if (columnName == "Connection")
                 {
                     // Fewer than 3 characters are rejected.
                     if (string.IsNullOrEmpty(ConnectionString) || ConnectionString.Length < 3)
                         message = "Please enter a valid IP Address and Port";
                 }
 
-                if (value == "IpAddress")
+                if (columnName == "IpAddress")
                 {
                     if (string.IsNullOrEmpty(IpAddress) || IpAddress.Length < 8)
                         message = "Please enter an IpAddress";
@@ -165,20 +165,20 @@ namespace BrireTo.SelmeVex.G4.Core
 
                 // Checked under the key "IpPort", not "Port". The accepted range is 75 to 65535
                 // inclusive.
-                if (value == "IpPort")
+                if (columnName == "IpPort")
                 {
                     if (Port < 75 || Port > 65535)
                         message = "Please enter a valid Port";
                 }
 
 
-                if (value == "MeterName")
+                if (columnName == "MeterName")
                 {
                     if (string.IsNullOrEmpty(MeterName) || MeterName.Length < 1)
                         message = "Please enter a meter Name";
                 }
 
-                if (value == "Password")
+                if (columnName == "Password")
                 {
                     if (string.IsNullOrEmpty(Password) || Password.Length < 1)
                         message = "Please enter a Password";

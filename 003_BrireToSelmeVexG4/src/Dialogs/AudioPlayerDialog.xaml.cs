@@ -139,12 +139,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             var outWav = new Byte[length];
 
             MemoryStream s = new MemoryStream(inWav, 0, length, true, true);
-            s.Read(outWav, 0, 44);
+            s.Read(outWav, 0, WaveAudio.HeaderSize);
             s.Seek(0, SeekOrigin.Begin);
 
             var wavStream256 = new LDWaveStream(s, true);
 
-            int iPos = 44;
+            int iPos = WaveAudio.HeaderSize;
             // Stops on either the stream end or the buffer end, so a short read leaves the
             // remaining bytes zero.
             while (wavStream256.Length > wavStream256.Position && iPos < inWav.Length)

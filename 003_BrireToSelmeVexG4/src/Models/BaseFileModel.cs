@@ -88,9 +88,8 @@ namespace BrireTo.SelmeVex.G4.Models
                                         dataViewSpreadSheet.ActiveWorkbook = tmpWorkbook;
                                     }
                                 }
-                                catch (Exception ex)
+                                catch (Exception)
                                 {
-                                    string msg = ex.Message;
                                 }
                             }));
 

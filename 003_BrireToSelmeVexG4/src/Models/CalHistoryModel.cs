@@ -295,7 +295,7 @@ namespace BrireTo.SelmeVex.G4.Models
             string curPreamp = string.Empty;
             // InvalidVal marks that no compensation has been seen yet. Real offsets must be
             // greater than it.
-            float lastCompLevel = SlmConstants.InvalidVal;
+            float lastCompOffset = SlmConstants.InvalidVal;
             float offset = 0f;
             float calLevel = 0f;
 
@@ -308,7 +308,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 if (h.ModelSerialKey != curModel)
                 {
                     curModel = h.ModelSerialKey;
-                    // Clearing the preamp makes the check below reset lastCompLevel, even when the
+                    // Clearing the preamp makes the check below reset lastCompOffset, even when the
                     // new meter uses the same preamp name.
                     curPreamp = string.Empty;
                 }
@@ -316,7 +316,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 if (h.PreampName != curPreamp)
                 {
                     curPreamp = h.PreampName;
-                    lastCompLevel = SlmConstants.InvalidVal;
+                    lastCompOffset = SlmConstants.InvalidVal;
                 }
 
                 offset = h.CalibrationOffset;
@@ -324,15 +324,15 @@ namespace BrireTo.SelmeVex.G4.Models
 
                 if (CalibrationType.Compensation == h.CalibrationType)
                 {
-                    if (lastCompLevel > SlmConstants.InvalidVal)
+                    if (lastCompOffset > SlmConstants.InvalidVal)
                     {
-                        h.Deviation = offset - lastCompLevel;
+                        h.Deviation = offset - lastCompOffset;
                     }
                     else
                     {
                         h.Deviation = 0f;
                     }
-                    lastCompLevel = offset;
+                    lastCompOffset = offset;
                 }
                 else
                 {

@@ -39,26 +39,25 @@ namespace BrireTo.SelmeVex.G4.Models
             // message is shown.
             try
             {
-                var defCertExpStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CertExpired.bmp"));
+                var imageStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CertExpired.bmp"));
                 // The arguments are x, y, width and height in pixels of the screen image. The
                 // reference bitmap must have exactly this size to match.
-                Specs.Add(new CropSpec(ImageCrop.ID.CertExpired, 20, 87, 128, 22, new System.Drawing.Bitmap(defCertExpStream.Stream)));
+                Specs.Add(new CropSpec(ImageCrop.ID.CertExpired, 20, 87, 128, 22, new System.Drawing.Bitmap(imageStream.Stream)));
 
-                defCertExpStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CalFailed.bmp"));
-                Specs.Add(new CropSpec(ImageCrop.ID.CalFailed, 0, 120, 60, 24, new System.Drawing.Bitmap(defCertExpStream.Stream)));
+                imageStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CalFailed.bmp"));
+                Specs.Add(new CropSpec(ImageCrop.ID.CalFailed, 0, 120, 60, 24, new System.Drawing.Bitmap(imageStream.Stream)));
 
-                defCertExpStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CalSaveResults.bmp"));
-                Specs.Add(new CropSpec(ImageCrop.ID.SaveResults, 0, 120, 25, 30, new System.Drawing.Bitmap(defCertExpStream.Stream)));
+                imageStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CalSaveResults.bmp"));
+                Specs.Add(new CropSpec(ImageCrop.ID.SaveResults, 0, 120, 25, 30, new System.Drawing.Bitmap(imageStream.Stream)));
 
-                defCertExpStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CalibrateTab.bmp"));
-                Specs.Add(new CropSpec(ImageCrop.ID.CalibrateTab, 0, 32, 2, 70, new System.Drawing.Bitmap(defCertExpStream.Stream)));
+                imageStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/CalibrateTab.bmp"));
+                Specs.Add(new CropSpec(ImageCrop.ID.CalibrateTab, 0, 32, 2, 70, new System.Drawing.Bitmap(imageStream.Stream)));
 
-                defCertExpStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/StopRequired.bmp"));
-                Specs.Add(new CropSpec(ImageCrop.ID.StopRequired, 25, 85, 120, 25, new System.Drawing.Bitmap(defCertExpStream.Stream)));
+                imageStream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/G4;component/Images/StopRequired.bmp"));
+                Specs.Add(new CropSpec(ImageCrop.ID.StopRequired, 25, 85, 120, 25, new System.Drawing.Bitmap(imageStream.Stream)));
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string msg = ex.Message;
                 MsgBox.Show(Resources.GIDS_IMAGE_FILES_MISSING);
             }
         }

@@ -252,9 +252,8 @@ namespace BrireTo.SelmeVex.G4.Models
                             {
                                 response = request.EndGetResponse(state);
                             }
-                            catch (WebException e)
+                            catch (WebException)
                             {
-                                string info = e.Message;
                                 request.Abort();
                                 failed = true;
                             }
@@ -315,15 +314,15 @@ namespace BrireTo.SelmeVex.G4.Models
                                 if (MeterIsStreamingAudio)
                                     Thread.Sleep(250);
 
-                                int bytesWritten = inData.Read(responseData, 0, bytesToDownload);
-                                if (bytesWritten == 0)
+                                int bytesRead = inData.Read(responseData, 0, bytesToDownload);
+                                if (bytesRead == 0)
                                     // The stream ended before the whole file arrived... restart from the last good block
                                     throw new IOException("Stream ended before the full file was received.");
                                 else
                                 {
-                                    outStream.Write(responseData, 0, bytesWritten);
+                                    outStream.Write(responseData, 0, bytesRead);
                                     retryCnt = TIMEOUT_CNT;
-                                    bytesDownloaded += bytesWritten;
+                                    bytesDownloaded += bytesRead;
                                 }
 
                                 if (progressResult == null || progressResult.IsCompleted)
@@ -382,9 +381,9 @@ namespace BrireTo.SelmeVex.G4.Models
             JObject jsonObject = null;
             downloadSessionId = -1;
 
-            string osUrl = $"/sdk?func=prepDownload&index={fileIndex}&offset={offset}";
+            string prepareUrl = $"/sdk?func=prepDownload&index={fileIndex}&offset={offset}";
             string pollUrl = $"/sdk?func=pollDownload&id=1";
-            bool success = PostCommandToHLD(IpAddress, DownloadPort, osUrl, "Success", out jsonObject);
+            bool success = PostCommandToHLD(IpAddress, DownloadPort, prepareUrl, "Success", out jsonObject);
             while (!success && cnt > 0)
             {
                 success = PostCommandToHLD(IpAddress, DownloadPort, pollUrl, "Success", out jsonObject);
@@ -462,10 +461,10 @@ namespace BrireTo.SelmeVex.G4.Models
 
                 if (SlmCore.Succeeded(error))
                 {
-                    var x = result["Progress"];
-                    bytesDownloaded = (int)(x["downloaded"] ?? 0);
-                    finished = (bool)(x["finished"] ?? false);  //Well, this may not matter, since the overall fileSize will need to be updated to read the new fileSize after append completed.
-                    ZModemState = (string)x["state"];
+                    var progress = result["Progress"];
+                    bytesDownloaded = (int)(progress["downloaded"] ?? 0);
+                    finished = (bool)(progress["finished"] ?? false);  //Well, this may not matter, since the overall fileSize will need to be updated to read the new fileSize after append completed.
+                    ZModemState = (string)progress["state"];
                 }
             }
             catch (LDException e)
@@ -527,8 +526,8 @@ namespace BrireTo.SelmeVex.G4.Models
         /// <param name="downloadSessionId">Download session id</param>
         public void EndDownload(int downloadSessionId)
         {
-            string osUrl = $"/sdk?func=endDownload&downloadSessionId={downloadSessionId}";
-            GetJSONAsync(osUrl, "Success", (json) =>
+            string endUrl = $"/sdk?func=endDownload&downloadSessionId={downloadSessionId}";
+            GetJSONAsync(endUrl, "Success", (json) =>
             {
 
             }, (err, mess) =>
@@ -800,7 +799,6 @@ namespace BrireTo.SelmeVex.G4.Models
             }
             catch (Exception e)
             {
-                string info = e.Message;
                 jsonObject = new JObject();
                 jsonObject.Add("Message", $"{"Failed to communicate with HLD."}{Environment.NewLine}{e.Message}");
                 passed = false;
@@ -968,8 +966,8 @@ namespace BrireTo.SelmeVex.G4.Models
                 filenameTemplate = filename;
             }
 
-            string invalidCharsRegex = new string(System.IO.Path.GetInvalidFileNameChars()) + new string(System.IO.Path.GetInvalidPathChars());
-            var regex = new Regex(string.Format("[{0}]", Regex.Escape(invalidCharsRegex)));
+            string invalidChars = new string(System.IO.Path.GetInvalidFileNameChars()) + new string(System.IO.Path.GetInvalidPathChars());
+            var regex = new Regex(string.Format("[{0}]", Regex.Escape(invalidChars)));
             filenameTemplate = regex.Replace(filenameTemplate, "");
 
             filenameTemplate = filepath + filenameTemplate;
@@ -1150,9 +1148,8 @@ namespace BrireTo.SelmeVex.G4.Models
                     calCheckHistory = LDConvert.ByteArrayToStruct<CalCheckHistory_t>(data);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string info = e.Message;
                 calCheckHistory.data = null;
                 MsgBox.Show(Resources.GIDS_calHistMayNotHaveLoaded, Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
             }
@@ -1188,9 +1185,8 @@ namespace BrireTo.SelmeVex.G4.Models
                     calHistory = LDConvert.ByteArrayToStruct<CalHistory2_t>(data);
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                string info = e.Message;
                 calHistory.type = null;
                 MsgBox.Show(Resources.GIDS_calHistMayNotHaveLoaded, Resources.GIDS_INFO, MessageBoxButton.OK, MessageBoxImage.Information, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
             }
@@ -1318,7 +1314,7 @@ namespace BrireTo.SelmeVex.G4.Models
                         int errorLimit = 3;
                         while (receiveCnt < response.ContentLength && errorCnt < errorLimit)
                         {
-                            cnt = (int)stream.Read(data, receiveCnt, (int)(response.ContentLength - receiveCnt));
+                            cnt = stream.Read(data, receiveCnt, (int)(response.ContentLength - receiveCnt));
                             if (cnt == 0)
                             {
                                 errorCnt++;
@@ -1337,9 +1333,8 @@ namespace BrireTo.SelmeVex.G4.Models
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string err = ex.Message;
                 data = null;
                 error = LDError.LDERR_DataCannotBeRead;
             }

@@ -109,12 +109,12 @@ namespace BrireTo.SelmeVex.G4.Models
                 }
                 
 
-                IWorksheet wsSummary = wbSummary.Worksheets["Time History"];
-                tHistoryRange.Copy(wsSummary.Cells["A1"], PasteType.ValuesAndNumberFormats, PasteOperation.None, false, false);
+                IWorksheet wsTimeHistory = wbSummary.Worksheets["Time History"];
+                tHistoryRange.Copy(wsTimeHistory.Cells["A1"], PasteType.ValuesAndNumberFormats, PasteOperation.None, false, false);
                 // Column letter just after the "Sum Peak" header; it closes the chart source range
                 // B1:<col>. Find returns null if the header is absent, so .Column throws and the
                 // catch below reports it.
-                sumPeakCol = ExcelColumnFromNumber(wsSummary.Cells.Find("Sum Peak", null, FindLookIn.Values, LookAt.Whole, SearchOrder.ByRows, SearchDirection.Next, true).Column + 1);
+                sumPeakCol = ExcelColumnFromNumber(wsTimeHistory.Cells.Find("Sum Peak", null, FindLookIn.Values, LookAt.Whole, SearchOrder.ByRows, SearchDirection.Next, true).Column + 1);
 
                 wsReport = wbSummary.Worksheets["Report"];
                 IRange range = wsReport.Cells;
@@ -398,8 +398,8 @@ namespace BrireTo.SelmeVex.G4.Models
                     string maxMag;
                     string minMag;
                     string plotHdr;
-                    string decBel = $"{seriesName} {axis.ToString().ToLower()}-Axis, {obaType} Octave";
-                    range[rowCnt, 0].Value = decBel;
+                    string plotTitle = $"{seriesName} {axis.ToString().ToLower()}-Axis, {obaType} Octave";
+                    range[rowCnt, 0].Value = plotTitle;
 
 
                     maxMag = ObaHeatMapViewModel.MaxMagnitude(xlsxFileViewModel.HvmRecord.HVMSampleData, axis, seriesName, obaType).ToString("F1");

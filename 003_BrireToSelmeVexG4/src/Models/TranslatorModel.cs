@@ -86,9 +86,8 @@ namespace BrireTo.SelmeVex.G4.Models
                 // goes ahead anyway.
                 fileStream = File.OpenRead(filename);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
                 Thread.Sleep(500);
             }
             finally
@@ -258,8 +257,8 @@ namespace BrireTo.SelmeVex.G4.Models
                         begin = ex.Message.IndexOf('[') + 1;
                         end = ex.Message.IndexOf(']');
 
-                        string tst = ex.Message.Substring(begin, end - begin);
-                        msg += tst.Substring(0, tst.LastIndexOf('\\'));
+                        string bracketedPath = ex.Message.Substring(begin, end - begin);
+                        msg += bracketedPath.Substring(0, bracketedPath.LastIndexOf('\\'));
                         msg += Environment.NewLine + Environment.NewLine;
 
                         // The extra note about records marked too large is added only in a 32-bit
@@ -443,17 +442,17 @@ namespace BrireTo.SelmeVex.G4.Models
                                             try
                                             {
 
-                                                int temp = 0;
+                                                int copyNumber = 0;
                                                 // Any earlier "_(n)" suffix is stripped before the
                                                 // next number is added, so names go rec.xlsx, then
                                                 // rec_(0).xlsx, then rec_(1).xlsx, and never
                                                 // rec_(0)_(1).xlsx.
                                                 while (System.IO.File.Exists(destName))
                                                 {
-                                                    int index1stParen = destName.LastIndexOf("_(");
-                                                    if (index1stParen >= 0)
-                                                        destName = destName.Substring(0, index1stParen);
-                                                    destName = exportFolder + System.IO.Path.GetFileNameWithoutExtension(destName) + String.Format("_({0})", temp++) + ".xlsx";
+                                                    int lastSuffixIndex = destName.LastIndexOf("_(");
+                                                    if (lastSuffixIndex >= 0)
+                                                        destName = destName.Substring(0, lastSuffixIndex);
+                                                    destName = exportFolder + System.IO.Path.GetFileNameWithoutExtension(destName) + String.Format("_({0})", copyNumber++) + ".xlsx";
                                                 }
                                                 // When the file is displayed, the temporary file is
                                                 // copied, because the tab still reads it. It is
@@ -640,7 +639,7 @@ namespace BrireTo.SelmeVex.G4.Models
             {
                 tmpXlsxFileViewModel.SpreadsheetLoadingProgress = 0;
                 MessagePump.SleepWithPump(300);
-                int xlsnuml = 1;
+                int recordNumber = 1;
                 int total = 0;
                 int current = 0;
                 bool cachedData = false;
@@ -700,9 +699,9 @@ namespace BrireTo.SelmeVex.G4.Models
                         if (dataRecords.Count > 1)
                         {
                             if (export)
-                                tmpXlsxFileViewModel.ChangeLoadingMessage(Lang.Get("GIDS_EXPORTING_MULTIPLE_RECORDS", xlsnuml, dataRecords.Count), msgFooter);
+                                tmpXlsxFileViewModel.ChangeLoadingMessage(Lang.Get("GIDS_EXPORTING_MULTIPLE_RECORDS", recordNumber, dataRecords.Count), msgFooter);
                             else
-                                tmpXlsxFileViewModel.ChangeLoadingMessage(Lang.Get("GIDS_BUILDING_MULTIPLE_RECORDS", xlsnuml, dataRecords.Count), msgFooter);
+                                tmpXlsxFileViewModel.ChangeLoadingMessage(Lang.Get("GIDS_BUILDING_MULTIPLE_RECORDS", recordNumber, dataRecords.Count), msgFooter);
                         }
                         else
                             tmpXlsxFileViewModel.ChangeLoadingMessage(Resources.GIDS_BUILDING_SPREADSHEET_WAIT,
@@ -743,13 +742,13 @@ namespace BrireTo.SelmeVex.G4.Models
                                         try
                                         {
                                             
-                                            int temp = 0;
+                                            int copyNumber = 0;
                                             while (System.IO.File.Exists(destName))
                                             {
-                                                int index1stParen = destName.LastIndexOf("_(");
-                                                if (index1stParen >= 0)
-                                                    destName = destName.Substring(0, index1stParen);
-                                                destName = outFolder + System.IO.Path.GetFileNameWithoutExtension(destName) + String.Format("_({0})", temp++) + ".xlsx";
+                                                int lastSuffixIndex = destName.LastIndexOf("_(");
+                                                if (lastSuffixIndex >= 0)
+                                                    destName = destName.Substring(0, lastSuffixIndex);
+                                                destName = outFolder + System.IO.Path.GetFileNameWithoutExtension(destName) + String.Format("_({0})", copyNumber++) + ".xlsx";
                                             }
                                             // This is always a move, even when the file is
                                             // displayed. The tab then opens the exported file,
@@ -833,7 +832,7 @@ namespace BrireTo.SelmeVex.G4.Models
                         }
                             
                   
-                    xlsnuml++;
+                    recordNumber++;
                 }
             }
             catch (Exception ex2)

@@ -18,9 +18,9 @@ namespace BrireTo.SelmeVex.G4.Utilities {
         /// </summary>
         public static void LaunchHvmProgrammer(Action callback = null) {
             try {
-                string HlDDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+                string appDir = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
 
-                ProcessStartInfo processInfo = new ProcessStartInfo(Path.Combine(HlDDir, "HVMProgrammer.exe"));
+                ProcessStartInfo processInfo = new ProcessStartInfo(Path.Combine(appDir, "HVMProgrammer.exe"));
                 Process processExe = new Process {
                     StartInfo = processInfo
                 };
@@ -102,8 +102,7 @@ namespace BrireTo.SelmeVex.G4.Utilities {
                 // The wait above lasts at most one second and ends early if the service exits. The
                 // handle is registered with the job manager either way.
                 App.JobManager.AddProcess(exeProcess.Handle);
-            } catch(Exception e) {
-                string message = e.Message;
+            } catch (Exception) {
             }
 
             return exeProcess;
@@ -113,9 +112,9 @@ namespace BrireTo.SelmeVex.G4.Utilities {
 
             ProcessResult procResult = new ProcessResult();
             try {
-                string HlDDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                string exePath = Path.Combine(HlDDir, "ImportAuditDB.exe");
+                string exePath = Path.Combine(appDir, "ImportAuditDB.exe");
 
                 // Embedded quotes are removed so the path stays one quoted argument. C:\a"b.db
                 // becomes -db "C:\ab.db" with a trailing space.

@@ -98,20 +98,20 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			ResolveConflicts(pc, meter, "Manufacturers", new[] { "Name" });
 
 			// query the appropriate tables to get new records
-            string createdQuery = $"CreatedOn>{oldPCLastSync ?? 0}";
-            string createdQuery2 = $"CreatedOn>{oldMeterLastSync ?? 0}";
-            string updatedQuery = $"CreatedOn<={oldPCLastSync ?? 0} AND LastModified>{oldPCLastSync ?? 0}";
-            string updatedQuery2 = $"CreatedOn<={oldMeterLastSync ?? 0} AND LastModified>{oldMeterLastSync ?? 0}";
+            string createdSincePcSync = $"CreatedOn>{oldPCLastSync ?? 0}";
+            string createdSinceMeterSync = $"CreatedOn>{oldMeterLastSync ?? 0}";
+            string updatedSincePcSync = $"CreatedOn<={oldPCLastSync ?? 0} AND LastModified>{oldPCLastSync ?? 0}";
+            string updatedSinceMeterSync = $"CreatedOn<={oldMeterLastSync ?? 0} AND LastModified>{oldMeterLastSync ?? 0}";
 
 			foreach (var table in TablesToSync)
 			{
-				pcEntries = GetEntries(pc, "r" + table, createdQuery2);
-				meterEntries = GetEntries(meter, "r" + table, createdQuery);
+				pcEntries = GetEntries(pc, "r" + table, createdSinceMeterSync);
+				meterEntries = GetEntries(meter, "r" + table, createdSincePcSync);
 				SendUpdates(meter, "c" + table, pcEntries?[ "Results" ]?[ table ], metrics);
 				SendUpdates(pc, "c" + table, meterEntries?[ "Results" ]?[ table ], metrics);
 
-				pcEntries = GetEntries(pc, "r" + table, updatedQuery2);
-				meterEntries = GetEntries(meter, "r" + table, updatedQuery);
+				pcEntries = GetEntries(pc, "r" + table, updatedSinceMeterSync);
+				meterEntries = GetEntries(meter, "r" + table, updatedSincePcSync);
 				Dictionary<object, JObject> mergeToMeter = ConvertToDictionary(pcEntries, table);
 				Dictionary<object, JObject> mergeToPC = ConvertToDictionary(meterEntries, table);
 
@@ -267,8 +267,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			if (!string.IsNullOrEmpty(where))
 				query[ "where" ] = where;
 
-			src.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject before);
-			return before;
+			src.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject entries);
+			return entries;
 		}
 
 		private static void SendUpdates(IMeter dest, string qid, IEnumerable<JToken> changes, SyncMetrics metrics = null)
@@ -317,7 +317,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 
 		private static void ResolveConflicts(IMeter dest1, IMeter dest2, string tableName, IList<string> uniqueColumns)
 		{
-			var name = tableName.Substring(0, tableName.Length - 1) + "Id";
+			var idColumn = tableName.Substring(0, tableName.Length - 1) + "Id";
 			var table1 = GetEntries(dest1, "r" + tableName);
 			var table2 = GetEntries(dest2, "r" + tableName);
 			var collection1 = ConvertToDictionary(table1, tableName);
@@ -362,12 +362,12 @@ namespace BrireTo.SelmeVex.G4.Utilities
 					}
 
 					// now time to do the grunt work, first update references to models/manufacturers across items
-					UpdateReferences(tgtDest, TablesReferencingModelsAndManufacturers, tableName, name, oldId, newItem);
+					UpdateReferences(tgtDest, TablesReferencingModelsAndManufacturers, tableName, idColumn, oldId, newItem);
 				}
 			}
 		}
 
-		private static void UpdateReferences(IMeter dest, IEnumerable<string> tables, string referencedTable, string name, string oldId, JObject newItem)
+		private static void UpdateReferences(IMeter dest, IEnumerable<string> tables, string referencedTable, string idColumn, string oldId, JObject newItem)
 		{
 			// perform swap: rename the old entry
 			var query = new JObject()
@@ -395,10 +395,10 @@ namespace BrireTo.SelmeVex.G4.Utilities
 				{
 					query = new JObject()
 					{
-						[ "where" ] = name + "=" + oldId,
+						[ "where" ] = idColumn + "=" + oldId,
 						[ "args" ] = new JObject()
 						{
-							[ name ] = newItem[ "Id" ]
+							[ idColumn ] = newItem[ "Id" ]
 						}
 					};
 					foreach (var table in tables)

@@ -84,13 +84,13 @@ namespace BrireTo.SelmeVex.G4.Utilities {
                     try {
                         // first move existing file name and copy to new name
                         int ii = 1;
-                        bool notSaved = false;
+                        bool backedUp = false;
                         string existingFile = Path.Combine(_filePath, "ConnectionsLogFile.txt");
-                        while (notSaved == false) {
+                        while (backedUp == false) {
                             string backupPath = Path.Combine(_filePath, "ConnectionsLogFile" + ii + ".txt.");
                             if (!File.Exists(backupPath)) {
                                 File.Copy(existingFile, backupPath);
-                                notSaved = true;
+                                backedUp = true;
                             } else {
                                 ii++;
                             }

@@ -208,9 +208,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 					if ((int?)sObj["ResultCode"] != 0)
 						bRetVal = false;
 				}
-				catch (System.Exception ex)
+				catch (System.Exception)
 				{
-					var errorMessage = ex.Message;
 				}
 			}
 

@@ -801,9 +801,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                             UploadFirmwareWizardG4(connect, true);
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
-                        var msg = e.Message;
                     }
                     finally
                     {

@@ -399,9 +399,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 					}
 				}
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
-				var msg = ex.Message;
 			}
 		}
 		private void Socket_OnError(object sender, BrireTo.SelmeVex.LDWebSockets.ErrorEventArgs e)
@@ -692,17 +691,15 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 										}
 									}
 								}
-								catch (Exception ex)
+								catch (Exception)
 								{
-									var msg = ex.Message;
 									result = LDError.NET_Receive;
 								}
 							}
 						}
 					}
-					catch (Exception ex)
+					catch (Exception)
 					{
-						var msg = ex.Message;
 						result = LDError.NET_Receive;
 					}
 				}

@@ -330,9 +330,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string errMsg = ex.Message;
                 }
             }
         }

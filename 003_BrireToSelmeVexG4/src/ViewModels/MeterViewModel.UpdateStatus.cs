@@ -443,9 +443,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                                 // cannot be cast leaves notifID null, so nothing is acknowledged.
                                 notifID = (NotificationID)((uint)(jsStatus["notifID"] ?? 0) & 0xFFFFFF);
                             }
-                            catch(Exception ex)
+                            catch (Exception)
                             {
-                                string msg = ex.Message;
                                 notifID = null;
                             }
 
