@@ -40,7 +40,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         private byte[] _buffer;
 
-        private string _elepasedTimeLabel;
+        private string _elapsedTimeLabel;
         private bool _isEndTimeLabelRemaining;
         private string _totalTimeLabel;
         private string _remainingTimeLabel;
@@ -142,14 +142,14 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             s.Read(outWav, 0, WaveAudio.HeaderSize);
             s.Seek(0, SeekOrigin.Begin);
 
-            var wavStream256 = new LDWaveStream(s, true);
+            var wavStream = new LDWaveStream(s, true);
 
             int iPos = WaveAudio.HeaderSize;
             // Stops on either the stream end or the buffer end, so a short read leaves the
             // remaining bytes zero.
-            while (wavStream256.Length > wavStream256.Position && iPos < inWav.Length)
+            while (wavStream.Length > wavStream.Position && iPos < inWav.Length)
             {
-                iPos += wavStream256.Read(outWav, iPos, Math.Min(4096, inWav.Length - iPos));
+                iPos += wavStream.Read(outWav, iPos, Math.Min(4096, inWav.Length - iPos));
             }
             return outWav;
         }
@@ -173,10 +173,10 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         public string ElapsedTimeLabel
         {
-            get { return _elepasedTimeLabel; }
+            get { return _elapsedTimeLabel; }
             set
             {
-                _elepasedTimeLabel = value;
+                _elapsedTimeLabel = value;
 
                 NotifyPropertyChanged("ElapsedTimeLabel");
             }

@@ -54,8 +54,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             UpdateMeter = true;
 
             // SelectedIndex is -1 when nothing is chosen, and that value is sent as is.
-            Interval = Convert.ToInt32(cmbxCertInterval.SelectedIndex);
-            Reminder = Convert.ToInt32(cmbxCertReminder.SelectedIndex);
+            Interval = cmbxCertInterval.SelectedIndex;
+            Reminder = cmbxCertReminder.SelectedIndex;
             _vm.SendCalCertInfoToMeter(Interval, Reminder);
 
             Close();

@@ -80,23 +80,23 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             }
             else
             {
-                string temp1 = RegistryAccess.Get<string>("Options", "SpectrogramMaxScale", "100");
+                string maxScaleText = RegistryAccess.Get<string>("Options", "SpectrogramMaxScale", "100");
                 // A stored value can be an empty string rather than missing, and the default
                 // passed to Get covers only the missing case. This falls back to 100 in that case.
-                if (string.IsNullOrEmpty(temp1))
+                if (string.IsNullOrEmpty(maxScaleText))
                 {
-                    temp1 = "100";
+                    maxScaleText = "100";
                 }
 
-                string temp2 = RegistryAccess.Get<string>("Options", "SpectrogramMinScale", "0");
+                string minScaleText = RegistryAccess.Get<string>("Options", "SpectrogramMinScale", "0");
                 // Same rule for the minimum: an empty stored value falls back to 0.
-                if (string.IsNullOrEmpty(temp2))
+                if (string.IsNullOrEmpty(minScaleText))
                 {
-                    temp2 = "0";
+                    minScaleText = "0";
                 }
 
-                this.tbOptionMaxVal.Text = temp1.ToString();
-                this.tbOptionMinVal.Text = temp2.ToString();
+                this.tbOptionMaxVal.Text = maxScaleText.ToString();
+                this.tbOptionMinVal.Text = minScaleText.ToString();
                 // This mirrors the automatic branch: Automatically is set and then cleared, so
                 // only Manually stays checked and both buttons see a state change.
                 this.rbScaleAutomatically.IsChecked = true;
@@ -406,8 +406,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
             {
                 // The regex matches any run of characters outside the allowed set, so a single bad
                 // character rejects the whole input.
-                System.Text.RegularExpressions.Regex ph = new System.Text.RegularExpressions.Regex("[^A-Za-z0-9_.#$ ]+");
-                res = !ph.IsMatch(text);
+                System.Text.RegularExpressions.Regex disallowedChars = new System.Text.RegularExpressions.Regex("[^A-Za-z0-9_.#$ ]+");
+                res = !disallowedChars.IsMatch(text);
             }
             return res;
         }

@@ -101,7 +101,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 		/// reconnects, and a failed Connect waits another 2 s before recursing. Starting at 10
 		/// gives 10 attempts, and the message appears on the call where cnt is 0.
 		/// </summary>
-		private void errorRetry(LDError er, string me, int cnt)
+		private void errorRetry(LDError error, string message, int cnt)
 		{
 			if (!IsClosing)
 			{
@@ -125,7 +125,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 					return;
 				}
 				MessagePump.SleepWithPump(2000);
-				errorRetry(er, me, cnt);
+				errorRetry(error, message, cnt);
 			}
 		}
 
@@ -195,7 +195,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 						viewModel.meterModel.PostCommandToHLD("/sdk?func=Connect", "Success", out data);
 						viewModel.meterModel.GetJSONAsync("/sdk?func=getPageStatus&Startup", "Success",
 							p => checkForConnect(p),
-							(err, mess) => errorRetry(err, mess, numRetries));
+							(err, message) => errorRetry(err, message, numRetries));
 					
 					if (!String.IsNullOrWhiteSpace(viewModel.SerialNumber))
 					{

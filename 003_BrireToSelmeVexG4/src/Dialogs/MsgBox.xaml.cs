@@ -45,12 +45,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         {
             HideDialogDict = new Dictionary<DontShowList, bool>();
 
-            foreach (DontShowList dialogButton in Enum.GetValues(typeof(DontShowList)))
+            foreach (DontShowList dontShowKey in Enum.GetValues(typeof(DontShowList)))
             {
-                if(dialogButton != DontShowList.ShowAlways)
+                if(dontShowKey != DontShowList.ShowAlways)
                 {
-                    bool tf = RegistryAccess.Get("HideDialogs", dialogButton.ToString(), false);
-                    HideDialogDict.Add(dialogButton, tf);
+                    bool isHidden = RegistryAccess.Get("HideDialogs", dontShowKey.ToString(), false);
+                    HideDialogDict.Add(dontShowKey, isHidden);
                 }
             }
         }

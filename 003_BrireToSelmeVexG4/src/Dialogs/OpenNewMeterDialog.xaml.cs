@@ -219,16 +219,16 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                             // unless an open USB or TCP/IP tab in the main window holds the same
                             // serial number and model.
                             bool meterFound = false;
-                            foreach (var mainCltn in MainWindow.mainWindowViewModel.MeterCollection)
+                            foreach (var openMeter in MainWindow.mainWindowViewModel.MeterCollection)
                             {
-                                if (mainCltn.ConnectionType == ConnectionTypes.USB || mainCltn.ConnectionType == ConnectionTypes.TCPIP)
+                                if (openMeter.ConnectionType == ConnectionTypes.USB || openMeter.ConnectionType == ConnectionTypes.TCPIP)
                                 {
                                     // On both sides M831C counts as M831, so an 831C tab matches
                                     // an 831 catalog entry.
-                                    var id1 = meter.Model == MeterType.M831C ? MeterType.M831 : meter.Model;
-                                    var id2 = ((MeterViewModel)mainCltn).meterModel.MeterType == MeterType.M831C ? MeterType.M831 : ((MeterViewModel)mainCltn).meterModel.MeterType;
+                                    var catalogType = meter.Model == MeterType.M831C ? MeterType.M831 : meter.Model;
+                                    var tabType = ((MeterViewModel)openMeter).meterModel.MeterType == MeterType.M831C ? MeterType.M831 : ((MeterViewModel)openMeter).meterModel.MeterType;
 
-                                    if (((MeterViewModel)mainCltn).SerialNumber == meter.SerialNumber && id1 == id2)
+                                    if (((MeterViewModel)openMeter).SerialNumber == meter.SerialNumber && catalogType == tabType)
                                     {
                                         meterFound = true;
                                     }
@@ -465,7 +465,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         private void SetUpUsbMeter(ConnectCancelDlg cancelDlg, int meterId)
         {
-            string enableOp = string.Empty;
+            string serialNumber = string.Empty;
             int portNum     = 0; // Port value for the LD Daemon
 
             this.connectionType = ConnectionTypes.USB;
@@ -483,7 +483,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 // Each USB connection takes its own free local port for the daemon. The meter is
                 // reached through localhost.
                 portNum              = App.GetNextAvailablePort();
-                enableOp             = this.ConnectionProps.SerialNumber;
+                serialNumber             = this.ConnectionProps.SerialNumber;
                 this.ConnectionProps.IpAddress = Loopback;
                 this.ConnectionProps.Port      = portNum;
 
@@ -491,7 +491,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 // "831".
                 if (string.IsNullOrEmpty(this.ConnectionProps.MeterName))
                 {
-                    this.ConnectionProps.MeterName = $"{meterType.ToString().Replace("M831", "831")}-{enableOp}";
+                    this.ConnectionProps.MeterName = $"{meterType.ToString().Replace("M831", "831")}-{serialNumber}";
                 }
                 else
                 {
@@ -499,14 +499,14 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 }
 
                 // Blue 'Not Connected' icon
-                var x = MeterCatalog.GetProperty<MeterUniqueId.ConnectionStates>(meterId, "ConnectionState");
+                var connectionState = MeterCatalog.GetProperty<MeterUniqueId.ConnectionStates>(meterId, "ConnectionState");
 
                 // A meter already marked connected or visible keeps its state. Any other state is
                 // moved to UsbVisible before connecting.
-                if ((x != MeterUniqueId.ConnectionStates.UsbConnected) && (x != MeterUniqueId.ConnectionStates.UsbVisible))
+                if ((connectionState != MeterUniqueId.ConnectionStates.UsbConnected) && (connectionState != MeterUniqueId.ConnectionStates.UsbVisible))
                 {
                     MeterCatalog.SetProperty(meterId, "ConnectionState", MeterUniqueId.ConnectionStates.UsbVisible);
-                    LogFile.WriteConnectionsLog($"SetUpUsbMeter(): setting meter to connection state 'UsbVisible' -- {this.ConnectionProps.MeterName}, {enableOp}", false);
+                    LogFile.WriteConnectionsLog($"SetUpUsbMeter(): setting meter to connection state 'UsbVisible' -- {this.ConnectionProps.MeterName}, {serialNumber}", false);
                 }
 
                 this.ConnectMeter(cancelDlg, meterId, this.connectionType);
@@ -569,10 +569,9 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
                         this.ConnectionProps.IpAddress = ip.ToString();
                     }
-                    catch (Exception ece)
+                    catch (Exception ex)
                     {
-                        var ex = ece.Message;
-                        LogFile.WriteLog("Unable to Resolve Host: " + ex);
+                        LogFile.WriteLog("Unable to Resolve Host: " + ex.Message);
                     }
                 }
 
@@ -973,9 +972,9 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                             // The property value is four packed ASCII characters. It is compared
                             // below with "831C", which is MeterType.M831C with the leading "M"
                             // removed.
-                            var sn = this.ConvertIntToString((uint)json["value"]);
-                            var mt = MeterType.M831C.ToString().Replace("M", "");
-                            if (sn.Equals(mt))
+                            var modelText = this.ConvertIntToString((uint)json["value"]);
+                            var model831C = MeterType.M831C.ToString().Replace("M", "");
+                            if (modelText.Equals(model831C))
                             {
                                 this.Upgrade831C(meterViewModel, meter.ID);
                             }
@@ -1341,7 +1340,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 // without a header (Column_Id) is skipped.
                 if (column.Header is GridViewColumnHeader header && ((string)header.Tag).Replace("Field", "") == colName)
                 {
-                    columnFromName = (GridViewColumnHeader)column.Header;
+                    columnFromName = header;
                     break;
                 }
             }
@@ -1479,7 +1478,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         /// number, and meter model for the UI table
         /// </summary>
         /// <returns></returns>
-        private static void GetListOfUsbDevices(Action<IList<UsbDevice>> callback1, Action callback2)
+        private static void GetListOfUsbDevices(Action<IList<UsbDevice>> onListReady, Action afterListReady)
         {
             IList<UsbDevice> list = new List<UsbDevice>();
             Process process = null;
@@ -1490,15 +1489,15 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
             // Asynchronous request to the local server for the list of attached meters. On success
             // both callbacks run with the parsed list. On error the fallback below runs, and if
-            // that also fails only a warning is shown, so callback1 never runs.
+            // that also fails only a warning is shown, so onListReady never runs.
             meterModel.GetJSONAsync(meterModel.Loopback, (App.SetupManagerPort), "/sdk?func=getmeterlist", "Meters",
                 json =>
                 {
                     ProcessUsbMeterList(list, json);
-                    callback1(list);
-                    // callback2 is the catalog backup on the first enumeration. It is null when
+                    onListReady(list);
+                    // afterListReady is the catalog backup on the first enumeration. It is null when
                     // the enumeration comes from a device-change message.
-                    callback2?.Invoke();
+                    afterListReady?.Invoke();
                 },
                 (error, errorMsg) =>
                 {
@@ -1517,8 +1516,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                     if (success)
                     {
                         ProcessUsbMeterList(list, json);
-                        callback1(list);
-                        callback2?.Invoke();
+                        onListReady(list);
+                        afterListReady?.Invoke();
                     }
                     else
                     {

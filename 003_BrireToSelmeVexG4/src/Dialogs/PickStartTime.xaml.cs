@@ -23,7 +23,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         private TimeSpan duration;
         private int NumOba;
-        private int MaxMets;
+        private int NumGraphMetrics;
         private double Period = 1;
 
         private bool isInit = false;
@@ -32,12 +32,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         /// Times are milliseconds since 1970-01-01. The first span is the most the point limits
         /// allow, capped at the data length.
         /// </summary>
-        public PickStartTime(double dataStart, double dataEnd, int numOba, int maxMets, double period)
+        public PickStartTime(double dataStart, double dataEnd, int numOba, int numGraphMetrics, double period)
         {
             InitializeComponent();
             
             NumOba = numOba;
-            MaxMets = maxMets;
+            NumGraphMetrics = numGraphMetrics;
             Period = period;
 
             DataStart = dataStart;
@@ -50,7 +50,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
                 this.cbIncludeOba.IsEnabled = false;
             }
 
-            double dur = GetDuration(NumOba, MaxMets, Period);
+            double dur = GetDuration(NumOba, NumGraphMetrics, Period);
             StartTime = dataStart;
             EndTime = StartTime + dur;
 
@@ -74,13 +74,13 @@ namespace BrireTo.SelmeVex.G4.Dialogs
         /// the data length. With a budget of 8,000,000 points, 4 meters and a 1 ms period:
         /// 8,000,000 / 4 × 1 = 2,000,000 ms, about 33 minutes.
         /// </summary>
-        private double GetDuration(int numOba, int maxMets, double period)
+        private double GetDuration(int numOba, int numGraphMetrics, double period)
         {
             double duration = 0;
 
             // With neither meters nor OBA there is nothing to size, so the current span is kept;
             // this is zero when the dialog opens.
-            if (MaxMets <= 0 && numOba <= 0)
+            if (NumGraphMetrics <= 0 && numOba <= 0)
                 return this.duration.TotalMilliseconds;
 
             var max = DataEnd - DataStart;
@@ -102,8 +102,8 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
             var maxAllowed = (double)maxHighPoints;
 
-            if (maxMets > 0)
-                maxAllowed /= maxMets;
+            if (numGraphMetrics > 0)
+                maxAllowed /= numGraphMetrics;
 
             // With OBA included, the OBA budget replaces the per-meter budget outright rather than
             // dividing it.
@@ -132,12 +132,12 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
         private void UpdateEndTime()
         {
-            if (MaxMets <= 0 && NumOba <= 0)
+            if (NumGraphMetrics <= 0 && NumOba <= 0)
                 return;
 
             // set up date controls
             var start = new DateTime(1970, 1, 1).AddMilliseconds(StartTime);
-            var dur = GetDuration(NumOba, MaxMets, Period);
+            var dur = GetDuration(NumOba, NumGraphMetrics, Period);
 
             var edate = new DateTime(1970, 1, 1).AddMilliseconds(DataEnd);
 

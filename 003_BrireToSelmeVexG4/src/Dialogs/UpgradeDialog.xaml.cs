@@ -191,7 +191,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 		/// Saves the current path under the mode being left, so each mode keeps its own file. It
 		/// must run before lastRadioButton changes.
 		/// </summary>
-		private void SwapFileNames()
+		private void SaveFileNameForCurrentMode()
 		{
 			if (lastRadioButton == FwCheckbox)
 				viewModel.lastFirmwareFileName = viewModel.FilePathName;
@@ -203,7 +203,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
 		private void FwRadioButton_Click(object sender, RoutedEventArgs e)
 		{
-			SwapFileNames();
+			SaveFileNameForCurrentMode();
 			lastRadioButton = FwCheckbox;
 			viewModel.FilePathName = viewModel.lastFirmwareFileName;
 			viewModel.FwFileName = System.IO.Path.GetFileName(viewModel.FilePathName);
@@ -218,7 +218,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
 		private void OptRadioButton_Click(object sender, RoutedEventArgs e)
 		{
-			SwapFileNames();
+			SaveFileNameForCurrentMode();
 			lastRadioButton = OptionsCheckbox;
 			viewModel.FilePathName = viewModel.lastOptionsFileName;
 			viewModel.FwFileName = System.IO.Path.GetFileName(viewModel.FilePathName);
@@ -232,7 +232,7 @@ namespace BrireTo.SelmeVex.G4.Dialogs
 
 		private void IntEtRadioButton_Click(object sender, RoutedEventArgs e)
 		{
-			SwapFileNames();
+			SaveFileNameForCurrentMode();
 			lastRadioButton = IntEtCheckbox;
 			viewModel.FilePathName = viewModel.lastIntEtFileName;
 			viewModel.FwFileName = System.IO.Path.GetFileName(viewModel.FilePathName);

@@ -469,18 +469,18 @@ namespace BrireTo.SelmeVex.G4.Views
                     return;
                 }
 
-                string msg;
+                string newFileName;
                 if (this.ProceedIfUnsavedChanges(
                         source: this.viewModel.PropertiesObjects[(byte)PropsIndex.PcMeasProps],
                         destination: this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps],
-                        newName: out msg,
+                        newName: out newFileName,
                         canRename: true,
                         duplicatesOK: activeMeter.meterModel.Model == "HVM100"))
                 {
 					string addy = "http://" + Loopback + ":" + Port.ToString();
 					string destUrl = string.Format("{0}://{1}:{2}", activeMeter.Port == 443 ? "https" : "http", activeMeter.IpAddress, activeMeter.Port);
                     await this.viewModel.TransferPropertyFile(addy, destUrl, 
-                        PropertyType.Measurement, TransferDirection.ToMeter, this.myPcMeasPropsWebView, activeMeter.ModelNumber, msg);
+                        PropertyType.Measurement, TransferDirection.ToMeter, this.myPcMeasPropsWebView, activeMeter.ModelNumber, newFileName);
 
                     this.mySlmMeasPropsWebView.ExecuteScriptAsync("ReloadTab();");
                     this.mySlmMeasPropsWebView.ExecuteScriptAsync("RefreshButton();");
@@ -491,7 +491,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
                     if (this.viewModel.ActiveMeter.HasEventTriggerConfigs)
                     {
-                        await this.viewModel.ActiveMeter.TransferFile(true, VerbatimTransferFileType.EventTriggers, msg, this.viewModel.PropertiesObjects[(byte)PropsIndex.PcMeasProps].FileName);
+                        await this.viewModel.ActiveMeter.TransferFile(true, VerbatimTransferFileType.EventTriggers, newFileName, this.viewModel.PropertiesObjects[(byte)PropsIndex.PcMeasProps].FileName);
                     }
                 }
             }
@@ -541,8 +541,8 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     string header = MeasConnectedMetersDropdown.SelectedValue.ToString();
                     MeterViewModel activeMeter = (MeterViewModel)MainWindow.mainWindowViewModel.MeterCollection.Where<BaseViewModel>(x => x.Header.Equals(header)).ToArray()[0];
-                    string msg;
-                    if (this.ProceedIfUnsavedChanges(this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps], this.viewModel.PropertiesObjects[(byte)PropsIndex.PcMeasProps], out msg, canRename: true))
+                    string newFileName;
+                    if (this.ProceedIfUnsavedChanges(this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps], this.viewModel.PropertiesObjects[(byte)PropsIndex.PcMeasProps], out newFileName, canRename: true))
                     {
                         string srcUrl = string.Format("{0}://{1}:{2}", activeMeter.Port == 443 ? "https" : "http", activeMeter.IpAddress, activeMeter.Port);
                         string destUrl = "http://" + Loopback + ":" + Port.ToString();
@@ -553,7 +553,7 @@ namespace BrireTo.SelmeVex.G4.Views
                             this.viewModel.SwitchDirectToMeterType(newType);
                         }
                         await this.viewModel.TransferPropertyFile(srcUrl, destUrl, PropertyType.Measurement, TransferDirection.ToPc, this.myPcMeasPropsWebView, 
-                            "831", msg);
+                            "831", newFileName);
                         if (oldType != newType)
                         {
                             this.viewModel.SwitchDirectToMeterType(oldType);
@@ -565,7 +565,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
                         if (this.viewModel.ActiveMeter.HasEventTriggerConfigs)
                         {
-                            await this.viewModel.ActiveMeter.TransferFile(false, VerbatimTransferFileType.EventTriggers, this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps].FileName, msg);
+                            await this.viewModel.ActiveMeter.TransferFile(false, VerbatimTransferFileType.EventTriggers, this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps].FileName, newFileName);
                         }
                     }
                 }
@@ -601,14 +601,14 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             string header = this.MeasConnectedMetersDropdown.SelectedValue.ToString();  // view model
             MeterViewModel activeMeter = (MeterViewModel)MainWindow.mainWindowViewModel.MeterCollection.Where<BaseViewModel>(x => x.Header.Equals(header)).ToArray()[0];
-            string msg;
+            string newFileName;
 
-            if (this.ProceedIfUnsavedChanges(source: this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmSysProps], destination: this.viewModel.PropertiesObjects[(byte)PropsIndex.PcSysProps], newName: out msg, canRename: true))
+            if (this.ProceedIfUnsavedChanges(source: this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmSysProps], destination: this.viewModel.PropertiesObjects[(byte)PropsIndex.PcSysProps], newName: out newFileName, canRename: true))
             {
                 string srcUrl = string.Format("{0}://{1}:{2}", activeMeter.Port == 443 ? "https" : "http", activeMeter.IpAddress,
                     activeMeter.Port);
                 string destUrl = "http://" + Loopback + ":" + Port.ToString();
-                await this.viewModel.TransferPropertyFile(srcUrl, destUrl, PropertyType.System, TransferDirection.ToPc, this.myPcMeasPropsWebView, "831", msg);
+                await this.viewModel.TransferPropertyFile(srcUrl, destUrl, PropertyType.System, TransferDirection.ToPc, this.myPcMeasPropsWebView, "831", newFileName);
 
                 this.myPcMeasPropsWebView.ExecuteScriptAsync("RefreshButton();");
                 ResetState(this.viewModel.PropertiesObjects[(byte)PropsIndex.PcSysProps]);
@@ -630,13 +630,13 @@ namespace BrireTo.SelmeVex.G4.Views
             newName = null;
             int numMsgLines = 1;
             string unsaved = "";
-            string destName = destination.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
-            string sourName = source.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
+            string destSide = destination.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
+            string sourceSide = source.Manager == PropertyState.ManagerType.PC ? "PC" : "Meter";
 
             if (source.CurrentState == PropertyState.State.Changed)
             {
                 unsaved += numMsgLines + ". ";
-                unsaved += string.Format(LDCommon.Properties.Resources.GIDS_SETUPMGR_UNSAVED_CHANGES, sourName, destName);
+                unsaved += string.Format(LDCommon.Properties.Resources.GIDS_SETUPMGR_UNSAVED_CHANGES, sourceSide, destSide);
                 ++numMsgLines;
             }
             if (destination.CurrentState == PropertyState.State.Changed)
@@ -649,7 +649,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     unsaved += numMsgLines + ". ";
                 }
-                unsaved += string.Format(LDCommon.Properties.Resources.GIDS_SETUPMGR_UNSAVED_WILL_BE_LOST, destName);
+                unsaved += string.Format(LDCommon.Properties.Resources.GIDS_SETUPMGR_UNSAVED_WILL_BE_LOST, destSide);
                 ++numMsgLines;
             }
 
@@ -701,7 +701,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     {
                         unsaved += numMsgLines + ". ";
                     }
-                    unsaved += string.Format(LDCommon.Properties.Resources.GIDS_SETUPMGR_FILE_ALREADY_EXISTS, destName);
+                    unsaved += string.Format(LDCommon.Properties.Resources.GIDS_SETUPMGR_FILE_ALREADY_EXISTS, destSide);
                     ++numMsgLines;
                 }
                 #region display unsaved changes dialog box
@@ -757,9 +757,8 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     string unavailable = LDCommon.Properties.Resources.GIDS_NA_DOWLOADING;  // "selection unavailable while performing other tasks"
                     string title2 = "";
-                    MessageBoxResult mbResult;
                     MsgBox.DontShowList dontShow = MsgBox.DontShowList.ShowAlways;
-                    mbResult = MsgBox.Show(unavailable, title2, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, System.Windows.WindowStyle.None, dontShow);
+                    MsgBox.Show(unavailable, title2, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None, System.Windows.WindowStyle.None, dontShow);
 
                     box.SelectedIndex = this.lastMeterSelected;
                     return;
@@ -776,7 +775,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
         private void SetupManagerSelectMeterToShow(string cbName ="")
         {
-            bool toDoUnsavedChangesCheck = true;
+            bool proceedWithSwitch = true;
             string meterName = string.Empty;
             bool sameMeter = false;
 
@@ -832,15 +831,15 @@ namespace BrireTo.SelmeVex.G4.Views
             // ActiveMeter and TransferPropertyFile look the chosen meter up under this name.
             viewModel.SelectedMeterHeader = meterName;
 
-            foreach (MeterViewModel bs in MainWindow.mainWindowViewModel.MeterCollection.OfType<MeterViewModel>())
+            foreach (MeterViewModel meter in MainWindow.mainWindowViewModel.MeterCollection.OfType<MeterViewModel>())
             {
-                if (meterName == bs.Header)
+                if (meterName == meter.Header)
                 {
-                    bs.SuspendStatus = false;
+                    meter.SuspendStatus = false;
                 }
                 else
                 {
-                    bs.SuspendStatus = true;
+                    meter.SuspendStatus = true;
                 }
             }
 
@@ -850,13 +849,13 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     if (string.IsNullOrEmpty(cbName))
                     {
-                        toDoUnsavedChangesCheck = true;
+                        proceedWithSwitch = true;
                     }
                     else
                     {
-                        toDoUnsavedChangesCheck = this.SwitchIfUnsavedChanges(this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps]);
+                        proceedWithSwitch = this.SwitchIfUnsavedChanges(this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps]);
                     }
-                    if (toDoUnsavedChangesCheck == true)
+                    if (proceedWithSwitch == true)
                     {
                         // Reset the Slm meter's commsetting screen as the meter is now different.
                         ResetState(this.viewModel.PropertiesObjects[(byte)PropsIndex.SlmMeasProps]);

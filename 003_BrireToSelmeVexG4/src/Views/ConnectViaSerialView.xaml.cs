@@ -92,17 +92,17 @@ namespace BrireTo.SelmeVex.G4.Views
                 }
             }
 
-            var blank_baud = RegistryAccess.Get<string>("", "LastSerialBaudRate", "115200").ToString();
-            dlgBaudRate.SelectedValue = blank_baud;
+            var savedBaudRate = RegistryAccess.Get<string>("", "LastSerialBaudRate", "115200").ToString();
+            dlgBaudRate.SelectedValue = savedBaudRate;
             // Uses the stored text even when it matches no list item, so the speed can differ from
             // what the box shows.
-            _baudRate = Convert.ToInt32(blank_baud);
+            _baudRate = Convert.ToInt32(savedBaudRate);
 
-            var blank_com = (RegistryAccess.Get<string>("", "LastSerialComPort", "COM1")).ToString();
-            dlgComPort.SelectedValue = blank_com;
+            var savedComPort = (RegistryAccess.Get<string>("", "LastSerialComPort", "COM1")).ToString();
+            dlgComPort.SelectedValue = savedComPort;
             // Keeps only the digits, so "COM3 <name>" gives 3; a value with no digits makes
             // Convert throw.
-            _comPort = Convert.ToInt32(Regex.Replace(blank_com, "[^\\d]", ""));
+            _comPort = Convert.ToInt32(Regex.Replace(savedComPort, "[^\\d]", ""));
 
             // Format is "RS232;port;baud", e.g. "RS232;3;115200".
             newMeterDialog.serialConnectionString = String.Format("RS232;{0};{1}", _comPort, _baudRate);

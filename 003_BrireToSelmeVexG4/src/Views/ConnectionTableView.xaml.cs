@@ -28,7 +28,7 @@ namespace BrireTo.SelmeVex.G4.Views
         public int Errors = 0;
 
         private OpenNewMeterDialog newMeterDlg;
-        private int LastSelectedItem;
+        private int LastSelectedIndex;
         public bool meterListModified = false;
 
         public LDCommon.Legacy.MeterType meterType { get; set; }
@@ -399,10 +399,8 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             EnConnectBtnIfSelRowValid();
             TextBox tb = sender as TextBox;
-            int selRowIdx = dlgConnectionTable.SelectedIndex;
-            int lastIdx = LastSelectedItem;
 
-            ConnectionParameters item = (dlgConnectionTable.Items[LastSelectedItem] as ConnectionParameters);
+            ConnectionParameters item = (dlgConnectionTable.Items[LastSelectedIndex] as ConnectionParameters);
             // An empty password is left as is and not masked, so an unset password stays visibly
             // blank.
             if (item.Password != string.Empty)
@@ -420,8 +418,8 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             dlgConnectionTable.SelectedItem = (sender as TextBox).DataContext;  // GotFocus runs before GotKeyboardFocus
             int selRowIdx = dlgConnectionTable.SelectedIndex;
-            LastSelectedItem = selRowIdx;
-            (dlgConnectionTable.Items[LastSelectedItem] as ConnectionParameters).HidePassword = false; // ensure password text is there
+            LastSelectedIndex = selRowIdx;
+            (dlgConnectionTable.Items[LastSelectedIndex] as ConnectionParameters).HidePassword = false; // ensure password text is there
         }
 
         private void tbIpAddress_LostFocus(object sender, RoutedEventArgs e)

@@ -72,7 +72,7 @@ namespace BrireTo.SelmeVex.G4.Views
 				// removes the handler instead.
 				this.PreviewMouseMove -= MouseEventHandler;
 				viewModel.WorkbookLoaded();
-				List<MenuItem> menuItem = new List<MenuItem>();
+				List<MenuItem> menusToRemove = new List<MenuItem>();
 				// Items are collected first and removed afterwards, because removing them while
 				// indexing through the same collection would skip entries.
 				for (int i = 0; i < viewModel.DataViewSpreadSheet.ContextMenu.Items.Count; i++)
@@ -81,24 +81,24 @@ namespace BrireTo.SelmeVex.G4.Views
 				    if (menu != null)
 				    {
 				        if (menu.Header as string == "SpreadsheetGear...")
-				            menuItem.Add(menu);
+				            menusToRemove.Add(menu);
 				
 				        if (menu.Header as string == "Workbook Explorer...")
-				            menuItem.Add(menu);
+				            menusToRemove.Add(menu);
 				
 				        if (menu.Header as string == "Workbook Designer...")
-				            menuItem.Add(menu);
+				            menusToRemove.Add(menu);
 				
 				        if (menu.Header as string == "Hyperlink...")
-				            menuItem.Add(menu);
+				            menusToRemove.Add(menu);
 				
 				        if (menu.Header as string == "Range Explorer...")
-				            menuItem.Add(menu);
+				            menusToRemove.Add(menu);
 				    }
 				}
 				
 				// Remove menuItems from ContextMenu
-				foreach (var menu in menuItem)
+				foreach (var menu in menusToRemove)
 				{
 				    viewModel.DataViewSpreadSheet.ContextMenu.Items.Remove(menu);
 				}
@@ -202,8 +202,8 @@ namespace BrireTo.SelmeVex.G4.Views
 			minimumYAxisValue = viewModel.MinYValue < minimumYAxisValue ? viewModel.MinYValue : minimumYAxisValue;
 			maximumYAxisValue = viewModel.MaxYValue > maximumYAxisValue ? viewModel.MaxYValue : maximumYAxisValue;
 			
-			var tolerance = 5.0;
-			maximumYAxisValue = maximumYAxisValue + tolerance;
+			var headroom = 5.0;
+			maximumYAxisValue = maximumYAxisValue + headroom;
 			// Rounds the lower bound down and the upper bound up to multiples of 5 after adding 5
 			// dB of headroom, e.g. data spanning 42.3 to 87.1 gives an axis of 40 to 95.
 			minimumYAxisValue = Math.Floor(minimumYAxisValue.Value / 5) * 5;
@@ -321,8 +321,8 @@ namespace BrireTo.SelmeVex.G4.Views
                 {
                     int[] minMaxVals;
                     if(FftMode == BrireTo.SelmeVex.G4.Core.GraphTypes.Tonality) {
-                        var children = FftTreeView.Items.Count;
-                        for (int i = 0; i < children; i++)
+                        var itemCount = FftTreeView.Items.Count;
+                        for (int i = 0; i < itemCount; i++)
                         {
                             Leaf leaf = (Leaf)FftTreeView.Items.GetItemAt(i);
                             viewModel.SetRadioButtonRecursively(leaf, FftMode, tonalityActiveCheckbox);

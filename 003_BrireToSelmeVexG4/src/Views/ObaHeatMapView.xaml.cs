@@ -31,7 +31,7 @@ namespace BrireTo.SelmeVex.G4.Views
 
         private ObaHeatMapViewModel viewModel;
 
-        private bool rmsMinimized = false;
+        private bool singlePaneEnlarged = false;
 
         #endregion Fields
 
@@ -72,7 +72,7 @@ namespace BrireTo.SelmeVex.G4.Views
         {
             // One flag serves both buttons: it is true whenever either pane is enlarged, so the
             // other button's click also restores the split layout.
-            if(rmsMinimized)
+            if(singlePaneEnlarged)
             {
                 PeakSprectrogram.Visibility = Visibility.Visible;
                 GridSplitterCell.Visibility = Visibility.Visible;
@@ -82,7 +82,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 PeakPane.Height = new GridLength(1, GridUnitType.Star);
                 RmsPane.MinHeight = MIN_HEIGHT;
                 PeakPane.MinHeight = MIN_HEIGHT;
-                rmsMinimized = false;
+                singlePaneEnlarged = false;
             }
             else
             {
@@ -95,13 +95,13 @@ namespace BrireTo.SelmeVex.G4.Views
                 // back.
                 PeakSprectrogram.Visibility = Visibility.Hidden;
                 GridSplitterCell.Visibility = Visibility.Hidden;
-                rmsMinimized = true;
+                singlePaneEnlarged = true;
             }
         }
 
         private void PeakMinMaxButton_Click(object sender, RoutedEventArgs e)
         {
-            if (rmsMinimized)
+            if (singlePaneEnlarged)
             {
                 RmsSprectrogram.Visibility = Visibility.Visible;
                 GridSplitterCell.Visibility = Visibility.Visible;
@@ -109,7 +109,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 RmsPane.Height = new GridLength(1, GridUnitType.Star);
                 RmsPane.MinHeight = MIN_HEIGHT;
                 PeakPane.MinHeight = MIN_HEIGHT;
-                rmsMinimized = false;
+                singlePaneEnlarged = false;
             }
             else
             {
@@ -119,7 +119,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 RmsPane.MinHeight = 0;
                 RmsSprectrogram.Visibility = Visibility.Hidden;
                 GridSplitterCell.Visibility = Visibility.Hidden;
-                rmsMinimized = true;
+                singlePaneEnlarged = true;
             }
         }
 

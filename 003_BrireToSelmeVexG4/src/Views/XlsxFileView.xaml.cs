@@ -177,7 +177,7 @@ namespace BrireTo.SelmeVex.G4.Views{
                 vm.TabSplitterVisible = true;
                 vm.GenerateReportHandler += GenerateReportHandler;
                 HtmlChartsBrowser.PreviewMouseWheel += HtmlChartsBrowser_PreviewMouseWheel;
-                if ((sender as XlsxFileView) is XlsxFileView cntrl)
+                if (sender is XlsxFileView cntrl)
                 {
                     
                     if (vm.SlmRecord != null)
@@ -249,13 +249,13 @@ namespace BrireTo.SelmeVex.G4.Views{
                                 if (vm.HvmRecord.FullOba)
                                 {
                                     xObaFullViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    xObaFullViewModel.LoadObaHeatMaps(2, XObaFullChartsContainer, vm.FileName, LDAxis.X, ObaType.FullOba);
+                                    xObaFullViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, XObaFullChartsContainer, vm.FileName, LDAxis.X, ObaType.FullOba);
                                     yObaFullViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    yObaFullViewModel.LoadObaHeatMaps(2, YObaFullChartsContainer, vm.FileName, LDAxis.Y, ObaType.FullOba);
+                                    yObaFullViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, YObaFullChartsContainer, vm.FileName, LDAxis.Y, ObaType.FullOba);
                                     zObaFullViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    zObaFullViewModel.LoadObaHeatMaps(2, ZObaFullChartsContainer, vm.FileName, LDAxis.Z, ObaType.FullOba);
+                                    zObaFullViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, ZObaFullChartsContainer, vm.FileName, LDAxis.Z, ObaType.FullOba);
                                     sumObaFullViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    sumObaFullViewModel.LoadObaHeatMaps(2, SumObaFullChartsContainer, vm.FileName, LDAxis.Sum, ObaType.FullOba);
+                                    sumObaFullViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, SumObaFullChartsContainer, vm.FileName, LDAxis.Sum, ObaType.FullOba);
                                     xObaFullViewModel.rmsMelvaNia.heatmapView.updateNotes += handler;
                                     xObaFullViewModel.peakMelvaNia.heatmapView.updateNotes += handler;
                                     yObaFullViewModel.rmsMelvaNia.heatmapView.updateNotes += handler;
@@ -275,13 +275,13 @@ namespace BrireTo.SelmeVex.G4.Views{
                                     if (vm.HvmRecord.ThirdOba)
                                 {
                                     xObaThirdViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    xObaThirdViewModel.LoadObaHeatMaps(2, XObaThirdChartsContainer, vm.FileName, LDAxis.X, ObaType.ThirdOba);
+                                    xObaThirdViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, XObaThirdChartsContainer, vm.FileName, LDAxis.X, ObaType.ThirdOba);
                                     yObaThirdViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    yObaThirdViewModel.LoadObaHeatMaps(2, YObaThirdChartsContainer, vm.FileName, LDAxis.Y, ObaType.ThirdOba);
+                                    yObaThirdViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, YObaThirdChartsContainer, vm.FileName, LDAxis.Y, ObaType.ThirdOba);
                                     zObaThirdViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    zObaThirdViewModel.LoadObaHeatMaps(2, ZObaThirdChartsContainer, vm.FileName, LDAxis.Z, ObaType.ThirdOba);
+                                    zObaThirdViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, ZObaThirdChartsContainer, vm.FileName, LDAxis.Z, ObaType.ThirdOba);
                                     sumObaThirdViewModel = new ObaHeatMapViewModel(vm.HvmRecord);
-                                    sumObaThirdViewModel.LoadObaHeatMaps(2, SumObaThirdChartsContainer, vm.FileName, LDAxis.Sum, ObaType.ThirdOba);
+                                    sumObaThirdViewModel.LoadObaHeatMaps(NUM_OBA_METRICS, SumObaThirdChartsContainer, vm.FileName, LDAxis.Sum, ObaType.ThirdOba);
                                     xObaThirdViewModel.rmsMelvaNia.heatmapView.updateNotes += handler;
                                     xObaThirdViewModel.peakMelvaNia.heatmapView.updateNotes += handler;
                                     yObaThirdViewModel.rmsMelvaNia.heatmapView.updateNotes += handler;

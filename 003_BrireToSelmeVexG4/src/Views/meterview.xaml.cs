@@ -206,35 +206,35 @@ namespace BrireTo.SelmeVex.G4.Views
 
             // Each image is decoded with OnLoad caching, so the bitmap is fully read before the
             // resource stream can be released.
-            Stream iconStreamb = App.GetResourceStream(new Uri((String)FindResource("RunDisBtnImage"), UriKind.Relative)).Stream;
-            this.RunDisableImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("RunOffBtnImage"), UriKind.Relative)).Stream;
-            this.RunOffImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("RunOnBtnImage"), UriKind.Relative)).Stream;
-            this.RunOnImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("RunPendingBtnImage"), UriKind.Relative)).Stream;
-            this.RunPendingImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            Stream iconStream = App.GetResourceStream(new Uri((String)FindResource("RunDisBtnImage"), UriKind.Relative)).Stream;
+            this.RunDisableImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("RunOffBtnImage"), UriKind.Relative)).Stream;
+            this.RunOffImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("RunOnBtnImage"), UriKind.Relative)).Stream;
+            this.RunOnImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("RunPendingBtnImage"), UriKind.Relative)).Stream;
+            this.RunPendingImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("PauseDisBtnImage"), UriKind.Relative)).Stream;
-            this.PauseDisableImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("PauseImage"), UriKind.Relative)).Stream;
-            this.PauseOffImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("Pause_ActiveImage"), UriKind.Relative)).Stream;
-            this.PauseOnImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("PauseDisBtnImage"), UriKind.Relative)).Stream;
+            this.PauseDisableImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("PauseImage"), UriKind.Relative)).Stream;
+            this.PauseOffImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("Pause_ActiveImage"), UriKind.Relative)).Stream;
+            this.PauseOnImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("StopDisBtnImage"), UriKind.Relative)).Stream;
-            this.StopDisableImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("StopOffBtnImage"), UriKind.Relative)).Stream;
-            this.StopOffImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("StopOnBtnImage"), UriKind.Relative)).Stream;
-            this.StopOnImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("StopDisBtnImage"), UriKind.Relative)).Stream;
+            this.StopDisableImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("StopOffBtnImage"), UriKind.Relative)).Stream;
+            this.StopOffImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("StopOnBtnImage"), UriKind.Relative)).Stream;
+            this.StopOnImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("StoreDisBtnImage"), UriKind.Relative)).Stream;
-            this.StoreDisableImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("StoreImage"), UriKind.Relative)).Stream;
-            this.StoreOffImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-            iconStreamb = App.GetResourceStream(new Uri((String)FindResource("Store_ActiveImage"), UriKind.Relative)).Stream;
-            this.StoreOnImage = BitmapFrame.Create(iconStreamb, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("StoreDisBtnImage"), UriKind.Relative)).Stream;
+            this.StoreDisableImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("StoreImage"), UriKind.Relative)).Stream;
+            this.StoreOffImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            iconStream = App.GetResourceStream(new Uri((String)FindResource("Store_ActiveImage"), UriKind.Relative)).Stream;
+            this.StoreOnImage = BitmapFrame.Create(iconStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
 
             // One-shot timer: it fires once, 2000 ms after load (period Infinite), and fetches the
             // meter properties unless the tab is closing. It runs on a thread-pool thread, so
@@ -249,7 +249,7 @@ namespace BrireTo.SelmeVex.G4.Views
                     }
 
                 }
-            }, null, Convert.ToInt32(2000),Timeout.Infinite);
+            }, null, 2000,Timeout.Infinite);
 
             this.myScreengrabberWebView.CleanupElement = this;
             this.viewModel.vmScreengrabberWebView = this.myScreengrabberWebView;
@@ -640,7 +640,7 @@ namespace BrireTo.SelmeVex.G4.Views
         /// </summary>
         private bool GetGeneralInformation()
         {
-            bool generalInfoConfirmed = true;
+            bool showInfoDialog = true;
             this.viewModel.FileGeneralInfo.Model = this.viewModel.ModelNumber;
             this.viewModel.FileGeneralInfo.SerialNumber = this.viewModel.SerialNumber;
 
@@ -705,11 +705,11 @@ namespace BrireTo.SelmeVex.G4.Views
                             // An HVM200 with no non-raw file selected skips the dialog.
                             // dialogChoice is still true at this point, so true is returned even
                             // though no information was collected.
-                            generalInfoConfirmed = false;
+                            showInfoDialog = false;
                         }
                     }
                 }
-                if (generalInfoConfirmed)
+                if (showInfoDialog)
                 {                                        
                     generalInfoDialog = new DownloadInfoDialog(units, false);
                     dialogChoice = generalInfoDialog.ShowDialog() ?? false;
@@ -1077,8 +1077,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 }
                 catch (Exception ex)
                 {
-                    string exmsg = ex.Message;
-                    LogFile.WriteLog(string.Format("UpdateOpsButtons() [third part] threw exception: {0}", exmsg));
+                    LogFile.WriteLog(string.Format("UpdateOpsButtons() [third part] threw exception: {0}", ex.Message));
                 }
             }));
         }
@@ -1591,7 +1590,7 @@ namespace BrireTo.SelmeVex.G4.Views
         private void ManagerMaintTabs_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Verify that audio streaming has stopped when switching away from AudioStreaming tab
-            bool audioStopped = e.RemovedItems.OfType<TabItem>().Any(x => x.Name == "AudioStream");
+            bool leftAudioStreamTab = e.RemovedItems.OfType<TabItem>().Any(x => x.Name == "AudioStream");
 
             // Tab changes are ignored while calibrating. ManagerMaintTabs_SelectedItemChangedEvent
             // also cancels them.
@@ -1600,7 +1599,7 @@ namespace BrireTo.SelmeVex.G4.Views
                 e.Handled=true;
                 return;
             }
-            if (audioStopped)
+            if (leftAudioStreamTab)
             {
                 // The prompt is deferred until after the selection change completes. If the user
                 // chooses to keep streaming, the AudioStream tab is selected again.
@@ -2551,12 +2550,12 @@ namespace BrireTo.SelmeVex.G4.Views
                         key.NativeKeyCode = 13;
                         break;
                     case Key.Next:
-                        key.WindowsKeyCode = Convert.ToInt32(34);
-                        key.NativeKeyCode = Convert.ToInt32(34);
+                        key.WindowsKeyCode = 34;
+                        key.NativeKeyCode = 34;
                         break;
                     case Key.Prior:
-                        key.WindowsKeyCode = Convert.ToInt32(33);
-                        key.NativeKeyCode = Convert.ToInt32(33);
+                        key.WindowsKeyCode = 33;
+                        key.NativeKeyCode = 33;
                         break;
                 }
                 e.Handled = true;
@@ -2576,12 +2575,12 @@ namespace BrireTo.SelmeVex.G4.Views
                         key.NativeKeyCode = 13;
                         break;
                     case Key.Next:
-                        key.WindowsKeyCode = Convert.ToInt32(34);
-                        key.NativeKeyCode = Convert.ToInt32(34);
+                        key.WindowsKeyCode = 34;
+                        key.NativeKeyCode = 34;
                         break;
                     case Key.Prior:
-                        key.WindowsKeyCode = Convert.ToInt32(33);
-                        key.NativeKeyCode = Convert.ToInt32(33);
+                        key.WindowsKeyCode = 33;
+                        key.NativeKeyCode = 33;
                         break;
                 }
                 e.Handled = true;
