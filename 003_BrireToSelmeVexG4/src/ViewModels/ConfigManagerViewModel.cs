@@ -513,9 +513,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
 		public bool LoadPropertyFile(SlmRecord rec, PropertyType propType, string hld, string filename)
 		{
-			bool ret = true;
-
-			return ret;
+			return true;
 		}
 
 		/// <summary>

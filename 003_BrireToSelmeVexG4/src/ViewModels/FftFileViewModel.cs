@@ -149,10 +149,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
 
         public IList<IList<ToneInfo>> GetTonalityData()
         {
-            IList<IList<ToneInfo>> retVal = new List<IList<ToneInfo>>();
             // The parent model must be a TranslatorModel, or the cast throws.
-            retVal = ((TranslatorModel)this.parentModel).GetTonalityData(this.SlmRecord);
-            return retVal;
+            return ((TranslatorModel)this.parentModel).GetTonalityData(this.SlmRecord);
         }
 
         public bool LoadFftData()

@@ -85,7 +85,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 // The value is put into the query string exactly as it is formatted, without
                 // escaping.
                 url = string.Format(CultureInfo.InvariantCulture,
-                    "/sdk?func=setProperty&tagid={0}&value={1}&type={2}&index={3}", (int)tag, item, dataType, index);
+                    "/sdk?func=setProperty&tagid={0}&value={1}&type={2}&index={3}", tag, item, dataType, index);
                 if (!meterModel.PostCommandToHLD(url, "Success", out rspJSON))
                 {
                     wrtCalResult = WrtCalResult.WriteFailed;

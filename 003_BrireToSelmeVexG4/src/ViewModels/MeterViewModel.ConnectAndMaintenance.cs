@@ -714,7 +714,7 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 try
                 {
                     this.mHLDProcess.Kill();
-                    this.mHLDProcess = (Process)null;
+                    this.mHLDProcess = null;
                 }
                 catch
                 {
@@ -740,13 +740,13 @@ namespace BrireTo.SelmeVex.G4.ViewModels
                 else
                 {
                     // Example: serial "831 01234" and model "831C" give "USB;S01234M831C;300".
-                    connect = string.Format("USB;S{0}M{1};300", (object)this.SerialNumber.Replace("831 ", ""), (object)this.ModelNumber.Trim());
+                    connect = string.Format("USB;S{0}M{1};300", this.SerialNumber.Replace("831 ", ""), this.ModelNumber.Trim());
                 }
             }
             else if (ConnectionTypes.TCPIP == this.ConnectionType)
             {
                 long ipAsNumber = IpToInt(this.IpAddress);
-                connect = string.Format("IPSBC;{0};{1};{2};{3}", (object)ipAsNumber, (object)this.Port, (object)8000, (object)this.Password);
+                connect = string.Format("IPSBC;{0};{1};{2};{3}", ipAsNumber, this.Port, 8000, this.Password);
             }
             return connect;
         }

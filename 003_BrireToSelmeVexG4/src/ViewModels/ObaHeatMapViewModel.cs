@@ -169,8 +169,8 @@ namespace BrireTo.SelmeVex.G4.ViewModels
             // overwrites these limits from the data; with it off, the stored 100.0 / 0.0 defaults
             // (or saved values) stay in force.
             autoScaleOption = RegistryAccess.Get("Options", "AutoSpectrogramScaling",true);
-            double maxZAxis = (double)RegistryAccess.Get("Options", "SpectrogramMaxScale", 100.0);
-            double minZAxis = (double)RegistryAccess.Get("Options", "SpectrogramMinScale", 0.0);
+            double maxZAxis = RegistryAccess.Get("Options", "SpectrogramMaxScale", 100.0);
+            double minZAxis = RegistryAccess.Get("Options", "SpectrogramMinScale", 0.0);
             this.ZAxisMaxValRms = maxZAxis.ToString("F1");
             this.ZAxisMaxValPeak = maxZAxis.ToString("F1");
             this.ZAxisMinValRms = minZAxis.ToString("F1");
