@@ -153,7 +153,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 				foreach (var table in TablesToTrim)
 				{
 					query["qid"] = $"d{table}";
-					if (target.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "affected", out JObject retNode))
+					if (target.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "affected", out JObject retNode))
 					{
 						total += (int)retNode["affected"];
 					}
@@ -180,8 +180,8 @@ namespace BrireTo.SelmeVex.G4.Utilities
                 query["qid"] = "rAudiometers";
 
                 // query all audiometers
-                if (target.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject audiometers) &&
-                    target.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes("{\"qid\":\"rModels\", \"where\":\"EquipmentType=6\"}"), "Results", out JObject models))
+                if (target.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Results", out JObject audiometers) &&
+                    target.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes("{\"qid\":\"rModels\", \"where\":\"EquipmentType=6\"}"), "Results", out JObject models))
                 {
                     // empty containers for parsed json
                     Dictionary<string, Dictionary<string, Audiometer>> loc_aud = new Dictionary<string, Dictionary<string, Audiometer>>();
@@ -204,7 +204,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                     // grab all locations
                     query[ "where" ] = "Id in (" + string.Join(",", loc_aud.Keys) + ")";
                     query[ "qid" ] = "rLocations";
-                    if (target.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject locations))
+                    if (target.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Results", out JObject locations))
                     {
                         // put locations in appropriate place
                         foreach (JObject loc in locations?[ "Results" ]?[ "Locations" ])
@@ -218,7 +218,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
                         // grab all customers
                         query[ "where" ] = "Id in (" + string.Join(",", cust_loc.Keys) + ")";
                         query[ "qid" ] = "rCustomers";
-                        if (target.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject customers))
+                        if (target.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Results", out JObject customers))
                         {
                             // put customers in appropriate place
                             foreach (JObject cust in customers?[ "Results" ]?[ "Customers" ])
@@ -246,7 +246,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			else
 				query[ "args" ][ "ForeignId" ] = foreignId;
 
-			dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject after);
+			dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Results", out JObject after);
 		}
 
 		private static string EnsurePCIDAvailable()
@@ -267,7 +267,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 			if (!string.IsNullOrEmpty(where))
 				query[ "where" ] = where;
 
-			src.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Results", out JObject entries);
+			src.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Results", out JObject entries);
 			return entries;
 		}
 
@@ -404,7 +404,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 					foreach (var table in tables)
 					{
 						query[ "qid" ] = $"u{table}";
-						dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status);
+						dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Success", out status);
 					}
 
 					query = new JObject()
@@ -412,7 +412,7 @@ namespace BrireTo.SelmeVex.G4.Utilities
 						[ "qid" ] = "d" + referencedTable,
 						[ "where" ] = "Id=" + oldId
 					};
-					dest.GetJSON("/sdk?func=dbquery", Encoding.ASCII.GetBytes(query.ToString()), "Success", out status);
+					dest.GetJSON("/sdk?func=dbquery", Encoding.UTF8.GetBytes(query.ToString()), "Success", out status);
 				}
 			}
 		}
