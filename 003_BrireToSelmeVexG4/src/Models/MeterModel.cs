@@ -565,7 +565,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 string info = $"Error: {error.ToString()}";
             }
 
-            return json;
+            throw new LDException(error);
         }
 
         public Task<JObject> CallSdkGetJson(string function, Dictionary<string, dynamic> args = null, bool start = true)
@@ -1074,7 +1074,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 task = CallSdkGetJson(func, args).ContinueWith(
                     (json) =>
                     {
-                        if (json.Result != null && (JObject)json.Result["SysProperties"] != null)
+                        if (!json.IsFaulted && json.Result != null && (JObject)json.Result["SysProperties"] != null)
                             this.jSystemProperties = (JObject)json.Result["SysProperties"];
                     });
             }
@@ -1112,7 +1112,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 task = CallSdkGetJson(func, args).ContinueWith(
                     (json) =>
                     {
-                        if (json.Result != null && (JObject)json.Result["MeasProperties"] != null)
+                        if (!json.IsFaulted && json.Result != null && (JObject)json.Result["MeasProperties"] != null)
                             this.jMeasurementProperties = (JObject)json.Result["MeasProperties"];
                     });
             }
