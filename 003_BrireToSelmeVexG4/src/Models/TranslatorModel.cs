@@ -294,8 +294,8 @@ namespace BrireTo.SelmeVex.G4.Models
         }
 
         /// <summary>
-        /// Dispatches on file type. For SLM files the result is always true, because the return
-        /// value of CreateTempXlsxFromSlmRecords is not used. The translate manager is created only
+        /// Dispatches on file type. For SLM files the result is false when an export was asked for
+        /// and not every record's spreadsheet was written. The translate manager is created only
         /// when TranslateFile has already set the loading view model.
         /// </summary>
         public bool CreateTempXlsxFile(string binaryFilename, ExportFileType fileType, IList<object> dataRecords, out IList<string> xlsxFiles,
@@ -316,6 +316,7 @@ namespace BrireTo.SelmeVex.G4.Models
                 // would throw InvalidCastException.
                 slmData = dataRecords.Select(o => (SlmRecord)o).ToList();
                 CreateTempXlsxFromSlmRecords(binaryFilename, _TransManager, slmData, ref xlsxFiles, display, export, destFolder, cmdLineMode);
+                success = !export || xlsxFiles.Count == slmData.Count;
             }
             else if (fileType == ExportFileType.Hvm100Csv || fileType == ExportFileType.Hvm200Csv)
             {
@@ -435,10 +436,6 @@ namespace BrireTo.SelmeVex.G4.Models
                                                 destName = exportFolder + System.IO.Path.GetFileNameWithoutExtension(rec.FileName) + string.Format("_{0}", recCnt++) + ".xlsx";
                                             else
                                                 destName = exportFolder + System.IO.Path.GetFileNameWithoutExtension(rec.FileName) + ".xlsx";
-                                            // The list receives the name chosen before the
-                                            // collision loop below, so a renamed file is listed
-                                            // under its first name.
-                                            xlsxFilesList.Add(destName);
                                             try
                                             {
 
@@ -461,6 +458,9 @@ namespace BrireTo.SelmeVex.G4.Models
                                                     System.IO.File.Copy(tmpXlsxPathFile, destName);
                                                 else
                                                     System.IO.File.Move(tmpXlsxPathFile, destName);
+                                                // The list names the file as written, after any
+                                                // renaming, and only once it is written.
+                                                xlsxFilesList.Add(destName);
                                                 displayFileName = destName;
                                             }
                                             catch (Exception ex)
@@ -517,6 +517,7 @@ namespace BrireTo.SelmeVex.G4.Models
                                 Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
                 }));
                 App.Messenger.NotifyColleagues("Close Active Tab Quietly", tmpXlsxFileViewModel.Header);
+                success = false;
             }
             finally
             {
@@ -622,6 +623,7 @@ namespace BrireTo.SelmeVex.G4.Models
                                 Resources.GIDS_WARNING, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
                 }));
                 App.Messenger.NotifyColleagues("Close Active Tab Quietly", tmpXlsxFileViewModel.Header);
+                success = false;
             }
             return success;
         }
@@ -737,7 +739,6 @@ namespace BrireTo.SelmeVex.G4.Models
                                         }
                                         else
                                             destName = outFolder + System.IO.Path.GetFileNameWithoutExtension(filename) + ".xlsx";
-                                        xlsxFileList.Add(destName);
                                         
                                         try
                                         {
@@ -754,6 +755,7 @@ namespace BrireTo.SelmeVex.G4.Models
                                             // displayed. The tab then opens the exported file,
                                             // through displayFileName.
                                             System.IO.File.Move(tmpXlsxPathFile, destName);
+                                            xlsxFileList.Add(destName);
                                             displayFileName = destName;
                                             // In command-line mode each export is logged instead
                                             // of shown.
