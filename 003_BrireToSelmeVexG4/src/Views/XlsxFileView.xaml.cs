@@ -335,9 +335,11 @@ namespace BrireTo.SelmeVex.G4.Views{
                     viewModel.CloseSpinner(viewModel.Header);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                
+                MsgBox.Show(string.Format(LDCommon.Properties.Resources.GIDS_SPREADSHEET_FAILED_OPEN, ex.Message), LDCommon.Properties.Resources.GIDS_ERROR, MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.None, WindowStyle.None, MsgBox.DontShowList.ShowAlways);
+                if (loadedViewModel != null && !loadedViewModel.Header.Contains(LDCommon.Properties.Resources.GIDS_BUILDING_SPREADSHEETS))
+                    loadedViewModel.CloseSpinner(loadedViewModel.Header);
             }
         }
 
@@ -378,12 +380,10 @@ namespace BrireTo.SelmeVex.G4.Views{
             // into one. When there are fewer rows than width, integer division gives 0 and the
             // floor keeps it at 1.
             fullToCompRatio = Math.Max((data.Length / obaLen) / width, 1);
-            // The array starts at data.Length / ratio zero-filled entries, and the Concat calls
-            // below append after them rather than writing into them. The result is therefore
-            // longer than that starting size.
-            double[] compressed = new double[data.Length/fullToCompRatio];
+            // The array starts empty; the Concat calls below append each folded row to it.
+            double[] compressed = new double[0];
             double[] rep = new double[metricLen];
-            int rowCtr = 0;
+            int rowCtr = 1;
             // Each pass of the inner loop reads obaLen values, one row. data.Length must be a
             // whole multiple of obaLen, or data[mi] reads past the end.
             for (int mi = 0; mi < rangeLen;)
@@ -398,8 +398,7 @@ namespace BrireTo.SelmeVex.G4.Views{
                     mi++;
                 }
                 
-                // rowCtr starts at 0 and is checked before it is incremented, so the first group
-                // holds ratio + 1 rows and later groups hold ratio rows.
+                // rowCtr counts the rows read into rep, so every group holds ratio rows.
                 if (rowCtr == fullToCompRatio)
                 {
                     rowCtr = 0;
@@ -408,10 +407,9 @@ namespace BrireTo.SelmeVex.G4.Views{
                 }
                 rowCtr++;                
             }
-            // rep always has obaLen entries, so this check is true whenever obaLen > 0. The last,
-            // possibly partial, group is always appended, and so is an all-zero row when the data
-            // ended exactly on a group boundary.
-            if (rep.Length != 0)
+            // The last, partial, group is appended; none is left when the data ended exactly on a
+            // group boundary.
+            if (rowCtr > 1)
             {
                 compressed = compressed.Concat(rep).ToArray();
             }
