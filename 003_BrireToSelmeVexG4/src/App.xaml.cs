@@ -459,7 +459,8 @@ namespace BrireTo.SelmeVex.G4
                 var settings = new CefSettings()
                 {
                     BrowserSubprocessPath = path + "\\CefSharp.BrowserSubprocess.exe",
-                    RemoteDebuggingPort = 8181,
+                    // 0 opens no remote debugging port; DevTools still open inside the app.
+                    RemoteDebuggingPort = 0,
                     LogSeverity = LogSeverity.Disable
                 };
 
@@ -469,11 +470,12 @@ namespace BrireTo.SelmeVex.G4
                 {
                     case InternetOpenType.Proxy:
                         settings.CefCommandLineArgs.Add("proxy-server", proxyInfo.ProxyAddress);
-                        settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
+                        // The system's own bypass list: "*" would send nothing through the proxy.
+                        settings.CefCommandLineArgs.Add("proxy-bypass-list", proxyInfo.ProxyBypass);
                         break;
                     case InternetOpenType.PreConfig:
                         settings.CefCommandLineArgs.Add("proxy-auto-detect", "1");
-                        settings.CefCommandLineArgs.Add("proxy-bypass-list", "*");
+                        settings.CefCommandLineArgs.Add("proxy-bypass-list", proxyInfo.ProxyBypass);
                         break;
                     case InternetOpenType.Direct:
                     default:
