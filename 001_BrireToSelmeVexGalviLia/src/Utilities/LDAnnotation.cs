@@ -178,7 +178,6 @@ namespace BrireTo.SelmeVex.GalviLia.Utilities
                 // Milliseconds.
                 noteAnnotation.ToolTipShowDuration = 8000;
                 noteAnnotation.ShowToolTip = true;
-                noteAnnotation.ToolTipOpening += imgAnnotation_ToolTipOpening;
 
                 chart.Annotations.Add(noteAnnotation);
             }
