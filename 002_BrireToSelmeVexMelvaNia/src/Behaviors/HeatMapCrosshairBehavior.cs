@@ -89,10 +89,12 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
                     {
                         index = e.Key == Key.Right ? index + 1 : index - 1;
                     }
-                    // The index is clamped at 0 but has no upper bound here.
+                    // The index is clamped to the time stamps; the pointer goes to that time, on
+                    // the band row under the cursor.
                     index = index < 0 ? 0 : index;
-                    double mouseX = 50;
-                    double mouseY = 50;
+                    index = index >= viewModel.H200Data.Count ? viewModel.H200Data.Count - 1 : index;
+                    double mouseX = chart.ValueToPoint(chart.PrimaryAxis, viewModel.H200Data[index].TimeStamp.ToOADate());
+                    double mouseY = mousePosition.Y;
 
                     mousepoint = new Point(mouseX, mouseY);
                     OnPointerPositionChanged(mousepoint);
@@ -103,16 +105,13 @@ namespace BrireTo.SelmeVex.MelvaNia.Behaviors
         }
 
         /// <summary>
-        /// FindNearestChartPoint is called on the first series, but its outputs are not used and 0
-        /// is always returned.
+        /// The time index under the cursor, found as OnMouseMove finds it: the heat map chart has
+        /// no series to search for a nearest point.
         /// </summary>
         int GetDataIndexOfCursor(SfChart chart, MelvaNiaViewModel viewModel, Point cursor)
         {
-            double x = 0;
-            double y = 0;
-            double stackedY = 0;
-            int index = 0;
-            ChartArea.Series[0].FindNearestChartPoint(cursor, out x, out y, out stackedY);
+            double x = ChartArea.PointToValue(ChartArea.PrimaryAxis, cursor);
+            int index = FindIndexOfValue(viewModel.H200Data, RoundToSeconds(DateTime.FromOADate(x)));
             return index;
         }
 
