@@ -558,6 +558,8 @@ namespace BrireTo.SelmeVex.G4.Models
             try
             {
                 error = (LDError)(int)(json["ResultCode"]);
+                if (error == LDError.LDERR_NoError)
+                    error = LDError.LDERR_HttpLdKeyNotFound;
                 string info = (string)(json["Result"]);
             }
             catch
